@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+#nullable disable
+
+namespace SistemaPos.Web.Data.MySqlMigrations
+{
+    partial class MySqlPosDbContextModelSnapshot : ModelSnapshot
+    {
+    }
+}

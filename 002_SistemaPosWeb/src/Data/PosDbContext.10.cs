@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace SistemaPos.Web.Data;
+
+public partial class PosDbContext : DbContext
+{
+}

@@ -1,0 +1,77 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using SistemaPos.Web.Services;
+using SistemaPos.Web.Tenancy;
+
+namespace SistemaPos.Web.Pages.Account;
+
+/// <summary>
+/// Registro de un negocio nuevo en el dominio raíz.
+/// </summary>
+public class RegisterModel : PageModel
+{
+    private readonly StoreRegistrationService registration;
+    private readonly TenantContext tenant;
+    private readonly StoreAddress address;
+
+    public RegisterModel(StoreRegistrationService registration, TenantContext tenant, StoreAddress address)
+    {
+        this.registration = registration;
+        this.tenant = tenant;
+        this.address = address;
+    }
+
+    [BindProperty, System.ComponentModel.DataAnnotations.Required,
+     System.ComponentModel.DataAnnotations.StringLength(100, MinimumLength = 2)]
+    public string StoreName { get; set; } = "";
+
+    [BindProperty, System.ComponentModel.DataAnnotations.Required]
+    public string BusinessType { get; set; } = "Tienda";
+
+    /// <summary>
+    /// 63 is the DNS limit for a single label, so the slug fits as a subdomain.
+    /// </summary>
+    [BindProperty, System.ComponentModel.DataAnnotations.Required,
+     System.ComponentModel.DataAnnotations.StringLength(63, MinimumLength = 3)]
+    public string Slug { get; set; } = "";
+
+    [BindProperty, System.ComponentModel.DataAnnotations.Required,
+     System.ComponentModel.DataAnnotations.StringLength(80, MinimumLength = 3)]
+    public string Username { get; set; } = "";
+
+    [BindProperty, System.ComponentModel.DataAnnotations.Required,
+     System.ComponentModel.DataAnnotations.StringLength(128, MinimumLength = 6)]
+    public string Password { get; set; } = "";
+
+    [BindProperty, System.ComponentModel.DataAnnotations.Required,
+     System.ComponentModel.DataAnnotations.Compare(nameof(Password), ErrorMessage = "Las contraseñas no coinciden.")]
+    public string Confirmation { get; set; } = "";
+
+    public string RootDomain => address.RootDomain;
+
+    public IActionResult OnGet()
+    {
+        // Si hay un negocio activo, el registro se hace en el dominio raíz.
+        if (tenant.Current != null) return Redirect(address.Url(Request, null, "/Account/Register"));
+        return Page();
+    }
+
+    public async Task<IActionResult> OnPostAsync()
+    {
+        // A POST on a store subdomain is rejected outright. Only GET redirects to the root domain.
+        if (tenant.Current != null) return BadRequest();
+        if (!ModelState.IsValid) return Page();
+
+        try
+        {
+            var created = await registration.CreateAsync(StoreName, Slug, Username, Password, BusinessType, null, null, null);
+            // Negocio nuevo: se le lleva a iniciar sesión en su subdominio.
+            return Redirect(address.Url(Request, created.Slug, "/Account/Login") + "?created=true");
+        }
+        catch (StoreRegistrationException ex)
+        {
+            ModelState.AddModelError("", ex.Message);
+            return Page();
+        }
+    }
+}
