@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Data.Common;
+using Microsoft.EntityFrameworkCore.Storage;
 using SistemaPos.Web.Data;
 namespace Draredor.Sync;
 /// <summary>Persiste el estado de sincronizacion y los recibos de los lotes en tablas propias.</summary>

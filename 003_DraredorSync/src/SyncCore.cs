@@ -7,9 +7,6 @@ using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Sqlite;
-using SistemaPos.Web.Models;
-using SistemaPos.Web.Models.Configurations;
-using SistemaPos.Web.Models.Sale;
 
 namespace Draredor.Sync;
 

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using SistemaPos.Web.Domain;
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace SistemaPos.Web.Data;
 
@@ -263,5 +264,12 @@ public static class MySqlModelMapping
         model.Entity<VeterinaryPatient>().Property(patient => patient.Sex).HasColumnName("Sexo");
         model.Entity<VeterinaryPatient>().Property(patient => patient.BirthDate).HasColumnName("FechaNacimiento");
         model.Entity<VeterinaryPatient>().Property(patient => patient.Notes).HasColumnName("Observaciones");
+        // Check constraints are written with property names; here they name the renamed columns.
+        foreach (var entity in model.Model.GetEntityTypes())
+            foreach (var check in entity.GetCheckConstraints().ToList())
+            {
+                entity.RemoveCheckConstraint(check.ModelName);
+                entity.AddCheckConstraint(check.ModelName, Regex.Replace(check.Sql, "[A-Za-z]+", word => entity.FindProperty(word.Value)?.GetColumnName() ?? word.Value));
+            }
     }
 }

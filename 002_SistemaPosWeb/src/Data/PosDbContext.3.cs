@@ -106,8 +106,8 @@ public partial class PosDbContext : DbContext
         TenantContext tenant,
         ActionAuditContext? audit = null) : base(options)
     {
-        jzr = tenant;
-        jzs = audit;
+        tenantContext = tenant;
+        auditoriaAcciones = audit;
         pendingHistory = [];
     }
 
@@ -115,7 +115,7 @@ public partial class PosDbContext : DbContext
     /// Query filters read this property on each query, so every query uses the tenant of this
     /// context instance, not the tenant seen when the model was built.
     /// </summary>
-    public Guid CurrentTenantId => jzr.Id;
+    public Guid CurrentTenantId => tenantContext.Id;
     public DbSet<Tenant> Tenants => Set<Tenant>();
     public DbSet<BusinessOrganization> Organizations => Set<BusinessOrganization>();
     public DbSet<Product> Products => Set<Product>();

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using SistemaPos.Web.Authorization;
 using SistemaPos.Web.Domain;
-using SistemaPos.Web.Models;
 
 namespace SistemaPos.Web.Data;
 
@@ -98,8 +96,7 @@ public partial class PosDbContext : DbContext
         // Receiving more than was ordered on a line is rejected by the database.
         model.Entity<PurchaseOrderLine>().ToTable(t => t.HasCheckConstraint("CK_PurchaseOrderLine_Quantity", "Quantity > 0 AND ReceivedQuantity >= 0 AND ReceivedQuantity <= Quantity AND UnitCostCents > 0"));
         // This chain keeps paid ≤ received ≤ total. With a total of 10000 and 6000 received, at
-        // most 6000 can be paid. The SQL uses column names, so renaming a mapped column breaks
-        // this constraint.
+        // most 6000 can be paid. The SQL names properties; MySqlModelMapping renames them there.
         model.Entity<PurchaseOrder>().ToTable(t => t.HasCheckConstraint("CK_PurchaseOrder_Balance", "TotalCents > 0 AND ReceivedCents >= 0 AND ReceivedCents <= TotalCents AND PaidCents >= 0 AND PaidCents <= ReceivedCents"));
         model.Entity<GoodsReceiptLine>().ToTable(t => t.HasCheckConstraint("CK_GoodsReceiptLine_Quantity", "Quantity > 0 AND UnitCostCents > 0"));
     }

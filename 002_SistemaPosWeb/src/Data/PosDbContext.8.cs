@@ -1,12 +1,7 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using SistemaPos.Web.Authorization;
-using SistemaPos.Web.Data.Configuration;
 using SistemaPos.Web.Domain;
-using SistemaPos.Web.Services;
-using ProductCategoryEntity = SistemaPos.Web.Domain.ProductCategory;
-using ProductBrandEntity = SistemaPos.Web.Domain.ProductBrand;
 
 namespace SistemaPos.Web.Data;
 

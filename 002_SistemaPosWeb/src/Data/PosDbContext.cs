@@ -137,6 +137,7 @@ public partial class PosDbContext : DbContext
             Note = note.Substring(0, Math.Min(500, note.Length)),
             CreatedUtc = DateTime.UtcNow
         });
+        ActionHistory.AddRange(pendingHistory);
     }
 
     public DbSet<BirthdayOffer> BirthdayOffers => Set<BirthdayOffer>();

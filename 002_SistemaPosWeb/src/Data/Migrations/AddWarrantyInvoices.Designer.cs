@@ -7,6 +7,10 @@ namespace SistemaPos.Web.Data.Migrations
 {
     public partial class AddWarrantyInvoices : Migration
     {
+        // No Up body is in the repository; the migration folders are not applied (README).
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }
 #pragma warning restore 219, 612, 618

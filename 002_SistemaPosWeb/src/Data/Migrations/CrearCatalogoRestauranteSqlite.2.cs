@@ -5,4 +5,8 @@ namespace SistemaPos.Web.Data.Migrations;
 
 public partial class CrearCatalogoRestauranteSqlite : Migration
 {
+    // No Up body is in the repository; the migration folders are not applied (README).
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
 }

@@ -12,5 +12,9 @@ namespace SistemaPos.Web.Data.Migrations
     [DbContext(typeof(PosDbContext))]
     partial class PosDbContextModelSnapshot : ModelSnapshot
     {
+        // The snapshot is not in the repository; the migration folders are not applied (README).
+        protected override void BuildModel(ModelBuilder modelBuilder)
+        {
+        }
     }
 }

@@ -10,5 +10,9 @@ namespace SistemaPos.Web.Data.MySqlMigrations
     [Migration("20261017194909_CrearModuloNomina")]
     public partial class CrearModuloNomina : Migration
     {
+        // No Up body is in the repository; the migration folders are not applied (README).
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -14,5 +14,9 @@ namespace SistemaPos.Web.Data.MySqlMigrations
     [Migration("20261021141726_MultiSedeOrganizacionMysql")]
     public partial class MultiSedeOrganizacionMysql : Migration
     {
+        // No Up body is in the repository; the migration folders are not applied (README).
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

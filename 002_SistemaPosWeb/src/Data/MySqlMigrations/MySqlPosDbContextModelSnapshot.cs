@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 
 #nullable disable
@@ -6,5 +7,9 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 {
     partial class MySqlPosDbContextModelSnapshot : ModelSnapshot
     {
+        // The snapshot is not in the repository; the migration folders are not applied (README).
+        protected override void BuildModel(ModelBuilder modelBuilder)
+        {
+        }
     }
 }
