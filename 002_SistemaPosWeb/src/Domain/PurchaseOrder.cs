@@ -3,25 +3,13 @@ namespace SistemaPos.Web.Domain;
 /// <summary>A purchase order to a supplier, with running received and paid totals in cents.</summary>
 public class PurchaseOrder : ITenantOwned
 {
-    // EF reads and writes the navigation through this field, so the setter below only runs for
-    // assignments made by code.
-    private Supplier? _supplier;
-
     public int Id { get; set; }
     public Guid TenantId { get; set; }
     public Guid RequestId { get; set; }
     public int SupplierId { get; set; }
 
     /// <summary>Assigning a supplier also copies its current name into SupplierName.</summary>
-    public Supplier? Supplier
-    {
-        get => _supplier;
-        set
-        {
-            _supplier = value;
-            if (value is not null) SupplierName = value.Name;
-        }
-    }
+    public Supplier? Supplier { get; set; }
 
     public string SupplierName { get; set; } = "";
     public bool Credit { get; set; }

@@ -21,8 +21,8 @@ public static class DiningRoom
         var ids = productIds.Distinct().ToList();
         if (ids.Count == 0) return [];
         var q = db.RestaurantOrderLines.AsNoTracking().Where(line => line.ProductId != null && ids.Contains(line.ProductId.Value));
-        q = includeDelivered ? q.Where(line => ActiveStates.Contains(line.Order.Status)) : q.Where(line => line.Order.Status != "Entregada" && ActiveStates.Contains(line.Order.Status));
-        if (excludeOrderId != null) q = q.Where(line => line.OrderId != excludeOrderId);
+        q = includeDelivered ? q.Where(line => db.RestaurantOrders.Any(o => o.Id == line.RestaurantOrderId && ActiveStates.Contains(o.Status))) : q.Where(line => db.RestaurantOrders.Any(o => o.Id == line.RestaurantOrderId && o.Status != "Entregada" && ActiveStates.Contains(o.Status)));
+        if (excludeOrderId != null) q = q.Where(line => line.RestaurantOrderId != excludeOrderId);
         var rows = await q.GroupBy(line => line.ProductId!.Value).Select(g => new { Id = g.Key, Units = g.Sum(line => (long)line.Quantity) }).ToListAsync();
         return rows.ToDictionary(x => x.Id, x => x.Units);
     }
@@ -56,7 +56,7 @@ public static class DiningRoom
     {
         var ids = await MembersAsync(db, tableId);
         var now = DateTime.UtcNow;
-        var active = await db.RestaurantOrders.AnyAsync(o => o.RestaurantTableId != null && ids.Contains(o.RestaurantTableId!.Value) && (excludeOrder == null || o.Id != excludeOrder) && ActiveStates.Contains(o.Status));
+        var active = await db.RestaurantOrders.AnyAsync(o => o.TableId != null && ids.Contains(o.TableId!.Value) && (excludeOrder == null || o.Id != excludeOrder) && ActiveStates.Contains(o.Status));
         // Only when incoming is set does the 30-minute arrival window count. A booking at 20:00
         // marks the group Reserved from 19:30 until just before 20:00.
         var arriving = incoming && await db.RestaurantReservations.AnyAsync(r => ids.Contains(r.TableId) && r.Status == "Confirmada" && r.StartsUtc.AddMinutes(-30) <= now && r.StartsUtc > now);
@@ -88,8 +88,8 @@ public static class DiningRoom
         // Selecting any table pulls in its whole existing group.
         foreach (var tableId in selected) ids.UnionWith(await MembersAsync(db, tableId));
         var tables = await TablesAsync(db, ids.ToList());
-        var floors = tables.Select(t => t.FloorId).ToHashSet();
-        var open = await db.RestaurantOrders.AnyAsync(o => o.RestaurantTableId != null && ids.Contains(o.RestaurantTableId!.Value) && ActiveStates.Contains(o.Status));
+        var floors = tables.Select(t => t.SpaceName).ToHashSet();
+        var open = await db.RestaurantOrders.AnyAsync(o => o.TableId != null && ids.Contains(o.TableId!.Value) && ActiveStates.Contains(o.Status));
         // Tables on different floors may be joined only while none of them has an open order.
         if (open && floors.Count > 1) throw new CheckoutException("Para unir restaurantes, evita mesas abiertas en diferentes establecimientos o áreas.");
         var links = await db.RestaurantTableLinks.Where(l => ids.Contains(l.TableId)).ToListAsync();
@@ -143,8 +143,7 @@ public static class DiningRoom
         // Gives a separate message when none of the ids belong to this order. Any single stray id
         // is caught further down.
         if (order.Lines.All(l => !lineIds.Contains(l.Id))) throw new CheckoutException("Selecciona productos válidos de esta comanda.");
-        if (order.EnvelopeId != null) throw new CheckoutException("Desvincula el sobre antes de dividir la cuenta.");
-        if (order.ExternalChannel != null || order.RestaurantTableId == null) throw new CheckoutException("Solo se distribuyen cuentas de mesas locales.");
+        if (order.TableId == null) throw new CheckoutException("Solo se distribuyen cuentas de mesas locales.");
 
         var take = lines.ToDictionary(x => x.line, x => x.quantity);
         // The sum is a long so large quantities cannot overflow int.
@@ -155,12 +154,9 @@ public static class DiningRoom
         // Lines without a product cannot be moved.
         if (order.Lines.Any(l => take.ContainsKey(l.Id) && l.ProductId == null)) throw new CheckoutException("Finaliza la reapertura administrativa de los acompañamientos antes de dividir la cuenta.");
 
-        var kitchen = order.Lines.Where(l => l.KitchenState != null).ToList();
-        // Any line with a kitchen state stays on the original order.
-        if (take.Keys.Any(line => kitchen.Any(k => k.Id == line))) throw new CheckoutException("Finaliza primero esta cuenta. Las partidas prepagadas o en cocina no se distribuyen.");
-        // Copies get new ids and carry only product, name, price, cost and the moved quantity.
-        var moved = order.Lines.Where(l => take.ContainsKey(l.Id)).Select(l => new RestaurantOrderLine { Id = Guid.NewGuid(), ProductId = l.ProductId, ProductName = l.ProductName, UnitPrice = l.UnitPrice, UnitCost = l.UnitCost, Quantity = take[l.Id] }).ToList();
-        var child = new RestaurantOrder { Id = Guid.NewGuid(), RequestId = requestId, StoreLocationId = order.StoreLocationId, RestaurantTableId = order.RestaurantTableId, Channel = order.Channel, Status = order.ExternalChannel == null ? "Pendiente" : "Recibida", CustomerId = order.CustomerId, CustomerName = order.CustomerName, CustomerPhone = order.CustomerPhone, CustomerEmail = order.CustomerEmail, CustomerTaxId = order.CustomerTaxId, Note = (string.IsNullOrWhiteSpace(label) ? $"División de cuenta · mesa {order.RestaurantTableId}" : label.Trim()) + $" · derivada de {order.Id}", Lines = moved };
+        // Copies get new ids and carry only product, name, station, note and the moved quantity.
+        var moved = order.Lines.Where(l => take.ContainsKey(l.Id)).Select(l => new RestaurantOrderLine { Id = Guid.NewGuid(), ProductId = l.ProductId, ProductName = l.ProductName, Station = l.Station, Note = l.Note, Quantity = take[l.Id] }).ToList();
+        var child = new RestaurantOrder { Id = Guid.NewGuid(), RequestId = requestId, TableId = order.TableId, TableName = order.TableName, Status = "Pendiente", CustomerName = order.CustomerName, OperatorName = order.OperatorName, Note = (string.IsNullOrWhiteSpace(label) ? $"División de cuenta · mesa {order.TableName}" : label.Trim()) + $" · derivada de {order.Id}", Lines = moved };
         db.RestaurantOrders.Add(child);
         // A line of 3 with 2 taken keeps 1. If all 3 are taken, the line drops to 0 and is deleted
         // below.
@@ -174,30 +170,28 @@ public static class DiningRoom
     public static async Task TransferAsync(PosDbContext db, Guid orderId, int? tableId)
     {
         await using var tx = await db.Database.BeginTransactionAsync();
-        var order = await db.RestaurantOrders.Include(o => o.Chair).Include(o => o.Lines).SingleOrDefaultAsync(o => o.Id == orderId)
+        var order = await db.RestaurantOrders.Include(o => o.Lines).SingleOrDefaultAsync(o => o.Id == orderId)
             ?? throw new CheckoutException("Comanda no encontrada.");
-        if (!ActiveStates.Contains(order.Status) || order.ExternalChannel != null) throw new CheckoutException("Solo se trasladan comandas locales abiertas.");
-        if (order.EnvelopeId != null) throw new CheckoutException("Desvincula el sobre antes de modificar la mesa.");
+        if (!ActiveStates.Contains(order.Status)) throw new CheckoutException("Solo se trasladan comandas locales abiertas.");
         // A null tableId means takeaway.
-        if (order.RestaurantTableId == null && tableId == null) throw new CheckoutException("La comanda ya sirve para llevar.");
+        if (order.TableId == null && tableId == null) throw new CheckoutException("La comanda ya sirve para llevar.");
         // Moving to the same table does nothing and does not change Version.
-        if (order.RestaurantTableId == tableId) return;
-        var oldTable = order.RestaurantTableId == null ? null : await db.RestaurantTables.AsNoTracking().SingleOrDefaultAsync(t => t.Id == order.RestaurantTableId);
-        if (order.RestaurantTableId != null && oldTable == null) throw new CheckoutException("La mesa actual no está disponible.");
-        var groups = await db.RestaurantTableLinks.Where(l => l.TableId == order.RestaurantTableId || l.TableId == tableId).ToListAsync();
+        if (order.TableId == tableId) return;
+        var oldTable = order.TableId == null ? null : await db.RestaurantTables.AsNoTracking().SingleOrDefaultAsync(t => t.Id == order.TableId);
+        if (order.TableId != null && oldTable == null) throw new CheckoutException("La mesa actual no está disponible.");
+        var groups = await db.RestaurantTableLinks.Where(l => l.TableId == order.TableId || l.TableId == tableId).ToListAsync();
         // Origin and target may not sit in two different groups. Either one may be ungrouped.
         if (groups.Select(g => g.GroupId).Distinct().Count() > 1) throw new CheckoutException("Cada restaurante conserva su propio plano; no se acercan comandas entre sedes.");
         // ids covers both the origin group and the target group.
-        var ids = new HashSet<int>(); foreach (var tid in new[] { order.RestaurantTableId, tableId }) if (tid != null) ids.UnionWith(await MembersAsync(db, tid.Value));
+        var ids = new HashSet<int>(); foreach (var tid in new[] { order.TableId, tableId }) if (tid != null) ids.UnionWith(await MembersAsync(db, tid.Value));
         if (tableId != null) {
             var target = await db.RestaurantTables.AsNoTracking().SingleOrDefaultAsync(t => t.Id == tableId && t.Active) ?? throw new CheckoutException("La mesa destino debe ser activa.");
-            if (await db.RestaurantTableLinks.AnyAsync(l => ids.Contains(l.TableId) && l.TableId != order.RestaurantTableId && db.RestaurantTables.Any(t => t.Id == l.TableId && t.FloorId != target.FloorId))) throw new CheckoutException("El zoom admite conocidos del mismo área; para otro piso usa uniones.");
+            if (await db.RestaurantTableLinks.AnyAsync(l => ids.Contains(l.TableId) && l.TableId != order.TableId && db.RestaurantTables.Any(t => t.Id == l.TableId && t.SpaceName != target.SpaceName))) throw new CheckoutException("El zoom admite conocidos del mismo área; para otro piso usa uniones.");
         }
         // Any other open order in either group blocks the move, even within the same group.
-        var blocked = await db.RestaurantOrders.AnyAsync(o => o.Id != orderId && o.RestaurantTableId != null && ids.Contains(o.RestaurantTableId!.Value) && ActiveStates.Contains(o.Status));
+        var blocked = await db.RestaurantOrders.AnyAsync(o => o.Id != orderId && o.TableId != null && ids.Contains(o.TableId!.Value) && ActiveStates.Contains(o.Status));
         if (blocked) throw new CheckoutException((string.Join(", ", await db.RestaurantTables.Where(t => ids.Contains(t.Id)).Select(t=>t.SpaceName).Distinct().Take(3).ToListAsync()) is {Length:>0} sp ? $"Mesa/{sp} ya está ocupada con otra comanda." : "La mesa destino ya tiene una comanda activa: únelas."));
-        // The chair is cleared only when a still-pending order becomes takeaway.
-        order.RestaurantTableId = tableId; order.Version = Guid.NewGuid(); if (tableId == null && order.Status == "Pendiente") order.Chair = null;
+        order.TableId = tableId; order.TableName = tableId == null ? "Para llevar" : (await db.RestaurantTables.AsNoTracking().SingleAsync(t => t.Id == tableId)).Name; order.Version = Guid.NewGuid();
         var tables = await db.RestaurantTables.Where(t => ids.Contains(t.Id)).ToListAsync();
         Touch(tables);
         await db.SaveChangesAsync(); await tx.CommitAsync();
@@ -225,7 +219,7 @@ public static class DiningRoom
         if (conflict) throw new CheckoutException("Esa mesa o alguno de sus integrantes ya tiene una reserva vigente en el turno.");
         // The booking is stored on the requested table only. Group members are checked at booking
         // time.
-        db.RestaurantReservations.Add(new RestaurantReservation { LocalId = requestId, RequestId = requestId, TableId = tableId, Guest=(guest??"").Trim(),Phone=(phone??"").Trim(), Guests=guests, StartsUtc=startUtc, EndsUtc=end, Status="Confirmada", Note=(note??"").Trim(), Version=Guid.NewGuid() });
+        db.RestaurantReservations.Add(new RestaurantReservation { LocalId = requestId, RequestId = requestId, TableId = tableId, GuestName=(guest??"").Trim(),Phone=(phone??"").Trim(), Guests=guests, StartsUtc=startUtc, EndsUtc=end, Status="Confirmada", Note=(note??"").Trim(), Version=Guid.NewGuid() });
         await db.SaveChangesAsync(); await tx.CommitAsync();
     }
 

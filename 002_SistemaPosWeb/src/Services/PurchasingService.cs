@@ -38,7 +38,7 @@ public sealed class PurchasingService(PosDbContext db)
         ArgumentNullException.ThrowIfNull(items);
         if (items.Count is < 1 or > 100) throw new InvalidOperationException("Agrega entre 1 y 100 productos al pedido.");
         if (items.Any(x => x.Quantity is < 1 or > 1_000_000)) throw new InvalidOperationException("La cantidad pedida debe estar entre 1 y 1.000.000.");
-        if (items.Any(x => x.Cost < 0 || x.Cost > 10_000_000)) throw new InvalidOperationException("El costo unitario debe estar entre 0 y 10.000.000.");
+        if (items.Any(x => x.UnitCost < 0 || x.UnitCost > 10_000_000)) throw new InvalidOperationException("El costo unitario debe estar entre 0 y 10.000.000.");
         // Lines are stored in ascending product id order, whatever order they arrive in.
         items = items.OrderBy(x => x.ProductId).ToList();
         if (items.Select(x => x.ProductId).Distinct().Count() != items.Count) throw new InvalidOperationException("Cada producto debe aparecer una sola vez.");
@@ -49,13 +49,13 @@ public sealed class PurchasingService(PosDbContext db)
         // The ids are distinct, so a smaller count means a product is missing or inactive.
         if (products.Count != ids.Length || products.Values.Any(x => !x.TrackStock))
             throw new InvalidOperationException("Todos los productos deben existir, estar activos y gestionar stock.");
-        var order = new PurchaseOrder { RequestId = requestId, TenantId = db.CurrentTenantId, Supplier = supplier, Credit = credit, CreditDays = credit ? days : 0, Note = Clean(note, 200) };
+        var order = new PurchaseOrder { RequestId = requestId, TenantId = db.CurrentTenantId, Supplier = supplier, SupplierName = supplier.Name, Credit = credit, CreditDays = credit ? days : 0, Note = Clean(note, 200) };
         foreach (var item in items)
         {
             var product = products[item.ProductId];
             // The cost is rounded half to even, so 1.245 becomes 124 cents. The maximum of
             // 1,000,000,000 cents still fits in an int.
-            order.Lines.Add(new() { TenantId = db.CurrentTenantId, Product = product, Quantity = (int)item.Quantity, UnitCostCents = (int)(decimal.Round(item.Cost, 2) * 100) });
+            order.Lines.Add(new() { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Quantity = (int)item.Quantity, UnitCostCents = (int)(decimal.Round(item.UnitCost, 2) * 100) });
         }
         // The multiplication is done as long because 1,000,000,000 cents times 1,000,000 units
         // overflows an int.

@@ -677,3 +677,6 @@ public sealed class SiteProvisioningService(
         }
     }
 }
+
+/// <summary>A branch that cannot be created; the message is shown to the user.</summary>
+public sealed class SiteProvisioningException(string message) : Exception(message);

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SistemaPos.Web.Data;
-using SistemaPos.Web.Models;
 
 namespace SistemaPos.Web.Services;
 
