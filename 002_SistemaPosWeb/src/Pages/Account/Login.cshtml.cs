@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -15,6 +16,7 @@ namespace SistemaPos.Web.Pages.Account;
 /// Login de dos caras: en un subdominio es el acceso de la tienda; en el
 /// dominio raíz, lleva al cliente al acceso de su tienda.
 /// </summary>
+[AllowAnonymous]
 public class LoginModel : PageModel
 {
     private readonly PosDbContext db;

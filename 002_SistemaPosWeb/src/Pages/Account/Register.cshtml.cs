@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using SistemaPos.Web.Services;
@@ -8,6 +10,7 @@ namespace SistemaPos.Web.Pages.Account;
 /// <summary>
 /// Registro de un negocio nuevo en el dominio raíz.
 /// </summary>
+[AllowAnonymous]
 public class RegisterModel : PageModel
 {
     private readonly StoreRegistrationService registration;
@@ -21,31 +24,8 @@ public class RegisterModel : PageModel
         this.address = address;
     }
 
-    [BindProperty, System.ComponentModel.DataAnnotations.Required,
-     System.ComponentModel.DataAnnotations.StringLength(100, MinimumLength = 2)]
-    public string StoreName { get; set; } = "";
-
-    [BindProperty, System.ComponentModel.DataAnnotations.Required]
-    public string BusinessType { get; set; } = "Tienda";
-
-    /// <summary>
-    /// 63 is the DNS limit for a single label, so the slug fits as a subdomain.
-    /// </summary>
-    [BindProperty, System.ComponentModel.DataAnnotations.Required,
-     System.ComponentModel.DataAnnotations.StringLength(63, MinimumLength = 3)]
-    public string Slug { get; set; } = "";
-
-    [BindProperty, System.ComponentModel.DataAnnotations.Required,
-     System.ComponentModel.DataAnnotations.StringLength(80, MinimumLength = 3)]
-    public string Username { get; set; } = "";
-
-    [BindProperty, System.ComponentModel.DataAnnotations.Required,
-     System.ComponentModel.DataAnnotations.StringLength(128, MinimumLength = 6)]
-    public string Password { get; set; } = "";
-
-    [BindProperty, System.ComponentModel.DataAnnotations.Required,
-     System.ComponentModel.DataAnnotations.Compare(nameof(Password), ErrorMessage = "Las contraseñas no coinciden.")]
-    public string Confirmation { get; set; } = "";
+    [BindProperty]
+    public RegisterInput Input { get; set; } = new();
 
     public string RootDomain => address.RootDomain;
 
@@ -64,7 +44,7 @@ public class RegisterModel : PageModel
 
         try
         {
-            var created = await registration.CreateAsync(StoreName, Slug, Username, Password, BusinessType, null, null, null);
+            var created = await registration.CreateAsync(Input.Name, Input.Slug, Input.Username, Input.Password, Input.BusinessType, null, null, null);
             // Negocio nuevo: se le lleva a iniciar sesión en su subdominio.
             return Redirect(address.Url(Request, created.Slug, "/Account/Login") + "?created=true");
         }
@@ -74,4 +54,34 @@ public class RegisterModel : PageModel
             return Page();
         }
     }
+}
+
+/// <summary>The fields of the registration form.</summary>
+public sealed class RegisterInput
+{
+    [Required, StringLength(100, MinimumLength = 2)]
+    public string Name { get; set; } = "";
+
+    [Required]
+    public string BusinessType { get; set; } = "Tienda";
+
+    /// <summary>
+    /// 63 is the DNS limit for a single label, so the slug fits as a subdomain.
+    /// </summary>
+    [Required, StringLength(63, MinimumLength = 3)]
+    public string Slug { get; set; } = "";
+
+    public string? Nit { get; set; }
+    public string? DaneCode { get; set; }
+    public string? Email { get; set; }
+    public string? Phone { get; set; }
+
+    [Required, StringLength(80, MinimumLength = 3)]
+    public string Username { get; set; } = "";
+
+    [Required, StringLength(128, MinimumLength = 6)]
+    public string Password { get; set; } = "";
+
+    [Required, Compare(nameof(Password), ErrorMessage = "Las contraseñas no coinciden.")]
+    public string ConfirmPassword { get; set; } = "";
 }
