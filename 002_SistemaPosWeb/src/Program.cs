@@ -27,6 +27,7 @@ builder.Services.AddScoped<PlatformPlansService>();
 builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WarrantyService>();
 builder.Services.AddScoped<PurchasingService>();
+builder.Services.AddScoped<CheckoutService>();
 
 // Database:Provider Sqlite keeps the data in App_Data/pos.db; anything else is MariaDB/MySQL.
 if (string.Equals(builder.Configuration["Database:Provider"], "Sqlite", StringComparison.OrdinalIgnoreCase))

@@ -119,7 +119,7 @@ public partial class PosDbContext : DbContext
         entity.HasOne<Tenant>().WithMany().HasForeignKey(x => x.TenantId).OnDelete(DeleteBehavior.Restrict);
         entity.ToTable(t =>
         {
-            // The constraint SQL uses raw column names; renaming a mapped column breaks it.
+            // The constraint SQL names properties; MySqlModelMapping renames them there.
             t.HasCheckConstraint("CK_Promotion_Kind", "Kind IN ('Oferta', 'Descuento')");
             // A Mode outside the three listed values fails, since neither branch can be true. For
             // example, Value 10000 passes only with Mode 'Porcentaje' or a higher cap mode; Value

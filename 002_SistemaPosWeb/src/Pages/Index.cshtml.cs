@@ -105,7 +105,7 @@ public partial class IndexModel(PosDbContext db, CheckoutService checkout,
             return RedirectToPage("/Tienda/Index");
         // A signed-in user without an open cash shift must open one first.
         if (User.Identity?.IsAuthenticated == true && !await HasOpenShiftAsync())
-            return RedirectToPage("/Turnos/Index", new { reason = 1 });
+            return RedirectToPage("/Turnos/Index", new { required = true });
         // Products and Prices must be loaded before the appointment and order blocks, which read
         // both.
         await LoadAsync();
@@ -340,6 +340,63 @@ public partial class IndexModel(PosDbContext db, CheckoutService checkout,
         // harmless.
         if (held is not null) { db.HeldSales.Remove(held); await db.SaveChangesAsync(); }
         return new JsonResult(new { ok = true });
+    }
+
+    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// Charges the cart. Success opens the receipt; a refused sale stays on the page with its cart
+    /// and the reason.
+    /// </summary>
+    public virtual async Task<IActionResult> OnPostAsync()
+    {
+        if (!await HasOpenShiftAsync()) return RedirectToPage("/Turnos/Index", new { required = true });
+        try
+        {
+            var items = System.Text.Json.JsonSerializer.Deserialize<List<CartItem>>(string.IsNullOrWhiteSpace(CartJson) ? "[]" : CartJson, Json) ?? [];
+            var parts = System.Text.Json.JsonSerializer.Deserialize<List<PaymentPart>>(string.IsNullOrWhiteSpace(PaymentPartsJson) ? "[]" : PaymentPartsJson, Json) ?? [];
+            var delivery = IsDelivery
+                ? System.Text.Json.JsonSerializer.Deserialize<DeliveryRequest>(string.IsNullOrWhiteSpace(DeliveryJson) ? "null" : DeliveryJson, Json) ?? throw new CheckoutException("Completa los datos del domicilio.")
+                : null;
+            var saleId = await checkout.CompleteAsync(RequestId, items, PaymentMethod, DeliveryService.Money(Received ?? 0), User.Identity!.Name!,
+                CustomerId, TransferProviderId, parts, delivery, TipMode, TipPercent, TipAmount ?? 0,
+                DiscountMode, DiscountMode == "Porcentaje" ? DiscountPercent ?? 0 : DiscountAmount ?? 0,
+                ProfessionalId, ChairId, AppointmentId, IsVeterinary, RestaurantOrderId, SettingsVersion,
+                CreditDays, CreditInstallments ?? 1, CreditInterestRate ?? 0, CreditDueDate is { } due ? DeliveryService.ToUtc(due.Date.AddDays(1).AddTicks(-1)) : null);
+            return RedirectToPage("/Index", new { receiptId = saleId });
+        }
+        catch (Exception ex) when (ex is CheckoutException or System.Text.Json.JsonException)
+        {
+            logger.LogInformation("Venta rechazada: {Message}", ex.Message);
+            ModelState.AddModelError("", ex is CheckoutException ? ex.Message : "El carrito no es válido. Recarga el punto de venta.");
+            TempData["ToastError"] = ex is CheckoutException ? ex.Message : "El carrito no es válido. Recarga el punto de venta.";
+            await LoadAsync();
+            return Page();
+        }
+    }
+
+    /// <summary>The catalogue with today's prices, customers, payment choices and the settings.</summary>
+    private async Task LoadAsync()
+    {
+        SaleSettings = await SalePricing.SettingsAsync(db);
+        SettingsVersion = SaleSettings.Version;
+        Products = await db.Products.AsNoTracking().Where(p => p.Active).OrderBy(p => p.Name).ToListAsync();
+        var promotions = await PromotionPricing.CurrentAsync(db, Products.Select(p => p.Id));
+        Prices = Products.ToDictionary(p => p.Id, p => PromotionPricing.Quote(p, promotions));
+        BestSellerIds = (await db.SaleLines.AsNoTracking().GroupBy(l => l.ProductId)
+            .OrderByDescending(g => g.Sum(l => l.Quantity)).Select(g => g.Key).Take(8).ToListAsync()).ToHashSet();
+        Customers = await db.Customers.AsNoTracking().Where(c => c.Active).OrderBy(c => c.Name).ToListAsync();
+        PaymentMethods = await PaymentConfiguration.MethodsAsync(db);
+        TransferProviders = await PaymentConfiguration.ProvidersAsync(db);
+        if (SaleSettings.DeliveryEnabled)
+            DeliveryZones = await db.DeliveryZones.AsNoTracking().Where(z => z.Active).OrderBy(z => z.DisplayOrder).ThenBy(z => z.Name).ToListAsync();
+        if (tenant.IsRestaurant)
+            ModifierGroups = await db.RestaurantModifierGroups.AsNoTracking().Include(g => g.Options).Where(g => g.Active).OrderBy(g => g.Name).ToListAsync();
+        if (IsServices || IsCarWash || IsVeterinary)
+        {
+            ServiceChairs = await db.RestaurantTables.AsNoTracking().Where(t => t.Active).OrderBy(t => t.Name).ToListAsync();
+            ServiceProfessionals = await db.EmployeeProfiles.AsNoTracking().Where(e => e.Active && e.Role != "Administrador" && e.Role != "Cajero").OrderBy(e => e.FullName).ToListAsync();
+        }
     }
 
     private async Task<bool> HasOpenShiftAsync()

@@ -6,6 +6,8 @@ namespace SistemaPos.Web.Pages;
 public class DesignModel : IndexModel
 {
     private readonly IWebHostEnvironment _env;
+    public DesignModel(Data.PosDbContext db, Services.CheckoutService checkout, ILogger<IndexModel> logger, IWebHostEnvironment environment, Tenancy.TenantContext tenant)
+        : base(db, checkout, logger, environment, tenant) => _env = environment;
     public override Task<IActionResult> OnGetAsync(int? receiptId, Guid? restaurantOrderId = null, int? appointmentId = null)
     {
         var connected = HttpContext.Connection.RemoteIpAddress;

@@ -63,4 +63,38 @@ public class DetalleModel(PosDbContext db) : PageModel
         TempData["ToastSuccess"] = "Cliente vinculado a la venta.";
         return RedirectToPage(new { id });
     }
+
+    /// <summary>
+    /// Returns money of a sale: at most what was paid and not yet returned. The refund is kept as a
+    /// CreditPayment of kind "Reembolso", which the action history and the shift close read.
+    /// </summary>
+    public async Task<IActionResult> OnPostRefundAsync(int id)
+    {
+        if (!Admin) return Forbid();
+        var sale = await db.Sales.SingleOrDefaultAsync(x => x.Id == id);
+        if (sale == null) return NotFound();
+        var paid = sale.IsCredit ? Math.Max(0, sale.TotalCents - sale.CreditBalanceCents) : sale.TotalCents;
+        var note = (RefundNote ?? "").Trim();
+        var methods = await Services.PaymentConfiguration.MethodsAsync(db);
+        long cents = RefundAmount > 0 && decimal.Round(RefundAmount, 2) == RefundAmount && RefundAmount <= 10_000_000m ? (long)(RefundAmount * 100) : 0;
+        if (sale.Version != Version || RefundRequestId == Guid.Empty)
+            TempData["ToastWarning"] = "La venta cambió. Revisa sus reembolsos antes de repetir.";
+        else if (cents <= 0 || cents > paid - sale.ReturnedCents)
+            TempData["ToastError"] = $"El reembolso debe ser mayor que cero y no superar {Services.Display.Money(Math.Max(0, paid - sale.ReturnedCents))}.";
+        else if (note.Length is 0 or > 250 || !methods.Any(m => m.Name == RefundMethod))
+            TempData["ToastError"] = "Indica el medio y el motivo del reembolso (máximo 250 caracteres).";
+        else
+        {
+            db.CreditPayments.Add(new CreditPayment { TenantId = db.CurrentTenantId, SaleId = sale.Id, AmountCents = cents, Method = RefundMethod, Kind = "Reembolso", Note = note, Actor = User.Identity?.Name ?? "" });
+            sale.ReturnedCents += cents;
+            sale.Version = Guid.NewGuid();
+            try
+            {
+                await db.SaveChangesAsync();
+                TempData["ToastSuccess"] = $"Reembolso de {Services.Display.Money(cents)} registrado.";
+            }
+            catch (DbUpdateConcurrencyException) { TempData["ToastWarning"] = "La venta cambió. Revisa sus reembolsos antes de repetir."; }
+        }
+        return RedirectToPage(new { id });
+    }
 }
