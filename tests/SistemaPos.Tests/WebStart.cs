@@ -75,6 +75,17 @@ public static class BrowserForms
         return await browser.PostAsync(action ?? page, new FormUrlEncodedContent(new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
     }
 
+    /// <summary>Like PostFormAsync, as multipart with files (name, file name, bytes).</summary>
+    public static async Task<HttpResponseMessage> PostMultipartAsync(this HttpClient browser, string page, Dictionary<string, string> fields, params (string Name, string FileName, byte[] Bytes)[] files)
+    {
+        var html = await (await browser.GetAsync(page)).Content.ReadAsStringAsync();
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var content = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (name, value) in fields) content.Add(new StringContent(value), name);
+        foreach (var (name, fileName, bytes) in files) content.Add(new ByteArrayContent(bytes), name, fileName);
+        return await browser.PostAsync(page, content);
+    }
+
     /// <summary>The page's text as a reader sees it (Razor encodes accented letters).</summary>
     public static async Task<string> TextAsync(this HttpResponseMessage response) => WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
 

@@ -23,7 +23,7 @@ public class MovimientosModel(PosDbContext db) : PageModel
     public async Task OnGetAsync()
     {
         // By default the newest movements come first.
-        Table = new TableState(Request, "date", ["date", "product", "kind", "quantity", "balance", "note", "actor", "warrantyquantity", "warrantybalance"], descending: true);
+        Table = new TableState(Request, "date", ["date", "product", "kind", "quantity", "balance", "note", "actor", "warrantyquantity", "warrantybalance"], defaultDescending: true);
         var query = db.InventoryMovements.AsNoTracking().AsQueryable();
         if (ProductId is not null) query = query.Where(m => m.ProductId == ProductId);
         if (!string.IsNullOrWhiteSpace(Kind)) query = query.Where(m => m.Kind == Kind);

@@ -77,7 +77,7 @@ public class SalidaModel : PageModel
                 // WithdrawalKinds.
                 if (Input.Kind == "Garantía proveedor")
                     return RedirectToPage("/Garantias/Detalle", new { id = Input.RequestId });
-                return RedirectToPage("Movimientos", new { product = Input.ProductId, movementType = Input.Kind });
+                return RedirectToPage("Movimientos", new { productId = Input.ProductId, kind = Input.Kind });
             }
             catch (InventoryException ex)
             {

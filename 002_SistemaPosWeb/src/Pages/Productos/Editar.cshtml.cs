@@ -136,7 +136,7 @@ public class EditarModel : PageModel
             ? "Producto creado correctamente."
             : Input.AddStock > 0 ? $"Producto actualizado. Se agregaron {Input.AddStock} unidades al inventario. Saldo: {product.Stock}." : "Producto actualizado correctamente.";
         // "new" leads back to Crear only after a create.
-        return next == "new" && Input.Id == 0 ? RedirectToPage("Crear") : RedirectToPage("Index");
+        return next == "new" && Input.Id == 0 ? RedirectToPage("Crear") : RedirectToPage("/Inventario/Index");
     }
 
     public sealed class ProductInput

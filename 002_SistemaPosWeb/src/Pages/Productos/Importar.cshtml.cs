@@ -114,6 +114,6 @@ public class ImportarModel(PosDbContext db) : PageModel
         await db.SaveChangesAsync();
         await transaction.CommitAsync();
         TempData["ProductSaved"] = $"Se importaron {products.Count} productos correctamente.";
-        return RedirectToPage("Index");
+        return RedirectToPage("/Inventario/Index");
     }
 }
