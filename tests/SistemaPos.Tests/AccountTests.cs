@@ -7,12 +7,12 @@ namespace SistemaPos.Tests;
 public sealed class AccountTests
 {
     /// <summary>Registers a business on the root address as a visitor does.</summary>
-    internal static async Task<HttpResponseMessage> RegisterAsync(WebStart web, string slug, string password = "secreto1") =>
+    internal static async Task<HttpResponseMessage> RegisterAsync(WebStart web, string slug, string password = "secreto1", string businessType = "Tienda") =>
         await web.Browser().PostFormAsync("/Account/Register", new()
         {
             ["Input.Name"] = "Tienda " + slug, ["Input.Slug"] = slug, ["Input.Nit"] = "900123456", ["Input.DaneCode"] = "050010",
             ["Input.Email"] = "dueno@example.com", ["Input.Phone"] = "+573001234567",
-            ["Input.Username"] = "dueno", ["Input.Password"] = password, ["Input.ConfirmPassword"] = password
+            ["Input.Username"] = "dueno", ["Input.Password"] = password, ["Input.ConfirmPassword"] = password, ["Input.BusinessType"] = businessType
         });
 
     internal static Task<HttpResponseMessage> SignInAsync(HttpClient store, string username, string password) =>

@@ -134,8 +134,8 @@ public sealed class SiteProvisioningService(
         if (await db.Tenants.IgnoreQueryFilters().AnyAsync(x => x.Slug == fullSlug))
             throw new SiteProvisioningException("Ese subdominio ya está ocupado.");
 
-        // Child rows copy tenant.Id and user.Id before anything is saved, so these ids must
-        // already be set when the objects are built.
+        // Child rows copy tenant.Id before anything is saved, so it must already be set when the
+        // objects are built; rows that need user.Id are added after the first save.
         var tenant = new Domain.Tenant
         {
             Name = name,
@@ -160,16 +160,6 @@ public sealed class SiteProvisioningService(
         {
             db.Tenants.Add(tenant);
             db.Operators.Add(user);
-            // The first login becomes the site's active administrator, with its username as the
-            // display name.
-            db.EmployeeProfiles.Add(new Domain.EmployeeProfile
-            {
-                TenantId = tenant.Id,
-                OperatorId = user.Id,
-                FullName = username,
-                Role = "Administrador",
-                Active = true
-            });
             // Each site starts with its own fixed "Sistema" customer.
             db.Customers.Add(new Domain.Customer
             {
@@ -250,10 +240,21 @@ public sealed class SiteProvisioningService(
                 SeedBeverageStarterCatalog(tenant.Id);
             if (businessType == "Veterinaria")
                 SeedVeterinaryStarterCatalog(tenant.Id);
-            // The first save stores the site, its login, settings and catalogue. The register is
-            // added in a second save, so if that save fails the site stays without an open shift.
+            // The first save stores the site, its login, settings and catalogue. The administrator's
+            // profile and register are added in a second save, so if that save fails the site
+            // stays without them.
             await db.SaveChangesAsync();
 
+            // The first login becomes the site's active administrator, with its username as the
+            // display name. The operator's id exists only after the first save.
+            db.EmployeeProfiles.Add(new Domain.EmployeeProfile
+            {
+                TenantId = tenant.Id,
+                OperatorId = user.Id,
+                FullName = username,
+                Role = "Administrador",
+                Active = true
+            });
             // The site starts with a register already open at zero, owned by the new
             // administrator, with its time in UTC.
             db.CashShifts.Add(new Domain.CashShift

@@ -17,7 +17,7 @@ public class TransferenciasModel(PosDbContext db) : PageModel
     public async Task OnGetAsync()
     {
         Table = new TableState(Request, "name", new[] { "name", "active" }, false);
-        var items = await PaymentConfiguration.ProvidersAsync(db, includeInactive: true);
+        var items = await PaymentConfiguration.ProvidersAsync(db, all: true);
         if (!string.IsNullOrWhiteSpace(Search))
         {
             var term = PaymentConfiguration.Normalize(Search);
