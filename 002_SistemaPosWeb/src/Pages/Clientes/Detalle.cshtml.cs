@@ -42,6 +42,27 @@ public class DetalleModel(PosDbContext db) : PageModel
     /// </summary>
     public bool Admin => !User.IsInRole("Cajero");
 
+    /// <summary>The customer's file: profile, points, purchases (10 a page), deliveries and appointments.</summary>
+    public async Task<IActionResult> OnGetAsync()
+    {
+        Customer = await db.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == Id && c.Document != "222222");
+        if (Customer is null) return NotFound();
+        Profile = await db.CustomerProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.CustomerId == Id) ?? new CustomerProfile { CustomerId = Id, Version = Guid.Empty };
+        Program = await db.LoyaltyPrograms.AsNoTracking().SingleOrDefaultAsync() ?? new LoyaltyProgram { Version = Guid.Empty };
+        var sales = db.Sales.AsNoTracking().Where(s => s.CustomerId == Id);
+        OrderCount = await sales.CountAsync();
+        TotalCents = await sales.SumAsync(s => (long?)s.TotalCents) ?? 0;
+        HistoryPage = Math.Max(1, HistoryPage);
+        Sales = await sales.OrderByDescending(s => s.CreatedUtc).Skip((HistoryPage - 1) * 10).Take(10).ToListAsync();
+        Deliveries = await db.DeliveryJobs.AsNoTracking().Where(j => sales.Any(s => s.Id == j.SaleId)).OrderByDescending(j => j.CreatedUtc).Take(20).ToListAsync();
+        Movements = await db.LoyaltyMovements.AsNoTracking().Where(m => m.CustomerId == Id).OrderByDescending(m => m.CreatedUtc).Take(20).ToListAsync();
+        Appointments = await db.ServiceAppointments.AsNoTracking().Where(a => a.CustomerId == Id).OrderByDescending(a => a.StartsUtc).Take(20)
+            .Select(a => new AppointmentHistoryRow(a.Id, a.StartsUtc, a.Service == null ? "" : a.Service.Name, a.Professional == null ? "" : a.Professional.FullName,
+                db.RestaurantTables.Where(t => t.Id == a.ChairId).Select(t => t.Name).FirstOrDefault() ?? "", a.Status))
+            .ToListAsync();
+        return Page();
+    }
+
     public async Task<IActionResult> OnPostProfileAsync(Guid version, string preferences, string notes)
     {
         var result = await Run(() => Services.CustomerLoyalty.SaveProfileAsync(db, Id, version, preferences, notes), "Preferencias y observaciones guardadas.");

@@ -39,6 +39,43 @@ public class FidelizacionModel : PageModel
     /// </summary>
     public int Pages => Math.Max(1, (Total + 29) / 30);
     /// <summary>
+    /// The points program and each customer's balance (30 a page), birthdays around today, the
+    /// offers, and the latest redemptions and point movements.
+    /// </summary>
+    public async Task<IActionResult> OnGetAsync()
+    {
+        if (Status is not ("Todos" or "Listos")) Status = "Todos";
+        Program = await _db.LoyaltyPrograms.AsNoTracking().SingleOrDefaultAsync() ?? new LoyaltyProgram { Version = Guid.Empty };
+        var rows = _db.Customers.AsNoTracking().Where(c => c.Active && c.Document != "222222")
+            .Select(c => new LoyaltyRow { Id = c.Id, Name = c.Name, Document = c.Document, Phone = c.Phone,
+                Points = _db.CustomerProfiles.Where(p => p.CustomerId == c.Id).Select(p => (long?)p.Points).FirstOrDefault() ?? 0,
+                Version = _db.CustomerProfiles.Where(p => p.CustomerId == c.Id).Select(p => (Guid?)p.Version).FirstOrDefault() ?? Guid.Empty });
+        if (!string.IsNullOrWhiteSpace(Search))
+        {
+            var term = Search.Trim().ToUpperInvariant();
+            rows = rows.Where(r => r.Name.ToUpper().Contains(term) || r.Document.Contains(term) || r.Phone.Contains(term));
+        }
+        var reward = Program.RewardPoints;
+        Ready = Program.Enabled && reward > 0 ? await rows.CountAsync(r => r.Points >= reward) : 0;
+        if (Status == "Listos") rows = rows.Where(r => reward > 0 && r.Points >= reward);
+        Total = await rows.CountAsync();
+        Number = Math.Clamp(Number, 1, Pages);
+        Rows = await rows.OrderByDescending(r => r.Points).ThenBy(r => r.Name).Skip((Number - 1) * 30).Take(30).ToListAsync();
+        var today = DeliveryService.LocalToday;
+        Birthdays = await CustomerBirthdays.Near(_db, today, 7, 7).ToListAsync();
+        Birthdays = [.. Birthdays.OrderBy(c => CustomerBirthdays.Next(c.BirthDate!.Value, today.AddDays(-7)))];
+        TodayCount = Birthdays.Count(c => CustomerBirthdays.Next(c.BirthDate!.Value, today) == today);
+        UpcomingCount = Birthdays.Count(c => (CustomerBirthdays.Next(c.BirthDate!.Value, today) - today).TotalDays is > 0 and <= 7);
+        Offers = await _db.BirthdayOffers.AsNoTracking().OrderByDescending(o => o.Active).ThenBy(o => o.Name).ToListAsync();
+        BirthdayHistory = await _db.BirthdayRedemptions.AsNoTracking().Where(r => r.BirthdayYear == today.Year).ToListAsync();
+        RecentBirthdayHistory = await _db.BirthdayRedemptions.AsNoTracking().OrderByDescending(r => r.CreatedUtc).Take(20).ToListAsync();
+        PointsHistory = await _db.LoyaltyMovements.AsNoTracking().OrderByDescending(m => m.CreatedUtc).Take(20).ToListAsync();
+        var ids = RecentBirthdayHistory.Select(r => r.CustomerId).Concat(PointsHistory.Select(m => m.CustomerId)).Distinct().ToList();
+        Names = await _db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id)).ToDictionaryAsync(c => c.Id, c => c.Name);
+        return Page();
+    }
+
+    /// <summary>
     /// The role check comes before validation, so a cashier gets Forbid even for invalid data. On a
     /// known failure the change tracker is cleared so half-applied entities are not saved by a
     /// later call in this request.

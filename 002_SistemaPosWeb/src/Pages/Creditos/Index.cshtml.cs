@@ -42,11 +42,9 @@ public sealed class IndexModel : PageModel
         if (!string.IsNullOrWhiteSpace(Search))
         {
             query = query.Where(x =>
-                x.Number.Contains(Search) ||
+                x.Id.ToString().Contains(Search) ||
                 x.CustomerName.Contains(Search) ||
-                x.CustomerDocument.Contains(Search) ||
-                x.PayerName.Contains(Search) ||
-                x.PayerDocument.Contains(Search));
+                _db.Customers.Any(c => c.Id == x.CustomerId && c.Document.Contains(Search)));
         }
 
         // A credit without a due date is ordered by its creation date.
