@@ -50,12 +50,12 @@ public class DetalleModel(PosDbContext db) : PageModel
         var order = await PurchasingService.CreditOrders(db.PurchaseOrders.AsNoTracking()).SingleOrDefaultAsync(x => x.Id == id);
         if (order == null) return NotFound();
         if (!order.FullyReceived)
-            return RedirectToPage("/Pedidos/Recibir", new { id, complete = true });
+            return RedirectToPage("/Pedidos/Recibir", new { id, creditPayment = true });
         var receipt = await db.GoodsReceipts.AsNoTracking()
             .Where(x => x.PurchaseOrderId == id && x.PaidCents < x.TotalCents)
             .OrderBy(x => x.DueDate).ThenBy(x => x.Id).FirstOrDefaultAsync();
         return receipt is null
             ? RedirectToPage(new { id })
-            : RedirectToPage("/PagosProveedores/Pagar", new { id = receipt.Id, complete = true });
+            : RedirectToPage("/PagosProveedores/Pagar", new { id = receipt.Id, creditPayment = true });
     }
 }

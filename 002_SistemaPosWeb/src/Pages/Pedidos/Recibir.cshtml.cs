@@ -27,7 +27,7 @@ public class RecibirModel : PageModel
 
     public PurchaseOrder Order { get; set; } = null!;
     /// <summary>
-    /// Ids of this order's products that are not Controlled.
+    /// Ids of this order's products that do not track stock.
     /// </summary>
     public HashSet<int> Uncontrolled { get; set; } = [];
     public List<PaymentChoice> Methods { get; set; } = [];
@@ -49,14 +49,10 @@ public class RecibirModel : PageModel
 
         Order = order;
         var ids = order.Lines.Select(x => x.ProductId).ToArray();
-        Uncontrolled = (await _db.Products.AsNoTracking().Where(x => ids.Contains(x.Id) && !x.Controlled)
+        Uncontrolled = (await _db.Products.AsNoTracking().Where(x => ids.Contains(x.Id) && !x.TrackStock)
             .Select(x => x.Id).ToListAsync()).ToHashSet();
-        Methods = await _db.PaymentMethods.AsNoTracking().Where(x => x.Active)
-            .OrderBy(x => x.DisplayOrder).ThenBy(x => x.Name)
-            .Select(x => new PaymentChoice(x.Code, x.Name)).ToListAsync();
-        Providers = await _db.TransferProviders.AsNoTracking().Where(x => x.Active)
-            .OrderBy(x => x.DisplayOrder).ThenBy(x => x.Name)
-            .Select(x => new TransferChoice(x.Id, x.Name)).ToListAsync();
+        Methods = await PaymentConfiguration.MethodsAsync(_db);
+        Providers = await PaymentConfiguration.ProvidersAsync(_db);
         return true;
     }
 
@@ -143,7 +139,7 @@ public class RecibirModel : PageModel
                 if (CreditPayment)
                 {
                     TempData["ToastSuccess"] = "Entrada registrada. Ahora indica cuánto vas a abonar a esta recepción.";
-                    return RedirectToPage("/PagosProveedores/Pagar", new { requestId = Input.RequestId, returnOrder = true });
+                    return RedirectToPage("/PagosProveedores/Pagar", new { id = Input.RequestId, creditPayment = true });
                 }
                 return RedirectToPage("Detalle", new { id });
             }
