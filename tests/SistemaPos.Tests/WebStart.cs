@@ -69,18 +69,23 @@ public static class BrowserForms
     /// <summary>GETs the page, then posts the fields with its antiforgery token.</summary>
     public static async Task<HttpResponseMessage> PostFormAsync(this HttpClient browser, string page, Dictionary<string, string> fields, string? action = null)
     {
+        var token = await TokenAsync(browser, page);
+        return await browser.PostAsync(action ?? page, new FormUrlEncodedContent(new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
+    }
+
+    /// <summary>The antiforgery token of a form on the page.</summary>
+    private static async Task<string> TokenAsync(HttpClient browser, string page)
+    {
         var html = await (await browser.GetAsync(page)).Content.ReadAsStringAsync();
         var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         Assert.False(string.IsNullOrEmpty(token), "The page has no form token: " + page);
-        return await browser.PostAsync(action ?? page, new FormUrlEncodedContent(new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
+        return token;
     }
 
     /// <summary>Like PostFormAsync, as multipart with files (name, file name, bytes).</summary>
     public static async Task<HttpResponseMessage> PostMultipartAsync(this HttpClient browser, string page, Dictionary<string, string> fields, params (string Name, string FileName, byte[] Bytes)[] files)
     {
-        var html = await (await browser.GetAsync(page)).Content.ReadAsStringAsync();
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-        var content = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        var content = new MultipartFormDataContent { { new StringContent(await TokenAsync(browser, page)), "__RequestVerificationToken" } };
         foreach (var (name, value) in fields) content.Add(new StringContent(value), name);
         foreach (var (name, fileName, bytes) in files) content.Add(new ByteArrayContent(bytes), name, fileName);
         return await browser.PostAsync(page, content);

@@ -368,8 +368,9 @@ public partial class IndexModel(PosDbContext db, CheckoutService checkout,
         catch (Exception ex) when (ex is CheckoutException or System.Text.Json.JsonException)
         {
             logger.LogInformation("Venta rechazada: {Message}", ex.Message);
-            ModelState.AddModelError("", ex is CheckoutException ? ex.Message : "El carrito no es válido. Recarga el punto de venta.");
-            TempData["ToastError"] = ex is CheckoutException ? ex.Message : "El carrito no es válido. Recarga el punto de venta.";
+            var message = ex is CheckoutException ? ex.Message : "El carrito no es válido. Recarga el punto de venta.";
+            ModelState.AddModelError("", message);
+            TempData["ToastError"] = message;
             await LoadAsync();
             return Page();
         }

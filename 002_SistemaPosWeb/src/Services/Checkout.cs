@@ -61,13 +61,13 @@ public sealed class CheckoutService(PosDbContext db)
                 if (product.Stock < quantity) throw new CheckoutException($"Solo hay {product.Stock} unidades disponibles de {product.Name}.");
                 product.Stock -= quantity;
                 product.Version = Guid.NewGuid();
-                db.InventoryMovements.Add(new InventoryMovement { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Kind = "Venta", QuantityDelta = -quantity, StockAfter = product.Stock, Sale = sale, Note = "Venta", Actor = Cut(actor, 80) });
+                db.InventoryMovements.Add(new InventoryMovement { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Kind = "Venta", QuantityDelta = -quantity, StockAfter = product.Stock, Sale = sale, Note = "Venta", Actor = PosDbContext.Truncate(actor, 80) });
             }
             sale.Lines.Add(new SaleLine
             {
                 TenantId = db.CurrentTenantId, ProductId = product.Id, ProductCode = product.Code, ProductName = product.Name, Quantity = quantity,
                 UnitPriceCents = unit, OriginalUnitPriceCents = product.PriceCents, QuotedUnitPriceCents = quote.Price,
-                PriceOverridden = unit != quote.Price, PriceOverrideActor = unit != quote.Price ? Cut(actor, 120) : null,
+                PriceOverridden = unit != quote.Price, PriceOverrideActor = unit != quote.Price ? PosDbContext.Truncate(actor, 120) : null,
                 UnitDiscountCents = unit == quote.Price ? quote.UnitDiscountCents : 0, DiscountCents = unit == quote.Price ? quote.UnitDiscountCents * quantity : 0,
                 PromotionId = quote.Promotion?.Id, PromotionName = quote.Promotion?.Name, PromotionKind = quote.Promotion?.Kind, PromotionMode = quote.Promotion?.Mode, PromotionValue = quote.Promotion?.Value
             });
@@ -169,6 +169,4 @@ public sealed class CheckoutService(PosDbContext db)
         try { return PaymentConfiguration.Resolve(methods, providers, method, providerId); }
         catch (InvalidOperationException ex) { throw new CheckoutException(ex.Message); }
     }
-
-    private static string Cut(string value, int length) => value.Length <= length ? value : value[..length];
 }

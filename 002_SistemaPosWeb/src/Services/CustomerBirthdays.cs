@@ -51,7 +51,7 @@ public static class CustomerBirthdays
             throw new CheckoutException("El beneficio solo se entrega en los días de la oferta alrededor del cumpleaños.");
         if (await db.BirthdayRedemptions.AnyAsync(r => r.CustomerId == customerId && r.OfferId == offerId && r.BirthdayYear == year))
             throw new CheckoutException("Este beneficio ya fue entregado para este cumpleaños.");
-        db.BirthdayRedemptions.Add(new BirthdayRedemption { Id = requestId, TenantId = db.CurrentTenantId, CustomerId = customerId, OfferId = offerId, BirthdayYear = year, Benefit = offer.Benefit, Actor = actor.Length <= 120 ? actor : actor[..120] });
+        db.BirthdayRedemptions.Add(new BirthdayRedemption { Id = requestId, TenantId = db.CurrentTenantId, CustomerId = customerId, OfferId = offerId, BirthdayYear = year, Benefit = offer.Benefit, Actor = PosDbContext.Truncate(actor, 120) });
         await db.SaveChangesAsync();
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using SistemaPos.Web.Data;
 using SistemaPos.Web.Domain;
@@ -26,8 +25,6 @@ public static class PromotionPricing
             .ToListAsync();
     }
 
-    public static long BaseCents(Product product) => product.PriceCents;
-
     /// <summary>The lowest price that the product's promotions give, never below zero.</summary>
     public static ProductPrice Quote(Product product, IEnumerable<Promotion> promotions)
     {
@@ -47,8 +44,4 @@ public static class PromotionPricing
         }
         return new ProductPrice(price, product.PriceCents, best, $"{price}:{(best?.Version ?? Guid.Empty):N}");
     }
-
-    public static long FinalCents(Product product, IEnumerable<Promotion> promotions) => Quote(product, promotions).Price;
-
-    public static string Format(long cents) => Display.Money(cents);
 }

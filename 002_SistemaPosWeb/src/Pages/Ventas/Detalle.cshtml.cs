@@ -76,9 +76,10 @@ public class DetalleModel(PosDbContext db) : PageModel
         var paid = sale.IsCredit ? Math.Max(0, sale.TotalCents - sale.CreditBalanceCents) : sale.TotalCents;
         var note = (RefundNote ?? "").Trim();
         var methods = await Services.PaymentConfiguration.MethodsAsync(db);
+        const string stale = "La venta cambió. Revisa sus reembolsos antes de repetir.";
         long cents = RefundAmount > 0 && decimal.Round(RefundAmount, 2) == RefundAmount && RefundAmount <= 10_000_000m ? (long)(RefundAmount * 100) : 0;
         if (sale.Version != Version || RefundRequestId == Guid.Empty)
-            TempData["ToastWarning"] = "La venta cambió. Revisa sus reembolsos antes de repetir.";
+            TempData["ToastWarning"] = stale;
         else if (cents <= 0 || cents > paid - sale.ReturnedCents)
             TempData["ToastError"] = $"El reembolso debe ser mayor que cero y no superar {Services.Display.Money(Math.Max(0, paid - sale.ReturnedCents))}.";
         else if (note.Length is 0 or > 250 || !methods.Any(m => m.Name == RefundMethod))
@@ -93,7 +94,7 @@ public class DetalleModel(PosDbContext db) : PageModel
                 await db.SaveChangesAsync();
                 TempData["ToastSuccess"] = $"Reembolso de {Services.Display.Money(cents)} registrado.";
             }
-            catch (DbUpdateConcurrencyException) { TempData["ToastWarning"] = "La venta cambió. Revisa sus reembolsos antes de repetir."; }
+            catch (DbUpdateConcurrencyException) { TempData["ToastWarning"] = stale; }
         }
         return RedirectToPage(new { id });
     }
