@@ -30,6 +30,38 @@ public class IndexModel(PosDbContext db, TenantContext tenant) : PageModel
     public List<StationClose> Closes { get; private set; } = [];
     public long Tips { get; private set; }
     public int MixedCount { get; private set; }
+    public List<TipDay> TipDays { get; private set; } = [];
+    public List<TipSettlement> TipSettlements { get; private set; } = [];
+    public List<EmployeeProfile> Employees { get; private set; } = [];
+
+    public async Task<IActionResult> OnGetAsync()
+    {
+        if (!Restaurant) return NotFound();
+        try { TipPayments.Period(From, To); }
+        catch (CheckoutException exception) { TempData["ToastError"] = exception.Message; From = To = DeliveryService.LocalToday; }
+        var start = DeliveryService.ToUtc(From.Date); var end = DeliveryService.ToUtc(To.Date.AddDays(1));
+        var sales = db.Sales.AsNoTracking().Where(s => s.CreatedUtc >= start && s.CreatedUtc < end);
+        Tips = await sales.SumAsync(s => (long?)s.TipCents) ?? 0;
+        MixedCount = await sales.CountAsync(s => s.PaymentMethod == "Mixto");
+        var search = (Search ?? "").Trim();
+        if (search.Length > 0)
+            sales = int.TryParse(search, out var number) ? sales.Where(s => s.Id == number)
+                : sales.Where(s => (s.CustomerName ?? "").Contains(search) || s.PaymentMethod.Contains(search));
+        TotalSales = await sales.CountAsync();
+        PageNumber = Math.Clamp(PageNumber, 1, TotalPages);
+        Sales = await sales.OrderByDescending(s => s.CreatedUtc).Skip((PageNumber - 1) * PageSize).Take(PageSize).ToListAsync();
+        var saleIds = Sales.Select(s => s.Id).ToList();
+        Payments = await db.SalePayments.AsNoTracking().Where(p => saleIds.Contains(p.SaleId)).ToListAsync();
+        Orders = await db.RestaurantOrders.AsNoTracking().Include(o => o.Lines)
+            .Where(o => DiningRoom.ActiveStates.Contains(o.Status)).OrderBy(o => o.CreatedUtc).ToListAsync();
+        Requests = await db.OrderCancellations.AsNoTracking().Where(r => r.Status == "Pendiente").ToListAsync();
+        Closes = await db.StationCloses.AsNoTracking().Where(c => c.FromUtc < end && c.ToUtc > start).OrderByDescending(c => c.ToUtc).ToListAsync();
+        TipDays = await TipPayments.DaysAsync(db, From, To);
+        TipSettlements = await db.TipSettlements.AsNoTracking().Include(t => t.Shares)
+            .Where(t => t.Day >= From.Date && t.Day <= To.Date).OrderByDescending(t => t.Day).ToListAsync();
+        Employees = await db.EmployeeProfiles.AsNoTracking().Where(e => e.Active).OrderBy(e => e.FullName).ToListAsync();
+        return Page();
+    }
 
     /// <summary>
     /// Every POST goes through here: restaurant tenants only, an optional administrator gate, and
@@ -67,4 +99,9 @@ public class IndexModel(PosDbContext db, TenantContext tenant) : PageModel
     public Task<IActionResult> OnPostCloseAsync(Guid requestId, string station, string note) =>
         Run(() => Operations.CloseStationAsync(db, requestId, station, From, To, note, User.Identity?.Name ?? ""),
             "Cierre de producción registrado por estación.", true);
+
+    /// <summary>Pays out one day's pending tips among the chosen employees.</summary>
+    public Task<IActionResult> OnPostTipsAsync(Guid requestId, DateTime day, long expected, string distribution, List<TipRecipient> recipients, string method, string note) =>
+        Run(() => TipPayments.SettleAsync(db, requestId, day, expected, distribution, recipients, method, note, User.Identity?.Name ?? ""),
+            "Propinas liquidadas. Imprime el comprobante desde la lista de liquidaciones.", true);
 }
