@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
 using SistemaPos.Web.Data;
+using SistemaPos.Web.Domain;
 using SistemaPos.Web.Services;
 
 namespace SistemaPos.Web.Pages.Reportes;
@@ -85,7 +86,10 @@ public sealed class IndexModel(PosDbContext db) : PageModel
         // The end bound is exclusive: a Hasta of day N includes rows up to, but not including,
         // midnight at the start of day N+1, so the whole end day is covered.
         var to = EndDate.AddDays(1);
-        Table = TableState.FromRequest(Request, ["createdUtc", "id", "customer", "payment", "discount", "total"], "createdUtc", true, 25);
+        // Every column that a report below sorts by; TableState falls back to createdUtc for others.
+        Table = new TableState(Request, "createdUtc", ["createdUtc", "id", "customer", "payment", "discount", "total", "kind", "product", "code", "quantity", "stock", "actor", "status", "due", "balance",
+            "supplier", "credit", "paid", "received", "amount", "method", "reference", "name", "control", "price", "value", "products", "difference", "operator", "opening", "closing", "category", "description",
+            "employee", "period", "hours", "rate", "courier", "collected"], true);
         // Checked only when both dates are given. A single date is combined with the default for
         // the other and is not validated.
         if (Desde.HasValue && Hasta.HasValue && Desde > Hasta)
@@ -95,43 +99,41 @@ public sealed class IndexModel(PosDbContext db) : PageModel
         if (!ModelState.IsValid)
             return;
 
-        // Balance is the total minus the non-voided payments and CancelledCents, floored at zero.
-        // For example, total 100000, payments 60000 and cancelled 50000 give 0, not -10000. Null
-        // sums from credits with no payments become 0.
+        // Balance is the credit sale's running balance (payments, refinancing and cancellation
+        // already applied to it), floored at zero.
         async Task<List<CreditRow>> LoadCreditsAsync() =>
-            await db.SalesOnCredit.AsNoTracking().Where(credit => credit.SaleType != "Cotizacion" && credit.CreatedUtc >= from && credit.CreatedUtc < to)
-                .Select(credit => new CreditRow(credit.Id, credit.CreatedUtc, credit.CustomerName, credit.Status, credit.TotalCents,
-                    Math.Max(0, credit.TotalCents - ((db.CreditPayments.Where(payment => payment.CreditId == credit.Id && !payment.Voided)
-                        .Sum(payment => (long?)payment.AmountCents) ?? 0L) + credit.CancelledCents)), credit.DueUtc, credit.Installments)).ToListAsync();
+            await db.Sales.AsNoTracking().Where(credit => credit.IsCredit && credit.CreatedUtc >= from && credit.CreatedUtc < to)
+                .Select(credit => new CreditRow(credit.Id, credit.CreatedUtc, credit.CustomerName, credit.CreditStatus, credit.TotalCents,
+                    Math.Max(0, credit.CreditBalanceCents), credit.CreditDueUtc, credit.CreditInstallments)).ToListAsync();
         // Estado "Pendiente" keeps only orders not yet received, and "Completa" keeps only
-        // received ones; any other value, null included, keeps both. Paid is the sum of PaidCents
-        // on linked supplier credits, capped at the order total.
+        // received ones; any other value, null included, keeps both. Paid is the order's paid
+        // total, capped at the order total.
         async Task<List<PurchaseRow>> LoadPurchasesAsync() =>
             await db.PurchaseOrders.AsNoTracking().Where(order => order.CreatedUtc >= from && order.CreatedUtc < to &&
-                    (Estado != "Pendiente" || !order.Received) && (Estado != "Completa" || order.Received) &&
+                    (Estado != "Pendiente" || !order.FullyReceived) && (Estado != "Completa" || order.FullyReceived) &&
                     (string.IsNullOrWhiteSpace(Proveedor) || order.SupplierName.Contains(Proveedor)))
                 .Select(order => new PurchaseRow(order.Id, order.CreatedUtc, order.SupplierName, order.Credit, order.TotalCents,
-                    Math.Min(order.TotalCents, db.SupplierCredits.Where(credit => credit.PurchaseOrderId == order.Id).Sum(credit => (long?)credit.PaidCents) ?? 0L), order.Received)).ToListAsync();
+                    Math.Min(order.TotalCents, order.PaidCents), order.FullyReceived)).ToListAsync();
         // Unlike the other dated reports, the date range applies only when Desde or Hasta is
         // given, so with no dates every supplier credit is listed. A null Estado keeps all rows;
         // "Saldada" keeps a zero balance; any other non-null value keeps a positive balance. Paid
-        // is capped at the total, so BalanceCents is never negative.
+        // is capped at the total, so BalanceCents is never negative. A supplier credit is a goods
+        // receipt due after the local day it came in, as in PurchasingService.CreditOrders.
         async Task<List<SupplierCreditRow>> LoadSupplierCreditsAsync() =>
-            await db.SupplierCredits.AsNoTracking().Where(credit => (Desde == null || credit.CreatedUtc >= from) && (Hasta == null || credit.CreatedUtc < to))
+            await db.GoodsReceipts.AsNoTracking().Where(credit => credit.DueDate > credit.CreatedUtc.AddHours(-5).Date && (Desde == null || credit.CreatedUtc >= from) && (Hasta == null || credit.CreatedUtc < to))
                 .Where(credit => (Estado == null || (Estado == "Saldada" ? credit.TotalCents - credit.PaidCents == 0 : credit.TotalCents - credit.PaidCents > 0)) &&
-                                 (string.IsNullOrWhiteSpace(Proveedor) || credit.SupplierName.Contains(Proveedor)))
-                .Select(credit => new SupplierCreditRow(credit.Id, credit.CreatedUtc, credit.DueDate, credit.SupplierName, credit.TotalCents, Math.Min(credit.TotalCents, credit.PaidCents), credit.Reference)).ToListAsync();
-        // This is an inner join, so a payment is dropped when no supplier credit has its
-        // SupplierCreditId, or when that credit's supplier does not match Proveedor. Medio must
-        // match exactly.
+                                 (string.IsNullOrWhiteSpace(Proveedor) || credit.Order.SupplierName.Contains(Proveedor)))
+                .Select(credit => new SupplierCreditRow(credit.Id, credit.CreatedUtc, credit.DueDate, credit.Order.SupplierName, credit.TotalCents, Math.Min(credit.TotalCents, credit.PaidCents), credit.Reference)).ToListAsync();
+        // This is an inner join, so a payment is dropped when its goods receipt's supplier does
+        // not match Proveedor. Medio must match exactly.
         async Task<List<SupplierPaymentRow>> LoadSupplierPaymentsAsync() =>
             await db.SupplierPayments.AsNoTracking()
                 .Where(payment => payment.CreatedUtc >= from && payment.CreatedUtc < to)
                 .Where(payment => string.IsNullOrWhiteSpace(Medio) || payment.Method == Medio)
-                .Join(db.SupplierCredits.Where(credit => string.IsNullOrWhiteSpace(Proveedor) || credit.SupplierName.Contains(Proveedor)),
-                    payment => payment.SupplierCreditId,
+                .Join(db.GoodsReceipts.Where(credit => string.IsNullOrWhiteSpace(Proveedor) || credit.Order.SupplierName.Contains(Proveedor)),
+                    payment => payment.GoodsReceiptId,
                     credit => credit.Id,
-                    (payment, credit) => new SupplierPaymentRow(payment.CreatedUtc, credit.SupplierName, payment.AmountCents, payment.Method, payment.Reference, payment.Actor))
+                    (payment, credit) => new SupplierPaymentRow(payment.CreatedUtc, credit.Order.SupplierName, payment.AmountCents, payment.Method, payment.Reference, payment.Actor))
                 .ToListAsync();
         // Ignores the dates and every filter. The value is price times stock, computed in the
         // query, so negative stock gives a negative value. Untracked products still count toward
@@ -141,19 +143,19 @@ public sealed class IndexModel(PosDbContext db) : PageModel
         // Buscar is wrapped in % without escaping, so any % or _ typed in it acts as a LIKE
         // wildcard. This applies to every Like filter in this method.
         async Task<List<MovementRow>> LoadMovementsAsync() =>
-            await db.ProductMovements.AsNoTracking().Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to && (string.IsNullOrWhiteSpace(TipoMovimiento) || movement.Kind == TipoMovimiento))
+            await db.InventoryMovements.AsNoTracking().Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to && (string.IsNullOrWhiteSpace(TipoMovimiento) || movement.Kind == TipoMovimiento))
                 .Where(movement => string.IsNullOrWhiteSpace(Buscar) ||
                     EF.Functions.Like(movement.Kind, $"%{Buscar}%") || EF.Functions.Like(movement.ProductName, $"%{Buscar}%") ||
-                    EF.Functions.Like(movement.Code, $"%{Buscar}%") || EF.Functions.Like(movement.Note, $"%{Buscar}%") || EF.Functions.Like(movement.Actor, $"%{Buscar}%"))
-                .Select(movement => new MovementRow(movement.CreatedUtc, movement.Kind, movement.ProductName, movement.Code, movement.QuantityDelta, movement.StockAfter, movement.Note, movement.Actor)).ToListAsync();
-        // Only stock-count movements ("Conteo" prefix) with a non-empty note are used. After
+                    EF.Functions.Like(movement.ProductCode, $"%{Buscar}%") || EF.Functions.Like(movement.Note, $"%{Buscar}%") || EF.Functions.Like(movement.Actor, $"%{Buscar}%"))
+                .Select(movement => new MovementRow(movement.CreatedUtc, movement.Kind, movement.ProductName, movement.ProductCode, movement.QuantityDelta, movement.StockAfter, movement.Note, movement.Actor)).ToListAsync();
+        // Only stock-count movements ("Cierre inventario") with a non-empty note are used. After
         // loading, they are grouped by the note text before the first " · "; a note "C-12 · aisle
         // 3" groups under "C-12", and a note without the separator groups under its whole text.
         async Task<List<ClosureRow>> LoadClosuresAsync()
         {
-            var movements = await db.ProductMovements.AsNoTracking()
-                .Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to && movement.Kind.StartsWith("Conteo") && movement.Note != "")
-                .Select(movement => new MovementRow(movement.CreatedUtc, movement.Kind, movement.ProductName, movement.Code, movement.QuantityDelta, movement.StockAfter, movement.Note, movement.Actor))
+            var movements = await db.InventoryMovements.AsNoTracking()
+                .Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to && movement.Kind == "Cierre inventario" && movement.Note != "")
+                .Select(movement => new MovementRow(movement.CreatedUtc, movement.Kind, movement.ProductName, movement.ProductCode, movement.QuantityDelta, movement.StockAfter, movement.Note, movement.Actor))
                 .ToListAsync();
             // Products is the number of movements in the group, Difference is the net quantity
             // change, and the date is the latest one. Actor comes from the group's first row, and
@@ -165,33 +167,34 @@ public sealed class IndexModel(PosDbContext db) : PageModel
         // A shift with no ClosedUtc fails the range test, so the ! on ClosedUtc only ever meets
         // closed shifts.
         async Task<List<CashClosureRow>> LoadCashClosuresAsync() =>
-            (await db.CashShifts.AsNoTracking().Where(shift => shift.ClosedUtc >= from && shift.ClosedUtc < to).Select(shift => new CashClosureRow(shift.OpenedUtc, shift.ClosedUtc!.Value, shift.Operator, shift.Status, shift.OpeningCents, shift.ClosingCents, shift.Note)).ToListAsync()).ToList();
-        // Only cash movements classified "Gasto" are included. Medio, Responsable and
-        // CategoriaGasto must match exactly, while Buscar matches by substring.
-        async Task<List<ExpenseRow>> LoadExpensesAsync() => await db.CashMovements.AsNoTracking().Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to && movement.Classification == "Gasto")
-            .Where(movement => string.IsNullOrWhiteSpace(Medio) || movement.Method == Medio)
-            .Where(movement => string.IsNullOrWhiteSpace(Responsable) || movement.Actor == Responsable)
+            (await db.CashShifts.AsNoTracking().Where(shift => shift.ClosedUtc >= from && shift.ClosedUtc < to).Select(shift => new CashClosureRow(shift.OpenedUtc, shift.ClosedUtc!.Value, shift.OperatorName, shift.Status, shift.OpeningAmountCents, shift.ClosingAmountCents ?? 0, shift.Note)).ToListAsync()).ToList();
+        // Medio, Responsable and CategoriaGasto must match exactly, while Buscar matches by
+        // substring.
+        async Task<List<ExpenseRow>> LoadExpensesAsync() => await db.Expenses.AsNoTracking().Where(movement => movement.CreatedUtc >= from && movement.CreatedUtc < to)
+            .Where(movement => string.IsNullOrWhiteSpace(Medio) || movement.PaymentMethod == Medio)
+            .Where(movement => string.IsNullOrWhiteSpace(Responsable) || movement.OperatorName == Responsable)
             .Where(movement => string.IsNullOrWhiteSpace(CategoriaGasto) || movement.Category == CategoriaGasto)
             .Where(movement => string.IsNullOrWhiteSpace(Buscar) ||
                 EF.Functions.Like(movement.Category, $"%{Buscar}%") || EF.Functions.Like(movement.Description, $"%{Buscar}%") ||
-                EF.Functions.Like(movement.Method, $"%{Buscar}%") || EF.Functions.Like(movement.Actor, $"%{Buscar}%") || EF.Functions.Like(movement.Reference, $"%{Buscar}%"))
-            .Select(movement => new ExpenseRow(movement.CreatedUtc, movement.Category, movement.Description, movement.Method, movement.Actor, movement.AmountCents, movement.Reference))
+                EF.Functions.Like(movement.PaymentMethod, $"%{Buscar}%") || EF.Functions.Like(movement.OperatorName, $"%{Buscar}%") || EF.Functions.Like(movement.Reference, $"%{Buscar}%"))
+            .Select(movement => new ExpenseRow(movement.CreatedUtc, movement.Category, movement.Description, movement.PaymentMethod, movement.OperatorName, movement.AmountCents, movement.Reference))
             .ToListAsync();
-        // Filtered on the date the payment was made, not on the period it covers.
-        async Task<List<PayrollRow>> LoadPayrollAsync() => await db.PayrollPayments.AsNoTracking().Where(payment => payment.PaidUtc >= from && payment.PaidUtc < to)
+        // Filtered on the date the payment was made, not on the period it covers. Employee loans
+        // and their collections share the table and are left out.
+        async Task<List<PayrollRow>> LoadPayrollAsync() => await db.PayrollSettlements.AsNoTracking().Where(payment => payment.PaidUtc >= from && payment.PaidUtc < to && payment.Status != "Préstamo" && payment.Status != "Cobro préstamo")
             .Where(payment => string.IsNullOrWhiteSpace(Medio) || payment.PaymentMethod == Medio)
             .Where(payment => string.IsNullOrWhiteSpace(Buscar) ||
-                EF.Functions.Like(payment.WorkerName, $"%{Buscar}%") || EF.Functions.Like(payment.PaymentMethod, $"%{Buscar}%") || EF.Functions.Like(payment.Status, $"%{Buscar}%"))
-            .Select(payment => new PayrollRow(payment.PaidUtc, payment.WorkerName, payment.PeriodStartUtc, payment.PeriodEndUtc, payment.Hours, payment.HourlyRateCents, payment.GrossCents, payment.PaymentMethod, payment.Status)).ToListAsync();
-        // Excludes "Cotizacion" sales and keeps only sales with a delivery ordered. Here Estado
-        // and Responsable filter the delivery status and the driver.
+                EF.Functions.Like(payment.OperatorName, $"%{Buscar}%") || EF.Functions.Like(payment.PaymentMethod, $"%{Buscar}%") || EF.Functions.Like(payment.Status, $"%{Buscar}%"))
+            .Select(payment => new PayrollRow(payment.PaidUtc, payment.OperatorName, payment.PeriodStartUtc, payment.PeriodEndUtc, payment.HoursWorked, payment.HourlyRateCents, payment.GrossCents, payment.PaymentMethod, payment.Status)).ToListAsync();
+        // One row per delivery job of a sale. Here Estado and Responsable filter the delivery
+        // status and the courier.
         async Task<List<DeliveryRow>> LoadDeliveriesAsync() =>
-            await db.Sales.AsNoTracking().Where(sale => sale.CreatedUtc >= from && sale.CreatedUtc < to && sale.SaleType != "Cotizacion" && sale.DeliveryOrdered)
-                .Where(sale => string.IsNullOrWhiteSpace(Estado) || sale.DeliveryStatus == Estado)
-                .Where(sale => string.IsNullOrWhiteSpace(Responsable) || sale.DeliveryDriver == Responsable)
-                .Where(sale => string.IsNullOrWhiteSpace(Buscar) ||
-                    EF.Functions.Like(sale.CustomerName, $"%{Buscar}%") || EF.Functions.Like(sale.DeliveryDriver, $"%{Buscar}%") || EF.Functions.Like(sale.DeliveryStatus, $"%{Buscar}%"))
-                .Select(sale => new DeliveryRow(sale.CreatedUtc, sale.Id, sale.CustomerName, sale.DeliveryDriver, sale.DeliveryStatus, sale.TotalCents, sale.DeliveryCollectedCents, sale.DeliveryCollectionMode)).ToListAsync();
+            await db.DeliveryJobs.AsNoTracking().Where(job => job.CreatedUtc >= from && job.CreatedUtc < to)
+                .Where(job => string.IsNullOrWhiteSpace(Estado) || job.Status == Estado)
+                .Where(job => string.IsNullOrWhiteSpace(Responsable) || job.CourierName == Responsable)
+                .Where(job => string.IsNullOrWhiteSpace(Buscar) ||
+                    EF.Functions.Like(job.CustomerName, $"%{Buscar}%") || EF.Functions.Like(job.CourierName, $"%{Buscar}%") || EF.Functions.Like(job.Status, $"%{Buscar}%"))
+                .Select(job => new DeliveryRow(job.CreatedUtc, job.SaleId, job.CustomerName, job.CourierName, job.Status, job.Sale.TotalCents, job.CollectedCents, job.CollectionMode)).ToListAsync();
         // Aliases such as "kardex"/"movimientos" share a loader. Any unrecognised type falls
         // through to the sales report.
         switch (ReportType)
@@ -301,7 +304,7 @@ public sealed class IndexModel(PosDbContext db) : PageModel
             case "gastos":
                 // Categories are loaded from every expense regardless of the filters, so the
                 // dropdown lists each category ever used.
-                ExpenseCategoryOptions = await db.CashMovements.AsNoTracking().Where(movement => movement.Classification == "Gasto").Select(movement => movement.Category).Distinct()
+                ExpenseCategoryOptions = await db.Expenses.AsNoTracking().Select(movement => movement.Category).Distinct()
                     .OrderBy(category => category).ToListAsync();
                 Expenses = await LoadExpensesAsync();
                 Expenses = Sort(Expenses, expense => Table.Sort switch
@@ -353,31 +356,32 @@ public sealed class IndexModel(PosDbContext db) : PageModel
                 break;
             default:
                 // Only the newest 2000 matching sales are loaded. The table sort then reorders
-                // just those 2000, and the total and count cover only them. Estado filters
-                // SaleType here, and Responsable matches either the seller or the driver. Delivery
-                // fields are searched only on sales with a delivery ordered.
+                // just those 2000, and the total and count cover only them. Annulled credit sales
+                // are left out. Responsable matches either the seller (the actor of the sale's
+                // stock movements) or the courier. Delivery fields are searched on the sale's
+                // delivery jobs.
                 Sales = await db.Sales.AsNoTracking()
-                    .Where(sale => sale.CreatedUtc >= from && sale.CreatedUtc < to && !sale.Voided && sale.SaleType != "Cotizacion")
+                    .Where(sale => sale.CreatedUtc >= from && sale.CreatedUtc < to && sale.CreditStatus != "Anulada")
                     .Where(sale => string.IsNullOrWhiteSpace(Buscar) ||
                         EF.Functions.Like(sale.CustomerName, $"%{Buscar}%") ||
-                        EF.Functions.Like(sale.Payment, $"%{Buscar}%") ||
-                        (sale.DeliveryOrdered && (EF.Functions.Like(sale.DeliveryAddress, $"%{Buscar}%") ||
-                            EF.Functions.Like(sale.DeliveryContact, $"%{Buscar}%") || EF.Functions.Like(sale.DeliveryPhone, $"%{Buscar}%") ||
-                            EF.Functions.Like(sale.DeliveryDetails, $"%{Buscar}%") || EF.Functions.Like(sale.DeliveryDriver, $"%{Buscar}%"))))
-                    .Where(sale => string.IsNullOrWhiteSpace(Estado) || sale.SaleType == Estado)
-                    .Where(sale => string.IsNullOrWhiteSpace(Medio) || sale.Payment == Medio)
-                    .Where(sale => string.IsNullOrWhiteSpace(Responsable) || sale.UserName == Responsable || sale.DeliveryDriver == Responsable)
+                        EF.Functions.Like(sale.PaymentMethod, $"%{Buscar}%") ||
+                        db.DeliveryJobs.Any(job => job.SaleId == sale.Id && (EF.Functions.Like(job.Address, $"%{Buscar}%") ||
+                            EF.Functions.Like(job.CustomerName, $"%{Buscar}%") || EF.Functions.Like(job.Phone, $"%{Buscar}%") ||
+                            EF.Functions.Like(job.Instructions, $"%{Buscar}%") || EF.Functions.Like(job.CourierName, $"%{Buscar}%"))))
+                    .Where(sale => string.IsNullOrWhiteSpace(Medio) || sale.PaymentMethod == Medio)
+                    .Where(sale => string.IsNullOrWhiteSpace(Responsable) || db.InventoryMovements.Any(movement => movement.SaleId == sale.Id && movement.Actor == Responsable) ||
+                        db.DeliveryJobs.Any(job => job.SaleId == sale.Id && job.CourierName == Responsable))
                     .OrderByDescending(sale => sale.CreatedUtc)
                     .Take(2000)
                     .Select(sale => new SaleRow(
                         sale.Id,
                         sale.CreatedUtc,
                         sale.CustomerName,
-                        sale.Payment,
+                        sale.PaymentMethod,
                         sale.TotalCents,
                         sale.DiscountCents,
                         sale.VatCents,
-                        db.SalesOnCredit.Any(credit => credit.SaleId == sale.Id)))
+                        sale.IsCredit))
                     .ToListAsync();
                 // A second query sums line discounts for just the loaded sales; Contains sends the
                 // ids, up to 2000 of them, as a list.
@@ -462,10 +466,15 @@ public sealed class IndexModel(PosDbContext db) : PageModel
                 headers = ["Fecha", "Pedido", "Proveedor", "Modalidad", "Recepción", "Total", "Pagado"];
                 rows.AddRange(Orders.Select(x => (IReadOnlyList<string>)[x.CreatedUtc.ToLocalTime().ToString("dd/MM/yyyy"), $"#{x.Id}", x.Supplier, x.Credit ? "Crédito" : "Contado", x.Received ? "Completa" : "Pendiente", Money(x.TotalCents), Money(x.PaidCents)]));
                 break;
+            case "saldos-proveedores":
+                headers = ["Fecha", "Vencimiento", "Proveedor", "Referencia", "Total", "Pagado", "Saldo"];
+                rows.AddRange(SupplierCredits.Select(x => (IReadOnlyList<string>)[x.CreatedUtc.ToLocalTime().ToString("dd/MM/yyyy"), x.DueDate.ToString("dd/MM/yyyy"), x.Supplier, x.Reference, Money(x.TotalCents), Money(x.PaidCents), Money(x.BalanceCents)]));
+                break;
             case "pagos":
                 headers = ["Fecha", "Proveedor", "Medio", "Referencia", "Responsable", "Valor"];
                 rows.AddRange(SupplierPayments.Select(x => (IReadOnlyList<string>)[x.CreatedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), x.Supplier, x.Method, x.Reference, x.Actor, Money(x.AmountCents)]));
                 break;
+            case "saldos":
             case "inventarios":
                 headers = ["Producto", "Código", "Control", "Existencia", "Precio venta", "Valor existencias"];
                 // Untracked products get blank stock and value cells, though their value is still
@@ -480,6 +489,7 @@ public sealed class IndexModel(PosDbContext db) : PageModel
                 headers = ["Apertura", "Cierre", "Operador", "Estado", "Fondo inicial", "Efectivo final", "Diferencia"];
                 rows.AddRange(CashClosures.Select(x => (IReadOnlyList<string>)[x.OpenedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), x.ClosedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), x.Operator, x.Status, Money(x.OpeningCents), Money(x.ClosingCents), Money(x.DifferenceCents)]));
                 break;
+            case "kardex":
             case "movimientos":
                 headers = ["Fecha", "Tipo", "Producto", "Código", "Variación", "Existencia", "Responsable"];
                 rows.AddRange(Movements.Select(x => (IReadOnlyList<string>)[x.CreatedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), x.Kind, x.Product, x.Code, x.QuantityDelta.ToString(), x.StockAfter.ToString(), x.Actor]));
@@ -524,7 +534,7 @@ public sealed class IndexModel(PosDbContext db) : PageModel
     /// </summary>
     internal static string Money(long cents) => (cents / 100m).ToString("C0", System.Globalization.CultureInfo.GetCultureInfo("es-CO"));
     /// <summary>
-    /// IsCredit is true when any credit sale references the sale's id.
+    /// IsCredit is true for a sale made on credit.
     /// </summary>
     public sealed record SaleRow(
         int Id,
