@@ -10,7 +10,7 @@ namespace SistemaPos.Tests;
 public sealed class StaffTests
 {
     /// <summary>A second login in the store, with a profile (there is no page that creates one).</summary>
-    private static async Task<(int OperatorId, int ProfileId)> AddEmployeeAsync(WebStart web, string slug, string username, string role, long hourlyRateCents = 0)
+    internal static async Task<(int OperatorId, int ProfileId)> AddEmployeeAsync(WebStart web, string slug, string username, string role, long hourlyRateCents = 0)
     {
         var ids = (0, 0);
         await web.RunAsync(async db =>
