@@ -60,6 +60,15 @@ public static class DeliveryService
         job.Events.Add(Event(db, job.Id, "Pendiente", "Domicilio creado con la venta", actor));
         return job;
     }
+    /// <summary>
+    /// The board: jobs in the given status, or with none the open ones (not cancelled, and not
+    /// delivered unless cash on delivery is still to collect), newest change first, at most 100.
+    /// </summary>
+    public static Task<List<DeliveryJob>> ListAsync(PosDbContext db, string? status, int? saleId) =>
+        db.DeliveryJobs.AsNoTracking().Include(x => x.Sale).Include(x => x.Events)
+            .Where(x => status == null ? x.Status != "Cancelado" && (x.Status != "Entregado" || x.CollectionMode == "ContraEntrega" && x.CollectedCents == 0) : x.Status == status)
+            .Where(x => saleId == null || x.SaleId == saleId)
+            .OrderByDescending(x => x.UpdatedUtc).Take(100).ToListAsync();
     public static async Task CollectAsync(PosDbContext db, Guid id, Guid version, long amountCents, string method, string note, string actor)
     {
         if (amountCents <= 0 || amountCents > 100_000_000_000 || method is not ("Efectivo" or "Tarjeta" or "Transferencia")) throw new CheckoutException("Revisa el valor y el medio del cobro.");

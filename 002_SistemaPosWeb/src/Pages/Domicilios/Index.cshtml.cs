@@ -45,8 +45,8 @@ public class IndexModel(PosDbContext db, IPasswordHasher<Operator> hasher) : Pag
         // Only days not yet tied to a payment are listed, newest first, at most 1000. Payments
         // above are capped at the 100 newest.
         Days = await db.CourierDays.AsNoTracking()
-            .Where(x => x.Date >= From && x.Date <= To && x.CourierPaymentId == null)
-            .OrderByDescending(x => x.Date).Take(1000).ToListAsync();
+            .Where(x => x.WorkDate >= From && x.WorkDate <= To && x.PaymentId == null)
+            .OrderByDescending(x => x.WorkDate).Take(1000).ToListAsync();
         Balances = await DeliveryService.BalancesAsync(db, From, To);
         var assignable = await db.EmployeeProfiles.AsNoTracking().Where(x => x.Active &&
             x.Role == "Repartidor").OrderBy(x => x.FullName).ToListAsync();
