@@ -17,16 +17,9 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
-using Draredor.Components;
-using Draredor.Controllers;
-using Draredor.Data;
 using Draredor.Desktop.Diagnostics;
 using Draredor.Desktop.Network;
 using Draredor.Desktop.Server.Sync;
-using Draredor.Localization;
-using Draredor.Middleware;
-using Draredor.Models;
-using Draredor.Services;
 
 namespace Draredor.Desktop.Server;
 

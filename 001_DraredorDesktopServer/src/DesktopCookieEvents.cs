@@ -28,7 +28,7 @@ public sealed class DesktopCookieEvents(PosDbContext db) : CookieAuthenticationE
         context.Properties.AllowRefresh = true;
         foreach (var old in identity.FindAll("desktop_session").ToArray()) identity.RemoveClaim(old);
         identity.AddClaim(new Claim("desktop_session", Guid.NewGuid().ToString("N")));
-        await context.HttpContext.RequestServices.GetRequiredService<DesktopAccess>().StateAsync(context.Principal, bootstrap: true, restore: false);
+        await context.HttpContext.RequestServices.GetRequiredService<DesktopAccess>().StateAsync(context.Principal, touch: true);
         // Persistent logins last 3650 days, others 8 hours.
         context.Properties.ExpiresUtc = DateTimeOffset.UtcNow.Add(context.Properties.IsPersistent ? TimeSpan.FromDays(3650) : TimeSpan.FromHours(8));
         if (!int.TryParse(identity.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id) ||

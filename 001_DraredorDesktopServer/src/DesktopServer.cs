@@ -25,12 +25,10 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using SistemaPos.Web.Data;
 using SistemaPos.Web.Domain;
-using SistemaPos.Web.Mobile;
 using SistemaPos.Web.Services;
 using SistemaPos.Web.Tenancy;
 using SistemaPos.Web.Security;
 using Draredor.Desktop.Diagnostics;
-using Draredor.Desktop.Records;
 using Draredor.Desktop.Network;
 using Draredor.Desktop.Server.Sync;
 
@@ -251,10 +249,6 @@ public static class DesktopServer
                 warnings.Ignore(RelationalEventId.PendingModelChangesWarning)));
         builder.Services.AddScoped<IPasswordHasher<Operator>, PasswordHasher<Operator>>();
         builder.Services.AddScoped<CheckoutService>();
-        builder.Services.AddScoped<PreorderWorkflow>();
-        builder.Services.AddSingleton<MobileRateLimits>();
-        builder.Services.AddScoped<MobileAccess>();
-        builder.Services.AddScoped<MobileCommerce>();
         builder.Services.AddScoped<InventoryService>();
         builder.Services.AddScoped<WarrantyService>();
         builder.Services.AddScoped<PurchasingService>();

@@ -123,7 +123,7 @@ public sealed class DesktopAccessModel : PageModel
 
     public async Task<IActionResult> OnPostLockAsync()
     {
-        await _access.StateAsync(User, forceLock: true);
+        await _access.StateAsync(User, force: true);
         return new JsonResult(new { locked = true });
     }
 
@@ -170,7 +170,7 @@ public sealed class DesktopAccessModel : PageModel
             Stamp = DesktopAccess.Stamp(user.PasswordHash)
         });
         // Counts the save as activity so the new idle timer starts from now.
-        await _access.StateAsync(User, active: true);
+        await _access.StateAsync(User, touch: true);
 
         Notice = "PIN y bloqueo guardados en este equipo.";
         HasPin = true;

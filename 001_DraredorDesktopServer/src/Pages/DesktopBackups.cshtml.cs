@@ -98,7 +98,7 @@ public sealed class DesktopBackupsModel : PageModel
         // "Backups2".
         var directory = Path.GetFullPath(files.Backups) + Path.DirectorySeparatorChar;
         var path = Path.GetFullPath(Path.Combine(directory, name));
-        return path.StartsWith(directory, StringComparison.OrdinalIgnoreCase) && File.Exists(path)
+        return path.StartsWith(directory, StringComparison.OrdinalIgnoreCase) && System.IO.File.Exists(path)
             ? new PhysicalFileResult(path, "application/octet-stream") { FileDownloadName = name }
             : NotFound();
     }

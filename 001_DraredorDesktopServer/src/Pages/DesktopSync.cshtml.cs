@@ -7,7 +7,6 @@ using Draredor.Desktop.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using SistemaPos.Web.Data;
-using SistemaPos.Web.Legal;
 using SistemaPos.Web.Tenancy;
 using Draredor.Desktop.Server.Sync;
 using Draredor.Sync;

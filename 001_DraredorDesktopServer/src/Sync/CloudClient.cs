@@ -16,6 +16,7 @@ public sealed class CloudReplyException(HttpStatusCode code, string body)
 {
     public HttpStatusCode Code => code;
     public string Body => body;
+    public int StatusCode => (int)code;
     public string? ProblemCode
     {
         get
@@ -78,6 +79,13 @@ public sealed class CloudClient(IHttpClientFactory clients, DeviceIdentity ident
         if (!response.IsSuccessStatusCode) throw new CloudReplyException(response.StatusCode, text);
         return SyncJson.Read<T>(text);
     }
+
+    // Enrolment and sync against the cloud are the [sync] issue's; until then they refuse.
+    public Task<EnrollmentResult> RegisterAsync(Enrollment enrollment, string? login, string? password, CancellationToken token) =>
+        throw new NotSupportedException("La sincronización con la web todavía no está disponible.");
+
+    public Task<SyncResponse> SyncAsync(SyncSettings settings, SyncRequest request, string dataRoot, CancellationToken network) =>
+        throw new NotSupportedException("La sincronización con la web todavía no está disponible.");
 
     /// <summary>
     /// The path is joined with a single slash, so an Endpoint ending in "/" yields a double slash.

@@ -42,5 +42,7 @@ public sealed class DeviceIdentity
     // construction never fails because of it.
     public string Secret => secret ?? throw new InvalidOperationException("No pudimos recuperar la clave de sincronización de este equipo. Puedes seguir trabajando. Contacta a soporte para recuperar la vinculación; tus datos y cambios pendientes se conservan.");
     public Guid Id { get; }
+    // Empty means the cloud no longer trusts this device; nothing sets it yet.
+    public string? TrustedKey { get; set; }
     sealed record Stored(Guid Id, string Secret);
 }

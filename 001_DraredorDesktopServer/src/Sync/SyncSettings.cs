@@ -14,6 +14,8 @@ public sealed class SyncSettings
     public string DailyTime { get; set; } = "22:00";
     public string Pause { get; set; } = "background";
     public int LargeMegabytes { get; set; } = 10;
+    public string? Administrator { get; set; }
+    public string? Password { get; set; }
 
     public void Validate()
     {

@@ -13,6 +13,9 @@ public sealed class NetworkConnection
     public string Slug { get; set; } = "";
     public string Name { get; set; } = "";
     public Guid Device { get; set; }
+    // Compiles NetworkProxy (001); the [LAN] issue finishes their use.
+    public Guid Tenant { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore] public string BaseUrl => $"https://{Host}:{Port}";
 
     public bool Valid()
     {
@@ -146,8 +149,15 @@ public static class NetworkFiles
     }
 }
 
-public sealed class PendingDeviceTask
+public sealed class PendingDeviceTask : IAsyncDisposable
 {
+    public PendingDeviceTask() { }
+
+    // The scope NetworkProxy (001) holds while it forwards a request; the [LAN] issue finishes it.
+    public PendingDeviceTask(string root, Guid device) { }
+
+    public ValueTask DisposeAsync() => default;
+
     public Guid Id { get; set; } = Guid.NewGuid();
 
     public string Kind { get; set; } = "";
