@@ -48,6 +48,7 @@ builder.Services.AddRazorPages(options =>
     options.Conventions.AllowAnonymousToFolder("/Account");
     options.Conventions.AllowAnonymousToPage("/Error");
     options.Conventions.AllowAnonymousToPage("/Platform/Login");
+    options.Conventions.AllowAnonymousToPage("/Landing");
 });
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options => options.LoginPath = "/Account/Login")
@@ -68,7 +69,6 @@ app.UseMiddleware<TenantMiddleware>();
 app.UseMiddleware<RoleAccessMiddleware>();
 app.UseAuthorization();
 // A store's root opens the point of sale; the root address leads to the sign-in that finds a store.
-app.MapGet("/", (TenantContext tenant) => Results.Redirect(tenant.Current is null ? "/Account/Login" : "/PuntoVenta"));
 app.MapRazorPages();
 
 app.Run();

@@ -21,6 +21,8 @@ public sealed class WebStart : WebApplicationFactory<Program>
 
     public WebStart(string provider = "Sqlite")
     {
+        // A deployment has a web root: pages that save public images write under it.
+        Directory.CreateDirectory(Path.Combine(root, "wwwroot"));
         if (provider == "MariaDb")
         {
             var server = Environment.GetEnvironmentVariable("ConnectionStrings__Pos")

@@ -109,7 +109,7 @@ public sealed class LandingModel(PosDbContext db, IWebHostEnvironment environmen
         Directory.CreateDirectory(folder);
         // A new GUID in each name means an upload never overwrites an earlier file.
         var fileName = $"{prefix}-{Guid.NewGuid():N}{extension}";
-        await using var stream = File.Create(Path.Combine(folder, fileName));
+        await using var stream = System.IO.File.Create(Path.Combine(folder, fileName));
         await file.CopyToAsync(stream);
         return fileName;
     }

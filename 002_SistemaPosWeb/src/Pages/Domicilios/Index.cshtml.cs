@@ -122,6 +122,9 @@ public class IndexModel(PosDbContext db, IPasswordHasher<Operator> hasher) : Pag
             // the same user.
             var normalized = username.ToUpperInvariant();
             if (await db.Operators.AnyAsync(x => x.NormalizedUsername == normalized)) throw new CheckoutException("Ese usuario ya existe.");
+            // The business's user limit (Platform/BusinessLimits) counts every login of the business.
+            var limits = await HttpContext.RequestServices.GetRequiredService<PlatformBusinessLimitsService>().LoadAsync(db.CurrentTenantId);
+            if (await db.Operators.CountAsync() >= limits.MaxUsers) throw new CheckoutException($"El plan del negocio permite hasta {limits.MaxUsers} usuarios.");
             var account = new Operator { TenantId = db.CurrentTenantId, Username = username, NormalizedUsername = normalized };
             account.PasswordHash = PasswordHasher.HashPassword(account, password);
             db.Operators.Add(account);
