@@ -130,6 +130,8 @@ public partial class PosDbContext : DbContext
     public DbSet<Expense> Expenses => Set<Expense>();
     public DbSet<ExpenseCategory> ExpenseCategories => Set<ExpenseCategory>();
     public DbSet<RestaurantTable> RestaurantTables => Set<RestaurantTable>();
+    /// <summary>Renews the Version of a table about to be edited, so copies held elsewhere go stale.</summary>
+    public void ApplyAudit(RestaurantTable table) => table.Version = Guid.NewGuid();
     public DbSet<RestaurantSpace> RestaurantSpaces => Set<RestaurantSpace>();
     public DbSet<RestaurantOrder> RestaurantOrders => Set<RestaurantOrder>();
     public DbSet<RestaurantOrderLine> RestaurantOrderLines => Set<RestaurantOrderLine>();

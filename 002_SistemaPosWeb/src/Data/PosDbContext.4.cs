@@ -414,7 +414,7 @@ public partial class PosDbContext : DbContext
         // overlapping reservations.
         model.Entity<RestaurantReservation>().HasIndex(x => new { x.TenantId, x.TableId, x.StartsUtc });
         model.Entity<RestaurantReservation>()
-            .HasOne<RestaurantTable>()
+            .HasOne(x => x.Table)
             .WithMany()
             .HasForeignKey(x => new { x.TenantId, x.TableId })
             .HasPrincipalKey(x => new { x.TenantId, x.Id })

@@ -9,6 +9,7 @@ public class RestaurantReservation : ITenantOwned
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid TenantId { get; set; }
     public int TableId { get; set; }
+    public RestaurantTable? Table { get; set; }
     public string GuestName { get; set; } = "";
     public string Phone { get; set; } = "";
     public int Guests { get; set; }

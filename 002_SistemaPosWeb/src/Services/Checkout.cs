@@ -156,6 +156,7 @@ public sealed class CheckoutService(PosDbContext db)
             order.Status = "Cerrada"; order.ClosedUtc = DateTime.UtcNow; order.Version = Guid.NewGuid();
             order.Note = $"{order.Note}|VentaSolicitud:{requestId}";
         }
+        await RecipeInventory.ConsumeAsync(db, sale, items, actor);
         db.Sales.Add(sale);
         await CustomerLoyalty.EarnAsync(db, sale, actor);
         try { await db.SaveChangesAsync(); }

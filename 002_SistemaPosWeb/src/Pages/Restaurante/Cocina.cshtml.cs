@@ -107,6 +107,11 @@ public sealed partial class CocinaModel : PageModel
         return RedirectToPage(new { station = ValidStation() });
     }
 
+    /// <summary>Orders still in a kitchen state, with their lines.</summary>
+    private IQueryable<RestaurantOrder> ActiveOrders() => db.RestaurantOrders.AsNoTracking().Include(o => o.Lines).Where(o => States.Contains(o.Status));
+
+    private ConflictObjectResult Conflict(string message) => new(message);
+
     private string? ValidStation() => Stations.Contains(Station ?? "") ? Station : null;
 
     private static string BuildFingerprint(IEnumerable<RestaurantOrder> orders)

@@ -230,7 +230,7 @@ public sealed class MesasModel(PosDbContext db, TenantContext tenant) : PageMode
             var count = await db.RestaurantOrders.CountAsync(x
                 => x.TableId != null
                 && members.Contains(x.TableId.Value)
-                && x.Status == "Abierta");
+                && SistemaPos.Web.Services.DiningRoom.ActiveStates.Contains(x.Status));
             if (count > 0)
             {
                 TempData["ToastError"] = "No puedes desactivar una mesa con comandas abiertas.";
@@ -335,7 +335,7 @@ public sealed class MesasModel(PosDbContext db, TenantContext tenant) : PageMode
         var from = now.AddMinutes(-RestaurantReservation.MaxDurationMinutes);
         MapTables = await db.RestaurantTables.AsNoTracking().Where(x => x.Active).OrderBy(x => x.SpaceName).ThenBy(x => x.Name).ToListAsync();
         Links = await db.RestaurantTableLinks.AsNoTracking().ToListAsync();
-        ActiveOrders = await db.RestaurantOrders.AsNoTracking().Where(x => x.Status == "Abierta" && x.TableId != null).ToListAsync();
+        ActiveOrders = await db.RestaurantOrders.AsNoTracking().Where(x => SistemaPos.Web.Services.DiningRoom.ActiveStates.Contains(x.Status) && x.TableId != null).ToListAsync();
         Reservations = await db.RestaurantReservations.AsNoTracking()
             .Where(x => x.StartsUtc >= from && x.StartsUtc <= now.AddDays(1)
                 && x.Status != "Cancelada")
