@@ -14,20 +14,28 @@ namespace SistemaPos.Tests;
 public sealed class LocalServer : IDisposable
 {
     public const string Token = "desktop-token-0123456789abcdef-0123";
-    public string Data { get; } = Directory.CreateTempSubdirectory("pos-desktop-").FullName;
+    public string Data { get; }
+    /// <summary>The user profile (XDG_DATA_HOME), where the key that opens this profile's backups lives.</summary>
+    public string Profile { get; }
     public Uri Address { get; }
     private readonly Process process;
 
     public LocalServer() : this(false) { }
 
-    internal LocalServer(bool training)
+    /// <summary>A server on a new data folder and profile, or on those of an earlier server.</summary>
+    internal LocalServer(bool training, string? data = null, string? profile = null)
     {
-        process = Start(Data, Token, training);
+        Data = data ?? Directory.CreateTempSubdirectory("pos-desktop-").FullName;
+        Profile = profile ?? Directory.CreateTempSubdirectory("pos-profile-").FullName;
+        process = Start(Data, Token, training, Profile);
         var ready = ReadyLine(process) ?? throw new InvalidOperationException("The server did not start: " + process.StandardError.ReadToEnd());
         Address = new Uri(ready["DRAREDOR_READY=".Length..]);
     }
 
-    internal static Process Start(string data, string token, bool training = false)
+    internal static Process Start(string data, string token, bool training = false, string? profile = null) =>
+        Process.Start(StartInfo(data, token, training, profile))!;
+
+    private static ProcessStartInfo StartInfo(string data, string token, bool training, string? profile, params string[] arguments)
     {
         // The tests' own output folder is bin/<configuration>/net10.0; the server's lies beside it.
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -35,12 +43,13 @@ public sealed class LocalServer : IDisposable
         while (!File.Exists(Path.Combine(root.FullName, "SistemaPos.sln"))) root = root.Parent!;
         var server = Path.Combine(root.FullName, "001_DraredorDesktopServer", "src", "bin", output.Parent!.Name, output.Name,
             "Draredor.LocalServer" + (OperatingSystem.IsWindows() ? ".exe" : ""));
-        var start = new ProcessStartInfo(server) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var start = new ProcessStartInfo(server, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        if (profile is not null) start.Environment["XDG_DATA_HOME"] = profile;
         start.Environment["DRAREDOR_LOCAL_TOKEN"] = token;
         start.Environment["DRAREDOR_LOCAL_DATA"] = data;
         start.Environment["DRAREDOR_PARENT_PID"] = Environment.ProcessId.ToString();
         start.Environment["DRAREDOR_TRAINING"] = training ? "true" : "false";
-        return Process.Start(start)!;
+        return start;
     }
 
     internal static string? ReadyLine(Process process)
@@ -72,11 +81,33 @@ public sealed class LocalServer : IDisposable
         return connection;
     }
 
-    public void Dispose()
+    /// <summary>
+    /// Runs the server executable for one task (--backup-before-update, --restore, ...) on a data
+    /// folder and profile, as the installer and the shell do; returns its exit code and output.
+    /// </summary>
+    internal static (int Exit, string Output, string Error) Run(string data, string profile, string? recoveryCode, params string[] arguments)
+    {
+        var start = StartInfo(data, "", false, profile, arguments);
+        if (recoveryCode is not null) start.Environment["DRAREDOR_RECOVERY_CODE"] = recoveryCode;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output.Result.Trim(), error.Trim());
+    }
+
+    /// <summary>Stops the server as the shell does, keeping its data folder.</summary>
+    public void Stop()
     {
         if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
+    }
+
+    public void Dispose()
+    {
+        Stop();
         process.Dispose();
-        try { Directory.Delete(Data, true); } catch (IOException) { }
+        foreach (var folder in new[] { Data, Profile })
+            try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 }
 
@@ -95,7 +126,7 @@ public sealed class DesktopServerTests(LocalServer server) : IClassFixture<Local
         return store;
     }
 
-    private static async Task<int> SampleProductAsync(HttpClient store) =>
+    internal static async Task<int> SampleProductAsync(HttpClient store) =>
         int.Parse(Regex.Match(await store.GetStringAsync("/PuntoVenta"), "data-product-id=\"(\\d+)\"").Groups[1].Value);
 
     [Fact]
