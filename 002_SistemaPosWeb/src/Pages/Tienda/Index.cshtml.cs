@@ -135,12 +135,12 @@ public sealed partial class IndexModel(PosDbContext db, TenantContext tenant) : 
         {
             TenantId = Store.Id,
             CustomerName = string.IsNullOrWhiteSpace(CustomerName) ? "Cliente web" : CustomerName.Trim(),
-            CustomerPhone = NullIfEmpty(CustomerPhone),
-            CustomerAddress = NullIfEmpty(CustomerAddress),
+            CustomerPhone = (CustomerPhone ?? "").Trim(),
+            CustomerAddress = (CustomerAddress ?? "").Trim(),
             FulfillmentMode = FulfillmentMode == "Domicilio" ? "Domicilio" : "Recoger",
             Status = "Pendiente",
             PaymentStatus = "Pendiente",
-            Note = NullIfEmpty(Note),
+            Note = (Note ?? "").Trim(),
         };
 
         foreach (var item in items)
@@ -155,31 +155,31 @@ public sealed partial class IndexModel(PosDbContext db, TenantContext tenant) : 
             // order fails only when every line is skipped.
             if (quantity <= 0 || (product.TrackStock && product.Stock <= 0)) continue;
 
-            order.Items.Add(new OnlineOrderItem
+            order.Lines.Add(new OnlineOrderLine
             {
                 TenantId = Store.Id,
                 ProductId = product.Id,
-                Name = product.Name,
-                UnitPrice = product.Price,
+                ProductName = product.Name,
+                ProductCode = product.Code,
+                UnitPriceCents = product.PriceCents,
                 Quantity = quantity,
-                Total = Math.Round(product.Price * quantity, 2),
+                TotalCents = product.PriceCents * quantity,
             });
         }
 
-        if (order.Items.Count == 0)
+        if (order.Lines.Count == 0)
         {
             AddError("No hay existencia suficiente para crear el pedido.");
             return Page();
         }
 
-        order.Subtotal = order.Items.Sum(x => x.Total);
-        // No delivery fee or discount is added, so the total equals the subtotal.
-        order.Total = order.Subtotal;
-        order.LookupToken = CreateLookupToken();
+        // No delivery fee or discount is added, so the total is the sum of the lines.
+        order.TotalCents = order.Lines.Sum(x => x.TotalCents);
+        order.PublicToken = CreateLookupToken();
         db.OnlineOrders.Add(order);
         await db.SaveChangesAsync();
 
-        return RedirectToPage("/PublicOrder", new { token = order.LookupToken });
+        return RedirectToPage("/PublicOrder", new { token = order.PublicToken });
     }
 
     private async Task LoadCatalogAsync()
@@ -199,6 +199,9 @@ public sealed partial class IndexModel(PosDbContext db, TenantContext tenant) : 
         Groups = Products.GroupBy(x => string.IsNullOrWhiteSpace(x.CategoryName) ? "Productos" : x.CategoryName)
             .ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
     }
+
+    /// <summary>The order's public token: 32 random hexadecimal characters.</summary>
+    private static string CreateLookupToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
     /// <summary>
     /// Messages build up, separated by a space.
