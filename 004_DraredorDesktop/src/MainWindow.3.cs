@@ -11,7 +11,7 @@ internal sealed partial class MainWindow : Form
     private void LayoutToolsHandle()
     {
         // Controls are laid out for 96 DPI. At 144 DPI the scale is 1.5, giving a 54 px bar.
-        var scale = DeviceDpi / 96f;
+        var scale = WindowDpi() / 96f;
         toolsHandleBar.Height = (int)(36 * scale);
         toolbar.SetBounds(0, 0, toolsHandleBar.ClientSize.Width, toolsHandleBar.Height);
         if (appLoading.Visible) appLoading.BringToFront();

@@ -66,7 +66,6 @@ namespace Draredor.Desktop
                     Height = 110,
                     Dock = DockStyle.Top,
                     ScrollBars = ScrollBars.Vertical,
-                    PlaceholderText = "DRAREDOR1:…",
                     MaxLength = 5000
                 };
                 root.Controls.Add(code);
@@ -282,6 +281,7 @@ namespace Draredor.Desktop
             var source = new Uri(originalSource);
             if (!source.Host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase)) return;
             if (source.AbsolutePath != "/PuntoVenta" && !source.AbsolutePath.StartsWith("/Ventas", StringComparison.OrdinalIgnoreCase)) return;
+            var reply = new ReceiptPrintReply { source = source, sender = sender, originalSource = originalSource };
             string? request = null;
             PendingDeviceTask? pending = null;
             var pendingStored = false;
@@ -291,16 +291,17 @@ namespace Draredor.Desktop
                 var message = document.RootElement;
                 if (!message.TryGetProperty("action", out var action) || action.GetString() != "print-receipt") return;
                 request = message.GetProperty("request").GetString();
+                reply.request = request;
                 if (request is null || request.Length > 64) return;
                 if (server.Training)
                 {
-                    Respond(false, "");
+                    reply.Send(false, "");
                     return;
                 }
                 if (!message.GetProperty("sale").TryGetInt32(out var sale) || sale <= 0) return;
                 if (receiptPrinting)
                 {
-                    Respond(false, "");
+                    reply.Send(false, "");
                     return;
                 }
                 receiptPrinting = true;
@@ -309,7 +310,7 @@ namespace Draredor.Desktop
                 {
                     if (ReadReceiptPrinter() is null && !ChooseReceiptPrinter())
                     {
-                        Respond(false, "");
+                        reply.Send(false, "");
                         return;
                     }
                     var preferences = ReadReceiptPrinter() ?? throw new IOException("No se pudo leer la impresora elegida.");
@@ -322,7 +323,7 @@ namespace Draredor.Desktop
                             "Revisar impresión", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     {
                         pending = null;
-                        Respond(false, "");
+                        reply.Send(false, "");
                         return;
                     }
                     pending.State = "preparing";
@@ -393,7 +394,7 @@ namespace Draredor.Desktop
                             case CoreWebView2PrintStatus.Succeeded:
                                 DeviceTasks.Complete(pending.Id);
                                 pending = null;
-                                Respond(true, "Comprobante #" + sale + " enviado a " + printer.PrinterName + ".");
+                                reply.Send(true, "Comprobante #" + sale + " enviado a " + printer.PrinterName + ".");
                                 return;
                             case CoreWebView2PrintStatus.PrinterUnavailable:
                                 throw new IOException("La impresora no está disponible. Revisa su conexión y la cola de Windows.");
@@ -421,7 +422,7 @@ namespace Draredor.Desktop
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
                 }
-                Respond(false, (error is TimeoutException ? "Se agotó el tiempo para cargar el comprobante. No se envió a imprimir." : error.Message) +
+                reply.Send(false, (error is TimeoutException ? "Se agotó el tiempo para cargar el comprobante. No se envió a imprimir." : error.Message) +
                     (pending is not null && pendingStored ? " Quedó pendiente en Conexiones y pendientes." : ""));
             }
         }

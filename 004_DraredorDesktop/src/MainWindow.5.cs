@@ -161,7 +161,7 @@ internal sealed partial class MainWindow : Form
                     progress.Value = Math.Clamp(state.Percent,0,100);
                     message.Text = state.Text;
                 });
-                var saved = await Task.Run(() => CopyUsbArchiveAsync(source, selected, feedback, cancellation.Token), cancellation.Token);
+                var saved = await Task.Run(() => UsbCopyAsync(selected, source, cancellation.Token, feedback), cancellation.Token);
                 // Cleared right after completion, so the finally block neither re-queues nor
                 // completes the task a second time.
                 DeviceTasks.Complete(pending.Id);
@@ -205,7 +205,7 @@ internal sealed partial class MainWindow : Form
         // The base handler runs first so normal message processing happens whatever this override
         // decides.
         base.WndProc(ref message);
-        if (message.Msg != WmDeviceChange || message.LParam == nint.Zero || IsDisposed) return;
+        if (message.Msg != WmDeviceChange || message.LParam == IntPtr.Zero || IsDisposed) return;
         var eventCode=message.WParam.ToInt64();
         if(eventCode!=DbtDeviceArrival && eventCode!=DbtDeviceRemoveComplete) return;
         // The header check keeps only volume broadcasts: the first int is the block size, which
@@ -223,7 +223,7 @@ internal sealed partial class MainWindow : Form
         }
         // Both arrival and removal trigger a rescan. BeginInvoke moves it out of the message
         // handler and needs a created handle.
-        if(IsHandleCreated && !server.Training && !server.IsNetworkClient) BeginInvoke(new Action(()=>_=ScanUsbAsync()));
+        if(IsHandleCreated && !server.Training && !server.IsNetworkClient) BeginInvoke(new Action(()=>_=UsbCheckAsync()));
     }
     void ShowUsbBackupSettings()
     {
@@ -372,7 +372,8 @@ internal sealed partial class MainWindow : Form
         if (server.Address is not null && browser.CoreWebView2 is not null) browser.CoreWebView2.Navigate(new Uri(server.Address,"/DesktopRestore").AbsoluteUri);
     }
 
-    void OpenDeviceTasks(object? sender, EventArgs eventArgs)
+    // The same handler stands in MainWindow.6, which the toolbar uses.
+    void OpenDeviceTasksItem(object? sender, EventArgs eventArgs)
     {
         ShowDeviceTasks();
     }

@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Form
 
     private async void Refresh(object? sender, EventArgs e) => await RefreshSyncAsync();
 
-    private async void Usb(object? sender, EventArgs e) => await ScanUsbAsync();
+    private async void Usb(object? sender, EventArgs e) => await UsbCheckAsync();
 
     private async void DeviceTimerTick(object? sender, EventArgs e) => await CheckDeviceConnectionsAsync();
 
@@ -176,7 +176,7 @@ internal sealed partial class MainWindow : Form
         foreach (var task in DeviceTasks.Read())
         {
             // Creation times are shown at a fixed UTC−5 offset, not the machine's local zone.
-            grid.Rows.Add(task.Title, StatusName(task.State), task.Attempts,
+            grid.Rows.Add(task.Title, Label(task.State), task.Attempts,
                 task.Created.ToOffset(TimeSpan.FromHours(-5)).ToString("dd/MM HH:mm"),
                 task.Error ?? "");
             grid.Rows[^1].Tag = task;
@@ -218,7 +218,7 @@ internal sealed partial class MainWindow : Form
                     task.State is "waiting" or "preparing" or "sending" or "copying" ? 0 :
                     task.State == "offline" ? 1 : task.State == "conflict" ? 2 : 3))
                 {
-                    grid.Rows.Add(task.Title, StatusName(task.State), task.Attempts,
+                    grid.Rows.Add(task.Title, Label(task.State), task.Attempts,
                         task.Created.ToOffset(TimeSpan.FromHours(-5)).ToString("dd/MM HH:mm"),
                         task.Error ?? "");
                     grid.Rows[^1].Tag = task;

@@ -177,7 +177,7 @@ internal sealed partial class MainWindow : Form
                 syncText.Text = report.Mode == "training" ? "La capacitación no sincroniza datos reales." : report.Businesses.Count == 0 ? "Todavía no hay negocios configurados." : "Pendientes incluye cambios por confirmar y recibidos por aplicar. + indica cambios locales aún por preparar.";
                 // Pendientes adds confirmations and incoming changes. For example, Pending 3 and
                 // Incoming 2 with unprepared changes shows "5 +".
-                grid.DataSource = report.Businesses.Select(b => new { Negocio = b.Name, Estado = b.Label, Pendientes = (b.Pending + b.Incoming).ToString() + (b.Unprepared ? " +" : ""), Conflictos = b.Conflicts, UltimoExito = FormatTime(b.LastSuccess), Error = b.Error ?? "" }).ToList();
+                grid.DataSource = report.Businesses.Select(b => new { Negocio = b.Name, Estado = b.Label, Pendientes = (b.Pending + b.Incoming).ToString() + (b.Unprepared ? " +" : ""), Conflictos = b.Conflicts, UltimoExito = Time(b.LastSuccess), Error = b.Error ?? "" }).ToList();
                 // Both counts bound the loop so a grid with fewer rows than businesses cannot
                 // index out of range.
                 for (int i = 0; i < report.Businesses.Count && i < grid.Rows.Count; i++)
@@ -196,7 +196,7 @@ internal sealed partial class MainWindow : Form
                     // CreatedUtc is treated as UTC whatever its Kind. Size is bytes / 1,048,576,
                     // so 5,767,168 bytes shows "5.5 MB".
                     string file = backup.CreatedUtc is DateTime created
-                        ? FormatTime(new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Utc)).ToString("O")) + " · " + (backup.Bytes / 1048576.0).ToString("0.#") + " MB · " + backup.Name
+                        ? Time(new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Utc)).ToString("O")) + " · " + (backup.Bytes / 1048576.0).ToString("0.#") + " MB · " + backup.Name
                         : "No se encontró ningún archivo de respaldo.";
                     backupText.Text = prefix + file + "\n" + (backup.Automatic ? "Automático: " + backup.Time + " (Colombia). La app debe permanecer abierta." : "Respaldos automáticos desactivados.");
                     // Warns when the newest backup file is more than 48 hours old, compared in
@@ -206,7 +206,7 @@ internal sealed partial class MainWindow : Form
                     if (!string.IsNullOrEmpty(backup.Error))
                         backupText.Text += "\nAviso: " + backup.Error;
                 }
-                updated.Text = "Actualizado: " + FormatTime(DateTimeOffset.UtcNow.ToString("O")) + " · Versión " + report.Version + ". La presencia del archivo de respaldo no comprueba su integridad.";
+                updated.Text = "Actualizado: " + Time(DateTimeOffset.UtcNow.ToString("O")) + " · Versión " + report.Version + ". La presencia del archivo de respaldo no comprueba su integridad.";
             }
             catch
             {

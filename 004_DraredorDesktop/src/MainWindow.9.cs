@@ -74,9 +74,9 @@ internal sealed partial class MainWindow : Form
         // different one stops the copy rather than being overwritten.
         if (File.Exists(target))
         {
-            await using var sourceCheck = new FileStream(source.FullName, FileMode.Open, FileAccess.Read,
+            using var sourceCheck = new FileStream(source.FullName, FileMode.Open, FileAccess.Read,
                 FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            await using var destinationCheck = new FileStream(target, FileMode.Open, FileAccess.Read,
+            using var destinationCheck = new FileStream(target, FileMode.Open, FileAccess.Read,
                 FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             var sourceHash = await SHA256.HashDataAsync(sourceCheck, token);
             var destinationHash = await SHA256.HashDataAsync(destinationCheck, token);
@@ -99,9 +99,9 @@ internal sealed partial class MainWindow : Form
             byte[] expected;
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                await using var input = new FileStream(source.FullName, FileMode.Open, FileAccess.Read,
+                using var input = new FileStream(source.FullName, FileMode.Open, FileAccess.Read,
                     FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                await using var output = new FileStream(temporal, FileMode.CreateNew, FileAccess.Write,
+                using var output = new FileStream(temporal, FileMode.CreateNew, FileAccess.Write,
                     FileShare.None, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 var buffer = new byte[1024 * 1024];
                 long copied = 0;
@@ -121,7 +121,7 @@ internal sealed partial class MainWindow : Form
                 expected = hash.GetHashAndReset();
             }
             progress.Report((85, "Verificando la copia en la memoria…"));
-            await using (var check = new FileStream(temporal, FileMode.Open, FileAccess.Read, FileShare.Read,
+            using (var check = new FileStream(temporal, FileMode.Open, FileAccess.Read, FileShare.Read,
                 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous))
             {
                 var actual = await SHA256.HashDataAsync(check, token);

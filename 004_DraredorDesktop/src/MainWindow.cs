@@ -211,7 +211,7 @@ internal sealed partial class MainWindow : Form
             }
             // The copy runs off the UI thread. The Progress instance has no handler, so its
             // reports are dropped.
-            await Task.Run(() => CopyUsbArchiveAsync(source, volume, new Progress<(int Percent, string Message)>(), cancellation.Token), cancellation.Token);
+            await Task.Run(() => UsbCopyAsync(volume, source, cancellation.Token, new Progress<(int Percent, string Message)>()), cancellation.Token);
             // The task is removed only after the copy finished without an exception.
             DeviceTasks.Complete(task.Id);
         }
@@ -237,7 +237,8 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    private void ShowDeviceTasks()
+    // The older worklist of discount notices; the toolbar opens ShowDeviceTasks (MainWindow.6).
+    private void ShowDeviceWorklist()
     {
         // Only one worklist window exists at a time.
         if (deviceTasksWindow is { IsDisposed: false }) { deviceTasksWindow.Activate(); return; }
@@ -337,7 +338,7 @@ internal sealed partial class MainWindow : Form
         };
         sync.Click += (_, _) => { try { server.OpenDataFolder(); } catch (Exception exception) { ShowError(exception); } };
         dialog.Shown += async (_, _) => { timer.Start(); await RefreshWorklistAsync(); };
-        // Clearing the field lets the next ShowDeviceTasks call build a new window instead of
+        // Clearing the field lets the next ShowDeviceWorklist call build a new window instead of
         // activating a closed one.
         dialog.FormClosed += (_, _) => { timer.Stop(); deviceTasksWindow = null; };
         dialog.Show(this);
@@ -486,6 +487,11 @@ internal sealed partial class MainWindow : Form
             foreach (Control control in labels) control.MaximumSize = new(Math.Max(560, panel.ClientSize.Width - 42), 0);
         };
 
+        DiagnosticsView view = new()
+        {
+            owner = this, dialog = dialog, labels = labels, panel = panel, scroll = scroll, queue = queue, printerText = printerText,
+            networkText = networkText, grid = grid, syncText = syncText, backupText = backupText, updated = updated, refresh = refresh, choose = choose
+        };
         string? printerName = null;
         bool loading = false;
         refresh.Click += async (_, _) => await RefreshDiagnosticsAsync();
@@ -523,6 +529,8 @@ internal sealed partial class MainWindow : Form
         };
         dialog.FormClosed += (_, _) => diagnosticsWindow = null;
         dialog.Show(this);
+
+        Task RefreshDiagnosticsAsync() => view.RefreshAsync();
 
         // Every label made here is registered so the resize handler can adjust its wrap width.
         Label Text(string value)

@@ -175,6 +175,11 @@ public sealed class PendingDeviceTask : IAsyncDisposable
     public DateTimeOffset Created { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset Next { get; set; } = DateTimeOffset.UtcNow;
     public int Attempts { get; set; }
+    // Read by the shell's older worklist of discount notices (MainWindow.ShowDeviceWorklist).
+    public string Detail { get; set; } = "";
+    public string? DestinationId { get; set; }
+    public string? DestinationName { get; set; }
+    public bool Hidden { get; set; }
 }
 
 public sealed class PendingDeviceTasks(string root)
