@@ -73,6 +73,8 @@ internal sealed class LocalProcess(bool training) : IDisposable
         catch (TimeoutException) { address = null; }
         if (address is null)
         {
+            // After its exit, WaitForExit() also waits for the end of its error output.
+            if (started.WaitForExit(10_000)) started.WaitForExit();
             Stop();
             string detail;
             lock (errors) detail = errors.ToString().Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.Length > 0) ?? "";
@@ -100,7 +102,8 @@ internal sealed class LocalProcess(bool training) : IDisposable
                 process.WaitForExit(10_000);
             }
         }
-        catch (InvalidOperationException) { }
+        // The server may exit between the check and the kill.
+        catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception) { }
         process.Dispose();
         process = null;
     }
