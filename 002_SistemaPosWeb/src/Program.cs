@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -68,6 +69,19 @@ app.UseAuthentication();
 app.UseMiddleware<TenantMiddleware>();
 app.UseMiddleware<RoleAccessMiddleware>();
 app.UseAuthorization();
+// The layout's notifications: the user's own notices (AI alerts) and, for an administrator, the delivery notices.
+app.MapGet("/api/notificaciones", async (ClaimsPrincipal user, PosDbContext db) =>
+{
+    var operatorId = int.TryParse(user.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id) ? id : 0;
+    var own = await db.SystemNotifications.AsNoTracking().Where(x => x.OperatorId == operatorId).OrderByDescending(x => x.CreatedUtc).Take(40)
+        .Select(x => new { x.Id, tipo = x.Type, titulo = x.Title, mensaje = x.Message, enlace = x.Link, leido = x.Read, fecha = x.CreatedUtc }).ToListAsync();
+    var deliveries = user.IsInRole("Administrador")
+        ? await db.DeliveryNotifications.AsNoTracking().Where(x => x.RecipientKind == "Administrador" && x.RecipientKey == "admin").OrderByDescending(x => x.CreatedUtc).Take(40)
+            .Select(x => new { x.Id, tipo = x.Type, titulo = x.Title, mensaje = x.Message, enlace = "/Domicilios", leido = x.Read, fecha = x.CreatedUtc }).ToListAsync()
+        : [];
+    var eventos = own.Concat(deliveries).OrderByDescending(x => x.fecha).Take(40).ToList();
+    return Results.Ok(new { eventos, noLeidos = eventos.Count(x => !x.leido) });
+}).RequireAuthorization();
 // A store's root opens the point of sale; the root address leads to the sign-in that finds a store.
 app.MapRazorPages();
 

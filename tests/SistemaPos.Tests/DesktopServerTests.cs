@@ -169,6 +169,8 @@ public sealed class DesktopServerTests(LocalServer server) : IClassFixture<Local
         var sold = await PointOfSaleTests.SellAsync(store, [new { productId = await SampleProductAsync(store), quantity = 1 }], "cash", "10000");
         Assert.StartsWith("/PuntoVenta?receiptId=", sold.Location());
         Assert.Contains("Tienda Primer Uso", await server.Browser().GetStringAsync("/Desktop"));
+        // The layout's notifications: the desktop keeps its own empty answer.
+        Assert.Equal("{\"eventos\":[],\"noLeidos\":0}", await store.GetStringAsync("/api/notificaciones"));
     }
 
     [Fact]

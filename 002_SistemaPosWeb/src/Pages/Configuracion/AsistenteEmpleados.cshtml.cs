@@ -26,7 +26,7 @@ public sealed class AsistenteEmpleadosModel(
             return BadRequest(new { message = "Escribe una pregunta." });
         var limit = await aiLimits.TryConsumeAsync(tenant.Id, Math.Max(700, message.Length * 4));
         if (!limit.Allowed)
-            return StatusCode(429, new { message = limit.Settings.Enabled ? "Has alcanzado el límite diario de consultas o tokens para este negocio." : "La IA está desactivada para este negocio." });
+            return StatusCode(429, new { message = limit.Updated.Enabled ? "Has alcanzado el límite diario de consultas o tokens para este negocio." : "La IA está desactivada para este negocio." });
         var stored = System.IO.File.Exists(FilePath)
             ? JsonSerializer.Deserialize<Stored>(await System.IO.File.ReadAllTextAsync(FilePath))
             : new Stored { Provider = "draredor", BaseUrl = "https://api.z.ai/api/paas/v4" };
