@@ -212,6 +212,23 @@ public sealed class PatioModel(PosDbContext db, TenantContext tenant) : PageMode
         return RedirectToPage();
     }
 
+    public async Task<IActionResult> OnPostAssignAsync()
+    {
+        if (!tenant.IsCarWash) return NotFound();
+        var order = await db.RestaurantOrders.SingleOrDefaultAsync(x => x.Id == OrderId);
+        if (order is null) { TempData["ToastError"] = "No se encontró la recepción."; return RedirectToPage(); }
+        if (order.Status != "En inventario") { TempData["ToastWarning"] = "Confirma el inventario antes de asignar el lavado."; return RedirectToPage(); }
+        var washer = await db.EmployeeProfiles.AsNoTracking().FirstOrDefaultAsync(x => x.Active && x.FullName == WasherName && (x.Role == "Lavador" || x.Role == "Operario" || x.Role == "Administrador"));
+        var services = await db.Products.AsNoTracking().Where(x => x.Active && ServiceIds.Contains(x.Id) && (x.Category == "Lavados" || x.Category == "Adicionales")).ToListAsync();
+        if (washer is null || services.Count == 0) { TempData["ToastError"] = "Selecciona un lavador y al menos un servicio."; return RedirectToPage(); }
+        // The washer is kept as the order's operator: reports, shifts and payroll group by it.
+        db.RestaurantOrderLines.AddRange(services.Select(x => new RestaurantOrderLine { TenantId = db.CurrentTenantId, RestaurantOrderId = order.Id, ProductId = x.Id, ProductName = x.Name, Quantity = 1, Station = x.Category }));
+        order.OperatorName = washer.FullName; order.Status = "En lavado"; order.Version = Guid.NewGuid();
+        await db.SaveChangesAsync();
+        TempData["ToastSuccess"] = $"Lavado asignado a {washer.FullName}.";
+        return RedirectToPage();
+    }
+
     public async Task<IActionResult> OnPostCancelAsync(Guid id, bool notDelivered = false)
     {
         if (!tenant.IsCarWash) return NotFound();
