@@ -249,6 +249,7 @@ public static class DesktopServer
                 warnings.Ignore(RelationalEventId.PendingModelChangesWarning)));
         builder.Services.AddScoped<IPasswordHasher<Operator>, PasswordHasher<Operator>>();
         builder.Services.AddScoped<CheckoutService>();
+        builder.Services.AddScoped<PreorderWorkflow>();
         builder.Services.AddScoped<InventoryService>();
         builder.Services.AddScoped<WarrantyService>();
         builder.Services.AddScoped<PurchasingService>();

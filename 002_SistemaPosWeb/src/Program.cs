@@ -28,6 +28,7 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WarrantyService>();
 builder.Services.AddScoped<PurchasingService>();
 builder.Services.AddScoped<CheckoutService>();
+builder.Services.AddScoped<PreorderWorkflow>();
 builder.Services.AddScoped<ProductPhotoStorage>();
 
 // Database:Provider Sqlite keeps the data in App_Data/pos.db; anything else is MariaDB/MySQL.

@@ -15,6 +15,8 @@ public sealed record CartItem(int ProductId, int Quantity, string? PriceToken = 
 /// </summary>
 public sealed record PaymentPart(string Method, long AmountCents, System.Guid? TransferProviderId = null);
 public sealed class CheckoutException : System.Exception { public CheckoutException(string message) : base(message) { } }
+/// <summary>Why a credit sale is made outside the point of sale.</summary>
+public enum CreditReason { PreorderDispatch }
 
 /// <summary>
 /// Turns a cart into a sale in one transaction: prices and promotions, discount, VAT, delivery,
@@ -30,7 +32,8 @@ public sealed class CheckoutService(PosDbContext db)
         int? customerId = null, Guid? transferProviderId = null, List<PaymentPart>? payments = null, DeliveryRequest? delivery = null,
         string tipMode = "Ninguna", decimal tipPercent = 0, decimal tipAmount = 0, string discountMode = "Ninguna", decimal discountValue = 0,
         int? professionalId = null, int? chairId = null, int? appointmentId = null, bool veterinary = false, Guid? restaurantOrderId = null,
-        Guid? expectedSettingsVersion = null, int? creditDays = null, int creditInstallments = 1, decimal creditInterestRate = 0, DateTime? creditDueUtc = null)
+        Guid? expectedSettingsVersion = null, int? creditDays = null, int creditInstallments = 1, decimal creditInterestRate = 0, DateTime? creditDueUtc = null,
+        CreditReason? creditReason = null, int? preventiveOrderId = null)
     {
         if (requestId == Guid.Empty) throw new CheckoutException("La solicitud de venta no es válida. Recarga el punto de venta.");
         var previous = await db.Sales.AsNoTracking().Where(s => s.RequestId == requestId).Select(s => (int?)s.Id).SingleOrDefaultAsync();
@@ -40,7 +43,8 @@ public sealed class CheckoutService(PosDbContext db)
         if (expectedSettingsVersion is { } version && version != settings.Version)
             throw new CheckoutException("La configuración de impuestos cambió. Recarga el punto de venta y confirma el total.");
 
-        await using var tx = await db.Database.BeginTransactionAsync();
+        // A preorder dispatch runs inside the workflow's own transaction.
+        await using var tx = db.Database.CurrentTransaction is null ? await db.Database.BeginTransactionAsync() : null;
         var ids = items.Select(i => i.ProductId).Distinct().ToList();
         var products = await db.Products.Where(p => ids.Contains(p.Id) && p.Active).ToDictionaryAsync(p => p.Id);
         var promotions = await PromotionPricing.CurrentAsync(db, ids);
@@ -61,7 +65,7 @@ public sealed class CheckoutService(PosDbContext db)
                 if (product.Stock < quantity) throw new CheckoutException($"Solo hay {product.Stock} unidades disponibles de {product.Name}.");
                 product.Stock -= quantity;
                 product.Version = Guid.NewGuid();
-                db.InventoryMovements.Add(new InventoryMovement { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Kind = "Venta", QuantityDelta = -quantity, StockAfter = product.Stock, Sale = sale, Note = "Venta", Actor = PosDbContext.Truncate(actor, 80) });
+                db.InventoryMovements.Add(new InventoryMovement { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Kind = "Venta", QuantityDelta = -quantity, StockAfter = product.Stock, Sale = sale, Note = creditReason == CreditReason.PreorderDispatch ? $"Despacho de preventa #{preventiveOrderId:D5}" : "Venta", Actor = PosDbContext.Truncate(actor, 80) });
             }
             sale.Lines.Add(new SaleLine
             {
@@ -161,7 +165,7 @@ public sealed class CheckoutService(PosDbContext db)
         await CustomerLoyalty.EarnAsync(db, sale, actor);
         try { await db.SaveChangesAsync(); }
         catch (DbUpdateConcurrencyException) { throw new CheckoutException("El inventario cambió mientras se cobraba. Revisa el carrito y vuelve a intentar."); }
-        await tx.CommitAsync();
+        if (tx is not null) await tx.CommitAsync();
         return sale.Id;
     }
 

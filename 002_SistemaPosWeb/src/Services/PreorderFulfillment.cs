@@ -109,6 +109,41 @@ public sealed class PreorderFulfillment(PosDbContext db)
         Event(order, requestId, order.Status == "Entregado" ? "Entrega completada" : "Entrega parcial", actor, reason, hash, movements);
         await db.SaveChangesAsync(); await tx.CommitAsync();
     }
+    public async Task ReceiveReturn(int id, Guid requestId, Guid version, List<PreorderReturnLine> input, string? reason, string actor)
+    {
+        await Operations.RequireAdministrator(db, actor); reason = Text(reason, 250);
+        if (requestId == Guid.Empty || input.Count is 0 or > 500 || input.Select(l => l.LineId).Distinct().Count() != input.Count || input.Any(l => l.Quantity <= 0)) throw new CheckoutException("Indica cantidades de devolución válidas.");
+        string hash = Hash(new { Op = "return", id, reason, lines = input.OrderBy(l => l.LineId).ToArray() });
+        await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable); await LockStore();
+        PreorderReturn? retry = await db.PreorderReturns.SingleOrDefaultAsync(r => r.Id == requestId); if (retry is not null) { Retry(retry.OrderId, id, retry.Actor, actor, hash, retry.RequestHash); await tx.CommitAsync(); return; }
+        if (await db.PreorderEvents.AnyAsync(e => e.Id == requestId)) throw new CheckoutException("Este identificador ya corresponde a otro movimiento.");
+        PreventiveOrder order = await Load(id, version); Sale sale = await db.Sales.SingleAsync(s => s.Id == order.SaleId);
+        Dictionary<int, Product> products = await db.Products.Where(p => order.Lines.Select(l => l.ProductId).Contains(p.Id)).ToDictionaryAsync(p => p.Id);
+        long value = 0; List<object> movements = [];
+        foreach (PreorderReturnLine item in input)
+        {
+            PreventiveOrderLine line = order.Lines.SingleOrDefault(l => l.Id == item.LineId) ?? throw new CheckoutException("El producto no pertenece al pedido.");
+            // A return of delivered units is bounded by what the customer kept; any other by what is still pending.
+            if (item.Quantity > (item.FromDelivered ? DeliveredNet(order, line) : Pending(order, line))) throw new CheckoutException("La devolución de " + line.ProductName + " supera lo disponible.");
+            line.ReturnedQuantity += item.Quantity; if (item.FromDelivered) line.ReturnedDeliveredQuantity += item.Quantity;
+            value += checked(item.Quantity * line.UnitPriceCents);
+            if (item.Restock && products.GetValueOrDefault(line.ProductId) is { TrackStock: true } product)
+            {
+                product.Stock += item.Quantity; product.Version = Guid.NewGuid();
+                db.InventoryMovements.Add(new InventoryMovement { TenantId = db.CurrentTenantId, ProductId = product.Id, ProductName = product.Name, ProductCode = product.Code, Kind = "Entrada", QuantityDelta = item.Quantity, StockAfter = product.Stock, SaleId = sale.Id, Note = $"Devolución de preventa #{id:D5}", Actor = PosDbContext.Truncate(actor, 80) });
+            }
+            movements.Add(new { Product = line.ProductName, Returned = item.Quantity, item.FromDelivered, item.Restock });
+        }
+        // The returned value carries the sale's own VAT and first lowers the credit balance; what the
+        // customer paid beyond the net sale becomes a refund due (RefundDue).
+        SaleAmounts amounts = SalePricing.Calculate(value, new SaleSettings { VatEnabled = sale.VatEnabled, VatIncluded = sale.VatIncluded, VatBasisPoints = sale.VatBasisPoints });
+        sale.ReturnedCents += amounts.Total; sale.CreditBalanceCents -= Math.Min(sale.CreditBalanceCents, amounts.Total);
+        sale.CreditStatus = sale.CreditBalanceCents == 0 ? "Pagada" : "Pendiente"; sale.Version = Guid.NewGuid();
+        db.PreorderReturns.Add(new PreorderReturn { TenantId = db.CurrentTenantId, Id = requestId, OrderId = id, TotalCents = amounts.Total, VatCents = amounts.Vat, Reason = reason, Actor = actor, RequestHash = hash });
+        State(order); order.PaymentStatus = sale.CreditStatus;
+        Event(order, requestId, "Devolución registrada", actor, reason, hash, movements);
+        await db.SaveChangesAsync(); await tx.CommitAsync();
+    }
     public async Task Refund(int id, Guid requestId, Guid version, long cents, string? method, Guid? providerId, string? note, string actor)
     {
         await Operations.RequireAdministrator(db, actor); note = Text(note, 250); if (requestId == Guid.Empty || cents <= 0 || cents > 100000000000) throw new CheckoutException("Indica un reembolso válido.");

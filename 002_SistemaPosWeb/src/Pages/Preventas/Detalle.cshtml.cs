@@ -106,8 +106,8 @@ public sealed class DetalleModel(
             .OrderByDescending(r => r.CreatedUtc).ToListAsync();
         RefundHistory = await db.PreorderRefunds.AsNoTracking().Where(r => r.OrderId == id)
             .OrderByDescending(r => r.CreatedUtc).ToListAsync();
-        Methods = await PaymentConfiguration.MethodsAsync(db, includeDisabled: false);
-        Providers = await PaymentConfiguration.ProvidersAsync(db, includeDisabled: false);
+        Methods = await PaymentConfiguration.MethodsAsync(db, all: false);
+        Providers = await PaymentConfiguration.ProvidersAsync(db, all: false);
         return Page();
     }
 

@@ -29,7 +29,8 @@ public sealed class IndexModel(PosDbContext db) : PageModel
         int[] saleIds = Orders.Where(o => o.SaleId.HasValue).Select(o => o.SaleId!.Value).ToArray();
         // Sales for all listed orders come back in one query; orders without a sale have no entry.
         Sales = await db.Sales.AsNoTracking().Where(s => saleIds.Contains(s.Id)).ToDictionaryAsync(s => s.Id);
-        Table = new TableState(TableState.Bind(Request, Tables.PreventiveOrders, nameof(IndexModel), 25, 100), Orders.Count);
+        Table = new TableState(Request, "date", ["date"], true);
+        Orders = Table.LoadInMemory(Orders, Orders.OrderByDescending(x => x.CreatedUtc));
     }
 
     public async Task<IActionResult> OnGetExportarAsync()

@@ -34,12 +34,12 @@ public sealed class ReportesModel(PosDbContext db) : PageModel
 
     public async Task<IActionResult> OnGetAsync()
     {
-        var from = StartDate;
-        // The upper bound is exclusive, so moving it to the next midnight keeps every order
-        // created on the Hasta day.
-        var to = EndDate.AddDays(1);
-        // The operator list holds at most 100 active users, in phone-number order.
-        Operators = await db.Users.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.PhoneNumber).Select(x => x.PhoneNumber).Take(100).ToListAsync();
+        var from = DeliveryService.ToUtc(StartDate);
+        // The upper bound is exclusive, so moving it to the next local midnight (in UTC, as orders
+        // are stamped) keeps every order created on the Hasta day.
+        var to = DeliveryService.ToUtc(EndDate.AddDays(1));
+        // The operator list holds at most 100 active users, in user-name order.
+        Operators = await db.Operators.AsNoTracking().Where(x => db.EmployeeProfiles.Any(p => p.OperatorId == x.Id && p.Active)).OrderBy(x => x.Username).Select(x => x.Username).Take(100).ToListAsync();
 
         var orders = await db.PreventiveOrders.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to).ToListAsync();
         // Each sale id appears once in the IN filter, even when several orders share a sale.
