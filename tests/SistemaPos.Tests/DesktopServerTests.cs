@@ -168,6 +168,8 @@ public sealed class DesktopServerTests(LocalServer server) : IClassFixture<Local
         Assert.Contains("PRUEBA-004", samples);
         var sold = await PointOfSaleTests.SellAsync(store, [new { productId = await SampleProductAsync(store), quantity = 1 }], "cash", "10000");
         Assert.StartsWith("/PuntoVenta?receiptId=", sold.Location());
+        // The preorder pages are built in, but the desktop keeps answering them with 404.
+        Assert.Equal(HttpStatusCode.NotFound, (await store.GetAsync("/Preventas/Jornadas")).StatusCode);
         Assert.Contains("Tienda Primer Uso", await server.Browser().GetStringAsync("/Desktop"));
     }
 
