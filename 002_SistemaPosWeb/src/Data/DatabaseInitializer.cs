@@ -26,5 +26,27 @@ public static class DatabaseInitializer
         await LandingSchema.EnsureAsync(db);
         await VeterinarySchema.EnsureAsync(db);
         await LavaderoVehicleSchema.EnsureAsync(db);
+        await EnsureServicePhotoColumnAsync(db);
+        await EnsureSaleServiceAssignmentColumnsAsync(db);
+    }
+
+    /// <summary>The photo column of the services table (FotoArchivo), for databases made before it.</summary>
+    public static Task EnsureServicePhotoColumnAsync(PosDbContext db) =>
+        AddColumnAsync(db, "ServiciosNegocio", "FotoArchivo", db.Database.IsSqlite() ? "TEXT NULL" : "varchar(80) NULL");
+
+    /// <summary>The professional, chair and appointment of a sale (Sales on SQLite, Ventas on MySQL).</summary>
+    public static async Task EnsureSaleServiceAssignmentColumnsAsync(PosDbContext db)
+    {
+        var sqlite = db.Database.IsSqlite();
+        var table = sqlite ? "Sales" : "Ventas";
+        foreach (var column in new[] { sqlite ? "ProfessionalId" : "ProfesionalId", sqlite ? "ChairId" : "SillaId", "AppointmentId" })
+            await AddColumnAsync(db, table, column, sqlite ? "INTEGER NULL" : "int NULL");
+    }
+
+    // As in the schema helpers, a rerun is recognised by the "duplicate"/"already exists" error.
+    private static async Task AddColumnAsync(PosDbContext db, string table, string column, string type)
+    {
+        try { await db.Database.ExecuteSqlRawAsync($"ALTER TABLE {table} ADD COLUMN {column} {type};"); }
+        catch (Exception ex) when (ex.Message.Contains("duplicate", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase)) { }
     }
 }

@@ -18,7 +18,7 @@ public class ServiceAppointment : ITenantOwned
     public EmployeeProfile? Professional { get; set; }
     /// <summary>A RestaurantTable id (a chair).</summary>
     public int? ChairId { get; set; }
-    /// <summary>JSON: an array of complement ids, or {"serviceIds":[…],"complementIds":[…]}.</summary>
+    /// <summary>JSON: an array of complement ids, or {"services":[…],"complements":[…]}.</summary>
     public string ComplementServiceIdsJson { get; set; } = "[]";
     public DateTime StartsUtc { get; set; }
     public string Status { get; set; } = "Pendiente";

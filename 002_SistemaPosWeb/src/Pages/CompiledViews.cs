@@ -4,3 +4,4 @@ using Microsoft.AspNetCore.Razor.Hosting;
 // compiled-item attribute, as it does the views that the SDK generates.
 [assembly: RazorCompiledItem(typeof(SistemaPos.Web.Pages.Nomina.Pages_Nomina_Index), "mvc.1.0.razor-page", "/Pages/Nomina/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(SistemaPos.Web.Pages.Shared.Pages_Shared__LandingPlatformDialogs), "mvc.1.0.view", "/Pages/Shared/_LandingPlatformDialogs.cshtml")]
+[assembly: RazorCompiledItem(typeof(SistemaPos.Web.Pages.Reportes.Pages_Reportes_Barberia), "mvc.1.0.razor-page", "/Pages/Reportes/Barberia.cshtml")]

@@ -146,8 +146,11 @@ public sealed class CheckoutService(PosDbContext db)
         sale.ProfessionalId = professionalId; sale.ChairId = chairId;
         if (appointmentId is not null)
         {
-            if (!await db.ServiceAppointments.AnyAsync(a => a.Id == appointmentId)) throw new CheckoutException("La cita ya no está disponible.");
-            if (veterinary) sale.VeterinaryAppointmentId = appointmentId; else sale.AppointmentId = appointmentId;
+            var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(a => a.Id == appointmentId) ?? throw new CheckoutException("La cita ya no está disponible.");
+            // A charged service appointment is "Facturada": the agenda, the settlement and the barber
+            // reports then count its sale instead of the appointment.
+            if (veterinary) sale.VeterinaryAppointmentId = appointmentId;
+            else { sale.AppointmentId = appointmentId; appointment.Status = "Facturada"; appointment.Version = Guid.NewGuid(); }
         }
         if (restaurantOrderId is not null)
         {

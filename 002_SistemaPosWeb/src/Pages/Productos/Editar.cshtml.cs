@@ -37,8 +37,8 @@ public class EditarModel : PageModel
             if (p is null) return NotFound();
             // "SERVICIO-" is 9 characters and "COMPLEMENTO-" is 12, so the slice is the numeric id
             // that follows. A non-numeric tail stays on this page.
-            if (p.Code.StartsWith("SERVICIO-", StringComparison.OrdinalIgnoreCase) && int.TryParse(p.Code[9..], out var serviceId)) return RedirectToPage("/Servicios/Servicios", new { id = serviceId });
-            if (p.Code.StartsWith("COMPLEMENTO-", StringComparison.OrdinalIgnoreCase) && int.TryParse(p.Code[12..], out var addOnId)) return RedirectToPage("/Servicios/Complementos", new { id = addOnId });
+            if (p.Code.StartsWith("SERVICIO-", StringComparison.OrdinalIgnoreCase) && int.TryParse(p.Code[9..], out var serviceId)) return RedirectToPage("/Servicios/Servicios", new { editId = serviceId });
+            if (p.Code.StartsWith("COMPLEMENTO-", StringComparison.OrdinalIgnoreCase) && int.TryParse(p.Code[12..], out var addOnId)) return RedirectToPage("/Servicios/Complementos", new { editId = addOnId });
             HasExistingPhoto = !string.IsNullOrEmpty(p.PhotoFileName);
             ExistingPhotoUrl = ProductArtwork.For(p);
             // Prices are stored in cents, so 12345 shows as 123.45.

@@ -141,9 +141,9 @@ public sealed class AgendaModel(TenantContext tenant, PosDbContext db) : PageMod
         var local = DateTime.SpecifyKind(AppointmentDate.Date.Add(AppointmentTime), DateTimeKind.Unspecified);
         var colombia = TimeZoneInfo.FindSystemTimeZoneById("America/Bogota");
         var startsUtc = TimeZoneInfo.ConvertTimeToUtc(local, colombia);
-        // Stored as {"serviceIds":[3,5],"complementIds":[2]}. The column named for complements
-        // holds every chosen service too.
-        var selection = new { serviceIds = validServiceIds, complementIds };
+        // Stored as {"services":[3,5],"complements":[2]}, the names the POS reads. The column named
+        // for complements holds every chosen service too.
+        var selection = new { services = validServiceIds, complements = complementIds };
         if (appointmentId is { } id)
         {
             // The posted version must still match. Otherwise a concurrent edit has already

@@ -119,6 +119,32 @@ public sealed class EspaciosModel(PosDbContext db, TenantContext tenant) : PageM
         return RedirectToPage();
     }
 
+    public async Task<IActionResult> OnPostEditChairAsync()
+    {
+        if (!tenant.IsServices) return NotFound();
+        EditChairName = (EditChairName ?? "").Trim();
+        var chair = await db.RestaurantTables.SingleOrDefaultAsync(x => x.Id == EditChairId);
+        if (chair is null) { TempData["ToastError"] = "No se encontró la silla."; return RedirectToPage(); }
+        if (EditChairName.Length < 1 || EditChairName.Length > 60) { TempData["ToastError"] = "Escribe un nombre para la silla."; return RedirectToPage(); }
+        if (await db.RestaurantTables.AnyAsync(x => x.Id != EditChairId && x.Name == EditChairName)) { TempData["ToastWarning"] = "Ya existe una silla con ese nombre."; return RedirectToPage(); }
+        chair.Name = EditChairName;
+        chair.SpaceName = string.IsNullOrWhiteSpace(EditChairSpaceName) ? "Sala" : EditChairSpaceName.Trim();
+        await db.SaveChangesAsync();
+        TempData["ToastSuccess"] = "Silla actualizada.";
+        return RedirectToPage();
+    }
+
+    public async Task<IActionResult> OnPostToggleChairAsync(int id)
+    {
+        if (!tenant.IsServices) return NotFound();
+        var chair = await db.RestaurantTables.SingleOrDefaultAsync(x => x.Id == id);
+        if (chair is null) return NotFound();
+        chair.Active = !chair.Active;
+        await db.SaveChangesAsync();
+        TempData["ToastSuccess"] = chair.Active ? "Silla activada." : "Silla desactivada.";
+        return RedirectToPage();
+    }
+
     private async Task LoadAsync()
     {
         Spaces = await db.RestaurantSpaces.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Name).ToListAsync();

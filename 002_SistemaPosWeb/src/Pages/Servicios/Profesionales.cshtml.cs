@@ -6,7 +6,6 @@ using SistemaPos.Web.Domain;
 using SistemaPos.Web.Security;
 using SistemaPos.Web.Services;
 using SistemaPos.Web.Tenancy;
-using SistemaPos.Web.Validation;
 
 namespace SistemaPos.Web.Pages.Servicios;
 
@@ -50,19 +49,18 @@ public sealed class ProfesionalesModel(
 
     public async Task<IActionResult> OnGetAsync()
     {
-        var query = db.EmployeeProfiles.Include(x => x.UserAccount)
+        var query = db.EmployeeProfiles
             .Where(x => AllowedRoles.Contains(x.Role));
-        query = TableQuery.ApplySorting(query, "name",
-            new() { ["name"] = x => x.FullName, ["role"] = x => x.Role },
-            desc: false, defaultSortable: x => x.FullName);
+        Table = new TableState(Request, "name", ["name", "role"]);
+        query = Table.Sort == "role" ? Table.Order(query, x => x.Role) : Table.Order(query, x => x.FullName);
         Professionals = await query.Select(x => new ProfessionalRow
         {
             Id = x.Id,
-            OperatorId = x.UserAccountId,
+            OperatorId = x.OperatorId,
             Name = x.FullName,
             Role = x.Role,
             Phone = x.Phone,
-            Username = x.UserAccount!.Username,
+            Username = db.Operators.Where(o => o.Id == x.OperatorId).Select(o => o.Username).FirstOrDefault() ?? "",
             Active = x.Active,
             HourlyRateCents = x.HourlyRateCents
         }).ToListAsync();
@@ -76,10 +74,8 @@ public sealed class ProfesionalesModel(
         // cannot be toggled.
         if (profile is null || !AllowedRoles.Contains(profile.Role)) return NotFound();
 
-        // The login flag follows the profile flag, so a deactivated specialist can no longer sign
-        // in.
+        // The operator has no flag of its own: sign-in reads the role from the active profile.
         profile.Active = !profile.Active;
-        profile.UserAccount!.Active = profile.Active;
         await db.SaveChangesAsync();
         TempData["ToastSuccess"] = profile.Active
             ? $"{profile.FullName} puede iniciar sesión."
@@ -106,21 +102,20 @@ public sealed class ProfesionalesModel(
             return RedirectToPage();
         }
 
-        var user = await db.Operators.SingleAsync(x => x.Id == profile.UserAccountId);
+        var user = await db.Operators.SingleAsync(x => x.Id == profile.OperatorId);
         // The name is taken before saving so the message can still use it.
         var operatorName = profile.FullName;
-        // Past bookings or any audit event keep the records. The account and profile are
-        // deactivated instead of removed, so those rows keep pointing at them.
+        // Past bookings or any audit event keep the records. The profile is deactivated instead of
+        // removed, and the account kept, so those rows keep pointing at them.
         var hasHistory = await db.ServiceAppointments.AnyAsync(x => x.ProfessionalId == profile.Id)
-                         || await db.AuditEvents.AnyAsync(x => x.OperatorId == user.Id);
+                         || await db.ActionHistory.AnyAsync(x => x.ActorId == user.Id.ToString());
         if (hasHistory)
         {
-            user.Active = false;
             profile.Active = false;
         }
         else
         {
-            db.Remove(user);
+            db.RemoveRange(user, profile);
         }
         await db.SaveChangesAsync();
         TempData["ToastSuccess"] = hasHistory

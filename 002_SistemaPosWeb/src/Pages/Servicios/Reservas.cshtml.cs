@@ -135,7 +135,7 @@ public sealed class ReservasModel(TenantContext tenant, PosDbContext db) : PageM
         Reservations = await (
             from appointment in query
             join customer in db.Customers on appointment.CustomerId equals customer.Id
-            join product in db.Products on appointment.ProductId equals product.Id
+            join product in db.ServiceOfferings on appointment.ServiceId equals product.Id
             join profile in db.EmployeeProfiles on appointment.ProfessionalId equals (int?)profile.Id into professionals
             from professional in professionals.DefaultIfEmpty()
             orderby appointment.StartsUtc

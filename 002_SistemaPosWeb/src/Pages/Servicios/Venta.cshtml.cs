@@ -119,4 +119,39 @@ public sealed partial class VentaModel : PageModel
         // Redirect rather than Page() so a browser refresh does not post a second hold.
         return RedirectToPage();
     }
+
+    /// <summary>
+    /// Lists the chairs, customers, professionals and catalogue. Each service and add-on is sold
+    /// through a product coded "SERVICIO-{id}" or "COMPLEMENTO-{id}", which is made or brought up to
+    /// date here, so the POS can charge it.
+    /// </summary>
+    private async Task LoadAsync()
+    {
+        Chairs = await db.RestaurantTables.AsNoTracking().Where(x => x.Active).OrderBy(x => x.SpaceName).ThenBy(x => x.Name).ToListAsync();
+        Customers = await db.Customers.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Name).ToListAsync();
+        Professionals = await db.EmployeeProfiles.AsNoTracking().Where(x => x.Active && (x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista")).OrderBy(x => x.FullName).ToListAsync();
+        Services = await db.ServiceOfferings.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Category).ThenBy(x => x.Name).ToListAsync();
+        Complements = await db.ServiceComplements.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Name).ToListAsync();
+        var items = Services.Select(x => (Code: $"SERVICIO-{x.Id}", x.Name, x.Category, x.PriceCents))
+            .Concat(Complements.Select(x => (Code: $"COMPLEMENTO-{x.Id}", x.Name, Category: "Complementos", x.PriceCents))).ToList();
+        var codes = items.Select(x => x.Code).ToList();
+        var linked = await db.Products.Where(x => x.Code.StartsWith("SERVICIO-") || x.Code.StartsWith("COMPLEMENTO-")).ToListAsync();
+        // A product whose service or add-on is no longer active is no longer sold.
+        foreach (var product in linked.Where(x => x.Active && !codes.Contains(x.Code))) { product.Active = false; product.Version = Guid.NewGuid(); }
+        var existing = linked.Where(x => codes.Contains(x.Code)).ToDictionary(x => x.Code);
+        foreach (var item in items)
+        {
+            if (!existing.TryGetValue(item.Code, out var product))
+            {
+                product = new Product { TenantId = db.CurrentTenantId, Code = item.Code };
+                db.Products.Add(product);
+            }
+            else if (product.Active && product.Name == item.Name && product.Category == item.Category && product.PriceCents == item.PriceCents) continue;
+            product.Name = item.Name; product.Category = item.Category; product.PriceCents = item.PriceCents;
+            product.Stock = 0; product.TrackStock = false; product.Active = true; product.Version = Guid.NewGuid();
+        }
+        if (db.ChangeTracker.HasChanges()) await db.SaveChangesAsync();
+        Products = await db.Products.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Name).ToListAsync();
+        foreach (var product in Products) CatalogProducts.TryAdd(product.Code, product);
+    }
 }
