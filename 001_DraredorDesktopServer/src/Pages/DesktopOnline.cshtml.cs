@@ -57,7 +57,7 @@ public sealed class DesktopOnlineModel : PageModel
         var config = SyncSettings.From(state);
         var progress = coordinator.Status(tenant.Id);
         bool active = config.Enabled && config.Mode == "online";
-        bool syncing = active && (coordinator.IsQueued(tenant.Id) || progress?.Phase is "preparing" or "transferring" or "applying");
+        bool syncing = active && (coordinator.IsQueued(tenant.Id) || progress?.Phase is "collecting" or "registering" or "uploading");
         string? last = state.Meta.GetValueOrDefault("lastSuccess");
         // Connected only if the last success parses and is under 20 seconds old. For example, 15 s
         // ago counts and 25 s ago does not. A missing value is never connected.

@@ -22,7 +22,7 @@ public sealed class DesktopSyncModel(PosDbContext db, TenantContext tenant, Sync
     /// <summary>
     /// Counts as syncing while a request is still queued, before the coordinator reports any phase.
     /// </summary>
-    public bool IsSyncing => coordinator.IsQueued(tenant.Id) || Progress?.Phase is "preparing" or "transferring" or "applying";
+    public bool IsSyncing => coordinator.IsQueued(tenant.Id) || Progress?.Phase is "collecting" or "registering" or "uploading";
     public List<SyncConflict> Conflicts { get; private set; } = [];
     [TempData] public string? Notice { get; set; }
 

@@ -80,12 +80,27 @@ public sealed class CloudClient(IHttpClientFactory clients, DeviceIdentity ident
         return SyncJson.Read<T>(text);
     }
 
-    // Enrolment and sync against the cloud are the [sync] issue's; until then they refuse.
+    /// <summary>
+    /// Enrolment names no settings: it goes to the default endpoint, as an import does. Login and
+    /// password, when given, are the owner's, for the cloud to check.
+    /// </summary>
     public Task<EnrollmentResult> RegisterAsync(Enrollment enrollment, string? login, string? password, CancellationToken token) =>
-        throw new NotSupportedException("La sincronización con la web todavía no está disponible.");
+        PostAsync<EnrollmentResult>(new SyncSettings(), $"business/{enrollment.Business:D}/enroll",
+            new { enrollment, login, password }, token);
 
-    public Task<SyncResponse> SyncAsync(SyncSettings settings, SyncRequest request, string dataRoot, CancellationToken network) =>
-        throw new NotSupportedException("La sincronización con la web todavía no está disponible.");
+    /// <summary>
+    /// The batch's photos go first and the answer's photos come into the vault after it, because
+    /// applying the rows publishes their photos from the vault.
+    /// </summary>
+    public async Task<SyncResponse> SyncAsync(SyncSettings settings, SyncRequest request, string dataRoot, CancellationToken network)
+    {
+        var vault = new PhotoVault(dataRoot, request.Business);
+        await UploadAsync(settings, request.Business, vault,
+            await vault.ManifestAsync(request.Changes.Select(change => change.Row), network), network);
+        var response = await PostAsync<SyncResponse>(settings, $"business/{request.Business:D}/sync", request, network);
+        await DownloadAsync(settings, request.Business, vault, response.Photos, network);
+        return response;
+    }
 
     /// <summary>
     /// The path is joined with a single slash, so an Endpoint ending in "/" yields a double slash.

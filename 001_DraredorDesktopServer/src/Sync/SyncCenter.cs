@@ -58,7 +58,7 @@ public sealed class SyncCenter(PosDbContext db, SyncCoordinator coordinator, Sto
                 (settings.Enabled || state.Meta.ContainsKey("registered") || pending is not null);
             var blocked = state.Meta.ContainsKey("conflict") || state.Meta.ContainsKey("attention") || readIssue is not null;
             var runtime = coordinator.Status(tenant.Id);
-            var active = !blocked && (coordinator.IsQueued(tenant.Id) || runtime?.Phase is "preparing" or "transferring" or "applying");
+            var active = !blocked && (coordinator.IsQueued(tenant.Id) || runtime?.Phase is "collecting" or "registering" or "uploading");
             // With a batch awaiting upload, compare against the revision captured when that batch
             // was built. Otherwise use the last synced revision, which is also the fallback when
             // no captured revision was stored.
@@ -98,7 +98,7 @@ public sealed class SyncCenter(PosDbContext db, SyncCoordinator coordinator, Sto
         var settings = SyncSettings.From(state);
         if (settings.CloudSlug.Length == 0 || settings.Owner <= 0 || (!settings.Enabled && !state.Meta.ContainsKey("registered") && !state.Meta.ContainsKey("pending"))) return "Configura primero la sincronización de este negocio.";
         if (state.Meta.ContainsKey("conflict")) return "Revisa los conflictos del negocio antes de reintentar. Los cambios siguen guardados.";
-        if (coordinator.IsQueued(id) || coordinator.Status(id)?.Phase is "preparing" or "transferring" or "applying") return "Este negocio ya se está sincronizando.";
+        if (coordinator.IsQueued(id) || coordinator.Status(id)?.Phase is "collecting" or "registering" or "uploading") return "Este negocio ya se está sincronizando.";
         state.Meta.Remove("attention");
         state.Meta.Remove("error");
         // A fresh token marks this manual run. Clearing the batch marker and setting next to now

@@ -356,7 +356,8 @@ public sealed class SyncCoordinator : BackgroundService
                 return Task.FromResult(true);
             });
         }
-        finally { linked.Dispose(); active = null; }
+        // The attempt has ended, done, failed or cancelled: the pages stop showing it as running.
+        finally { linked.Dispose(); active = null; Set(id, "ready", "Sincronización terminada."); }
     }
 
     /// <summary>Applies a complete, idempotent response before declaring the batch uploaded.</summary>

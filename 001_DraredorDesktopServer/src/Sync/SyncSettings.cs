@@ -7,7 +7,8 @@ public sealed class SyncSettings
 {
     public bool Enabled { get; set; }
     public int Owner { get; set; }
-    public string Endpoint { get; set; } = "https://draredor.com/api/desktop-sync/v1";
+    // DRAREDOR_SYNC_ENDPOINT points a new profile at another service (the stand-in in stubs/).
+    public string Endpoint { get; set; } = Environment.GetEnvironmentVariable("DRAREDOR_SYNC_ENDPOINT") ?? "https://draredor.com/api/desktop-sync/v1";
     public string CloudSlug { get; set; } = "";
     public string Mode { get; set; } = "hybrid";
     public int IntervalSeconds { get; set; } = 60;
