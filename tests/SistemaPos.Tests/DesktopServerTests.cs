@@ -23,11 +23,14 @@ public sealed class LocalServer : IDisposable
     public LocalServer() : this(false) { }
 
     /// <summary>A server on a new data folder and profile, or on those of an earlier server.</summary>
-    internal LocalServer(bool training, string? data = null, string? profile = null)
+    internal LocalServer(bool training, string? data = null, string? profile = null, CloudStandIn? cloud = null)
     {
         Data = data ?? Directory.CreateTempSubdirectory("pos-desktop-").FullName;
         Profile = profile ?? Directory.CreateTempSubdirectory("pos-profile-").FullName;
-        process = Start(Data, Token, training, Profile);
+        var start = StartInfo(Data, Token, training, Profile);
+        // The cloud stand-in's address, and its certificate as the one this run trusts.
+        if (cloud is not null) (start.Environment["DRAREDOR_SYNC_ENDPOINT"], start.Environment["SSL_CERT_FILE"]) = (cloud.Endpoint, cloud.Certificate);
+        process = Process.Start(start)!;
         var ready = ReadyLine(process) ?? throw new InvalidOperationException("The server did not start: " + process.StandardError.ReadToEnd());
         Address = new Uri(ready["DRAREDOR_READY=".Length..]);
     }
