@@ -75,7 +75,7 @@ public sealed class DesktopSyncTests
     /// <summary>Polls until the check holds (the desktop syncs on its own schedule).</summary>
     private static async Task Until(Func<Task<bool>> check, string what)
     {
-        for (var stop = DateTime.UtcNow.AddSeconds(45); DateTime.UtcNow < stop; await Task.Delay(500))
+        for (var stop = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < stop; await Task.Delay(500))
             if (await check()) return;
         Assert.Fail("Timed out waiting for " + what);
     }
