@@ -18,16 +18,26 @@ public sealed class LocalServer : IDisposable
     /// <summary>The user profile (XDG_DATA_HOME), where the key that opens this profile's backups lives.</summary>
     public string Profile { get; }
     public Uri Address { get; }
+    /// <summary>The network namespace the server runs in (LanHostingTests), or null for this machine's.</summary>
+    public string? Namespace { get; }
     private readonly Process process;
 
     public LocalServer() : this(false) { }
 
     /// <summary>A server on a new data folder and profile, or on those of an earlier server.</summary>
-    internal LocalServer(bool training, string? data = null, string? profile = null)
+    internal LocalServer(bool training, string? data = null, string? profile = null, string? netns = null)
     {
         Data = data ?? Directory.CreateTempSubdirectory("pos-desktop-").FullName;
         Profile = profile ?? Directory.CreateTempSubdirectory("pos-profile-").FullName;
-        process = Start(Data, Token, training, Profile);
+        Namespace = netns;
+        var start = StartInfo(Data, Token, training, Profile);
+        if (netns is not null)
+        {
+            string[] prefix = ["netns", "exec", netns, start.FileName];
+            for (var i = 0; i < prefix.Length; i++) start.ArgumentList.Insert(i, prefix[i]);
+            start.FileName = "ip";
+        }
+        process = Process.Start(start)!;
         var ready = ReadyLine(process) ?? throw new InvalidOperationException("The server did not start: " + process.StandardError.ReadToEnd());
         Address = new Uri(ready["DRAREDOR_READY=".Length..]);
     }
@@ -68,7 +78,9 @@ public sealed class LocalServer : IDisposable
     /// <summary>A WebView on 127.0.0.1 (null) or on a business's address, with the shell's token.</summary>
     public HttpClient Browser(string? slug = null, string? token = Token)
     {
-        var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new() }) { BaseAddress = Address };
+        HttpMessageHandler handler = Namespace is null ? new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new() }
+            : new SocketsHttpHandler { AllowAutoRedirect = false, CookieContainer = new(), ConnectCallback = LanHosts.Connect(Namespace) };
+        var client = new HttpClient(handler) { BaseAddress = Address };
         if (slug is not null) client.DefaultRequestHeaders.Host = $"{slug}.localhost:{Address.Port}";
         if (token is not null) client.DefaultRequestHeaders.Add("X-Draredor-Desktop", token);
         return client;

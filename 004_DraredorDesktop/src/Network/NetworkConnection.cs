@@ -153,10 +153,27 @@ public sealed class PendingDeviceTask : IAsyncDisposable
 {
     public PendingDeviceTask() { }
 
-    // The scope NetworkProxy (001) holds while it forwards a request; the [LAN] issue finishes it.
-    public PendingDeviceTask(string root, Guid device) { }
+    // The scope NetworkProxy (001) holds while it forwards a request to the main till: an operation
+    // "sending" in DeviceTasks until the main one answers, so a request cut short by a closed app
+    // shows in the shell's pending tasks.
+    public PendingDeviceTask(string root, Guid device)
+    {
+        this.root = root;
+        Kind = "operation";
+        State = "sending";
+        Title = "Operación en la caja principal";
+        Scope = PendingDeviceTasks.Scope(root);
+        DestinationId = device.ToString("D");
+        new PendingDeviceTasks(root).Save(this);
+    }
 
-    public ValueTask DisposeAsync() => default;
+    private readonly string? root;
+
+    public ValueTask DisposeAsync()
+    {
+        if (root is not null) new PendingDeviceTasks(root).Complete(Id);
+        return default;
+    }
 
     public Guid Id { get; set; } = Guid.NewGuid();
 
