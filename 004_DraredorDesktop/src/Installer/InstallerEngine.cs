@@ -56,7 +56,7 @@ internal sealed class InstallerEngine : IInstallerEngine
                     var buffer = new byte[81920]; int count;
                     // Extraction maps to 3–77%. For example, half of 1,000 bytes gives 3 +
                     // 500*74/1000 = 40. A report is sent only when the integer percent changes.
-                    while ((count = source.Read(buffer)) > 0)
+                    while ((count = source.Read(buffer, 0, buffer.Length)) > 0)
                     { output.Write(buffer, 0, count); copied += count; var percent = 3 + (int)(copied * 74 / total); if (percent != last) { last = percent; progress.Report(new InstallProgress(percent, "Instalando las herramientas de tu negocio…")); } }
                 }
                 if (!OnWindows && (entry.ExternalAttributes >> 16 & 0x1FF) is var mode and not 0) File.SetUnixFileMode(target, (UnixFileMode)mode);
