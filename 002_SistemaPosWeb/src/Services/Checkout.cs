@@ -151,10 +151,10 @@ public sealed class CheckoutService(PosDbContext db)
         if (appointmentId is not null)
         {
             var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(a => a.Id == appointmentId) ?? throw new CheckoutException("La cita ya no está disponible.");
-            // A charged service appointment is "Facturada": the agenda, the settlement and the barber
-            // reports then count its sale instead of the appointment.
-            if (veterinary) sale.VeterinaryAppointmentId = appointmentId;
-            else { sale.AppointmentId = appointmentId; appointment.Status = "Facturada"; appointment.Version = Guid.NewGuid(); }
+            // A charged service appointment or vet visit is "Facturada": the agenda, the settlements
+            // and the reports then count its sale instead of the appointment.
+            if (veterinary) sale.VeterinaryAppointmentId = appointmentId; else sale.AppointmentId = appointmentId;
+            appointment.Status = "Facturada"; appointment.Version = Guid.NewGuid();
         }
         if (restaurantOrderId is not null)
         {

@@ -42,7 +42,7 @@ public sealed class LiquidarModel(PosDbContext db, TenantContext tenant) : PageM
     private DateTime End => DateTime.SpecifyKind((Hasta ?? DateTime.UtcNow).Date.AddDays(1), DateTimeKind.Utc);
     private async Task LoadAsync()
     {
-        var visits = await db.ServiceAppointments.AsNoTracking().Where(x => x.Status == "completed" && x.ProfessionalId != null && x.StartsUtc >= Start && x.StartsUtc < End).ToListAsync();
+        var visits = await db.ServiceAppointments.AsNoTracking().Where(x => x.Status == "Facturada" && x.ProfessionalId != null && x.StartsUtc >= Start && x.StartsUtc < End).ToListAsync();
         var billedAppointmentIds = await db.Sales.AsNoTracking().Where(x => x.AppointmentId != null).Select(x => x.AppointmentId!.Value).ToListAsync();
         // Visits referenced by any sale's AppointmentId count as billed and earn no commission
         // here.

@@ -139,7 +139,7 @@ public sealed class SeguimientoModel : PageModel
             .ToListAsync()).ToList();
         Services = (await db.ServiceOfferings.AsNoTracking().Where(x => x.Active).OrderBy(x => x.Name).Take(120).ToListAsync()).ToList();
         Professionals = (await db.EmployeeProfiles.AsNoTracking().Where(x => x.Active && (x.Role == "Veterinario" || x.Role == "Auxiliar veterinario"))
-            .OrderBy(x => x.Role).ThenBy(x => x.Name).Take(100).ToListAsync()).ToList();
+            .OrderBy(x => x.Role).ThenBy(x => x.FullName).Take(100).ToListAsync()).ToList();
         // Each load resets the form's start time to now.
         StartsLocal = DateTime.Now;
         // Only visits tied to a patient, newest 80 by start time.
@@ -149,7 +149,7 @@ public sealed class SeguimientoModel : PageModel
             .Take(80)
             .Select(x => new VisitRow(
                 x.Id, x.Version, x.VeterinaryPatient!.Name, x.VeterinaryPatient.Species, x.Customer!.Name,
-                x.Service!.Name, x.Service.PriceCents, x.Status, x.StartsUtc, x.Notes, x.Professional!.Name))
+                x.Service!.Name, x.Service.PriceCents, x.Status, x.StartsUtc, x.Notes, x.Professional!.FullName))
             .ToListAsync();
         Visits = visits;
     }
