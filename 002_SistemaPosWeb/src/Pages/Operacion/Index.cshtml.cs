@@ -41,7 +41,6 @@ public class IndexModel(PosDbContext db, TenantContext tenant) : PageModel
         catch (CheckoutException exception) { TempData["ToastError"] = exception.Message; From = To = DeliveryService.LocalToday; }
         var start = DeliveryService.ToUtc(From.Date); var end = DeliveryService.ToUtc(To.Date.AddDays(1));
         var sales = db.Sales.AsNoTracking().Where(s => s.CreatedUtc >= start && s.CreatedUtc < end);
-        Tips = await sales.SumAsync(s => (long?)s.TipCents) ?? 0;
         MixedCount = await sales.CountAsync(s => s.PaymentMethod == "Mixto");
         var search = (Search ?? "").Trim();
         if (search.Length > 0)
@@ -57,6 +56,8 @@ public class IndexModel(PosDbContext db, TenantContext tenant) : PageModel
         Requests = await db.OrderCancellations.AsNoTracking().Where(r => r.Status == "Pendiente").ToListAsync();
         Closes = await db.StationCloses.AsNoTracking().Where(c => c.FromUtc < end && c.ToUtc > start).OrderByDescending(c => c.ToUtc).ToListAsync();
         TipDays = await TipPayments.DaysAsync(db, From, To);
+        // The days cover the same period, so their tips add up to the period's.
+        Tips = TipDays.Sum(d => d.Collected);
         TipSettlements = await db.TipSettlements.AsNoTracking().Include(t => t.Shares)
             .Where(t => t.Day >= From.Date && t.Day <= To.Date).OrderByDescending(t => t.Day).ToListAsync();
         Employees = await db.EmployeeProfiles.AsNoTracking().Where(e => e.Active).OrderBy(e => e.FullName).ToListAsync();
