@@ -1,6 +1,6 @@
 namespace Draredor.Desktop.Installer;
 
-// The installer's start, which creates InstallerEngine, comes with the updates issue.
+// What the installer's start (installer/Program.cs) runs: the install with its progress, then the new version.
 internal interface IInstallerEngine
 {
     Task<string> InstallAsync(IProgress<InstallProgress> progress);

@@ -13,6 +13,9 @@ internal sealed record InstallLocations(string Programs, string Desktop, string 
 internal sealed class InstallerEngine : IInstallerEngine
 {
     public const string ExecutableName = "Draredor Escritorio.exe";
+    // Outside Windows (Mono) there are no COM shortcuts and no WebView2 runtime to set up (the shell is
+    // built there with the WebView2 stand-in), and extracted files get back the Unix mode of their entry.
+    private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
     private readonly InstallLocations locations;
     private readonly Func<Stream> payload;
     private readonly Func<bool> hasRuntime;
@@ -22,7 +25,7 @@ internal sealed class InstallerEngine : IInstallerEngine
         this.locations = locations ?? InstallLocations.CurrentUser;
         this.payload = payload ?? (() => System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("desktop.zip")
             ?? throw new InvalidOperationException("El paquete de instalación está incompleto. Descarga nuevamente el instalador de Draredor."));
-        this.hasRuntime = hasRuntime ?? HasWebViewRuntime;
+        this.hasRuntime = hasRuntime ?? (OnWindows ? HasWebViewRuntime : () => true);
     }
 
     public Task<string> InstallAsync(IProgress<InstallProgress> progress) => Task.Run(async () =>
@@ -53,9 +56,10 @@ internal sealed class InstallerEngine : IInstallerEngine
                     var buffer = new byte[81920]; int count;
                     // Extraction maps to 3–77%. For example, half of 1,000 bytes gives 3 +
                     // 500*74/1000 = 40. A report is sent only when the integer percent changes.
-                    while ((count = source.Read(buffer)) > 0)
+                    while ((count = source.Read(buffer, 0, buffer.Length)) > 0)
                     { output.Write(buffer, 0, count); copied += count; var percent = 3 + (int)(copied * 74 / total); if (percent != last) { last = percent; progress.Report(new InstallProgress(percent, "Instalando las herramientas de tu negocio…")); } }
                 }
+                if (!OnWindows && (entry.ExternalAttributes >> 16 & 0x1FF) is var mode and not 0) File.SetUnixFileMode(target, (UnixFileMode)mode);
             }
         }
         var executable = Path.Combine(destination, ExecutableName);
@@ -89,11 +93,14 @@ internal sealed class InstallerEngine : IInstallerEngine
             if (!hasRuntime()) throw new IOException("No se pudo preparar el componente de Microsoft. Conecta el equipo a internet y vuelve a intentar.");
         }
         progress.Report(new InstallProgress(94, "Creando tus accesos a Draredor…"));
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
-        Directory.CreateDirectory(locations.Desktop);
-        ReplaceShortcut(shell, Path.Combine(locations.Desktop, "Draredor Local.lnk"), Path.Combine(locations.Desktop, "Draredor Escritorio.lnk"), executable, destination);
-        var startMenuFolder = Path.Combine(locations.StartMenu, "Draredor Escritorio"); Directory.CreateDirectory(startMenuFolder);
-        ReplaceShortcut(shell, Path.Combine(locations.StartMenu, "Draredor Local", "Draredor Local.lnk"), Path.Combine(startMenuFolder, "Draredor Escritorio.lnk"), executable, destination);
+        if (OnWindows)
+        {
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+            Directory.CreateDirectory(locations.Desktop);
+            ReplaceShortcut(shell, Path.Combine(locations.Desktop, "Draredor Local.lnk"), Path.Combine(locations.Desktop, "Draredor Escritorio.lnk"), executable, destination);
+            var startMenuFolder = Path.Combine(locations.StartMenu, "Draredor Escritorio"); Directory.CreateDirectory(startMenuFolder);
+            ReplaceShortcut(shell, Path.Combine(locations.StartMenu, "Draredor Local", "Draredor Local.lnk"), Path.Combine(startMenuFolder, "Draredor Escritorio.lnk"), executable, destination);
+        }
         // The active version is recorded last. A failure in any earlier step leaves the previous
         // current.txt in place.
         File.WriteAllText(Path.Combine(locations.Programs, "current.txt"), destination);
