@@ -22,10 +22,11 @@ internal sealed class LocalProcess(bool training) : IDisposable
     public bool Training { get; } = training;
 
     /// <summary>DRAREDOR_LOCAL_DATA, or %LOCALAPPDATA%\Draredor\Local; training keeps its own data under Capacitacion.</summary>
-    public string DataRoot { get; } = Path.Combine(
-        Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local"),
-        training ? "Capacitacion" : "");
+    public string DataRoot { get; } = Path.Combine(MainRoot, training ? "Capacitacion" : "");
+
+    /// <summary>The data folder of the main (not training) server.</summary>
+    public static string MainRoot => Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local");
 
     public string Token { get; private set; } = "";
 
@@ -42,17 +43,8 @@ internal sealed class LocalProcess(bool training) : IDisposable
         var bytes = new byte[32];
         using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
         Token = Convert.ToHexString(bytes);
-        var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server");
-        var executable = Path.Combine(folder, "Draredor.LocalServer.exe");
-        // Built outside Windows, the server's launcher has no extension.
-        if (!File.Exists(executable)) executable = Path.Combine(folder, "Draredor.LocalServer");
-        var start = new ProcessStartInfo(executable)
-        {
-            UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder,
-            RedirectStandardOutput = true, RedirectStandardError = true
-        };
+        var start = ServerStart();
         start.Environment["DRAREDOR_LOCAL_TOKEN"] = Token;
-        start.Environment["DRAREDOR_LOCAL_DATA"] = DataRoot;
         start.Environment["DRAREDOR_PARENT_PID"] = Environment.ProcessId.ToString();
         start.Environment["DRAREDOR_TRAINING"] = Training ? "true" : "false";
         var ready = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -86,6 +78,41 @@ internal sealed class LocalProcess(bool training) : IDisposable
         Address = new Uri(address);
         client = new HttpClient { BaseAddress = Address, Timeout = TimeSpan.FromMinutes(10) };
         client.DefaultRequestHeaders.Add(TokenHeader, Token);
+    }
+
+    /// <summary>The server executable under server/, on this DataRoot, its output read by the shell.</summary>
+    private ProcessStartInfo ServerStart()
+    {
+        var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server");
+        var executable = Path.Combine(folder, "Draredor.LocalServer.exe");
+        // Built outside Windows, the server's launcher has no extension.
+        if (!File.Exists(executable)) executable = Path.Combine(folder, "Draredor.LocalServer");
+        var start = new ProcessStartInfo(executable)
+        {
+            UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder,
+            RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        start.Environment["DRAREDOR_LOCAL_DATA"] = DataRoot;
+        return start;
+    }
+
+    /// <summary>
+    /// Runs one of the server's backup jobs (exit code 0 done, 1 failed, 2 the copy needs its
+    /// recovery code, with the message on the error output) and returns its output.
+    /// </summary>
+    private async Task<string> RunServerJobAsync(string recoveryCode, params string[] arguments)
+    {
+        var start = ServerStart();
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        if (recoveryCode.Length > 0) start.Environment["DRAREDOR_RECOVERY_CODE"] = recoveryCode;
+        using var job = Process.Start(start) ?? throw new IOException("No se pudo iniciar el servidor local de Draredor.");
+        var output = job.StandardOutput.ReadToEndAsync();
+        var error = job.StandardError.ReadToEndAsync();
+        await job.WaitForExitAsync();
+        var message = (await error).Trim();
+        if (job.ExitCode == 2) throw new BackupVerificationRequiredException(message);
+        if (job.ExitCode != 0) throw new IOException(message.Length > 0 ? message : "El servidor local no pudo completar la operación.");
+        return (await output).Trim();
     }
 
     public void Stop()
@@ -130,6 +157,9 @@ internal sealed class LocalProcess(bool training) : IDisposable
         JsonSerializer.Deserialize<DiagnosticsReport>(await Client.GetStringAsync("/desktop/api/diagnostics"), Json)
         ?? throw new IOException("No se pudo leer el estado del equipo.");
 
+    /// <summary>{cancelling, operation, progress}: the work the server paused for a sync, and each business's sync.</summary>
+    public async Task<JsonElement> SyncStatusAsync() => await ReadAsync(await Client.GetAsync("/desktop/api/sync-status"));
+
     public async Task CancelSyncAsync()
     {
         using var response = await Client.PostAsync("/desktop/api/sync-cancel", null);
@@ -140,12 +170,18 @@ internal sealed class LocalProcess(bool training) : IDisposable
     public async Task<string> TrainingEntryAsync() =>
         (await ReadAsync(await Client.GetAsync("/desktop/api/training-entry"))).GetProperty("url").GetString()!;
 
-    // Restoring and recovery codes come with the backups issue.
-    public Task RestoreAsync(string archive, string? recoveryCode) =>
-        throw new NotSupportedException("La restauración de respaldos todavía no está disponible en esta versión.");
+    /// <summary>
+    /// Replaces the data with the archive's: the server is stopped (the restore takes its data
+    /// folder) and stays stopped; the caller starts it again.
+    /// </summary>
+    public async Task RestoreAsync(string archive, string? recoveryCode)
+    {
+        Stop();
+        await RunServerJobAsync(recoveryCode ?? "", "--restore", Path.GetFullPath(archive));
+    }
 
     public Task<string> BackupRecoveryCodeAsync(string archive) =>
-        throw new NotSupportedException("El código de recuperación todavía no está disponible en esta versión.");
+        RunServerJobAsync("", "--backup-recovery-code", Path.GetFullPath(archive));
 
     // The discount notices of the older worklist (ShowDeviceWorklist): no server code answers them.
     public Task ReconcileDiscountNoticeReadStateAsync() => throw DiscountsUnavailable();

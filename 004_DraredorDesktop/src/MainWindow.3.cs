@@ -345,7 +345,8 @@ internal sealed partial class MainWindow : Form
     private static void OpenFolder(string path)
     {
         Directory.CreateDirectory(path);
-        Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { path }, UseShellExecute = true });
+        // Outside Windows the desktop's opener shows the folder.
+        Process.Start(new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer.exe" : "xdg-open") { ArgumentList = { path }, UseShellExecute = true });
     }
 
     private static void OpenExternal(string url)

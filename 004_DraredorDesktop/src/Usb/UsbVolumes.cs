@@ -1,7 +1,10 @@
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+
 namespace Draredor.Desktop.Usb;
 
-// The removable drives that the shell offers a backup copy to. Reading them (UsbVolumes.Read)
-// comes with the shell devices issue; until then it refuses.
+// The removable drives that the shell offers a backup copy to.
 
 public sealed class UsbVolume
 {
@@ -20,8 +23,51 @@ public sealed class UsbVolume
 
 public static class UsbVolumes
 {
-    public static List<UsbVolume> Read() =>
-        throw new NotSupportedException("La lectura de memorias USB todavía no está disponible en esta versión.");
+    private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+    /// <summary>
+    /// The removable drives that are ready. On Windows the volume path is \\?\Volume{GUID}\, which
+    /// keeps its name whatever the drive letter; elsewhere (Mono) a removable drive is one that
+    /// DriveInfo reports under /media or /run/media, where the desktop mounts them, and the volume
+    /// path is its mount point. The Id is the SHA-256 of that name.
+    /// </summary>
+    public static List<UsbVolume> Read()
+    {
+        var volumes = new List<UsbVolume>();
+        foreach (var drive in DriveInfo.GetDrives())
+        {
+            var root = drive.RootDirectory.FullName;
+            if (OnWindows ? drive.DriveType != DriveType.Removable
+                : !(drive.DriveType == DriveType.Removable || root.StartsWith("/media/", StringComparison.Ordinal) || root.StartsWith("/run/media/", StringComparison.Ordinal)))
+                continue;
+            if (!drive.IsReady) continue;
+            string path, name, label;
+            if (OnWindows)
+            {
+                var buffer = new StringBuilder(64);
+                if (!GetVolumeNameForVolumeMountPoint(root, buffer, buffer.Capacity)) continue;
+                path = name = buffer.ToString();
+                label = drive.VolumeLabel.Length > 0 ? drive.VolumeLabel : "USB";
+            }
+            else
+            {
+                path = root.EndsWith("/", StringComparison.Ordinal) ? root : root + "/";
+                // Mono has no volume serial: the device's label, format and size name it.
+                label = Path.GetFileName(root.TrimEnd('/'));
+                name = label + "|" + drive.DriveFormat + "|" + drive.TotalSize;
+            }
+            using var sha = SHA256.Create();
+            volumes.Add(new UsbVolume
+            {
+                Id = Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(name))), Label = label, Root = OnWindows ? root : path,
+                VolumePath = path, Format = drive.DriveFormat, FreeBytes = drive.TotalFreeSpace, Available = drive.AvailableFreeSpace
+            });
+        }
+        return volumes;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "GetVolumeNameForVolumeMountPointW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool GetVolumeNameForVolumeMountPoint(string mountPoint, StringBuilder volumeName, int length);
 }
 
 public sealed class UsbBackupSettings
