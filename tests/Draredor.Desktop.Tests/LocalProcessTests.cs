@@ -9,6 +9,7 @@ namespace Draredor.Desktop.Tests;
 /// The shell's start of its server (LocalProcess), under Mono: the built server under server/,
 /// started as a child process with a fresh token.
 /// </summary>
+[Collection("Shell windows")]
 public sealed class LocalProcessTests : IDisposable
 {
     private readonly string data = Path.Combine(Path.GetTempPath(), "pos-shell-" + Guid.NewGuid().ToString("N"));
