@@ -35,8 +35,9 @@ public sealed class ShellDevicesTests : IDisposable
                 if (Environment.GetEnvironmentVariable("DISPLAY") is null)
                 {
                     var number = new Random().Next(100, 900);
-                    var display = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -nolisten tcp") { UseShellExecute = false })!;
-                    AppDomain.CurrentDomain.ProcessExit += (_, _) => display.Kill();
+                    // The display ends with this test process.
+                    var test = Process.GetCurrentProcess().Id;
+                    Process.Start(new ProcessStartInfo("sh", $"-c \"Xvfb :{number} -nolisten tcp & while kill -0 {test} 2>/dev/null; do sleep 2; done; kill $!\"") { UseShellExecute = false });
                     for (var i = 0; i < 300 && !File.Exists("/tmp/.X11-unix/X" + number); i++) Thread.Sleep(100);
                     Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
                 }
@@ -120,6 +121,7 @@ public sealed class ShellDevicesTests : IDisposable
         using var run = Process.Start(new ProcessStartInfo("umount", mount) { UseShellExecute = false })!;
         run.WaitForExit();
         File.Delete(Path.Combine(Path.GetTempPath(), Path.GetFileName(mount) + ".img"));
+        Directory.Delete(mount);
     }
 
     [Fact]
