@@ -304,7 +304,7 @@ public static class DesktopServer
                 context.Response.Headers.CacheControl = "no-store";
                 if (context.Request.Path == "/desktop/network/ready")
                 {
-                    await context.Response.WriteAsJsonAsync(new { ready = 1 });
+                    await context.Response.WriteAsJsonAsync(new { protocol = 1 });
                     return;
                 }
                 if (context.Request.Path == "/desktop/network/diagnostics")

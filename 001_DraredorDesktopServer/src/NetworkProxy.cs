@@ -22,8 +22,9 @@ public sealed class NetworkProxy(NetworkConnection connection,string root):IDisp
   request.Headers.TryAddWithoutValidation("X-Draredor-Desktop",connection.Tenant.ToString());
   request.Headers.TryAddWithoutValidation("X-Draredor-Device",connection.Device.ToString());
   request.Headers.TryAddWithoutValidation("X-Draredor-Device-Key",connection.Token);
-  // The main till requires this port to be between 1 and 65535.
-  request.Headers.TryAddWithoutValidation("X-Draredor-Client-Port",context.Connection.RemotePort.ToString());
+  // The main till requires this port to be between 1 and 65535, and answers for this till's own
+  // address (slug.localhost on the port this server listens on).
+  request.Headers.TryAddWithoutValidation("X-Draredor-Client-Port",context.Connection.LocalPort.ToString());
   // Content headers cannot be added to request headers, so Content-Type is set on the content
   // below.
   foreach(var header in context.Request.Headers)if(!HopHeaders.Contains(header.Key))request.Headers.TryAddWithoutValidation(header.Key,header.Value.ToArray());
@@ -36,9 +37,10 @@ public sealed class NetworkProxy(NetworkConnection connection,string root):IDisp
   if(response.Headers.ETag is not null)context.Response.Headers.ETag=response.Headers.ETag.ToString();
   if(response.Content.Headers.ContentDisposition is not null)context.Response.Headers.ContentDisposition=response.Content.Headers.ContentDisposition.ToString();
   if(response.Content.Headers.ContentType!=null)context.Response.ContentType=response.Content.Headers.ContentType.ToString();
-  // Set-Cookie is never passed on. ETag, Content-Type and Content-Disposition were already set
-  // above and must not be overwritten here.
-  var exclude=new HashSet<string>(StringComparer.OrdinalIgnoreCase){"Content-Type","Content-Length","Transfer-Encoding","Connection","Keep-Alive","Proxy-Authenticate","Proxy-Authorization","TE","Trailer","Upgrade","Set-Cookie","ETag","Content-Disposition"};
+  // Set-Cookie is passed on, so the sign-in and antiforgery cookies of the main till are kept by
+  // this till's browser. ETag, Content-Type and Content-Disposition were already set above and must
+  // not be overwritten here.
+  var exclude=new HashSet<string>(StringComparer.OrdinalIgnoreCase){"Content-Type","Content-Length","Transfer-Encoding","Connection","Keep-Alive","Proxy-Authenticate","Proxy-Authorization","TE","Trailer","Upgrade","ETag","Content-Disposition"};
   foreach(var header in response.Headers.Concat(response.Content.Headers))if(!exclude.Contains(header.Key))context.Response.Headers[header.Key]=header.Value.ToArray();
   await using var source=await response.Content.ReadAsStreamAsync();await source.CopyToAsync(context.Response.Body,context.RequestAborted);
  }

@@ -193,7 +193,10 @@ internal sealed partial class MainWindow : Form
         try
         {
             if (server.Address is not null && browser.CoreWebView2 is not null)
-                browser.CoreWebView2.Navigate(server.Training ? await server.TrainingEntryAsync() : new Uri(server.Address, "/Desktop").AbsoluteUri);
+                browser.CoreWebView2.Navigate(server.Training ? await server.TrainingEntryAsync()
+                    // A joined till opens its business on the main till, which refuses it the equipment pages.
+                    : NetworkConnection.Load(server.DataRoot) is { } joined ? $"http://{joined.Slug}.localhost:{server.Address.Port}/PuntoVenta"
+                    : new Uri(server.Address, "/Desktop").AbsoluteUri);
         }
         catch (Exception ex) { ShowError(ex); }
     }

@@ -99,9 +99,10 @@ namespace Draredor.Desktop
                         {
                             AllowAutoRedirect = false,
                             UseProxy = false,
+                            // The SHA-256 of the raw certificate: Mono has no GetCertHashString(HashAlgorithmName).
                             ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
                                 certificate is not null &&
-                                certificate.GetCertHashString(HashAlgorithmName.SHA256)
+                                Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData()))
                                     .Equals(connection.Fingerprint, StringComparison.OrdinalIgnoreCase)
                         };
                         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };

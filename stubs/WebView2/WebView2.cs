@@ -7,7 +7,9 @@
 // cookies of its environment, maps *.localhost by the environment's --host-resolver-rules, and
 // writes each request and its status to standard error. Scripts are not run: a script that only
 // moves to another page is followed, the receipt checks are answered from the loaded page, and
-// any other script returns null. PrintAsync answers PrinterUnavailable.
+// any other script returns null. PrintAsync answers PrinterUnavailable. For the shell's tests,
+// PostFromPage sends a message as the page's window.chrome.webview.postMessage does, and
+// PageMessages keeps what the shell posted to the page, and Page the loaded page.
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -149,7 +151,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false });
         private int navigation;
-        private string page = "";
 
         internal CoreWebView2(CoreWebView2Environment environment)
         {
@@ -163,6 +164,7 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2CookieManager CookieManager { get; }
         public CoreWebView2Profile Profile { get; }
         public string Source { get; private set; } = "about:blank";
+        internal string Page { get; private set; } = "";
 
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
@@ -175,12 +177,21 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri) => _ = NavigateAsync(new Uri(uri));
 
-        public void PostWebMessageAsJson(string webMessageAsJson) => Console.Error.WriteLine("WebView2 stand-in: message " + webMessageAsJson);
+        internal readonly List<string> PageMessages = new();
+
+        internal void PostFromPage(string webMessageAsJson) =>
+            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, WebMessageAsJson = webMessageAsJson });
+
+        public void PostWebMessageAsJson(string webMessageAsJson)
+        {
+            PageMessages.Add(webMessageAsJson);
+            Console.Error.WriteLine("WebView2 stand-in: message " + webMessageAsJson);
+        }
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
             if (javaScript.StartsWith("!!document.querySelector('.production-receipt')", StringComparison.Ordinal))
-                return Task.FromResult(page.Contains("production-receipt") ? "true" : "false");
+                return Task.FromResult(Page.Contains("production-receipt") ? "true" : "false");
             if (javaScript.Contains("getBoundingClientRect().height")) return Task.FromResult("600");
             var move = Regex.Match(javaScript, @"location\.(?:assign\(|href=)'([^']+)'");
             if (move.Success && Source != "about:blank") Navigate(new Uri(new Uri(Source), move.Groups[1].Value).AbsoluteUri);
@@ -228,7 +239,7 @@ namespace Microsoft.Web.WebView2.Core
                 if (current != navigation) return;
                 if (next is not null) { uri = next; continue; }
                 Source = uri.AbsoluteUri;
-                page = body;
+                Page = body;
                 success = status is >= 200 and < 300;
                 break;
             }

@@ -1,10 +1,17 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Draredor.Desktop;
 using Draredor.Desktop.Network;
 using Draredor.Desktop.Usb;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace Draredor.Desktop.Tests;
@@ -206,6 +213,230 @@ public sealed class ShellDevicesTests : IDisposable
             Assert.Equal(data, File.ReadAllText(opened).Trim());
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false });
+
+    /// <summary>
+    /// A request as a page in a view sends it: to 127.0.0.1 on the given port with the page's host,
+    /// the shell's token and the view's cookies; a form posts (to its handler) with the token of the
+    /// page's own form.
+    /// </summary>
+    private static async Task<HttpResponseMessage> SendAsync(CookieContainer cookies, string token, Uri page, int port, Dictionary<string, string>? form = null, string? handler = null)
+    {
+        if (form is not null)
+            form["__RequestVerificationToken"] = Regex.Match(await (await SendAsync(cookies, token, page, port)).Content.ReadAsStringAsync(),
+                "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        using var request = new HttpRequestMessage(form is null ? HttpMethod.Get : HttpMethod.Post,
+            $"http://127.0.0.1:{port}{page.PathAndQuery}{(handler is null ? "" : "?handler=" + handler)}");
+        if (form is not null) request.Content = new FormUrlEncodedContent(form);
+        request.Headers.Host = page.Authority;
+        request.Headers.Add("X-Draredor-Desktop", token);
+        var sent = cookies.GetCookieHeader(page);
+        if (sent.Length > 0) request.Headers.Add("Cookie", sent);
+        var response = await Http.SendAsync(request);
+        if (response.Headers.TryGetValues("Set-Cookie", out var set))
+            foreach (var cookie in set) cookies.SetCookies(page, cookie);
+        return response;
+    }
+
+    /// <summary>
+    /// Works a dialog of the shell once it shows, as its user does: picks a value in its list or
+    /// types it in its text box, and clicks a button. A dialog still open a minute later is closed,
+    /// and its texts returned.
+    /// </summary>
+    private static async Task<string> ClickAsync(string title, string button, string? value = null)
+    {
+        Form? dialog = null;
+        for (var i = 0; i < 300 && (dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(form => form.Text == title)) is null; i++)
+            await Task.Delay(100);
+        var controls = dialog!.Controls[0].Controls.OfType<Control>().SelectMany(control => control.Controls.OfType<Control>().Prepend(control)).ToList();
+        if (value is not null && controls.OfType<ComboBox>().FirstOrDefault() is { } list) list.SelectedItem = value;
+        else if (value is not null) controls.OfType<TextBox>().Single().Text = value;
+        controls.OfType<Button>().Single(control => control.Text == button).PerformClick();
+        for (var i = 0; i < 600 && dialog.Visible; i++) await Task.Delay(100);
+        if (!dialog.Visible) return "";
+        dialog.Close();
+        return string.Join(" | ", controls.OfType<Label>().Select(label => label.Text));
+    }
+
+    [Fact]
+    public async Task A_receipt_printed_from_the_pos_goes_to_the_chosen_cups_queue_and_waits_there_as_the_stand_in_prints_nothing()
+    {
+        var (sale, tasks, replies) = await OnWindowThread(async () =>
+        {
+            using var window = new MainWindow(false);
+            await (Task)Call(window, "InitializeAsync")!;
+            var server = Field<LocalProcess>(window, "server");
+            var view = Field<WebView2>(window, "browser").CoreWebView2!;
+            Task<HttpResponseMessage> Send(Uri page, Dictionary<string, string>? form = null) => SendAsync(view.Environment.Cookies, server.Token, page, page.Port, form);
+            // A business made at /DesktopSetup, its admin signed in in the view, and a cash sale.
+            await Send(new Uri(server.Address!, "/DesktopSetup"), new()
+            {
+                ["Name"] = "Tienda Recibos", ["BusinessType"] = "Tienda", ["Username"] = "admin", ["Password"] = "secreto1", ["Confirmation"] = "secreto1"
+            });
+            var pos = new Uri($"http://tienda-recibos.localhost:{server.Address!.Port}/PuntoVenta");
+            await Send(new Uri(pos, "/Account/Login"), new() { ["Username"] = "admin", ["Password"] = "secreto1" });
+            var product = Regex.Match(await (await Send(pos)).Content.ReadAsStringAsync(), "data-product-id=\"(\\d+)\"").Groups[1].Value;
+            var sold = await Send(pos, new()
+            {
+                ["CartJson"] = "[{\"productId\":" + product + ",\"quantity\":1}]", ["RequestId"] = Guid.NewGuid().ToString(), ["SettingsVersion"] = Guid.Empty.ToString(),
+                ["PaymentMethod"] = "cash", ["Received"] = "10000", ["PaymentPartsJson"] = "[]"
+            });
+            var sale = int.Parse(sold.Headers.Location!.ToString().Split('=')[1]);
+            view.Navigate(pos.AbsoluteUri);
+            for (var i = 0; i < 300 && view.Source != pos.AbsoluteUri; i++) await Task.Delay(100);
+            // The page's print link (desktop-printing.js) asks for the receipt; the first time the
+            // shell asks for the printer. A reprint goes to the same printer and the same task.
+            _ = ClickAsync("Impresión de comprobantes", "Guardar impresora", "PDF");
+            foreach (var request in new[] { "primera", "reimpresion" })
+            {
+                view.PostFromPage("{\"action\":\"print-receipt\",\"request\":\"" + request + "\",\"sale\":" + sale + "}");
+                for (var i = 0; i < 600 && !view.PageMessages.Any(message => message.Contains(request)); i++) await Task.Delay(100);
+            }
+            return (sale, new PendingDeviceTasks(server.DataRoot).Read(), view.PageMessages.Select(message => JsonDocument.Parse(message).RootElement).ToList());
+        });
+        var task = Assert.Single(tasks);
+        Assert.Equal(("print", sale, "tienda-recibos.localhost", "waiting", "PDF", 2), (task.Kind, task.Sale, task.Host, task.State, task.Printer, task.Attempts));
+        Assert.Equal("La impresora no está disponible. Revisa su conexión y la cola de Windows.", task.Error);
+        Assert.Equal(2, replies.Count);
+        foreach (var reply in replies)
+        {
+            Assert.False(reply.GetProperty("ok").GetBoolean());
+            Assert.Equal(task.Error + " Quedó pendiente en Conexiones y pendientes.", reply.GetProperty("message").GetString());
+        }
+    }
+
+    private static void Ip(params string[] commands)
+    {
+        foreach (var command in commands)
+        {
+            using var ip = Process.Start(new ProcessStartInfo("ip", command) { UseShellExecute = false })!;
+            ip.WaitForExit();
+            Assert.True(ip.ExitCode == 0, "ip " + command);
+        }
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int setns(int fd, int nstype);
+
+    /// <summary>
+    /// A port on 127.0.0.1 here that leads to 127.0.0.1:port in a network namespace: each
+    /// connection's far socket is made on a thread that entered the namespace (setns).
+    /// </summary>
+    private static TcpListener Forward(string netns, int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var near = (await listener.AcceptTcpClientAsync()).GetStream();
+                Socket? far = null;
+                var inside = new Thread(() =>
+                {
+                    using var handle = File.OpenRead("/run/netns/" + netns);
+                    if (setns(handle.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000) != 0) return;
+                    far = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    far.Connect(IPAddress.Loopback, port);
+                });
+                inside.Start();
+                inside.Join();
+                var stream = new NetworkStream(far!, true);
+                _ = near.CopyToAsync(stream);
+                _ = stream.CopyToAsync(near);
+            }
+        });
+        return listener;
+    }
+
+    /// <summary>The built server started in a network namespace (ip netns exec) as the shell starts it; returns its port there.</summary>
+    private static (Process Server, int Port) StartInside(string netns, string root, string token)
+    {
+        var start = new ProcessStartInfo("ip", $"netns exec {netns} {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server", "Draredor.LocalServer")}")
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        start.Environment["DRAREDOR_LOCAL_DATA"] = root;
+        start.Environment["DRAREDOR_LOCAL_TOKEN"] = token;
+        start.Environment["DRAREDOR_PARENT_PID"] = Process.GetCurrentProcess().Id.ToString();
+        start.Environment["DRAREDOR_TRAINING"] = "false";
+        var server = Process.Start(start)!;
+        var line = server.StandardOutput.ReadLine();
+        while (line is not null && !line.StartsWith("DRAREDOR_READY=", StringComparison.Ordinal)) line = server.StandardOutput.ReadLine();
+        _ = server.StandardOutput.ReadToEndAsync();
+        _ = server.StandardError.ReadToEndAsync();
+        return (server, new Uri(line!.Substring("DRAREDOR_READY=".Length)).Port);
+    }
+
+    [Fact]
+    public async Task A_till_joined_with_a_code_from_a_main_till_in_another_namespace_shows_its_pages_and_leaving_brings_back_its_own()
+    {
+        // The main till in a network namespace of its own, joined to this one by a veth pair.
+        var id = Guid.NewGuid().ToString("N").Substring(0, 6);
+        var netns = "pos-main-" + id;
+        var net = $"10.{new Random().Next(1, 255)}.{new Random().Next(1, 255)}";
+        Ip($"netns add {netns}", $"-n {netns} link set lo up", $"link add pt{id} type veth peer name pm{id} netns {netns}",
+            $"addr add {net}.2/24 dev pt{id}", $"link set pt{id} up", $"-n {netns} addr add {net}.1/24 dev pm{id}", $"-n {netns} link set pm{id} up");
+        var root = Path.Combine(data, "CajaPrincipal");
+        var token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        var admin = new CookieContainer();
+        var (main, port) = StartInside(netns, root, token);
+        var forward = Forward(netns, port);
+        try
+        {
+            // Its admin turns LAN hosting on at /DesktopNetwork, the main till restarts, and a code is made for this till.
+            Task<HttpResponseMessage> Send(string page, Dictionary<string, string>? form = null, string? handler = null) =>
+                SendAsync(admin, token, new Uri($"http://{(page == "/DesktopSetup" ? "127.0.0.1" : "tienda-principal.localhost")}:{port}{page}"),
+                    ((IPEndPoint)forward.LocalEndpoint).Port, form, handler);
+            await Send("/DesktopSetup", new() { ["Name"] = "Tienda Principal", ["BusinessType"] = "Tienda", ["Username"] = "admin", ["Password"] = "secreto1", ["Confirmation"] = "secreto1" });
+            await Send("/Account/Login", new() { ["Username"] = "admin", ["Password"] = "secreto1" });
+            await Send("/DesktopNetwork", new() { ["enabled"] = "true", ["port"] = "8743" }, "Save");
+            main.Kill();
+            main.WaitForExit();
+            forward.Stop();
+            (main, port) = StartInside(netns, root, token);
+            forward = Forward(netns, port);
+            await Send("/Account/Login", new() { ["Username"] = "admin", ["Password"] = "secreto1" });
+            var invited = await (await Send("/DesktopNetwork", new() { ["name"] = "Caja 2", ["address"] = net + ".1" }, "Invite")).Content.ReadAsStringAsync();
+            var code = WebUtility.HtmlDecode(Regex.Match(invited, "<textarea[^>]*>(DRAREDOR1:[^<]+)</textarea>").Groups[1].Value);
+
+            var (joined, left) = await OnWindowThread(async () =>
+            {
+                using var window = new MainWindow(false);
+                await (Task)Call(window, "InitializeAsync")!;
+                var server = Field<LocalProcess>(window, "server");
+                var view = Field<WebView2>(window, "browser").CoreWebView2!;
+                await SendAsync(view.Environment.Cookies, server.Token, new Uri(server.Address!, "/DesktopSetup"), server.Address!.Port, new()
+                {
+                    ["Name"] = "Tienda Local", ["BusinessType"] = "Tienda", ["Username"] = "admin", ["Password"] = "secreto1", ["Confirmation"] = "secreto1"
+                });
+                // Equipo → Conectar a una caja principal…: the code pasted, then Conectar; later the
+                // same dialog's "Usar mis negocios de este equipo". The view then opens its home.
+                async Task<(string Dialog, bool Client, string Page)> ConnectAsync(string button, string? value, string host, string home)
+                {
+                    var clicking = ClickAsync("Conectar una caja por red local", button, value);
+                    await (Task)Call(window, "ConfigureNetworkClientAsync")!;
+                    var target = $"http://{host}:{server.Address!.Port}{home}";
+                    for (var i = 0; i < 300 && view.Source != target; i++) await Task.Delay(100);
+                    return (await clicking, server.IsNetworkClient, WebUtility.HtmlDecode(view.Page));
+                }
+                return (await ConnectAsync("Conectar", code, "tienda-principal.localhost", "/Account/Login?ReturnUrl=%2FPuntoVenta"),
+                    await ConnectAsync("Usar mis negocios de este equipo", null, "127.0.0.1", "/Desktop"));
+            });
+            Assert.Equal(("", true), (joined.Dialog, joined.Client));
+            Assert.Contains("Ingresa tus credenciales para administrar Tienda Principal.", joined.Page);
+            Assert.Equal(("", false), (left.Dialog, left.Client));
+            Assert.Contains("Tienda Local", left.Page);
+            Assert.DoesNotContain("Tienda Principal", left.Page);
+        }
+        finally
+        {
+            forward.Stop();
+            if (!main.HasExited) main.Kill();
+            Ip("netns del " + netns);
+        }
     }
 
     public void Dispose()
