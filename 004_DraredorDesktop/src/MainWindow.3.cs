@@ -193,7 +193,10 @@ internal sealed partial class MainWindow : Form
         try
         {
             if (server.Address is not null && browser.CoreWebView2 is not null)
-                browser.CoreWebView2.Navigate(server.Training ? await server.TrainingEntryAsync() : new Uri(server.Address, "/Desktop").AbsoluteUri);
+                browser.CoreWebView2.Navigate(server.Training ? await server.TrainingEntryAsync()
+                    // A joined till opens its business on the main till, which refuses it the equipment pages.
+                    : NetworkConnection.Load(server.DataRoot) is { } joined ? $"http://{joined.Slug}.localhost:{server.Address.Port}/PuntoVenta"
+                    : new Uri(server.Address, "/Desktop").AbsoluteUri);
         }
         catch (Exception ex) { ShowError(ex); }
     }
@@ -345,7 +348,8 @@ internal sealed partial class MainWindow : Form
     private static void OpenFolder(string path)
     {
         Directory.CreateDirectory(path);
-        Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { path }, UseShellExecute = true });
+        // Outside Windows the desktop's opener shows the folder.
+        Process.Start(new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer.exe" : "xdg-open") { ArgumentList = { path }, UseShellExecute = true });
     }
 
     private static void OpenExternal(string url)
