@@ -13,10 +13,9 @@ sealed partial class MainWindow
 {
 static async Task<DiagnosticsReport> ReadPrimaryDiagnosticsAsync(NetworkConnection connection)
 {
-// Trust rests only on the SHA-256 fingerprint, not the chain or host name; case is ignored. The
-// hash is taken of the raw certificate, as Mono has no GetCertHashString(HashAlgorithmName).
+// Trust rests only on the SHA-256 fingerprint, not the chain or host name; case is ignored.
 // Redirects are not followed, so a 3xx reply makes GetStringAsync throw.
-using var handler=new HttpClientHandler{AllowAutoRedirect=false,UseProxy=false,ServerCertificateCustomValidationCallback=(_,certificate,_,_)=>certificate!=null&&Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData())).Equals(connection.Fingerprint,StringComparison.OrdinalIgnoreCase)};
+using var handler=new HttpClientHandler{AllowAutoRedirect=false,UseProxy=false,ServerCertificateCustomValidationCallback=(_,certificate,_,_)=>connection.Pins(certificate)};
 using var client=new HttpClient(handler){Timeout=TimeSpan.FromSeconds(6)};
 client.DefaultRequestHeaders.Add("X-Draredor-Device",connection.Device.ToString("D"));client.DefaultRequestHeaders.Add("X-Draredor-Device-Key",connection.Token);client.DefaultRequestHeaders.Add("X-Draredor-Client-Port","5000");
 var json=await client.GetStringAsync($"https://{connection.Host}:{connection.Port}/desktop/network/diagnostics")!;

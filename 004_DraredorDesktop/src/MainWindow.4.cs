@@ -99,11 +99,7 @@ namespace Draredor.Desktop
                         {
                             AllowAutoRedirect = false,
                             UseProxy = false,
-                            // The SHA-256 of the raw certificate: Mono has no GetCertHashString(HashAlgorithmName).
-                            ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
-                                certificate is not null &&
-                                Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData()))
-                                    .Equals(connection.Fingerprint, StringComparison.OrdinalIgnoreCase)
+                            ServerCertificateCustomValidationCallback = (_, certificate, _, _) => connection.Pins(certificate)
                         };
                         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
                         client.DefaultRequestHeaders.Add("X-Draredor-Device", connection.Device.ToString("D"));

@@ -124,6 +124,15 @@ public sealed class NetworkConnection
         NetworkFiles.Write(FileName(root), this);
     }
 
+    /// <summary>
+    /// The main till's certificate is trusted only by its SHA-256 fingerprint (either case), not by
+    /// chain or host name. The hash is taken of the raw certificate, as Mono has no
+    /// GetCertHashString(HashAlgorithmName).
+    /// </summary>
+    public bool Pins(System.Security.Cryptography.X509Certificates.X509Certificate? certificate) =>
+        certificate is not null &&
+        Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData())).Equals(Fingerprint, StringComparison.OrdinalIgnoreCase);
+
     public static string Hash(string value) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
 }
