@@ -40,10 +40,13 @@ namespace Draredor.Desktop.Server;
 /// </summary>
 public static class DesktopServer
 {
+    /// <summary>DRAREDOR_LOCAL_DATA, or %LOCALAPPDATA%\Draredor\Local.</summary>
+    public static string DataRoot => Path.GetFullPath(Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local"));
+
     public static async Task RunAsync(string[] args)
     {
-        var dataRoot = Path.GetFullPath(Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local"));
+        var dataRoot = DataRoot;
         var secret = Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_TOKEN");
         // Loopback requests must send this value in X-Draredor-Desktop. A missing or short value
         // stops startup before anything is bound or opened.

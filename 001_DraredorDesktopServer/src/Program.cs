@@ -9,8 +9,7 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        var files = new LocalFiles(Path.GetFullPath(Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local")));
+        var files = new LocalFiles(DesktopServer.DataRoot);
         try
         {
             switch (args)
