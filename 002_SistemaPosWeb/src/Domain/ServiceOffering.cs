@@ -13,6 +13,14 @@ public class ServiceOffering : ITenantOwned
     public long PriceCents { get; set; }
     public string BarberCommissionMode { get; set; } = "";
     public long BarberCommissionValue { get; set; }
+
+    /// <summary>
+    /// The professional's commission on <paramref name="grossCents"/> sold in
+    /// <paramref name="quantity"/> units (one for an appointment): the percentage of the gross,
+    /// truncated, or the value per unit.
+    /// </summary>
+    public long BarberCommission(long grossCents, int quantity) =>
+        BarberCommissionMode == "percentage" ? grossCents * BarberCommissionValue / 10000 : BarberCommissionValue * quantity;
     public string BusinessCommissionMode { get; set; } = "";
     public long BusinessCommissionValue { get; set; }
     public string? PhotoFileName { get; set; }

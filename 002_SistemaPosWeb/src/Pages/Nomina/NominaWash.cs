@@ -28,7 +28,7 @@ public sealed partial class IndexModel
             {
                 var total = line.UnitPriceCents * line.Quantity;
                 var commission = line.ProductCode.StartsWith("SERVICIO-") && int.TryParse(line.ProductCode[9..], out var code) && offerings.TryGetValue(code, out var offering)
-                    ? offering.BarberCommissionMode == "percentage" ? total * offering.BarberCommissionValue / 10000L : offering.BarberCommissionValue * line.Quantity
+                    ? offering.BarberCommission(total, line.Quantity)
                     : 0L;
                 washerCents += commission;
                 businessCents += Math.Max(0L, total - commission);

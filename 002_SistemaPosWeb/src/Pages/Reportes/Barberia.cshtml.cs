@@ -136,9 +136,7 @@ public sealed class BarberiaModel(PosDbContext db, TenantContext tenant) : PageM
                 // Unlike the commission table, this uses the offering's list price per appointment
                 // rather than the sold amount, and fixed mode pays the flat value once per
                 // appointment.
-                var commission = offering.BarberCommissionMode == "percentage"
-                    ? offering.PriceCents * offering.BarberCommissionValue / 10000
-                    : offering.BarberCommissionValue;
+                var commission = offering.BarberCommission(offering.PriceCents, 1);
                 return new
                 {
                     Date = x.StartsUtc.ToLocalTime().Date,

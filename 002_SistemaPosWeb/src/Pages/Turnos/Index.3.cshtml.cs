@@ -45,9 +45,7 @@ public partial class IndexModel : PageModel
                 if (offeringDict.TryGetValue(opId, out var op))
                 {
                     // Comisión configurada en el servicio catálogo
-                    var comm = op.BarberCommissionMode == "percentage"
-                        ? (lineTotal * op.BarberCommissionValue / 10000L)
-                        : (op.BarberCommissionValue * row.Quantity);
+                    var comm = op.BarberCommission(lineTotal, row.Quantity);
                     // Zero or negative commissions are skipped, so a professional with only those
                     // lines is left out of the result.
                     if (comm > 0) commMap[barberId] = commMap.GetValueOrDefault(barberId) + comm;

@@ -79,6 +79,6 @@ public sealed class LiquidarModel(PosDbContext db, TenantContext tenant) : PageM
     /// In percentage mode the value is in hundredths of a percent, and integer division truncates:
     /// a price of 50000 at 1500 gives 7500.
     /// </summary>
-    private static long Commission(ServiceOffering? service) => service is null ? 0 : service.BarberCommissionMode == "percentage" ? service.PriceCents * service.BarberCommissionValue / 10000 : service.BarberCommissionValue;
+    private static long Commission(ServiceOffering? service) => service?.BarberCommission(service.PriceCents, 1) ?? 0;
     public sealed record EmployeeRow(int OperatorId, string Name, long EarnedCents, long PendingCents);
 }

@@ -28,7 +28,7 @@ public sealed class ReportesModel(PosDbContext db, TenantContext tenant) : PageM
             services.TryGetValue(x.ServiceId, out var service); professionals.TryGetValue(x.ProfessionalId ?? 0, out var professional);
             // This uses the same commission rule as Liquidar, but it applies to every status, and
             // to billed visits as well.
-            var value = service?.PriceCents ?? 0; var commission = service is null ? 0 : service.BarberCommissionMode == "percentage" ? value * service.BarberCommissionValue / 10000 : service.BarberCommissionValue;
+            var value = service?.PriceCents ?? 0; var commission = service?.BarberCommission(value, 1) ?? 0;
             return new Row(x.StartsUtc, x.Status, service?.Name ?? "Servicio", professional?.FullName ?? "Sin profesional", value, commission);
         }).ToList();
         return Page();

@@ -49,7 +49,7 @@ public sealed class BarberosModel : PageModel
         Professionals = profiles.Select(x => new ProfessionalOption(x.Key, x.Value)).OrderBy(x => x.Name).ToList();
         // Percentage commission is stored in hundredths of a percent and truncated: 25000 cents at
         // 4000 gives 25000 * 4000 / 10000 = 10000 cents. Fixed mode is cents per appointment.
-        List<(DateTime Date, int? ProfessionalId, string Service, string Status, long Gross, long Barber, int Count)> rows = appointments.Where(a => services.ContainsKey(a.ServiceId)).Select(a => { ServiceOffering s = services[a.ServiceId]; long commission = s.BarberCommissionMode == "percentage" ? s.PriceCents * s.BarberCommissionValue / 10000 : s.BarberCommissionValue; return (a.StartsUtc.ToLocalTime().Date, a.ProfessionalId, s.Name, a.Status, s.PriceCents, commission, 1); }).ToList();
+        List<(DateTime Date, int? ProfessionalId, string Service, string Status, long Gross, long Barber, int Count)> rows = appointments.Where(a => services.ContainsKey(a.ServiceId)).Select(a => { ServiceOffering s = services[a.ServiceId]; long commission = s.BarberCommission(s.PriceCents, 1); return (a.StartsUtc.ToLocalTime().Date, a.ProfessionalId, s.Name, a.Status, s.PriceCents, commission, 1); }).ToList();
         var saleProducts = await db.Sales.AsNoTracking()
             .Join(db.SaleLines.AsNoTracking(), sale => sale.Id, line => line.SaleId, (sale, line) => new { sale, line })
             .Where(x => x.sale.CreatedUtc >= Start && x.sale.CreatedUtc < to && x.sale.ProfessionalId.HasValue).Select(x => new { x.sale.CreatedUtc, x.sale.ProfessionalId, x.line.ProductCode, x.line.ProductName, x.line.Quantity, x.line.UnitPriceCents }).ToListAsync();
@@ -64,7 +64,7 @@ public sealed class BarberosModel : PageModel
                 if (!int.TryParse(product.ProductCode [9..], out int id) || !services.TryGetValue(id, out ServiceOffering? s)) continue;
                 // Fixed commission is per unit, so it scales with quantity; percentage already
                 // does through gross.
-                barber = s.BarberCommissionMode == "percentage" ? gross * s.BarberCommissionValue / 10000 : s.BarberCommissionValue * product.Quantity;
+                barber = s.BarberCommission(gross, product.Quantity);
             }
             else
             {

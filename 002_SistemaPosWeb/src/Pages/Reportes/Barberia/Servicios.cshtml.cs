@@ -71,9 +71,7 @@ public sealed class ServiciosModel : PageModel
             // non-numeric or unknown id leaves the commission at 0, so the business gets the whole
             // line.
             if (line.ProductCode.StartsWith("SERVICIO-") && int.TryParse(line.ProductCode[9..], out var serviceId) && services.TryGetValue(serviceId, out var service))
-                barberCents = service.BarberCommissionMode == "percentage"
-                    ? line.UnitPriceCents * line.Quantity * service.BarberCommissionValue / 10000
-                    : service.BarberCommissionValue * line.Quantity;
+                barberCents = service.BarberCommission(line.UnitPriceCents * line.Quantity, line.Quantity);
             else if (line.ProductCode.StartsWith("COMPLEMENTO-") && int.TryParse(line.ProductCode[12..], out var complementId) && complements.TryGetValue(complementId, out var complement))
                 barberCents = complement.ProfessionalCommissionMode == "percentage"
                     ? line.UnitPriceCents * line.Quantity * complement.ProfessionalCommissionValue / 10000
