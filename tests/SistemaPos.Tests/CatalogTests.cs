@@ -72,7 +72,10 @@ public sealed class CatalogTests
         using var book = new XLWorkbook();
         var sheet = book.AddWorksheet("Productos");
         for (var r = 0; r < rows.Length; r++)
-            for (var c = 0; c < rows[r].Length; c++) sheet.Cell(r + 1, c + 1).Value = rows[r][c];
+            for (var c = 0; c < rows[r].Length; c++)
+                // Plain numbers go in as number cells with Excel's thousands format ("4,200").
+                if (long.TryParse(rows[r][c], out var number)) { sheet.Cell(r + 1, c + 1).Value = number; sheet.Cell(r + 1, c + 1).Style.NumberFormat.Format = "#,##0"; }
+                else sheet.Cell(r + 1, c + 1).Value = rows[r][c];
         using var stream = new MemoryStream();
         book.SaveAs(stream);
         return stream.ToArray();
@@ -96,6 +99,7 @@ public sealed class CatalogTests
         {
             var rice = await db.Products.IgnoreQueryFilters().SingleAsync(p => p.Code == "A1");
             Assert.Equal((350_050L, 4, "Granos"), (rice.PriceCents, rice.Stock, rice.Category));
+            Assert.Equal(420_000L, (await db.Products.IgnoreQueryFilters().SingleAsync(p => p.Code == "L1")).PriceCents);
             Assert.Equal(2, await db.Categories.IgnoreQueryFilters().CountAsync());
         });
 

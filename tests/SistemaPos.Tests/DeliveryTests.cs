@@ -114,6 +114,10 @@ public sealed class DeliveryTests
         Task<HttpResponseMessage> Pay() => store.PostFormAsync("/Domicilios/Pagos", new() { ["requestId"] = Guid.NewGuid().ToString(), ["courierId"] = courier.ToString(), ["expectedCents"] = "4000000", ["method"] = "Efectivo", ["note"] = "" }, "/Domicilios/Pagos?handler=Pay");
         Assert.Contains("Pago registrado", await (await store.GetAsync((await Pay()).Location())).TextAsync());
         Assert.Contains("El saldo cambió o ya se pagó.", await (await store.GetAsync((await Pay()).Location())).TextAsync());
+        var today = SistemaPos.Web.Services.DeliveryService.LocalToday;
+        var inverted = await store.GetAsync($"/Domicilios/Pagos?From={today:yyyy-MM-dd}&To={today.AddDays(-10):yyyy-MM-dd}");
+        Assert.Equal(System.Net.HttpStatusCode.OK, inverted.StatusCode);
+        Assert.Contains("Selecciona un período de hasta un año, sin fechas futuras.", await inverted.TextAsync());
         await web.RunAsync(async db =>
         {
             var payment = await db.CourierPayments.IgnoreQueryFilters().SingleAsync();

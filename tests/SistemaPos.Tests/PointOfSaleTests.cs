@@ -107,23 +107,26 @@ public sealed class PointOfSaleTests
         });
     }
 
+    private static async Task RefundAsync(WebStart web, HttpClient store, int id, string amount, string method)
+    {
+        Guid version = default;
+        await web.RunAsync(async db => version = (await db.Sales.IgnoreQueryFilters().SingleAsync(s => s.Id == id)).Version);
+        await store.PostFormAsync($"/Ventas/Detalle?id={id}", new()
+        {
+            ["RefundAmount"] = amount, ["RefundMethod"] = method, ["RefundNote"] = "Producto vencido",
+            ["RefundRequestId"] = Guid.NewGuid().ToString(), ["Version"] = version.ToString()
+        }, $"/Ventas/Detalle?id={id}&handler=Refund");
+    }
+
     [Fact]
     public async Task A_refund_is_limited_to_what_was_paid_and_leaves_a_history_entry()
     {
         using var web = new WebStart();
         var (store, coffee, _) = await StoreWithProductsAsync(web, "venta-reembolso");
         var id = ReceiptId(await SellAsync(store, [new { productId = coffee, quantity = 1 }], "cash", "6000"));
-        Guid version = default;
-        await web.RunAsync(async db => version = (await db.Sales.IgnoreQueryFilters().SingleAsync(s => s.Id == id)).Version);
 
-        Task<HttpResponseMessage> Refund(string amount) => store.PostFormAsync($"/Ventas/Detalle?id={id}", new()
-        {
-            ["RefundAmount"] = amount, ["RefundMethod"] = "Efectivo", ["RefundNote"] = "Producto vencido",
-            ["RefundRequestId"] = Guid.NewGuid().ToString(), ["Version"] = version.ToString()
-        }, $"/Ventas/Detalle?id={id}&handler=Refund");
-
-        await Refund("7000");
-        await Refund("2500");
+        await RefundAsync(web, store, id, "7000", "Efectivo");
+        await RefundAsync(web, store, id, "2500", "Efectivo");
         await web.RunAsync(async db =>
         {
             var refund = await db.CreditPayments.IgnoreQueryFilters().SingleAsync(p => p.SaleId == id);
@@ -147,14 +150,16 @@ public sealed class PointOfSaleTests
         var opened = await store.PostFormAsync("/Turnos", new() { ["OpeningAmount"] = "50000", ["Note"] = "" }, "/Turnos?handler=Open");
         Assert.Equal("/Turnos", opened.Location());
 
-        await SellAsync(store, [new { productId = coffee, quantity = 2 }], "cash", "20000");
+        var cashSale = ReceiptId(await SellAsync(store, [new { productId = coffee, quantity = 2 }], "cash", "20000"));
         await SellAsync(store, [new { productId = bread, quantity = 3 }], "cash", parts: [new { method = "cash", amountCents = 1_000_000 }, new { method = "card", amountCents = 2_000_000 }]);
         await SellAsync(store, [new { productId = bread, quantity = 1 }], "card");
 
         Guid shiftId = default;
         await web.RunAsync(async db => shiftId = (await db.CashShifts.IgnoreQueryFilters().SingleAsync(s => s.Status == "Abierto")).Id);
-        // 50.000 opening + 12.000 cash sale + 10.000 cash part of the split sale.
-        var closed = await store.PostFormAsync("/Turnos", new() { ["ShiftId"] = shiftId.ToString(), ["ClosingAmount"] = "72000", ["Note"] = "" }, "/Turnos?handler=Close");
+        await RefundAsync(web, store, cashSale, "2000", "Efectivo");
+        await RefundAsync(web, store, cashSale, "1000", "Tarjeta");
+        // 50.000 opening + 12.000 cash sale + 10.000 cash part of the split sale − 2.000 cash refund.
+        var closed = await store.PostFormAsync("/Turnos", new() { ["ShiftId"] = shiftId.ToString(), ["ClosingAmount"] = "70000", ["Note"] = "" }, "/Turnos?handler=Close");
         Assert.Equal("/Turnos", closed.Location());
         Assert.Contains("El efectivo cuadra exactamente.", await (await store.GetAsync("/Turnos")).TextAsync());
         await web.RunAsync(async db => Assert.Equal("Cerrado", (await db.CashShifts.IgnoreQueryFilters().SingleAsync(s => s.Id == shiftId)).Status));

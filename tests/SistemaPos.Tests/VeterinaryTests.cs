@@ -18,7 +18,11 @@ public sealed class VeterinaryTests
         var store = web.Browser(slug);
         await AccountTests.SignInAsync(store, "dueno", "secreto1");
         await store.PostFormAsync("/Servicios/Servicios", new() { ["Input.Name"] = "Consulta general", ["Input.Category"] = "Consultas", ["Input.Price"] = "50000", ["Input.BarberMode"] = "percentage", ["Input.BarberValue"] = "40" }, "/Servicios/Servicios?handler=Save");
-        var (vetOperator, vet) = await StaffTests.AddEmployeeAsync(web, slug, "laura", "Veterinario");
+        var (vetOperator, vet) = await StaffTests.AddEmployeeAsync(web, slug, "laura", "Cajero");
+        Assert.Equal("/Usuarios", (await store.PostFormAsync($"/Usuarios/Editar?id={vetOperator}", new()
+        {
+            ["Id"] = vetOperator.ToString(), ["FullName"] = "laura", ["Username"] = "laura", ["Password"] = "", ["Role"] = "Veterinario", ["Document"] = "1030", ["Phone"] = "3004445566", ["HourlyRate"] = "0"
+        })).Location());
         var customer = await CustomerAsync(web, slug);
         await RegisterPetAsync(store, customer, "Firulais");
         int service = 0, patient = 0;

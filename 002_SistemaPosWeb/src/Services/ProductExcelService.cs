@@ -23,7 +23,7 @@ public static class ProductExcelService
         return output.ToArray();
     }
 
-    /// <summary>Every non-empty row of the first sheet (or of the CSV), each cell as its shown text.</summary>
+    /// <summary>Every non-empty row of the first sheet (or of the CSV), each text cell as its shown text and each number as its value.</summary>
     public static async Task<IReadOnlyList<string[]>> ReadAsync(Stream stream, string fileName)
     {
         var copy = new MemoryStream();
@@ -39,7 +39,7 @@ public static class ProductExcelService
         var sheet = book.Worksheets.First();
         var used = sheet.RangeUsed();
         if (used is null) return [];
-        return used.Rows().Select(r => r.Cells().Select(c => c.GetFormattedString()).ToArray())
+        return used.Rows().Select(r => r.Cells().Select(c => c.DataType == XLDataType.Number ? c.GetDouble().ToString(CultureInfo.InvariantCulture) : c.GetFormattedString()).ToArray())
             .Where(r => r.Any(v => v.Trim().Length > 0)).ToList();
     }
 

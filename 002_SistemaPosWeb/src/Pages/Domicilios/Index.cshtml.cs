@@ -47,7 +47,8 @@ public class IndexModel(PosDbContext db, IPasswordHasher<Operator> hasher) : Pag
         Days = await db.CourierDays.AsNoTracking()
             .Where(x => x.WorkDate >= From && x.WorkDate <= To && x.PaymentId == null)
             .OrderByDescending(x => x.WorkDate).Take(1000).ToListAsync();
-        Balances = await DeliveryService.BalancesAsync(db, From, To);
+        try { Balances = await DeliveryService.BalancesAsync(db, From, To); }
+        catch (CheckoutException ex) { TempData["ToastError"] = ex.Message; }
         var assignable = await db.EmployeeProfiles.AsNoTracking().Where(x => x.Active &&
             x.Role == "Repartidor").OrderBy(x => x.FullName).ToListAsync();
         CourierProfiles = assignable;

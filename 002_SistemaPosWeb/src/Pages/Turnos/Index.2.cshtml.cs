@@ -97,14 +97,15 @@ public partial class IndexModel : PageModel
         // here and in the cash and movement totals.
         Summary.EmployeeLoansCollectedCents = payrollRows.Where(x => x.Status == "Cobro préstamo").Sum(x => Math.Abs(x.GrossCents));
         // Expected cash is opening + cash sales + cash credit payments + cash loan collections −
-        // cash loans − cash supplier payments − cash expenses. Example: 10000 + 50000 + 2000 +
-        // 1000 − 3000 − 5000 − 2000 = 53000.
+        // cash loans − cash supplier payments − cash expenses − cash refunds. Example: 10000 +
+        // 50000 + 2000 + 1000 − 3000 − 5000 − 2000 − 1000 = 52000.
         Summary.ExpectedCashCents = Summary.OpeningCents + Summary.CashSalesCents;
         Summary.ExpectedCashCents += creditCash;
         Summary.ExpectedCashCents += payrollRows.Where(x => x.Status == "Cobro préstamo" && x.PaymentMethod.Contains("Efectivo", StringComparison.OrdinalIgnoreCase)).Sum(x => Math.Abs(x.GrossCents));
         Summary.ExpectedCashCents -= payrollRows.Where(x => x.Status == "Préstamo" && x.PaymentMethod.Contains("Efectivo", StringComparison.OrdinalIgnoreCase)).Sum(x => x.GrossCents);
         Summary.ExpectedCashCents -= await _db.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Method == "Efectivo").SumAsync(x => (long?)x.AmountCents) ?? 0;
         Summary.ExpectedCashCents -= await _db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.PaymentMethod == "Efectivo").SumAsync(x => (long?)x.AmountCents) ?? 0;
+        Summary.ExpectedCashCents -= await _db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Kind == "Reembolso" && x.Method.Contains("Efectivo")).SumAsync(x => (long?)x.AmountCents) ?? 0;
         // Commissions and net service income are filled only for the caller's own open shift in
         // services mode. For any other shift BarberCommissions stays empty and
         // BusinessServicesCents is not set here.

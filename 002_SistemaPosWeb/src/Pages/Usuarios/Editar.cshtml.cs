@@ -38,6 +38,8 @@ public class EditarModel : PageModel
             ? new[] { "Administrador", "Encargado", "Cajero", "Barbero", "Estilista", "Manicurista" }
             : tenant.IsRestaurant
                 ? new[] { "Administrador", "Encargado", "Cajero", "Mesero", "Cocinero", "Repartidor" }
+                : tenant.IsVeterinary
+                    ? new[] { "Administrador", "Encargado", "Cajero", "Veterinario", "Auxiliar veterinario" }
         : new[] { "Administrador", "Encargado", "Cajero", "Repartidor" };
 
     /// <summary>
