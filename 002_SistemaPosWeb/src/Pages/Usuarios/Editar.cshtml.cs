@@ -50,6 +50,7 @@ public class EditarModel : PageModel
         "Servicios" => "barbería y servicios",
         "Lavadero" => "lavadero",
         "Restaurante" => "restaurante",
+        "Veterinaria" => "veterinaria",
         "Papeleria" => "papelería",
         "Ferreteria" => "ferretería",
         "Ropa" => "tienda de ropa",
