@@ -76,11 +76,15 @@ public sealed class ReplicaCodec(PosDbContext db)
                 {
                     // The organization id depends only on its key, so devices holding the same
                     // organization key derive the same id. Rows with a Guid "Id" key reuse it, and
-                    // ApplyAsync writes the sync id back into that key. Any other row hashes
-                    // tenant and stable id, taking the first 16 bytes of SHA-256.
+                    // ApplyAsync writes the sync id back into that key. Rows with any other "Id"
+                    // key get a new Guid: each device numbers its own rows, so equal numbers on two
+                    // devices are different rows (Maps keeps the Guid from here on). Keys without
+                    // an Id (such as the tenant alone, or the tenant and a code) hash tenant and
+                    // stable id, taking the first 16 bytes of SHA-256.
                     id = pair.Value.ClrType == typeof(BusinessOrganization) && (!db.Database.IsSqlite() || state.Tenant == state.Organization)
                         ? new Guid(SHA256.HashData(Encoding.UTF8.GetBytes("Draredor.Sync.Organization.v1|" + objectKey)).AsSpan(0, 16))
-                        : pair.Value.FindPrimaryKey()!.Properties.Any(p => p.Name == "Id" && p.ClrType == typeof(Guid)) ? (Guid)db.Entry(row).Property("Id").CurrentValue! : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(state.Tenant.ToString("D") + "|" + stableId)).AsSpan(0, 16));
+                        : pair.Value.FindPrimaryKey()!.Properties.Any(p => p.Name == "Id" && p.ClrType == typeof(Guid)) ? (Guid)db.Entry(row).Property("Id").CurrentValue!
+                        : pair.Value.FindPrimaryKey()!.Properties.Any(p => p.Name == "Id") ? Guid.NewGuid() : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(state.Tenant.ToString("D") + "|" + stableId)).AsSpan(0, 16));
                     if (state.Maps.TryGetValue(id, out var current) && (current.Entity != pair.Key || current.Key != objectKey)) throw new InvalidDataException("Hay identificadores de sincronización compartidos entre registros. No se modificaron los datos del negocio.");
                     state.Maps[id] = new ReplicaMap { Entity = pair.Key, Key = objectKey }; index[stableId] = id;
                 }

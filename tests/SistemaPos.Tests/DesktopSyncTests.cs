@@ -196,6 +196,41 @@ public sealed class DesktopSyncTests
     }
 
     [Fact]
+    public async Task A_sale_on_each_desktop_before_either_syncs_keeps_both_sales_and_their_stock()
+    {
+        using var cloud = new CloudStandIn();
+        using var first = new LocalServer(false, cloud: cloud);
+        using var second = new LocalServer(false, cloud: cloud);
+        var one = await OnlineBusinessAsync(first, cloud, "Tienda Paralela", "tienda-paralela");
+        var two = await ImportAsync(second, "tienda-paralela", "secreto1");
+        // The second desktop syncs only when asked, so each sells before either has the other's sale.
+        Assert.Equal("/DesktopSync", (await two.PostFormAsync("/DesktopSync", new()
+        {
+            ["Settings.Enabled"] = "true", ["Settings.CloudSlug"] = "tienda-paralela", ["Settings.Mode"] = "manual", ["Settings.IntervalSeconds"] = "3600",
+            ["Settings.DailyTime"] = "22:00", ["Settings.Pause"] = "background", ["Settings.LargeMegabytes"] = "10"
+        }, "/DesktopSync?handler=Save")).Location());
+        Assert.StartsWith("/PuntoVenta?receiptId=", (await SellAsync(two, 2)).Location());
+        Assert.StartsWith("/PuntoVenta?receiptId=", (await SellAsync(one, 3)).Location());
+        await Until(() => Task.FromResult(cloud.Rows("Sale").Count == 1), "the first sale in the cloud");
+
+        await two.PostFormAsync("/DesktopSync", [], "/DesktopSync?handler=Now");
+        await Until(async () => Stock(second, "PRUEBA-002") == 15 || (await JsonAsync(two, "/DesktopSync?handler=Status")).GetProperty("conflict").GetBoolean(), "the second desktop's sync");
+        Assert.DoesNotContain("El registro nuevo ya existe con otros datos.", await (await two.GetAsync("/DesktopSync")).TextAsync());
+        await Until(() => Task.FromResult(Stock(first, "PRUEBA-002") == 15), "the second sale on the first desktop");
+        Assert.Equal(15, Stock(second, "PRUEBA-002"));
+        Assert.Equal((2, 2), (cloud.Rows("Sale").Count(row => !row.Deleted), cloud.Rows("SaleLine").Count(row => !row.Deleted)));
+        foreach (var server in new[] { first, second })
+        {
+            using var db = server.Database();
+            using var count = db.CreateCommand();
+            count.CommandText = "SELECT (SELECT COUNT(*) FROM Sales), (SELECT COUNT(*) FROM SaleLine)";
+            using var read = count.ExecuteReader();
+            Assert.True(read.Read());
+            Assert.Equal((2L, 2L), (read.GetInt64(0), read.GetInt64(1)));
+        }
+    }
+
+    [Fact]
     public async Task A_name_changed_on_both_desktops_is_a_conflict_that_the_sync_page_resolves()
     {
         using var cloud = new CloudStandIn();
