@@ -157,7 +157,7 @@ public static class BackupProtection
     const int ChunkBytes = 1024 * 1024;
 
     static readonly Lazy<IDataProtector> Profile = new(() => DataProtectionProvider.Create(
-        new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "BackupKeys")),
+        new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Draredor", "BackupKeys")),
         setup =>
         {
             setup.SetApplicationName("Draredor.Backups");

@@ -42,7 +42,7 @@ public static class DesktopServer
 {
     /// <summary>DRAREDOR_LOCAL_DATA, or %LOCALAPPDATA%\Draredor\Local.</summary>
     public static string DataRoot => Path.GetFullPath(Environment.GetEnvironmentVariable("DRAREDOR_LOCAL_DATA") ??
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draredor", "Local"));
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Draredor", "Local"));
 
     public static async Task RunAsync(string[] args)
     {

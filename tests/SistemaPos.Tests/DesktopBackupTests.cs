@@ -114,10 +114,14 @@ public sealed class DesktopBackupTests
         using var server = new LocalServer();
         await new DesktopServerTests(server).BusinessAsync("Tienda Actualiza", "tienda-actualiza");
         server.Stop();
-        var (exit, output, _) = LocalServer.Run(server.Data, server.Profile, null, "--backup-before-update");
+        // A new profile, whose data folder (XDG_DATA_HOME) is not made yet, keeps the key ring.
+        var profile = Path.Combine(server.Profile, "nuevo");
+        var (exit, output, _) = LocalServer.Run(server.Data, profile, null, "--backup-before-update");
         Assert.Equal(0, exit);
         Assert.Matches("^Draredor-AntesDeActualizar-.*\\.draredor$", Path.GetFileName(output));
         Assert.True(File.Exists(output));
+        Assert.True(Directory.Exists(Path.Combine(profile, "Draredor", "BackupKeys")));
+        Assert.Equal(2, LocalServer.Run(server.Data, Path.Combine(server.Profile, "otro"), null, "--backup-recovery-code", output).Exit);
 
         // With no data to back up the installer gets a failure and keeps the old version.
         var empty = Directory.CreateTempSubdirectory("pos-desktop-").FullName;
