@@ -89,7 +89,7 @@ internal sealed partial class MainWindow : Form
         usbCopyCancellation = cancellation;
         // The dialog is created before the try so the outer finally always disposes it, whatever
         // path the copy takes.
-        var dialog = new Form { Text = "Respaldo en USB", ClientSize = new Size(500, 230), MinimumSize = new Size(480, 230), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Font = new("Segoe UI", 10F), BackColor = Color.FromArgb(245,250,247), Icon=BrandAssets.CreateIcon() };
+        var dialog = new Form { Text = "Respaldo en USB", ClientSize = new Size(500, 230), MinimumSize = new Size(480, 230), AutoSize = !OnMono, AutoSizeMode = AutoSizeMode.GrowAndShrink, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Font = new("Segoe UI", 10F), BackColor = Color.FromArgb(245,250,247), Icon=BrandAssets.CreateIcon() };
         try {
             var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new(24), ColumnCount = 1, RowCount = 3 };
             layout.ColumnStyles.Add(new(SizeType.Percent,100F));

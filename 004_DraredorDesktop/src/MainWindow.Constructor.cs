@@ -9,6 +9,7 @@ namespace Draredor.Desktop;
 internal sealed partial class MainWindow : Form
 {
     // Mono's Windows Forms has no Control.DeviceDpi nor DpiChanged; there the window stays at 96 DPI.
+    // It also lays out a form that sizes itself (AutoSize) at nothing, so there dialogs keep their ClientSize.
     private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
 
     /// <summary>

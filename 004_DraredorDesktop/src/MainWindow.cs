@@ -91,7 +91,7 @@ internal sealed partial class MainWindow : Form
             Text = "Draredor · " + title,
             ClientSize = new(800, 360),
             MinimumSize = new(760, 360),
-            AutoSize = true,
+            AutoSize = !OnMono,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             AutoScaleMode = AutoScaleMode.Dpi,
             AutoScaleDimensions = new(96F, 96F),

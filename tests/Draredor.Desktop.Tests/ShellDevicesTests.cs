@@ -108,6 +108,32 @@ public sealed class ShellDevicesTests : IDisposable
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile); }
     }
 
+    [Fact]
+    public async Task The_recovery_code_window_shows_the_copys_code_at_its_size()
+    {
+        var (code, shown) = await OnWindowThread(async () =>
+        {
+            using var window = new MainWindow(false);
+            var server = Field<LocalProcess>(window, "server");
+            await server.StartAsync();
+            var archive = await server.BackupAsync();
+            async Task<(int Width, int Minimum, string Code)> ReadAsync()
+            {
+                Form? dialog = null;
+                for (var i = 0; i < 300 && (dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(form => form.Text == "Draredor · Código de recuperación" && form.Visible)) is null; i++)
+                    await Task.Delay(100);
+                var shown = (dialog!.Width, dialog.MinimumSize.Width, dialog.Controls[0].Controls.OfType<TextBox>().Single().Text);
+                await ClickAsync(dialog.Text, "Listo");
+                return shown;
+            }
+            var reading = ReadAsync();
+            await (Task)Call(window, "ShowBackupRecoveryCodeAsync", archive)!;
+            return (await server.BackupRecoveryCodeAsync(archive), await reading);
+        });
+        Assert.Equal(code, shown.Code);
+        Assert.True(shown.Width >= shown.Minimum, $"{shown.Width} px wide, at least {shown.Minimum}");
+    }
+
     /// <summary>An ext2 image loop-mounted under /media, where the desktop mounts removable drives (needs root).</summary>
     private static string MountVolume(string label)
     {
