@@ -81,10 +81,11 @@ public sealed class ReplicaCodec(PosDbContext db)
                     // devices are different rows (Maps keeps the Guid from here on). Keys without
                     // an Id (such as the tenant alone, or the tenant and a code) hash tenant and
                     // stable id, taking the first 16 bytes of SHA-256.
+                    var idProperty = pair.Value.FindPrimaryKey()!.Properties.FirstOrDefault(p => p.Name == "Id");
                     id = pair.Value.ClrType == typeof(BusinessOrganization) && (!db.Database.IsSqlite() || state.Tenant == state.Organization)
                         ? new Guid(SHA256.HashData(Encoding.UTF8.GetBytes("Draredor.Sync.Organization.v1|" + objectKey)).AsSpan(0, 16))
-                        : pair.Value.FindPrimaryKey()!.Properties.Any(p => p.Name == "Id" && p.ClrType == typeof(Guid)) ? (Guid)db.Entry(row).Property("Id").CurrentValue!
-                        : pair.Value.FindPrimaryKey()!.Properties.Any(p => p.Name == "Id") ? Guid.NewGuid() : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(state.Tenant.ToString("D") + "|" + stableId)).AsSpan(0, 16));
+                        : idProperty?.ClrType == typeof(Guid) ? (Guid)db.Entry(row).Property("Id").CurrentValue!
+                        : idProperty is not null ? Guid.NewGuid() : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(state.Tenant.ToString("D") + "|" + stableId)).AsSpan(0, 16));
                     if (state.Maps.TryGetValue(id, out var current) && (current.Entity != pair.Key || current.Key != objectKey)) throw new InvalidDataException("Hay identificadores de sincronización compartidos entre registros. No se modificaron los datos del negocio.");
                     state.Maps[id] = new ReplicaMap { Entity = pair.Key, Key = objectKey }; index[stableId] = id;
                 }
