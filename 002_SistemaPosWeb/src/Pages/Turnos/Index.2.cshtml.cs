@@ -77,13 +77,14 @@ public partial class IndexModel : PageModel
         // with no lines adds 0 from lines.
         ShiftDiscountCents = totals.Sum(x => lineDiscounts.GetValueOrDefault(x.Id, 0) + x.DiscountCents);
             ShiftGrossSalesCents = totals.Sum(x => x.TotalCents);
+        var refunds = await _db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Kind == "Reembolso").Select(x => new { x.Method, x.AmountCents }).ToListAsync();
         Summary = new CashSummary
         {
             OpeningCents = SummaryShift.OpeningAmountCents,
             CashSalesCents = byMethod.Where(x => x.Key.Contains("Efectivo", StringComparison.OrdinalIgnoreCase)).Sum(x => x.Value),
             CreditSalesCents = await _db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreatedUtc >= from && x.CreatedUtc < to).SumAsync(x => (long?)x.TotalCents) ?? 0,
             CreditCollectedCents = await _db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Kind != "Reembolso").SumAsync(x => (long?)x.AmountCents) ?? 0,
-            RefundsCents = await _db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Kind == "Reembolso").SumAsync(x => (long?)x.AmountCents) ?? 0,
+            RefundsCents = refunds.Sum(x => x.AmountCents),
             SupplierPaymentsCents = await _db.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to).SumAsync(x => (long?)x.AmountCents) ?? 0,
             ExpensesCents = await _db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to).SumAsync(x => (long?)x.AmountCents) ?? 0,
             ClosingCents = SummaryShift.ClosingAmountCents
@@ -105,7 +106,7 @@ public partial class IndexModel : PageModel
         Summary.ExpectedCashCents -= payrollRows.Where(x => x.Status == "Préstamo" && x.PaymentMethod.Contains("Efectivo", StringComparison.OrdinalIgnoreCase)).Sum(x => x.GrossCents);
         Summary.ExpectedCashCents -= await _db.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Method == "Efectivo").SumAsync(x => (long?)x.AmountCents) ?? 0;
         Summary.ExpectedCashCents -= await _db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.PaymentMethod == "Efectivo").SumAsync(x => (long?)x.AmountCents) ?? 0;
-        Summary.ExpectedCashCents -= await _db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to && x.Kind == "Reembolso" && x.Method.Contains("Efectivo")).SumAsync(x => (long?)x.AmountCents) ?? 0;
+        Summary.ExpectedCashCents -= refunds.Where(x => x.Method.Contains("Efectivo", StringComparison.OrdinalIgnoreCase)).Sum(x => x.AmountCents);
         // Commissions and net service income are filled only for the caller's own open shift in
         // services mode. For any other shift BarberCommissions stays empty and
         // BusinessServicesCents is not set here.
