@@ -65,9 +65,9 @@ public sealed class DesktopCookieEvents(PosDbContext db) : CookieAuthenticationE
             .Select(profile => new { profile.Active, profile.Role })
             .FirstOrDefaultAsync();
         var stamp = context.Principal?.FindFirst(CredentialStamp)?.Value;
-        // A missing stamp skips the password comparison, so only cookies issued with a stamp are
+        // A missing stamp is accepted only while the operator has no stored hash, so cookies are
         // tied to the current password. FixedTimeEquals returns false when the lengths differ.
-        if (user is null || profile?.Active == false || (stamp is not null &&
+        if (user is null || profile?.Active == false || (stamp is null ? user.PasswordHash is not null :
             !CryptographicOperations.FixedTimeEquals(
                 System.Text.Encoding.UTF8.GetBytes(stamp),
                 System.Text.Encoding.UTF8.GetBytes(Stamp(user.PasswordHash)))))
