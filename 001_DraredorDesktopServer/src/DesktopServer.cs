@@ -229,7 +229,8 @@ public static class DesktopServer
                 HttpMethods.IsPost(context.Request.Method) &&
                 (context.Request.Path.StartsWithSegments("/Account") ||
                     context.Request.Path == "/DesktopSetup" ||
-                    (context.Request.Path == "/DesktopAccess" && context.Request.Query["handler"] == "Unlock"))
+                    (context.Request.Path == "/DesktopAccess" && string.Equals(context.Request.Query["handler"],
+                        "Unlock", StringComparison.OrdinalIgnoreCase)))
                     ? RateLimitPartition.GetFixedWindowLimiter("local-auth", _ => new FixedWindowRateLimiterOptions
                     {
                         PermitLimit = 15,
