@@ -298,6 +298,8 @@ public sealed class DesktopSyncTests
         await Until(async () => (await server.Browser().GetStringAsync("/desktop/api/sync-status")).Contains("\"ready\""), "the sync to stop");
         var status = await JsonAsync(store, "/DesktopSync?handler=Status");
         Assert.Equal((false, JsonValueKind.Null), (status.GetProperty("running").GetBoolean(), status.GetProperty("lastSuccess").ValueKind));
+        // The cancelled attempt ends as an interrupted one, with its retry time saved.
+        Assert.Equal("Sincronización interrumpida; el lote sigue guardado.", status.GetProperty("error").GetString());
         Assert.Equal(0, cloud.Receipts());
         using var db = server.Database();
         using var read = db.CreateCommand();

@@ -328,7 +328,7 @@ public sealed class SyncCoordinator : BackgroundService
             }
             finally { gate.Semaphore.Release(); }
         }
-        catch (Exception error) when (!linked.IsCancellationRequested || stopping.IsCancellationRequested)
+        catch (Exception error)
         {
             // A null TrustedKey does not count as disconnected; only an empty one does.
             var disconnected = identity.TrustedKey?.Length == 0 ||
@@ -442,9 +442,9 @@ public sealed class SyncCoordinator : BackgroundService
             SyncJson.Read<SyncRequest>(state.Meta["pending"]),
             SyncJson.Read<ConflictReply>(state.Meta["conflict"]),
             hasResponse: state.Meta.ContainsKey("response"))));
-        // With a stored answer, a fresh server snapshot is fetched. Otherwise the remote side kept
-        // with the conflict is used.
-        var remote = data.hasResponse ? await cloud.GetAsync<SyncResponse>(data.Item1, $"business/{id:D}/snapshot", token) : data.Item3.Remote;
+        // With a stored answer, or no remote side kept with the conflict, a fresh server snapshot is
+        // fetched. Otherwise the remote side kept with the conflict is used.
+        var remote = data.hasResponse || data.Item3.Remote is null ? await cloud.GetAsync<SyncResponse>(data.Item1, $"business/{id:D}/snapshot", token) : data.Item3.Remote;
         if (data.hasResponse)
         {
             // Claim the complete submitted set as accepted for the snapshot being resolved.
