@@ -57,7 +57,7 @@ public sealed partial class MobileCommerce
         // For example, cash due 1550 with 16 received is taken as 1600, leaving 50 change.
         var received = MobileJson.Number(input, "cash_received_cents", 0);
         // Defensive compatibility for clients that enter cash in major currency units.
-        if (cashRequired > 0 && received < cashRequired && received <= long.MaxValue / 100 && received * 100 + 99 >= cashRequired)
+        if (cashRequired > 0 && received < cashRequired && received <= long.MaxValue / 100 && received * 100 >= cashRequired && received * 100 - cashRequired < 100)
             received *= 100;
         logger.LogInformation("Mobile cash validation: total={Total} cashRequired={CashRequired} received={Received} paymentParts={PaymentParts}", total, cashRequired, received, string.Join(",", payments.Select(x => $"{x.Payment.Code}={x.AmountCents}")));
         // Change comes only from cash parts. Any received amount without cash parts is rejected.
