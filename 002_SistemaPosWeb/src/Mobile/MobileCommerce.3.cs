@@ -486,10 +486,12 @@ public sealed partial class MobileCommerce
             .ToDictionary(group => group.Key, group => group.First());
         var keptProductIds = incoming.Select(row => row.ProductId).ToHashSet();
 
-        // Lines with no product, and lines whose product is not in the request, are deleted.
+        // Lines with no product, lines whose product is not in the request, and extra lines for a
+        // product already kept, are deleted.
         // Editing therefore replaces the whole set of lines.
         jyn.RestaurantOrderLines.RemoveRange(order.Lines.Where(line =>
-            !line.ProductId.HasValue || !keptProductIds.Contains(line.ProductId.Value)));
+            !line.ProductId.HasValue || !keptProductIds.Contains(line.ProductId.Value)
+            || !ReferenceEquals(existing[line.ProductId.Value], line)));
 
         foreach (var row in incoming)
         {
