@@ -135,7 +135,7 @@ public sealed partial class MobileCommerce
         var from = UtcDate(query["from"].ToString(), user.Store.TimeZoneId);
         var to = UtcDate(query["to"].ToString(), user.Store.TimeZoneId);
         if (to < from) throw new MobileError(422, "invalid_range", "La fecha final es anterior a la fecha inicial.");
-        var status = query["status"].ToString().Trim().ToLowerInvariant();
+        var status = query["status"].ToString().Trim();
         var vehicle = NullableId(query["vehicle_id"].ToString(), "vehicle_id");
         var cashierRaw = query["cashier_id"].ToString();
         // An empty cashier_id means no cashier filter. Text that is not an integer is rejected
@@ -162,7 +162,7 @@ public sealed partial class MobileCommerce
                   WHERE i.TenantId = s.TenantId AND i.SaleOrderId = s.Id AND i.ServiceType = 'CarWash'
                     AND ({9} = '' OR EXISTS (SELECT 1 FROM VehiculosLavadero v WHERE v.TenantId = s.TenantId AND v.Id = i.ServiceVehicleId AND UPPER(v.Placa) LIKE '%' || {9} || '%'))
               )
-              AND ({1} = '' OR (s.Status = {1} AND s.CompletedUtc >= {2} AND s.CompletedUtc < {3}) OR (s.Status IN ('Cancelled', 'Operational') AND s.UpdatedUtc >= {2} AND s.UpdatedUtc < {3}))
+              AND ((({1} = '' OR s.Status = {1}) AND s.CompletedUtc >= {2} AND s.CompletedUtc < {3}) OR (s.Status IN ('Cancelled', 'Operational') AND s.UpdatedUtc >= {2} AND s.UpdatedUtc < {3}))
               AND ({4} IS NULL OR EXISTS (SELECT 1 FROM SaleOrderItems i WHERE i.TenantId = s.TenantId AND i.SaleOrderId = s.Id AND i.ServiceType = 'CarWash' AND i.ServiceVehicleId = {4}))
               AND ({5} IS NULL OR s.CashierId = {5})
               AND ({6} = '' OR s.PaymentMethod = {6})
@@ -194,7 +194,7 @@ public sealed partial class MobileCommerce
                   WHERE i.TiendaId = s.TiendaId AND i.SaleOrderId = s.Id AND i.ServiceType = 'CarWash'
                     AND ({9} = '' OR EXISTS (SELECT 1 FROM VehiculosLavadero v WHERE v.TiendaId = s.TiendaId AND v.Id = i.ServiceVehicleId AND UPPER(v.Placa) LIKE CONCAT('%', {9}, '%')))
               )
-              AND ({1} = '' OR (s.Status = {1} AND s.CompletedUtc >= {2} AND s.CompletedUtc < {3}) OR (s.Status IN ('Cancelled', 'Operational') AND s.UpdatedUtc >= {2} AND s.UpdatedUtc < {3}))
+              AND ((({1} = '' OR s.Status = {1}) AND s.CompletedUtc >= {2} AND s.CompletedUtc < {3}) OR (s.Status IN ('Cancelled', 'Operational') AND s.UpdatedUtc >= {2} AND s.UpdatedUtc < {3}))
               AND ({4} IS NULL OR EXISTS (SELECT 1 FROM SaleOrderItems i WHERE i.TiendaId = s.TiendaId AND i.SaleOrderId = s.Id AND i.ServiceType = 'CarWash' AND i.ServiceVehicleId = {4}))
               AND ({5} IS NULL OR s.CashierId = {5})
               AND ({6} = '' OR s.PaymentMethod = {6})
