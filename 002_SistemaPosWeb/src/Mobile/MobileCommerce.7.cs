@@ -72,6 +72,7 @@ public sealed partial class MobileCommerce
         foreach (var product in products) product.Stock -= lines.Where(l => l.ProductId == product.Id).Sum(l => l.Quantity);
         order.RequestId = MobileJson.Id(input, "request_id");
         jyn.PreventiveOrders.Add(order);
+        await jyn.SaveChangesAsync();
         return PreventiveOrderResult(order, user.Store);
     }
 
@@ -138,7 +139,10 @@ public sealed partial class MobileCommerce
 
     public async Task<object> Dashboard(MobileUser user)
     {
-        var start = DateTime.UtcNow.Date;
+        if (user.Employee.Role != "Administrador") user.Require("reportes");
+        var utcToday = DateTime.UtcNow.Date;
+        var localDay = (DateTime.UtcNow - (ColombiaDayUtc(utcToday) - utcToday)).Date;
+        var start = ColombiaDayUtc(localDay);
         var sales = await jyn.Sales.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
         var expenses = await jyn.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
         var supplierPayments = await jyn.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
@@ -158,7 +162,7 @@ public sealed partial class MobileCommerce
         { at = Utc(x.CreatedUtc), type = "Gasto", detail = x.Description, amount = -x.AmountCents }));
         recent.AddRange(loans.Select(x => new { at = Utc(x.PaidUtc), type = x.Status, detail = x.OperatorName, amount = x.GrossCents }));
         recent = recent.OrderByDescending(x => x.GetType().GetProperty("at")?.GetValue(x)).Take(12).Cast<object>().ToList();
-        var day = start.ToString("yyyy-MM-dd");
+        var day = localDay.ToString("yyyy-MM-dd");
         var collected = await jyn.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).SumAsync(x => (long?)x.AmountCents) ?? 0;
         return new
         {
@@ -182,18 +186,19 @@ public sealed partial class MobileCommerce
     {
         user.Require("ventas");
         if (user.Employee.Role != "Administrador") user.Require("turnos");
-        var businessDay = DateTime.TryParse(query["date"], out var parsedBusinessDay) ? parsedBusinessDay.Date : DateTime.UtcNow.Date;
+        var businessDay = DateTime.TryParse(query["date"], out var parsedBusinessDay) ? parsedBusinessDay.Date : DeliveryService.LocalToday;
         var fromUtc = ColombiaDayUtc(businessDay);
+        var toUtc = ColombiaDayUtc(businessDay.AddDays(1));
         if (user.Store.BusinessType is "Servicios" or "Lavadero" or "Veterinaria")
             return await BuildBarberReport(fromUtc, user.Store.BusinessType == "Lavadero", user.Store.BusinessType == "Veterinaria");
         var byProduct = await (from item in jyn.SaleItems.AsNoTracking()
                                join sale in jyn.Sales.AsNoTracking() on item.SaleId equals sale.Id
-                               where sale.CreatedUtc >= fromUtc && item.ProductId != null
+                               where sale.CreatedUtc >= fromUtc && sale.CreatedUtc < toUtc && item.ProductId != null
                                group item by new { item.ProductId, item.ProductName } into productGroup
                                select new { product_id = productGroup.Key.ProductId!.Value, product = productGroup.Key.ProductName,
                                    quantity = productGroup.Sum(x => x.Quantity), total_cents = productGroup.Sum(x => x.Quantity * x.UnitPriceCents) }).ToListAsync();
         byProduct = byProduct.OrderByDescending(x => x.total_cents).Take(20).ToList();
-        var paymentMix = await jyn.Sales.AsNoTracking().Where(x => x.CreatedUtc >= fromUtc)
+        var paymentMix = await jyn.Sales.AsNoTracking().Where(x => x.CreatedUtc >= fromUtc && x.CreatedUtc < toUtc)
             .GroupBy(x => x.IsCredit ? "Crédito" : x.PaymentKind).Select(group => new { kind = group.Key, count = group.Count(),
                 total_cents = group.Sum(x => x.TotalCents) }).ToListAsync();
         var lowStock = await jyn.Products.AsNoTracking().Where(x => x.Active && x.TrackStock && x.Stock <= 5)
@@ -212,7 +217,7 @@ public sealed partial class MobileCommerce
         if (user.Store.BusinessType is not ("Servicios" or "Lavadero" or "Veterinaria")) throw new MobileError(409, "business_type_invalid", "Este reporte solo está disponible para negocios de servicios o lavaderos.");
         if (user.Employee.Role == "Administrador") user.Require("ventas");
         else user.Require("ventas", "turnos");
-        var from = DateTime.TryParse(query["date"], out var date) ? date.Date : DateTime.UtcNow.Date;
+        var from = DateTime.TryParse(query["date"], out var date) ? date.Date : DeliveryService.LocalToday;
         var utcFrom = ColombiaDayUtc(from);
         return await BuildBarberReport(utcFrom, user.Store.BusinessType == "Lavadero", user.Store.BusinessType == "Veterinaria");
     }
