@@ -13,7 +13,7 @@ public sealed partial class MobileCommerce
         // El administrador puede liquidar en el día que necesite sin depender
         // de creación de turnos ni de otro permiso adicional.
         if(user.Employee.Role=="Administrador") user.Require("ventas"); else user.Require("turnos","ventas");
-        var text=MobileJson.Text(input,"date",20,true); var parsed=DateTime.TryParse(text,out var d)?d.Date:DateTime.UtcNow.Date;var day=ColombiaDayUtc(parsed);
+        var text=MobileJson.Text(input,"date",20,true); var parsed=DateTime.TryParse(text,out var d)?d.Date:SaleCloseBuilder.NowColombia().Date;var day=ColombiaDayUtc(parsed);
         int operatorId=(int)MobileJson.Number(input,"operator_id",1,int.MaxValue);
         bool isCarWash=user.Store.BusinessType=="Lavadero";
         bool isVeterinary=user.Store.BusinessType=="Veterinaria";
@@ -159,7 +159,7 @@ public sealed partial class MobileCommerce
         var localNow=SaleCloseBuilder.NowColombia();var today=localNow.Date;var start=today.AddDays(-((int)today.DayOfWeek+6)%7);var end=start.AddDays(7);var monthStart=new DateTime(today.Year,today.Month,1);var monthEnd=monthStart.AddMonths(1);
         var monthCutoff=monthStart.AddDays(-5);DateTime? weekCutoff=start<=monthCutoff ? start.AddDays(6) : null;
         if(period=="week")source=source.Where(x=>weekCutoff!=null && x.CreditSegment=="sb" && x.CreditCutoffAtUtc<=weekCutoff && x.CreditCutoffAtUtc>=start && x.CreditCutoffAtUtc<end);
-        else if(period=="month")source=source.Where(x=>x.CreditSegment=="sm" && x.CreditCutoffAtUtc<=monthCutoff && x.CreditCutoffAtUtc>=monthStart && x.CreditCutoffAtUtc<monthEnd);
+        else if(period=="month")source=source.Where(x=>x.CreditSegment=="sm" && x.CreditCutoffAtUtc>=monthStart && x.CreditCutoffAtUtc<monthEnd);
         var monthOldestCutoff=monthStart.AddDays(-5);DateTime? weekCreditCutoff=localNow.Date.AddDays(-((int)localNow.DayOfWeek+6)%7).AddDays(6);
         if(weekCreditCutoff<=monthOldestCutoff)weekCreditCutoff=null;
         var page=new List<Sale>();int matched=0,offsetPages=0,rowsNeeded=maxRows+1;
