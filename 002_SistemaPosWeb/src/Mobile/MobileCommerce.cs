@@ -480,9 +480,9 @@ public sealed partial class MobileCommerce(PosDbContext db, CheckoutService chec
                 scheduled_end_at = a.ScheduledEndAt,
                 status = a.Status,
                 notes = a.Notes,
-                car_wash_plate = a.Notes == null ? null : ((a.Notes.Contains("Placa:") && a.Notes.Contains("|s="))
+                car_wash_plate = a.Notes == null ? null : ((a.Notes.Contains("Placa:") && a.Notes.Contains("|c="))
                     ? a.Notes.Substring(a.Notes.IndexOf("Placa:") + 6,
-                        a.Notes.IndexOf("|s=") - (a.Notes.IndexOf("Placa:") + 6))
+                        a.Notes.IndexOf("|c=") - (a.Notes.IndexOf("Placa:") + 6))
                     : (a.Notes.Contains("Placa:")
                         ? a.Notes.Substring(a.Notes.IndexOf("Placa:") + 6)
                         : null)),
@@ -601,9 +601,9 @@ public sealed partial class MobileCommerce(PosDbContext db, CheckoutService chec
                 scheduled_end_at = a.ScheduledEndAt,
                 status = a.Status,
                 notes = a.Notes,
-                car_wash_plate = a.Notes == null ? null : ((a.Notes.Contains("Placa:") && a.Notes.Contains("|s="))
+                car_wash_plate = a.Notes == null ? null : ((a.Notes.Contains("Placa:") && a.Notes.Contains("|c="))
                     ? a.Notes.Substring(a.Notes.IndexOf("Placa:") + 6,
-                        a.Notes.IndexOf("|s=") - (a.Notes.IndexOf("Placa:") + 6))
+                        a.Notes.IndexOf("|c=") - (a.Notes.IndexOf("Placa:") + 6))
                     : (a.Notes.Contains("Placa:")
                         ? a.Notes.Substring(a.Notes.IndexOf("Placa:") + 6)
                         : null)),
@@ -653,6 +653,10 @@ public sealed partial class MobileCommerce(PosDbContext db, CheckoutService chec
         {
             throw new MobileError(409, "service_appointment_changed", "La cita cambió. Actualiza antes de cobrar.");
         }
+        if (existing.Status is "Facturado" or "Cancelado")
+        {
+            throw new MobileError(409, "service_appointment_closed", "La cita ya fue facturada o cancelada.");
+        }
 
         // Parsear cliente
         var customer = MobileJson.Text(input, "customer");
@@ -661,7 +665,7 @@ public sealed partial class MobileCommerce(PosDbContext db, CheckoutService chec
         // customerId null, the same as a walk-in.
         if (customer != "Walk-in")
         {
-            var c = await db.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Name == customer && c.Active);
+            var c = await db.Customers.AsNoTracking().Where(c => c.Name == customer && c.Active).OrderBy(c => c.Id).FirstOrDefaultAsync();
             customerId = c?.Id;
         }
 
