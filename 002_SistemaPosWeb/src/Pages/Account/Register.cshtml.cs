@@ -11,7 +11,7 @@ namespace SistemaPos.Web.Pages.Account;
 /// Registro de un negocio nuevo en el dominio raíz.
 /// </summary>
 [AllowAnonymous]
-public class RegisterModel : PageModel
+public partial class RegisterModel : PageModel
 {
     private readonly StoreRegistrationService registration;
     private readonly TenantContext tenant;
