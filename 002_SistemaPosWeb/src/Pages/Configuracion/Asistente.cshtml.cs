@@ -90,11 +90,13 @@ public sealed class AsistenteModel : PageModel
         // At most 150 active products are sent, so cantidadProductos never exceeds 150.
         var products = await db.Products.AsNoTracking().Where(x => x.Active).Select(x => new { x.Name, x.Code, x.Category, x.Stock, x.PriceCents, x.TrackStock }).Take(150).ToListAsync();
         var top = await db.SaleLines.AsNoTracking().Join(db.Sales.AsNoTracking(), line => line.SaleId, sale => sale.Id, (line, sale) => new { line, sale }).Where(x => x.sale.CreatedUtc >= monthStart && x.sale.CreatedUtc < end && x.sale.ReturnedCents == 0 && x.sale.CreditStatus != "Anulada").GroupBy(x => new { x.line.ProductName, x.line.ProductCode }, x => x.line).OrderByDescending(grouped => grouped.Sum(x => x.Quantity)).Select(grouped => new { grouped.Key.ProductName, grouped.Key.ProductCode, quantity = grouped.Sum(x => x.Quantity) }).Take(20).ToListAsync();
-        // The month total sums only these 50 most recent rows, so months with more expenses report
-        // a lower total.
+        // Only the 50 most recent rows are listed; the month total covers every expense of the month.
         var expenses = await db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= monthStart && x.CreatedUtc < end).Select(x => new { x.Category, x.Description, x.AmountCents, x.CreatedUtc }).OrderByDescending(x => x.CreatedUtc).Take(50).ToListAsync();
+        var monthExpenseCents = await db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= monthStart && x.CreatedUtc < end).SumAsync(x => x.AmountCents);
         // Open credit has no date filter, so it covers every period, capped at 50 sales.
         var dueCreditSales = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0).Select(x => new { x.Id, x.CustomerName, x.CreditBalanceCents, x.CreditDueUtc }).Take(50).ToListAsync();
+        var dueCreditCount = await db.Sales.AsNoTracking().CountAsync(x => x.IsCredit && x.CreditBalanceCents > 0);
+        var dueCreditCents = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0).SumAsync(x => x.CreditBalanceCents);
         var customerCount = await db.Customers.AsNoTracking().CountAsync(x => x.Active);
         var supplierCount = await db.Suppliers.AsNoTracking().CountAsync(x => x.Active);
         var openPurchaseOrders = await db.PurchaseOrders.AsNoTracking().CountAsync(x => !x.FullyReceived);
@@ -110,8 +112,8 @@ public sealed class AsistenteModel : PageModel
             ventas_ultimos_30_dias = byDay,
             inventario = new { cantidadProductos = products.Count, productosConStockBajo = low, productos = products },
             mas_vendidos_mes = top,
-            gastos_mes = new { totalCOP = (decimal)expenses.Sum(x => x.AmountCents) / 100m, recientes = expenses },
-            creditos = new { cantidadPendiente = dueCreditSales.Count, saldoPendienteCOP = (decimal)dueCreditSales.Sum(x => x.CreditBalanceCents) / 100m, ventasCreditoPendientes = dueCreditSales },
+            gastos_mes = new { totalCOP = (decimal)monthExpenseCents / 100m, recientes = expenses },
+            creditos = new { cantidadPendiente = dueCreditCount, saldoPendienteCOP = (decimal)dueCreditCents / 100m, ventasCreditoPendientes = dueCreditSales },
             conteos = new { clientes = customerCount, proveedores = supplierCount, comprasPendientes = openPurchaseOrders }
         });
         // A model sent with the request overrides the stored or platform model, and "glm-4.6" is
