@@ -91,7 +91,7 @@ public class IndexModel : PageModel
         if (DateTo.HasValue) query = query.Where(x => x.CreatedUtc < DateTo.Value.Date.AddDays(1));
         if (!string.IsNullOrWhiteSpace(CategoryFilter)) query = query.Where(x => x.Category == CategoryFilter);
         // Any unrecognised sort key falls back to CreatedUtc.
-        query = Sort.ToLowerInvariant() switch
+        query = (Sort ?? "").ToLowerInvariant() switch
         {
             "category" => Desc ? query.OrderByDescending(x => x.Category) : query.OrderBy(x => x.Category),
             "description" => Desc ? query.OrderByDescending(x => x.Description) : query.OrderBy(x => x.Description),
