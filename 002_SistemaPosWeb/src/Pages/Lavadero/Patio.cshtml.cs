@@ -85,9 +85,9 @@ public sealed class PatioModel(PosDbContext db, TenantContext tenant) : PageMode
         // would make SingleOrDefault throw.
         var bay = await db.RestaurantTables.SingleOrDefaultAsync(x => x.Active && x.Name == BayName);
         if (bay is null) { TempData["ToastError"] = "El puesto seleccionado no está disponible."; return RedirectToPage(); }
-        // Only these three states occupy a bay. A Recibido or Terminado order does not block a new
+        // Only these four states occupy a bay. A Terminado order does not block a new
         // check-in there.
-        var busy = await db.RestaurantOrders.AnyAsync(x => x.TableId == bay.Id && (x.Status == "En inventario" || x.Status == "Asignado" || x.Status == "En lavado"));
+        var busy = await db.RestaurantOrders.AnyAsync(x => x.TableId == bay.Id && (x.Status == "Recibido" || x.Status == "En inventario" || x.Status == "Asignado" || x.Status == "En lavado"));
         if (busy) { TempData["ToastWarning"] = "Ese puesto ya tiene un vehículo en proceso."; return RedirectToPage(); }
         // A customer is created or updated only when a name is entered. Otherwise the order is
         // labelled "Cliente · " plus the plate.
