@@ -47,7 +47,7 @@ public sealed class ReportesModel(PosDbContext db, TenantContext tenant) : PageM
         // orders created before midnight starting day 11.
         var to = To?.Date.AddDays(1);
         Orders = orders
-            .Where(x => (!from.HasValue || x.CreatedUtc >= from.Value) && (!to.HasValue || x.CreatedUtc < to.Value))
+            .Where(x => (!from.HasValue || x.CreatedUtc.ToLocalTime() >= from.Value) && (!to.HasValue || x.CreatedUtc.ToLocalTime() < to.Value))
             .Select(order =>
             {
                 var requestIdraw = Marker(order.Note, "VentaSolicitud");
