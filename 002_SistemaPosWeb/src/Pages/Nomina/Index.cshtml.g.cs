@@ -317,7 +317,7 @@ foreach(var s in Model.Settlements) {
             WriteLiteral("</strong></td><td>");
 #nullable restore
 #line (72,40)-(72,99) "C:/Users/Synoto/Downloads/Sistema%20de%20venta/RelevantFiles/SistemaPos.Web/Pages/Nomina/Index.cshtml"
-                Write(s.PeriodStartUtc.ToLocalTime().ToString("dd/MM/yyyy"));
+                Write(s.PeriodStartUtc.ToString("dd/MM/yyyy"));
 
 #line default
 #line hidden
@@ -325,7 +325,7 @@ foreach(var s in Model.Settlements) {
             WriteLiteral(" – ");
 #nullable restore
 #line (72,106)-(72,171) "C:/Users/Synoto/Downloads/Sistema%20de%20venta/RelevantFiles/SistemaPos.Web/Pages/Nomina/Index.cshtml"
-                                               Write(s.PeriodEndUtc.AddDays(-1).ToLocalTime().ToString("dd/MM/yyyy"));
+                                               Write(s.PeriodEndUtc.AddDays(-1).ToString("dd/MM/yyyy"));
 
 #line default
 #line hidden
