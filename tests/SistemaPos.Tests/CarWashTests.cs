@@ -224,6 +224,18 @@ public sealed class CarWashTests
         await ChargeAsync(store, second.Id);
         await store.PostFormAsync("/Nomina?" + period, fields, "/Nomina?handler=Liquidar");
         await web.RunAsync(async db => Assert.Equal([1_200_000L, 1_200_000L], await db.PayrollSettlements.IgnoreQueryFilters().OrderBy(s => s.Id).Select(s => s.GrossCents).ToListAsync()));
+
+        // Once the period's washes are paid, the washer's shift hours are not paid on a new submit.
+        await web.RunAsync(async db =>
+        {
+            var profile = await db.EmployeeProfiles.IgnoreQueryFilters().SingleAsync(p => p.OperatorId == pedro);
+            profile.HourlyRateCents = 1_000_000;
+            var opened = DateTime.UtcNow.AddHours(-3);
+            db.CashShifts.Add(new CashShift { TenantId = profile.TenantId, OperatorId = pedro, OperatorName = "pedro", OpenedUtc = opened, ClosedUtc = opened.AddHours(2.5), Status = "Cerrado" });
+            await db.SaveChangesAsync();
+        });
+        await store.PostFormAsync("/Nomina?" + period, fields, "/Nomina?handler=Liquidar");
+        await web.RunAsync(async db => Assert.Equal(2, await db.PayrollSettlements.IgnoreQueryFilters().CountAsync()));
     }
 
     [Fact]

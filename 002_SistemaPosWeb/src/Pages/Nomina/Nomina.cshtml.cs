@@ -55,7 +55,7 @@ public sealed partial class IndexModel : PageModel
         if (hours <= 0 && pendingWash <= 0) return Error("No hay valores nuevos para liquidar en este período.");
         // Only "Lavador" and "Operario" may settle a period more than once, as new washes are
         // billed; any other role is paid once per period.
-        if (profile.Role is not ("Lavador" or "Operario") && settled > 0L) return Error("Este período ya fue liquidado para el empleado.");
+        if ((profile.Role is not ("Lavador" or "Operario") || pendingWash <= 0) && settled > 0L) return Error("Este período ya fue liquidado para el empleado.");
         // Wash roles with pending wash pay get that amount; everyone else gets hours times rate.
         // Example: 7.5 h × 1,200 cents = 9,000 cents.
         var gross = profile.Role is "Lavador" or "Operario" && pendingWash > 0 ? pendingWash : (long)Math.Round(hours * profile.HourlyRateCents, MidpointRounding.AwayFromZero);
