@@ -102,7 +102,7 @@ public sealed class IndexModel : PageModel
     public async Task<IActionResult> OnPostCreateSiteAsync()
     {
         var parent = await db.Tenants.IgnoreQueryFilters().SingleOrDefaultAsync(x => x.Id == ParentId);
-        string name = Name.Trim();
+        string name = Name?.Trim() ?? "";
         if (parent is null || string.IsNullOrWhiteSpace(name))
         {
             return RedirectToPage();
