@@ -44,7 +44,7 @@ public sealed class LoginModel : PageModel
         // The username is trimmed and matched without case. The password must match exactly, and
         // an empty configured password never matches.
         if (!string.IsNullOrWhiteSpace(owner) &&
-            string.Equals(Username.Trim(), owner, StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(Username?.Trim(), owner, StringComparison.OrdinalIgnoreCase) &&
             !string.IsNullOrEmpty(password) &&
             Password == password)
         {
