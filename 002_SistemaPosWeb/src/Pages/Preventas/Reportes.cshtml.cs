@@ -41,7 +41,9 @@ public sealed class ReportesModel(PosDbContext db) : PageModel
         // The operator list holds at most 100 active users, in user-name order.
         Operators = await db.Operators.AsNoTracking().Where(x => db.EmployeeProfiles.Any(p => p.OperatorId == x.Id && p.Active)).OrderBy(x => x.Username).Select(x => x.Username).Take(100).ToListAsync();
 
-        var orders = await db.PreventiveOrders.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to).ToListAsync();
+        var query = PreventiveSearch.Apply(db.PreventiveOrders.AsNoTracking().Where(x => x.CreatedUtc >= from && x.CreatedUtc < to), Buscar, Estado);
+        if (!string.IsNullOrWhiteSpace(UserKey)) query = query.Where(x => x.UserKey == UserKey.Trim());
+        var orders = await query.ToListAsync();
         // Each sale id appears once in the IN filter, even when several orders share a sale.
         var saleIds = orders.Where(x => x.SaleId.HasValue).Select(x => x.SaleId!.Value).Distinct().ToArray();
         var sales = await db.Sales.AsNoTracking().Where(x => saleIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
