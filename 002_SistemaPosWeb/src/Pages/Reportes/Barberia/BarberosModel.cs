@@ -27,8 +27,8 @@ public sealed class BarberosModel : PageModel
     [BindProperty(SupportsGet = true)] public int PageNumber { get; set; }
     public DateTime Start => (Desde ?? DateTime.UtcNow.Date.AddDays(-29)).Date;
     public DateTime End => (Hasta ?? DateTime.UtcNow.Date).Date;
-    public long TotalSalesCents => Rows.Sum(x => x.GrossCents);
-    public long TotalEarningsCents => Rows.Sum(x => x.BarberCents);
+    public long TotalSalesCents { get; private set; }
+    public long TotalEarningsCents { get; private set; }
     public List<Row> Rows { get; private set; }
     public List<ProfessionalOption> Professionals { get; private set; }
     public int TotalRows { get; private set; }
@@ -83,7 +83,8 @@ public sealed class BarberosModel : PageModel
         if (!string.IsNullOrWhiteSpace(Search)) { string term = Search.Trim(); Rows = Rows.Where(x => x.Name.Contains(term, StringComparison.OrdinalIgnoreCase) || x.Service.Contains(term, StringComparison.OrdinalIgnoreCase) || x.Status.Contains(term, StringComparison.OrdinalIgnoreCase)).ToList(); }
         // TotalRows is taken before paging, and the page is clamped into 1..TotalPages, so an
         // out-of-range page shows the nearest one.
-        TotalRows = Rows.Count; PageNumber = Math.Clamp(PageNumber, 1, TotalPages); Rows = Rows.Skip((PageNumber - 1) * PageSize).Take(PageSize).ToList();
+        TotalRows = Rows.Count; TotalSalesCents = Rows.Sum(x => x.GrossCents); TotalEarningsCents = Rows.Sum(x => x.BarberCents);
+        PageNumber = Math.Clamp(PageNumber, 1, TotalPages); Rows = Rows.Skip((PageNumber - 1) * PageSize).Take(PageSize).ToList();
         return Page();
     }
     public sealed record Row(DateTime Date, string Name, int? ProfessionalId, string Service, string Status, int Appointments, long GrossCents, long BarberCents);
