@@ -128,6 +128,12 @@ public sealed class RestaurantTests
         Assert.True(changes.RootElement.GetProperty("changed").GetBoolean());
         Assert.Contains($"/PuntoVenta?restaurantOrderId={order.Id}", await store.GetStringAsync("/Restaurante/Cobros"));
         Assert.Contains("Hamburguesa", await (await store.GetAsync("/Restaurante/Menu")).TextAsync());
+
+        // Two rows of one product give two equal lines; adding that product again grows one of them.
+        await OrderAsync(store, tables[1], (juice, 1), (juice, 1));
+        var twice = await LastOrderAsync(web);
+        Assert.Equal("/Restaurante/Comandas", (await store.PostFormAsync("/Restaurante/Comandas", new() { ["productId"] = juice.ToString(), ["quantity"] = "1" }, $"/Restaurante/Comandas?handler=AddLine&id={twice.Id}")).Location());
+        Assert.Equal(new[] { 1, 2 }, (await LastOrderAsync(web)).Lines.Select(l => l.Quantity).Order());
     }
 
     [Fact]

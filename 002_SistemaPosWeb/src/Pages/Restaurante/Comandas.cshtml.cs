@@ -60,6 +60,7 @@ public sealed class ComandasModel(PosDbContext db, TenantContext tenant) : PageM
         var submittedLines = ProductIds
             .Select((productId, index) => new
             {
+                Index = index,
                 ProductId = productId,
                 Quantity = index < Quantities.Count ? Quantities[index] : 0
             })
@@ -202,8 +203,8 @@ public sealed class ComandasModel(PosDbContext db, TenantContext tenant) : PageM
             var product = products.Single(x => x.Id == line.ProductId);
             // A station sent by the form is kept only if it is one of the three known names.
             // Otherwise it is inferred from the category and the product name.
-            var selectedStation = index < Stations.Count && validStations.Contains(Stations[index])
-                ? Stations[index]
+            var selectedStation = line.Index < Stations.Count && validStations.Contains(Stations[line.Index])
+                ? Stations[line.Index]
                 : ResolveStation(product.CategoryName, product.Name);
             // Line positions here match the keys of ModifierSelectionsJson.
             var lineOptionIds = modifierSelections.TryGetValue(index, out var storedOptionIds) ? storedOptionIds : [];
@@ -344,9 +345,9 @@ public sealed class ComandasModel(PosDbContext db, TenantContext tenant) : PageM
             : "Complementos: " + string.Join(", ", selectedOptions.OrderBy(x => x.Name).Select(x => x.Name));
         var cleanNote = string.Join(" · ", new[] { (note ?? "").Trim(), optionPart }.Where(x => !string.IsNullOrWhiteSpace(x)));
         // A line is merged when the product and the full note match exactly, and its quantity
-        // grows. SingleOrDefault throws if more than one line matches.
+        // grows. If more than one line matches, the first one found grows.
         var existing = await db.RestaurantOrderLines
-            .SingleOrDefaultAsync(x => x.RestaurantOrderId == order.Id && x.ProductId == product.Id && x.Note == cleanNote);
+            .FirstOrDefaultAsync(x => x.RestaurantOrderId == order.Id && x.ProductId == product.Id && x.Note == cleanNote);
 
         if (existing is not null)
         {
