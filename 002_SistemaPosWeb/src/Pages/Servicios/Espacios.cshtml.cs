@@ -98,6 +98,8 @@ public sealed class EspaciosModel(PosDbContext db, TenantContext tenant) : PageM
         if (EditSpaceName.Length < 2 || EditSpaceName.Length > 60) { TempData["ToastError"] = "Escribe un nombre válido."; return RedirectToPage(); }
         bool exists = await db.RestaurantSpaces.AnyAsync(x => x.Id != EditSpaceId && x.Name == EditSpaceName && x.Active);
         if (exists) { TempData["ToastWarning"] = "Ese espacio ya existe."; return RedirectToPage(); }
+        var spaceChairs = await db.RestaurantTables.Where(x => x.SpaceName == space.Name).ToListAsync();
+        foreach (var chair in spaceChairs) chair.SpaceName = EditSpaceName;
         space.Name = EditSpaceName;
         await db.SaveChangesAsync();
         TempData["ToastSuccess"] = "Espacio actualizado.";
