@@ -239,6 +239,28 @@ public sealed class CarWashTests
     }
 
     [Fact]
+    public async Task The_services_page_opens_with_two_wash_products_of_the_same_name()
+    {
+        using var web = new WebStart();
+        var (store, _, _, _) = await CarWashAsync(web, "lav-servicios");
+        await web.RunAsync(async db =>
+        {
+            var tenant = await db.Tenants.SingleAsync(t => t.Slug == "lav-servicios");
+            foreach (var code in new[] { "ENC-1", "ENC-2" })
+                db.Products.Add(new Product { TenantId = tenant.Id, Code = code, Name = "Encerado", Category = "Lavados", PriceCents = 1_000_000, TrackStock = false, Active = true });
+            await db.SaveChangesAsync();
+        });
+
+        // The page makes the service "Encerado" and gives its code to one of the two products.
+        Assert.Equal(HttpStatusCode.OK, (await store.GetAsync("/Servicios/Servicios")).StatusCode);
+        await web.RunAsync(async db =>
+        {
+            var service = await db.ServiceOfferings.IgnoreQueryFilters().SingleAsync(s => s.Name == "Encerado");
+            Assert.Equal([$"SERVICIO-{service.Id}", "ENC-2"], await db.Products.IgnoreQueryFilters().Where(p => p.Name == "Encerado").OrderBy(p => p.Id).Select(p => p.Code).ToListAsync());
+        });
+    }
+
+    [Fact]
     public async Task The_car_wash_pages_answer_404_outside_car_washes()
     {
         using var web = new WebStart();

@@ -76,7 +76,7 @@ if(oldPhoto!=service.PhotoFileName)photos.TryDelete(oldPhoto);TempData["ToastSuc
  /// Looking up by code comes first. Otherwise an existing car-wash product with the same name is
  /// claimed, so no duplicate is made.
  /// </summary>
- private async Task SyncCarWashProductAsync(ServiceOffering service){var product=await db.Products.SingleOrDefaultAsync(x=>x.Code==$"SERVICIO-{service.Id}");if(product is null){product=await db.Products.SingleOrDefaultAsync(x=>x.Name==service.Name&&(x.Category=="Lavados"||x.Category=="Adicionales"));if(product is null){product=new Product{TenantId=db.CurrentTenantId};db.Products.Add(product);}product.Code=$"SERVICIO-{service.Id}";}product.Name=service.Name;product.Category=service.Category;product.PriceCents=service.PriceCents;product.Stock=0;product.TrackStock=false;product.Active=service.Active;product.Version=Guid.NewGuid();await db.SaveChangesAsync();}
+ private async Task SyncCarWashProductAsync(ServiceOffering service){var product=await db.Products.SingleOrDefaultAsync(x=>x.Code==$"SERVICIO-{service.Id}");if(product is null){product=await db.Products.Where(x=>x.Name==service.Name&&(x.Category=="Lavados"||x.Category=="Adicionales")).OrderByDescending(x=>x.Category==service.Category).ThenBy(x=>x.Id).FirstOrDefaultAsync();if(product is null){product=new Product{TenantId=db.CurrentTenantId};db.Products.Add(product);}product.Code=$"SERVICIO-{service.Id}";}product.Name=service.Name;product.Category=service.Category;product.PriceCents=service.PriceCents;product.Stock=0;product.TrackStock=false;product.Active=service.Active;product.Version=Guid.NewGuid();await db.SaveChangesAsync();}
  /// <summary>
  /// Rounding is away from zero: 12.345 becomes 1235 cents, and 40.5% becomes 4050.
  /// </summary>
