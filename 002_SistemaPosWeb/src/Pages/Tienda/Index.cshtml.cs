@@ -196,7 +196,7 @@ public sealed partial class IndexModel(PosDbContext db, TenantContext tenant) : 
 
         // A blank category is grouped as "Productos". Keys ignore case, so categories that differ
         // only in case share one group.
-        Groups = Products.GroupBy(x => string.IsNullOrWhiteSpace(x.CategoryName) ? "Productos" : x.CategoryName)
+        Groups = Products.GroupBy(x => string.IsNullOrWhiteSpace(x.CategoryName) ? "Productos" : x.CategoryName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
     }
 
