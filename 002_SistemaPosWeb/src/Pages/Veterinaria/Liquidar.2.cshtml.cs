@@ -25,12 +25,14 @@ public sealed class LiquidarModel(AppDbContext db, AuditService audit) : PageMod
         var delta = Math.Abs(adjustment); var start = now.Date.AddHours(-12); var end = now.Date.AddHours(36);
         var cash = await db.Movements.Where(m => m.SessionId == ops.SessionId && m.ForPaymentOut && m.FechaHora >= start && m.FechaHora < end).Where(m => m.MedioPago == trimmedMedioPago).Select(m => (long?)(m.Type == MovementType.Income ? m.AmountCents : -m.AmountCents)).SumAsync() ?? 0;
         if (cash < amount) return RedirectToPage();
+        await using var tx = await db.Database.BeginTransactionAsync();
         var liquidation = new VeterinaryLiquidation { ProfesionalId = professionalId, FechaDesde = Desde!.Value.Date, FechaHasta = Hasta!.Value.Date, CantidadAtenciones = (int)counts, TotalLiquidado = amount, SessionId = ops.SessionId }; db.VeterinaryLiquidations.Add(liquidation); await db.SaveChangesAsync();
         var eligible = pendingQuery.ToList();
         foreach (var x in eligible) db.VeterinaryLiquidationItems.Add(new() { VeterinaryLiquidationId = liquidation.Id, VeterinaryAppointmentId = x.Id, MontoComision = x.Amount });
-        var movement = new Movement { FechaHora = now, Type = MovementType.Expense, PaymentType = PaymentType.Cash, MedioPago = trimmedMedioPago, CategoryId = null, Description = $"Veterinaria: Pago comisión a {row.Name} - {counts} {(counts == 1 ? "atención" : "atenciones")}", AmountCents = amount, IsAdjustment = false, SessionId = ops.SessionId, CreatedByOperatorId = ops.OperatorId, ForPaymentOut = false, IsProvisional = false }; db.Movements.Add(movement); await db.SaveChangesAsync();
+        var movement = new Movement { FechaHora = now, Type = MovementType.Expense, PaymentType = PaymentType.Cash, MedioPago = trimmedMedioPago, CategoryId = null, Description = $"Veterinaria: Pago comisión a {row.Name} - {counts} {(counts == 1 ? "atención" : "atenciones")}", AmountCents = amount, IsAdjustment = false, SessionId = ops.SessionId, CreatedByOperatorId = ops.OperatorId, ForPaymentOut = true, IsProvisional = false }; db.Movements.Add(movement); await db.SaveChangesAsync();
         liquidation.MovimientoId = movement.Id; await db.SaveChangesAsync();
         if (MoneyMath.CajaActual(await db.Movements.ToListAsync()) < 0) throw new InvalidOperationException("Monto insuficiente en caja");
+        await tx.CommitAsync();
         await audit.LogAsync(new() { Action = "VETERINARIA_LIQUIDACION_CREADA", Entity = "VeterinaryLiquidation", EntityId = liquidation.Id, SessionId = ops.SessionId, OperatorId = ops.OperatorId, NewValuesJson = $"{{\"monto\":{amount},\"base\":{base0},\"ajuste\":{adjustment},\"delta\":{delta},\"medioPago\":\"{trimmedMedioPago}\",\"atenciones\":{counts},\"hastaId\":{cutoff.Value}}}" }); await db.SaveChangesAsync(); return RedirectToPage();
     }
     void Load()
