@@ -170,6 +170,21 @@ public sealed class VeterinaryTests
     }
 
     [Fact]
+    public async Task A_day_inside_a_settled_period_is_not_paid_again()
+    {
+        using var web = new WebStart();
+        var (store, service, vet, vetOperator, patient) = await ClinicAsync(web, "vet-liquidar-periodo");
+        await ChargeVisitAsync(web, store, service, vet, patient);
+        var (yesterday, day) = (DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.ToString("yyyy-MM-dd"));
+        Task<HttpResponseMessage> Settle(string from) => store.PostFormAsync($"/Veterinaria/Liquidar?Desde={from}&Hasta={day}",
+            new() { ["ProfessionalId"] = vetOperator.ToString(), ["Desde"] = from, ["Hasta"] = day, ["Ajuste"] = "0", ["MedioPago"] = "Efectivo" });
+        await Settle(yesterday);
+        // Today lies inside the two days just settled: nothing is pending for it.
+        Assert.Contains("Selecciona un profesional con valores pendientes.", await (await Settle(day)).TextAsync());
+        await web.RunAsync(async db => Assert.Equal(2_000_000L, await db.Expenses.IgnoreQueryFilters().SumAsync(e => e.AmountCents)));
+    }
+
+    [Fact]
     public async Task The_report_lists_the_visit()
     {
         using var web = new WebStart();

@@ -58,9 +58,9 @@ public sealed class LiquidarModel(PosDbContext db, TenantContext tenant) : PageM
         // visits were all billed still appears, with 0 earned.
         var assignedProfileIds = visits.Where(x => x.ProfessionalId.HasValue).Select(x => x.ProfessionalId!.Value).Distinct().ToArray();
         var profiles = await db.EmployeeProfiles.AsNoTracking().Where(x => assignedProfileIds.Contains(x.Id)).ToListAsync();
-        // Only settlements whose period falls inside this range and whose note carries the marker
+        // Only settlements whose period overlaps this range and whose note carries the marker
         // written in OnPostAsync are subtracted.
-        var settled = await db.PayrollSettlements.AsNoTracking().Where(x => x.PeriodStartUtc >= Start && x.PeriodEndUtc <= End && x.Note.Contains("VETERINARIA")).ToListAsync();
+        var settled = await db.PayrollSettlements.AsNoTracking().Where(x => x.PeriodStartUtc < End && x.PeriodEndUtc > Start && x.Note.Contains("VETERINARIA")).ToListAsync();
         Employees = profiles
             .GroupBy(x => x.Id)
             .Select(x => x.First())
