@@ -60,8 +60,9 @@ public static class DiningRoom
         // Only when incoming is set does the 30-minute arrival window count. A booking at 20:00
         // marks the group Reserved from 19:30 until just before 20:00.
         var arriving = incoming && await db.RestaurantReservations.AnyAsync(r => ids.Contains(r.TableId) && r.Status == "Confirmada" && r.StartsUtc.AddMinutes(-30) <= now && r.StartsUtc > now);
-        // A checked-in reservation occupies the group only between its start and end.
-        var reserved = await db.RestaurantReservations.AnyAsync(r => ids.Contains(r.TableId) && r.Status == "Atendida" && r.StartsUtc <= now && r.EndsUtc > now);
+        // A checked-in reservation occupies the group from the check-in window (30 minutes before
+        // its start) until its end.
+        var reserved = await db.RestaurantReservations.AnyAsync(r => ids.Contains(r.TableId) && r.Status == "Atendida" && r.StartsUtc.AddMinutes(-30) <= now && r.EndsUtc > now);
         var tables = await TablesAsync(db, ids);
         var expected = active || reserved ? "Ocupada" : arriving ? "Reservada" : "Disponible";
         foreach (var table in tables)
