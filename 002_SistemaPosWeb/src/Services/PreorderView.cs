@@ -64,7 +64,7 @@ public static class PreorderView
                     ?? (order.Status == "Cancelado" ? "No aplica" : order.PaymentStatus), sale_id = order.SaleId,
                 payment_due_at = sale?.CreditDueUtc is DateTime dd ? Utc(dd) : null,
                 store = new { store.Id, store.Name }, order.UserKey, order.Note, order.PublicToken,
-                items_count = order.Lines.Count(PreorderWorkflow.StockExcluded),
+                items_count = order.Lines.Count(),
                 net_total_cents = sale == null ? order.TotalCents : PreorderFulfillment.Net(sale),
                 original_total_cents = order.OriginalTotalCents??order.TotalCents,
                 sale_total_cents = sale?.TotalCents, returned_cents=sale?.ReturnedCents??0,
