@@ -294,7 +294,7 @@ public sealed class PendingDeviceTasks(string root)
                     items.Add(item);
                 }
                 catch (Exception exception)
-                    when (exception is IOException or System.Text.Json.JsonException)
+                    when (exception is IOException or InvalidDataException or System.Text.Json.JsonException)
                 {
                     // The placeholder keeps the file's Id so Change and Complete still reach the
                     // damaged record. Its Created is the read time, so it sorts after tasks
