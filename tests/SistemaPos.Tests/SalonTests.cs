@@ -216,6 +216,16 @@ public sealed class SalonTests
         Assert.StartsWith("/PuntoVenta?receiptId=", charged.Location());
         var appointment = await AppointmentAsync(web);
         Assert.Equal("Facturada", appointment.Status);
+        // Charging the invoiced appointment again (a second tab, a new request) is refused.
+        var product = 0;
+        await web.RunAsync(async db => product = await db.Sales.IgnoreQueryFilters().SelectMany(s => s.Lines).Select(l => l.ProductId).SingleAsync());
+        var again = await store.PostFormAsync($"/PuntoVenta?appointmentId={appointment.Id}", new()
+        {
+            ["CartJson"] = JsonSerializer.Serialize(new[] { new { productId = product, quantity = 1 } }), ["RequestId"] = Guid.NewGuid().ToString(),
+            ["SettingsVersion"] = Guid.Empty.ToString(), ["PaymentMethod"] = "cash", ["Received"] = "30000", ["PaymentPartsJson"] = "[]",
+            ["AppointmentId"] = appointment.Id.ToString(), ["ProfessionalId"] = barber.ToString(), ["ChairId"] = chair.ToString(), ["CustomerId"] = customer.ToString()
+        }, "/PuntoVenta");
+        Assert.Contains("La cita ya no está disponible.", await again.TextAsync());
         await web.RunAsync(async db =>
         {
             var sale = await db.Sales.IgnoreQueryFilters().Include(s => s.Lines).SingleAsync();

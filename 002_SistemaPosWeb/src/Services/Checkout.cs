@@ -150,7 +150,7 @@ public sealed class CheckoutService(PosDbContext db)
         sale.ProfessionalId = professionalId; sale.ChairId = chairId;
         if (appointmentId is not null)
         {
-            var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(a => a.Id == appointmentId) ?? throw new CheckoutException("La cita ya no está disponible.");
+            var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(a => a.Id == appointmentId && a.Status != "Facturada" && a.Status != "Cancelada") ?? throw new CheckoutException("La cita ya no está disponible.");
             // A charged service appointment or vet visit is "Facturada": the agenda, the settlements
             // and the reports then count its sale instead of the appointment.
             if (veterinary) sale.VeterinaryAppointmentId = appointmentId; else sale.AppointmentId = appointmentId;
