@@ -85,9 +85,9 @@ public sealed class ConfiguracionModel(PosDbContext db,TenantContext tenant):Pag
     public async Task<IActionResult> OnPostToggleBayAsync(int id){ if(!tenant.IsCarWash)return NotFound();
         var bay=await db.RestaurantTables.SingleOrDefaultAsync(x=>x.Id==id&&x.Active);
         if(bay==null)return RedirectToPage();
-        // Only these three statuses count as a vehicle in process. An order in any other status
+        // Only these four statuses count as a vehicle in process. An order in any other status
         // does not block removal.
-        if(await db.RestaurantOrders.AnyAsync(x=>x.TableId==id&&(x.Status=="En inventario"||x.Status=="En lavado"||x.Status=="Terminado"))){TempData["ToastWarning"]="No puedes eliminar un puesto con un vehículo en proceso.";return RedirectToPage();}
+        if(await db.RestaurantOrders.AnyAsync(x=>x.TableId==id&&(x.Status=="Recibido"||x.Status=="En inventario"||x.Status=="En lavado"||x.Status=="Terminado"))){TempData["ToastWarning"]="No puedes eliminar un puesto con un vehículo en proceso.";return RedirectToPage();}
         bay.Active=false;bay.Version=Guid.NewGuid();
         await db.SaveChangesAsync();
         TempData["ToastSuccess"]="Puesto eliminado.";
