@@ -340,9 +340,9 @@ public sealed class MesasModel(PosDbContext db, TenantContext tenant) : PageMode
             .Where(x => x.StartsUtc >= from && x.StartsUtc <= now.AddDays(1)
                 && x.Status != "Cancelada")
             .OrderBy(x => x.StartsUtc).ToListAsync();
-        // Current means started and not yet ended at this moment; the end instant itself no longer
-        // counts.
-        CurrentReservations = Reservations.Where(x => x.StartsUtc <= now && x.EndsUtc > now).ToList();
+        // Current means started (a checked-in one from its check-in, up to 30 minutes before) and
+        // not yet ended at this moment; the end instant itself no longer counts.
+        CurrentReservations = Reservations.Where(x => (x.Status == "Atendida" ? x.StartsUtc.AddMinutes(-30) : x.StartsUtc) <= now && x.EndsUtc > now).ToList();
     }
     /// <summary>
     /// Shared wrapper for the dining-room actions. On a checkout or save failure the change tracker
