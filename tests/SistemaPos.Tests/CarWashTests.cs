@@ -224,6 +224,40 @@ public sealed class CarWashTests
         await ChargeAsync(store, second.Id);
         await store.PostFormAsync("/Nomina?" + period, fields, "/Nomina?handler=Liquidar");
         await web.RunAsync(async db => Assert.Equal([1_200_000L, 1_200_000L], await db.PayrollSettlements.IgnoreQueryFilters().OrderBy(s => s.Id).Select(s => s.GrossCents).ToListAsync()));
+
+        // Once the period's washes are paid, the washer's shift hours are not paid on a new submit.
+        await web.RunAsync(async db =>
+        {
+            var profile = await db.EmployeeProfiles.IgnoreQueryFilters().SingleAsync(p => p.OperatorId == pedro);
+            profile.HourlyRateCents = 1_000_000;
+            var opened = DateTime.UtcNow.AddHours(-3);
+            db.CashShifts.Add(new CashShift { TenantId = profile.TenantId, OperatorId = pedro, OperatorName = "pedro", OpenedUtc = opened, ClosedUtc = opened.AddHours(2.5), Status = "Cerrado" });
+            await db.SaveChangesAsync();
+        });
+        await store.PostFormAsync("/Nomina?" + period, fields, "/Nomina?handler=Liquidar");
+        await web.RunAsync(async db => Assert.Equal(2, await db.PayrollSettlements.IgnoreQueryFilters().CountAsync()));
+    }
+
+    [Fact]
+    public async Task The_services_page_opens_with_two_wash_products_of_the_same_name()
+    {
+        using var web = new WebStart();
+        var (store, _, _, _) = await CarWashAsync(web, "lav-servicios");
+        await web.RunAsync(async db =>
+        {
+            var tenant = await db.Tenants.SingleAsync(t => t.Slug == "lav-servicios");
+            foreach (var code in new[] { "ENC-1", "ENC-2" })
+                db.Products.Add(new Product { TenantId = tenant.Id, Code = code, Name = "Encerado", Category = "Lavados", PriceCents = 1_000_000, TrackStock = false, Active = true });
+            await db.SaveChangesAsync();
+        });
+
+        // The page makes the service "Encerado" and gives its code to one of the two products.
+        Assert.Equal(HttpStatusCode.OK, (await store.GetAsync("/Servicios/Servicios")).StatusCode);
+        await web.RunAsync(async db =>
+        {
+            var service = await db.ServiceOfferings.IgnoreQueryFilters().SingleAsync(s => s.Name == "Encerado");
+            Assert.Equal([$"SERVICIO-{service.Id}", "ENC-2"], await db.Products.IgnoreQueryFilters().Where(p => p.Name == "Encerado").OrderBy(p => p.Id).Select(p => p.Code).ToListAsync());
+        });
     }
 
     [Fact]
