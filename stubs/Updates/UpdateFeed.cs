@@ -1,4 +1,4 @@
-// STAND-IN for the maker's release feed and installer download (GUIDE §5), on loopback. It serves
+// STAND-IN for the maker's release feed and installer download, on loopback. It serves
 // the release description at /release.json (version, notes, the installer's address and its
 // SHA-256) and the installer file at /installer, read on each request. The shell reads the feed's
 // address from the DRAREDOR_UPDATES_URL setting. Program.cs runs it on its own; the shell's tests

@@ -13,7 +13,7 @@ public sealed class NetworkConnection
     public string Slug { get; set; } = "";
     public string Name { get; set; } = "";
     public Guid Device { get; set; }
-    // Compiles NetworkProxy (001); the [LAN] issue finishes their use.
+    // Tenant and BaseUrl are read by NetworkProxy (001).
     public Guid Tenant { get; set; }
     [System.Text.Json.Serialization.JsonIgnore] public string BaseUrl => $"https://{Host}:{Port}";
 
