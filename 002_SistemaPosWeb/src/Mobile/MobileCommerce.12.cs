@@ -15,7 +15,7 @@ public sealed partial class MobileCommerce
         // A missing or unparsable page means 1. At the cap, skip is 99,999 × 24 = 2,399,976, which
         // stays within int.
         int page = int.TryParse(query["page"], out var p) ? p : 1; if (page < 1 || page > 100000) throw new MobileError(422, "invalid_input", "Página no válida.");
-        var q=jyn.Products.AsNoTracking().Include(x=>x.CategoryRecord).Where(x=>x.Active && (x.CategoryRecord==null || x.CategoryRecord.Active));
+        var q=db.Products.AsNoTracking().Include(x=>x.CategoryRecord).Where(x=>x.Active && (x.CategoryRecord==null || x.CategoryRecord.Active));
         var productsOnly=string.Equals(query["products_only"].ToString(),"true",StringComparison.OrdinalIgnoreCase);
         var kind=query["kind"].ToString().Trim().ToLowerInvariant();
         // products_only wins over kind. Kind filtering applies only to Servicios, Lavadero and
@@ -40,15 +40,15 @@ public sealed partial class MobileCommerce
         // Id breaks ties between equal names so that pages neither repeat nor skip items.
         var products=await q.OrderBy(x=>x.Name)
             .ThenBy(x=>x.Id).Skip((page-1)*24).Take(24).ToListAsync();
-        var promotions = await PromotionPricing.CurrentAsync(jyn, products.Select(x => x.Id));
+        var promotions = await PromotionPricing.CurrentAsync(db, products.Select(x => x.Id));
         // A final price of zero is shown as "A confirmar" instead of a formatted amount.
         var result=products.Select(x=>new{id=x.Id,code=x.Code,name=x.Name,category=x.Category,price_cents=PromotionPricing.FinalCents(x, promotions),base_price_cents=PromotionPricing.BaseCents(x),stock=x.Stock,available=!x.TrackStock||x.Stock>0,price=PromotionPricing.FinalCents(x, promotions) == 0 ? "A confirmar" : PromotionPricing.Format(PromotionPricing.FinalCents(x, promotions))}).ToArray();
-        var categories=await jyn.Categories.AsNoTracking().Where(x=>x.Active).OrderBy(x=>x.Name).Select(x=>new{id=x.Id,name=x.Name}).ToListAsync();
+        var categories=await db.Categories.AsNoTracking().Where(x=>x.Active).OrderBy(x=>x.Name).Select(x=>new{id=x.Id,name=x.Name}).ToListAsync();
         // Page 2 with 48 matches gives 48 < 48, so there is no next page.
         var pagination=new{page=page,total,hasNext=page*24<total};
         var stockSummary=new{total=filtered,available=filtered-outCount,unavailable=outCount};
         var restaurantOptions = user.Store.BusinessType=="Restaurante"
-            ? await jyn.RestaurantModifierGroups.AsNoTracking().Include(x=>x.Options).Where(x=>x.Active && x.Options.Any(o=>o.Active)).OrderBy(x=>x.Name).Select(x=>new{id=x.Id,name=x.Name,required=x.Required,minimum=x.MinimumSelections,maximum=x.MaximumSelections,options=x.Options.Where(o=>o.Active).OrderBy(o=>o.Name).Select(o=>new{id=o.Id,name=o.Name,additional_price_cents=o.AdditionalPriceCents})}).ToListAsync()
+            ? await db.RestaurantModifierGroups.AsNoTracking().Include(x=>x.Options).Where(x=>x.Active && x.Options.Any(o=>o.Active)).OrderBy(x=>x.Name).Select(x=>new{id=x.Id,name=x.Name,required=x.Required,minimum=x.MinimumSelections,maximum=x.MaximumSelections,options=x.Options.Where(o=>o.Active).OrderBy(o=>o.Name).Select(o=>new{id=o.Id,name=o.Name,additional_price_cents=o.AdditionalPriceCents})}).ToListAsync()
             : [];
         return new{products=result, categories, page=pagination, stock=stockSummary, restOptions=restaurantOptions};
     }

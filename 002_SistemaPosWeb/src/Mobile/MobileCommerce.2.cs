@@ -21,26 +21,26 @@ public sealed partial class MobileCommerce
         EnsureServicesBusiness(user);
         var customerId = (int)MobileJson.Number(input, "customer_id", 1, int.MaxValue);
         var serviceId = (int)MobileJson.Number(input, "service_id", 1, int.MaxValue);
-        var customer = await jyn.Customers.SingleOrDefaultAsync(x => x.Id == customerId && x.Active) ?? throw new MobileError(422, "invalid_input", "Selecciona un cliente.");
-        var serviceExists = await jyn.ServiceOfferings.AnyAsync(x => x.Id == serviceId && x.Active);
+        var customer = await db.Customers.SingleOrDefaultAsync(x => x.Id == customerId && x.Active) ?? throw new MobileError(422, "invalid_input", "Selecciona un cliente.");
+        var serviceExists = await db.ServiceOfferings.AnyAsync(x => x.Id == serviceId && x.Active);
         if (!serviceExists) throw new MobileError(422, "invalid_input", "Selecciona un servicio válido.");
         // An absent or JSON null professional_id leaves the appointment unassigned. Any other
         // value must be an integer that fits Int32, or GetInt32 throws instead of giving a 422.
         int? professionalId = input.TryGetProperty("professional_id", out var professional) && professional.ValueKind != JsonValueKind.Null ? professional.GetInt32() : null;
         int? chairId = input.TryGetProperty("chair_id", out var chair) && chair.ValueKind != JsonValueKind.Null ? chair.GetInt32() : null;
-        if (professionalId.HasValue && !await jyn.EmployeeProfiles.AnyAsync(x => x.Id == professionalId && x.Active && (x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista" || x.Role == "Veterinario" || x.Role == "Auxiliar veterinario"))) throw new MobileError(422, "invalid_input", "El profesional no está disponible.");
+        if (professionalId.HasValue && !await db.EmployeeProfiles.AnyAsync(x => x.Id == professionalId && x.Active && (x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista" || x.Role == "Veterinario" || x.Role == "Auxiliar veterinario"))) throw new MobileError(422, "invalid_input", "El profesional no está disponible.");
         // A chair is a RestaurantTables row, so service chairs share ids and the active flag with
         // dining tables.
-        if (chairId.HasValue && !await jyn.RestaurantTables.AnyAsync(x => x.Id == chairId && x.Active)) throw new MobileError(422, "invalid_input", "La silla no está disponible.");
+        if (chairId.HasValue && !await db.RestaurantTables.AnyAsync(x => x.Id == chairId && x.Active)) throw new MobileError(422, "invalid_input", "La silla no está disponible.");
         var startsText = MobileJson.Text(input, "starts_at", 80, false);
         if (!DateTimeOffset.TryParse(startsText, out var starts)) throw new MobileError(422, "invalid_input", "Selecciona fecha y hora.");
-        var appointment = appointmentId is null ? null : await jyn.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == appointmentId);
+        var appointment = appointmentId is null ? null : await db.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == appointmentId);
         if (appointmentId.HasValue && appointment is null) throw new MobileError(404, "appointment_not_found", "La cita no existe.");
         // Only new appointments start as "Pendiente". An edit keeps the current status.
-        appointment ??= new ServiceAppointment { TenantId = jyn.CurrentTenantId, Status = "Pendiente" };
+        appointment ??= new ServiceAppointment { TenantId = db.CurrentTenantId, Status = "Pendiente" };
         // Id 0 means the entity has not been saved, so only new appointments are added to the
         // context.
-        if (appointment.Id == 0) jyn.ServiceAppointments.Add(appointment);
+        if (appointment.Id == 0) db.ServiceAppointments.Add(appointment);
         appointment.CustomerId = customer.Id;
         appointment.ServiceId = serviceId;
         // This replaces any stored list with the single chosen service.
@@ -51,7 +51,7 @@ public sealed partial class MobileCommerce
         // is converted to UTC.
         appointment.StartsUtc = starts.UtcDateTime;
         appointment.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { ok = true, id = appointment.Id, version = appointment.Version };
     }
 
@@ -61,7 +61,7 @@ public sealed partial class MobileCommerce
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
         var next = MobileJson.Text(input, "status", 30, false).Trim();
-        var appointment = await jyn.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
+        var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
         // Status rules: "En atención" also requires an assigned professional. "Cancelada" is
         // blocked only from "En atención", "Finalizada", "Facturada" and "Cancelada", so "No
         // asistió" can still be cancelled. No input status leads to "Facturada", and any unknown
@@ -79,7 +79,7 @@ public sealed partial class MobileCommerce
         if (!allowed) throw new MobileError(409, "invalid_transition", "Ese cambio de estado no está permitido.");
         appointment.Status = next;
         appointment.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { ok = true, id, status = next, version = appointment.Version };
     }
 
@@ -89,14 +89,14 @@ public sealed partial class MobileCommerce
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
         var professionalId = (int)MobileJson.Number(input, "professional_id", 1, int.MaxValue);
-        var appointment = await jyn.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
-        var validProfessional = await jyn.EmployeeProfiles.AnyAsync(x => x.Id == professionalId && x.Active && (x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista" || x.Role == "Veterinario" || x.Role == "Auxiliar veterinario"));
+        var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
+        var validProfessional = await db.EmployeeProfiles.AnyAsync(x => x.Id == professionalId && x.Active && (x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista" || x.Role == "Veterinario" || x.Role == "Auxiliar veterinario"));
         if (!validProfessional) throw new MobileError(422, "invalid_input", "El profesional no está disponible.");
         appointment.ProfessionalId = professionalId;
         // Assigning confirms only a pending appointment. Any other status stays as it is.
         if (appointment.Status == "Pendiente") appointment.Status = "Confirmada";
         appointment.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { ok = true, id, version = appointment.Version };
     }
 
@@ -105,13 +105,13 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
-        var appointment = await jyn.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
+        var appointment = await db.ServiceAppointments.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "appointment_not_found", "La cita no existe.");
         // Deleting is a soft cancel. Unlike the status route, it accepts an appointment that is
         // already "Cancelada".
         if (appointment.Status is "En atención" or "Finalizada" or "Facturada") throw new MobileError(409, "appointment_locked", "La atención ya no se puede eliminar.");
         appointment.Status = "Cancelada";
         appointment.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { ok = true, id };
     }
 
@@ -136,11 +136,11 @@ public sealed partial class MobileCommerce
         if (name.Length < 2) throw new MobileError(422, "invalid_input", "Escribe el nombre del servicio.");
         // Names must be unique only among active services. With no id, x.Id != id holds for every
         // row, so all active services are compared.
-        if (await jyn.ServiceOfferings.AnyAsync(x => x.Active && x.Name == name && x.Id != id)) throw new MobileError(409, "service_exists", "Ya existe un servicio con ese nombre.");
-        var service = id.HasValue ? await jyn.ServiceOfferings.SingleOrDefaultAsync(x => x.Id == id) : null;
+        if (await db.ServiceOfferings.AnyAsync(x => x.Active && x.Name == name && x.Id != id)) throw new MobileError(409, "service_exists", "Ya existe un servicio con ese nombre.");
+        var service = id.HasValue ? await db.ServiceOfferings.SingleOrDefaultAsync(x => x.Id == id) : null;
         if (id.HasValue && service is null) throw new MobileError(404, "service_not_found", "El servicio no existe.");
-        service ??= new ServiceOffering { TenantId = jyn.CurrentTenantId };
-        if (service.Id == 0) jyn.ServiceOfferings.Add(service);
+        service ??= new ServiceOffering { TenantId = db.CurrentTenantId };
+        if (service.Id == 0) db.ServiceOfferings.Add(service);
         service.Name = name;
         service.Category = category;
         service.PriceCents = price;
@@ -153,7 +153,7 @@ public sealed partial class MobileCommerce
         service.BusinessCommissionValue = mode == "percentage" ? Math.Max(0, 10000 - service.BarberCommissionValue) : Math.Max(0, price - value);
         service.Active = true;
         service.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         // This runs after SaveChangesAsync because a new service has Id 0 until then, which would
         // give the code "SERVICIO-0". If this second save fails, the service change is already
         // committed.
@@ -167,10 +167,10 @@ public sealed partial class MobileCommerce
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
         // Only active services match, so deleting one twice returns 404.
-        var service = await jyn.ServiceOfferings.SingleOrDefaultAsync(x => x.Id == id && x.Active) ?? throw new MobileError(404, "service_not_found", "El servicio no existe.");
+        var service = await db.ServiceOfferings.SingleOrDefaultAsync(x => x.Id == id && x.Active) ?? throw new MobileError(404, "service_not_found", "El servicio no existe.");
         service.Active = false;
         service.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         // The product is deactivated together with the service.
         await SyncServiceProductAsync($"SERVICIO-{service.Id}", service.Name, service.Category, service.PriceCents, false);
         return new { ok = true, id };
@@ -186,11 +186,11 @@ public sealed partial class MobileCommerce
         var mode = NormalizeCommissionMode(MobileJson.Text(input, "professional_mode", 20, true));
         var value = MobileJson.Number(input, "professional_value", 0, mode == "percentage" ? 100 : 100000000000);
         if (name.Length < 2) throw new MobileError(422, "invalid_input", "Escribe el nombre del complemento.");
-        if (await jyn.ServiceComplements.AnyAsync(x => x.Active && x.Name == name && x.Id != id)) throw new MobileError(409, "complement_exists", "Ya existe un complemento con ese nombre.");
-        var complement = id.HasValue ? await jyn.ServiceComplements.SingleOrDefaultAsync(x => x.Id == id) : null;
+        if (await db.ServiceComplements.AnyAsync(x => x.Active && x.Name == name && x.Id != id)) throw new MobileError(409, "complement_exists", "Ya existe un complemento con ese nombre.");
+        var complement = id.HasValue ? await db.ServiceComplements.SingleOrDefaultAsync(x => x.Id == id) : null;
         if (id.HasValue && complement is null) throw new MobileError(404, "complement_not_found", "El complemento no existe.");
-        complement ??= new ServiceComplement { TenantId = jyn.CurrentTenantId };
-        if (complement.Id == 0) jyn.ServiceComplements.Add(complement);
+        complement ??= new ServiceComplement { TenantId = db.CurrentTenantId };
+        if (complement.Id == 0) db.ServiceComplements.Add(complement);
         complement.Name = name;
         complement.PriceCents = price;
         complement.ProfessionalCommissionMode = mode;
@@ -199,7 +199,7 @@ public sealed partial class MobileCommerce
         complement.BusinessCommissionValue = mode == "percentage" ? Math.Max(0, 10000 - complement.ProfessionalCommissionValue) : Math.Max(0, price - value);
         complement.Active = true;
         complement.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         // Complements always go under the "Complementos" category. The "COMPLEMENTO-" prefix keeps
         // their codes apart from service codes that use the same id.
         await SyncServiceProductAsync($"COMPLEMENTO-{complement.Id}", complement.Name, "Complementos", complement.PriceCents, complement.Active);
@@ -211,10 +211,10 @@ public sealed partial class MobileCommerce
         user.Require("productos");
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
-        var complement = await jyn.ServiceComplements.SingleOrDefaultAsync(x => x.Id == id && x.Active) ?? throw new MobileError(404, "complement_not_found", "El complemento no existe.");
+        var complement = await db.ServiceComplements.SingleOrDefaultAsync(x => x.Id == id && x.Active) ?? throw new MobileError(404, "complement_not_found", "El complemento no existe.");
         complement.Active = false;
         complement.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         await SyncServiceProductAsync($"COMPLEMENTO-{complement.Id}", complement.Name, "Complementos", complement.PriceCents, false);
         return new { ok = true, id };
     }
@@ -225,9 +225,9 @@ public sealed partial class MobileCommerce
     /// </summary>
     private async Task SyncServiceProductAsync(string code, string name, string category, long priceCents, bool active)
     {
-        var product = await jyn.Products.SingleOrDefaultAsync(x => x.Code == code);
-        product ??= new Product { TenantId = jyn.CurrentTenantId, Code = code };
-        if (product.Id == 0) jyn.Products.Add(product);
+        var product = await db.Products.SingleOrDefaultAsync(x => x.Code == code);
+        product ??= new Product { TenantId = db.CurrentTenantId, Code = code };
+        if (product.Id == 0) db.Products.Add(product);
         product.Name = name;
         product.Category = category;
         product.PriceCents = priceCents;
@@ -235,7 +235,7 @@ public sealed partial class MobileCommerce
         product.TrackStock = false;
         product.Active = active;
         product.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
     }
 
     private static void EnsureServicesBusiness(MobileUser user)
@@ -260,10 +260,10 @@ public sealed partial class MobileCommerce
         var name = NameCase(MobileJson.Text(input, "name", 60, false));
         if (name.Length == 0) throw new MobileError(422, "invalid_input", "Escribe el nombre del espacio.");
         // Space names must be unique only among active spaces.
-        if (await jyn.RestaurantSpaces.AnyAsync(x => x.Active && x.Name == name)) throw new MobileError(409, "space_exists", "Ya existe un espacio con ese nombre.");
-        var space = new RestaurantSpace { TenantId = jyn.CurrentTenantId, Name = name };
-        jyn.RestaurantSpaces.Add(space);
-        await jyn.SaveChangesAsync();
+        if (await db.RestaurantSpaces.AnyAsync(x => x.Active && x.Name == name)) throw new MobileError(409, "space_exists", "Ya existe un espacio con ese nombre.");
+        var space = new RestaurantSpace { TenantId = db.CurrentTenantId, Name = name };
+        db.RestaurantSpaces.Add(space);
+        await db.SaveChangesAsync();
         return new { id = space.Id, name = space.Name };
     }
     public async Task<object> CreateRestaurantTable(MobileUser user, JsonElement input)
@@ -275,10 +275,10 @@ public sealed partial class MobileCommerce
         var capacity = (int)MobileJson.Number(input, "capacity", 1, 100);
         if (name.Length == 0 || space.Length == 0) throw new MobileError(422, "invalid_input", "Completa nombre y espacio de la mesa.");
         // Table names must be unique across all tables, including inactive ones.
-        if (await jyn.RestaurantTables.AnyAsync(x => x.Name == name)) throw new MobileError(409, "table_exists", "Ya existe una mesa con ese nombre.");
-        var table = new RestaurantTable { TenantId = jyn.CurrentTenantId, Name = name, SpaceName = space, Capacity = capacity };
-        jyn.RestaurantTables.Add(table);
-        await jyn.SaveChangesAsync();
+        if (await db.RestaurantTables.AnyAsync(x => x.Name == name)) throw new MobileError(409, "table_exists", "Ya existe una mesa con ese nombre.");
+        var table = new RestaurantTable { TenantId = db.CurrentTenantId, Name = name, SpaceName = space, Capacity = capacity };
+        db.RestaurantTables.Add(table);
+        await db.SaveChangesAsync();
         return new { id = table.Id };
     }
 
@@ -287,16 +287,16 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         if (user.Store.BusinessType is not ("Restaurante" or "Servicios" or "Lavadero")) throw new MobileError(409, "business_type_invalid", "Esta función no está disponible para este negocio.");
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
-        var table = await jyn.RestaurantTables.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "table_not_found", "La mesa no existe.");
+        var table = await db.RestaurantTables.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "table_not_found", "La mesa no existe.");
         var name = NameCase(MobileJson.Text(input, "name", 60, false));
         var space = NameCase(MobileJson.Text(input, "space", 60, false));
         var capacity = (int)MobileJson.Number(input, "capacity", 1, 100);
         if (name.Length == 0 || space.Length == 0) throw new MobileError(422, "invalid_input", "Completa nombre y espacio de la mesa.");
         // The table's own row is excluded so it can keep its current name.
-        if (await jyn.RestaurantTables.AnyAsync(x => x.Id != id && x.Name == name)) throw new MobileError(409, "table_exists", "Ya existe una mesa con ese nombre.");
+        if (await db.RestaurantTables.AnyAsync(x => x.Id != id && x.Name == name)) throw new MobileError(409, "table_exists", "Ya existe una mesa con ese nombre.");
         // The active flag is left unchanged on update.
         table.Name = name; table.SpaceName = space; table.Capacity = capacity;
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { id = table.Id };
     }
 }

@@ -37,7 +37,7 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         EnsureServicesBusiness(user);
         var id = (int)MobileJson.Number(input, "id", 1, int.MaxValue);
-        var appointment = await jyn.ServiceAppointments.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id)
+        var appointment = await db.ServiceAppointments.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id)
             ?? throw new MobileError(404, "appointment_not_found", "La atención no existe.");
         // "En atención" is also accepted, not only finished appointments.
         if (appointment.Status is not ("Finalizada" or "En atención"))
@@ -63,7 +63,7 @@ public sealed partial class MobileCommerce
         catch (JsonException) { }
         // Service id 3 and complement id 7 give "SERVICIO-3" and "COMPLEMENTO-7".
         var codes = codeIds.Select(x => $"SERVICIO-{x}").Concat(complementIds.Select(x => $"COMPLEMENTO-{x}")).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var rows = await jyn.Products.AsNoTracking()
+        var rows = await db.Products.AsNoTracking()
             .Include(x => x.CategoryRecord)
             .Where(x => x.Active && codes.Contains(x.Code))
             .OrderBy(x => x.Name)
@@ -86,7 +86,7 @@ public sealed partial class MobileCommerce
         if (rows.Count == 0)
             throw new MobileError(409, "appointment_products_missing", "No se encontraron los servicios de esta atención en el catálogo.");
         // The customer is null when no row matches CustomerId.
-        var customer = await jyn.Customers.AsNoTracking()
+        var customer = await db.Customers.AsNoTracking()
             .Where(x => x.Id == appointment.CustomerId)
             .Select(x => new { id = x.Id, name = x.Name, document = x.Document, phone = x.Phone })
             .SingleOrDefaultAsync();

@@ -25,7 +25,7 @@ public sealed partial class MobileCommerce
 
         // Commission values are stored scaled by 100 and sent as decimals, so a stored 1250
         // becomes 12.50.
-        var services = await jyn.ServiceOfferings.AsNoTracking().Where(x => x.Active)
+        var services = await db.ServiceOfferings.AsNoTracking().Where(x => x.Active)
             .OrderBy(x => x.Category).ThenBy(x => x.Name)
             .Select(x => new
             {
@@ -39,7 +39,7 @@ public sealed partial class MobileCommerce
                 active = x.Active,
                 version = x.Version
             }).ToListAsync();
-        var complements = await jyn.ServiceComplements.AsNoTracking().Where(x => x.Active)
+        var complements = await db.ServiceComplements.AsNoTracking().Where(x => x.Active)
             .OrderBy(x => x.Name)
             .Select(x => new
             {

@@ -23,11 +23,11 @@ public sealed partial class MobileCommerce
             throw new MobileError(422, "invalid_input", "El patio no es válido.");
         }
 
-        var space = await jyn.RestaurantSpaces.SingleOrDefaultAsync(x => x.Id == id && x.Active)
+        var space = await db.RestaurantSpaces.SingleOrDefaultAsync(x => x.Id == id && x.Active)
             ?? throw new MobileError(404, "space_not_found", "El patio no existe.");
 
         // Tables point to their space by name, not by id, so the match is on the name.
-        var hasTables = await jyn.RestaurantTables
+        var hasTables = await db.RestaurantTables
             .AnyAsync(x => x.Active && x.SpaceName == space.Name);
         if (hasTables)
         {
@@ -36,7 +36,7 @@ public sealed partial class MobileCommerce
 
         // This is a soft delete. The row stays, marked inactive.
         space.Active = false;
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { deleted = true, id = space.Id };
     }
 
@@ -52,12 +52,12 @@ public sealed partial class MobileCommerce
 
         try
         {
-            var occupied = await DiningRoom.ToggleAsync(jyn, requestId, tableId);
+            var occupied = await DiningRoom.ToggleAsync(db, requestId, tableId);
 
             // A billing charge is queued only when the toggle leaves the table occupied.
             if (occupied)
             {
-                TableChargeNotifier.QueueIfBilling(jyn, jyn.CurrentTenantId, tableId);
+                TableChargeNotifier.QueueIfBilling(db, db.CurrentTenantId, tableId);
             }
 
             return new { table_id = tableId, occupied };
@@ -80,7 +80,7 @@ public sealed partial class MobileCommerce
         {
             // Only the array shape is checked here. Any element that is not an integer makes
             // GetInt32 throw.
-            await DiningRoom.JoinAsync(jyn, values.EnumerateArray().Select(x => x.GetInt32()).ToList());
+            await DiningRoom.JoinAsync(db, values.EnumerateArray().Select(x => x.GetInt32()).ToList());
             return new { joined = true };
         }
         catch (CheckoutException exception)
@@ -95,7 +95,7 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         try
         {
-            await DiningRoom.SeparateAsync(jyn, (int)MobileJson.Number(input, "table_id", 1, int.MaxValue));
+            await DiningRoom.SeparateAsync(db, (int)MobileJson.Number(input, "table_id", 1, int.MaxValue));
             return new { separated = true };
         }
         catch (CheckoutException exception)
@@ -113,7 +113,7 @@ public sealed partial class MobileCommerce
         int? tableId = input.TryGetProperty("table_id", out var value) && value.ValueKind != JsonValueKind.Null ? value.GetInt32() : null;
         try
         {
-            await DiningRoom.TransferAsync(jyn, orderId, tableId);
+            await DiningRoom.TransferAsync(db, orderId, tableId);
             return new { order_id = orderId, table_id = tableId };
         }
         catch (CheckoutException exception)
@@ -135,7 +135,7 @@ public sealed partial class MobileCommerce
         // Closed and cancelled orders are left out. Delivered orders appear only if they were
         // created since midnight UTC today. Orders are sorted by kitchen stage, then oldest first,
         // and capped at 50.
-        var orders = await jyn.RestaurantOrders
+        var orders = await db.RestaurantOrders
             .Include(x => x.Lines)
             .Where(x => x.Status != "Cerrada" && x.Status != "Anulada"
                 && (x.Status != "Entregada" || x.CreatedAt >= since))
@@ -144,7 +144,7 @@ public sealed partial class MobileCommerce
             .Take(50)
             .ToListAsync();
         var reservationCutoff = DateTime.UtcNow.AddHours(-4);
-        var reservations = await jyn.RestaurantReservations
+        var reservations = await db.RestaurantReservations
             .Where(x => x.Status != "Completada" && x.StartsAt >= reservationCutoff)
             .OrderBy(x => x.StartsAt)
             .Take(200)
@@ -153,17 +153,17 @@ public sealed partial class MobileCommerce
             .Concat(reservations.Where(x => x.CustomerId.HasValue).Select(x => x.CustomerId!.Value)).Distinct().ToList();
         // The lookup runs once for all ids and is skipped when there are none.
         var customers = customerIds.Count == 0 ? new Dictionary<int, Customer>()
-            : await jyn.Customers.AsNoTracking().Where(x => customerIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
+            : await db.Customers.AsNoTracking().Where(x => customerIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
         var forkedOrderIds = orders.Where(x => x.ForkedFromOrderId.HasValue)
             .Select(x => x.ForkedFromOrderId!.Value).Distinct().ToList();
         // Parent table names are looked up by id, so a parent outside the 50 loaded orders still
         // gets a name.
         var forkParents = forkedOrderIds.Count == 0 ? new Dictionary<Guid, string>()
-            : await jyn.RestaurantOrders.AsNoTracking()
+            : await db.RestaurantOrders.AsNoTracking()
                 .Where(x => forkedOrderIds.Contains(x.Id))
                 .Select(x => new { x.Id, x.TableName })
                 .ToDictionaryAsync(x => x.Id, x => x.TableName);
-        var roundStationsByOrder = await RestaurantRoundStations.LoadAsync(jyn, orders.Select(x => x.Id));
+        var roundStationsByOrder = await RestaurantRoundStations.LoadAsync(db, orders.Select(x => x.Id));
 
         // n_lines is the total quantity, not the number of lines. lavador_id is read back from the
         // same note marker that SetCarWashInt writes.
@@ -206,14 +206,14 @@ public sealed partial class MobileCommerce
         // Reservations that started up to 4 hours ago stay listed, so seated parties remain
         // visible.
         var cutoff = DateTime.UtcNow.AddHours(-4);
-        var reservations = await jyn.RestaurantReservations
+        var reservations = await db.RestaurantReservations
             .Where(x => x.Status != "Completada" && x.StartsAt >= cutoff)
             .OrderBy(x => x.StartsAt)
             .Take(200)
             .ToListAsync();
         var customerIds = reservations.Where(x => x.CustomerId.HasValue).Select(x => x.CustomerId!.Value).Distinct().ToList();
         var customers = customerIds.Count == 0 ? new Dictionary<int, Customer>()
-            : await jyn.Customers.AsNoTracking().Where(x => customerIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
+            : await db.Customers.AsNoTracking().Where(x => customerIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
         return new
         {
             reservations = reservations.Where(x => x.Status != "Anulada" || x.StartsAt >= DateTime.UtcNow.AddHours(-4)).Select(r => new
@@ -264,7 +264,7 @@ public sealed partial class MobileCommerce
             : Guid.NewGuid();
         try
         {
-            await DiningRoom.ReserveAsync(jyn, requestId, tableId, guest, phone,
+            await DiningRoom.ReserveAsync(db, requestId, tableId, guest, phone,
                 guests, startsOffset.UtcDateTime, duration,
                 MobileJson.Text(input, "note", 250, true));
             return new { id = requestId, status = "Confirmada" };
@@ -288,7 +288,7 @@ public sealed partial class MobileCommerce
         var status = MobileJson.Text(input, "status", 30, false).Trim();
         try
         {
-            await DiningRoom.ReservationStatusAsync(jyn, id, expectedVersion, status);
+            await DiningRoom.ReservationStatusAsync(db, id, expectedVersion, status);
             return new { id, status };
         }
         catch (CheckoutException exception)
@@ -315,7 +315,7 @@ public sealed partial class MobileCommerce
         }
         try
         {
-            await DiningRoom.UpdateReservationAsync(jyn, id, expectedVersion,
+            await DiningRoom.UpdateReservationAsync(db, id, expectedVersion,
                 starts.UtcDateTime, duration);
             // The start time is echoed back after conversion to UTC.
             return new { id, starts_at = Utc(starts.UtcDateTime), duration_minutes = duration };
@@ -344,7 +344,7 @@ public sealed partial class MobileCommerce
         {
             throw new MobileError(422, "invalid_status", "El estado de la comanda no es válido.");
         }
-        var order = await jyn.RestaurantOrders.SingleOrDefaultAsync(x => x.Id == id)
+        var order = await db.RestaurantOrders.SingleOrDefaultAsync(x => x.Id == id)
             ?? throw new MobileError(404, "order_not_found", "La comanda no existe.");
         // The stored status must belong to this business's list. Any other value, such as a closed
         // or cancelled order, is treated as no longer editable.
@@ -373,7 +373,7 @@ public sealed partial class MobileCommerce
         if (isCarWash && input.TryGetProperty("professional_id", out var professionalValue) && professionalValue.ValueKind != JsonValueKind.Null)
         {
             var professionalId = professionalValue.GetInt32();
-            var professional = await jyn.EmployeeProfiles.AsNoTracking()
+            var professional = await db.EmployeeProfiles.AsNoTracking()
                 .SingleOrDefaultAsync(x => x.Id == professionalId && x.Active && (x.Role == "Lavador" || x.Role == "Operario"));
             if (professional is null)
             {
@@ -384,24 +384,24 @@ public sealed partial class MobileCommerce
         // No notifications are sent when the status is unchanged.
         if (order.Status == status)
         {
-            await jyn.SaveChangesAsync();
+            await db.SaveChangesAsync();
             return new { id = order.Id, status = order.Status };
         }
         var previous = order.Status;
         order.Status = status;
         // One notification is added for each operator returned by this query. They are saved
         // together with the status change.
-        var operatorIds = await jyn.Operators.AsNoTracking().Select(x => x.Id).ToListAsync();
-        jyn.SystemNotifications.AddRange(operatorIds.Select(operatorId => new SystemNotification
+        var operatorIds = await db.Operators.AsNoTracking().Select(x => x.Id).ToListAsync();
+        db.SystemNotifications.AddRange(operatorIds.Select(operatorId => new SystemNotification
         {
-            TenantId = jyn.CurrentTenantId,
+            TenantId = db.CurrentTenantId,
             OperatorId = operatorId,
             Type = "comanda_estado",
             Title = isCarWash ? "Cambio de estado en lavadero" : "Cambio de estado en cocina",
             Message = $"{order.TableName}: {previous} → {status}.",
             Link = isCarWash ? $"/Lavadero/Patio?orderId={order.Id}" : $"/Restaurante/Cocina?orderId={order.Id}"
         }));
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { id = order.Id, status = order.Status };
     }
 
@@ -436,7 +436,7 @@ public sealed partial class MobileCommerce
         }
 
         var id = MobileJson.Id(input, "id");
-        var order = await jyn.RestaurantOrders.Include(x => x.Lines).SingleOrDefaultAsync(x => x.Id == id)
+        var order = await db.RestaurantOrders.Include(x => x.Lines).SingleOrDefaultAsync(x => x.Id == id)
             ?? throw new MobileError(404, "order_not_found", "La comanda no existe.");
         if (order.Status is "Entregada" or "Cerrada" or "Anulada")
         {
@@ -470,7 +470,7 @@ public sealed partial class MobileCommerce
         }
 
         var productIds = incoming.Select(x => x.ProductId).ToList();
-        var products = await jyn.Products.AsNoTracking().Include(x => x.CategoryRecord)
+        var products = await db.Products.AsNoTracking().Include(x => x.CategoryRecord)
             .Where(x => x.Active && productIds.Contains(x.Id)).ToListAsync();
         // The ids are distinct after grouping, so any id that is missing or inactive makes the
         // counts differ.
@@ -489,7 +489,7 @@ public sealed partial class MobileCommerce
         // Lines with no product, lines whose product is not in the request, and extra lines for a
         // product already kept, are deleted.
         // Editing therefore replaces the whole set of lines.
-        jyn.RestaurantOrderLines.RemoveRange(order.Lines.Where(line =>
+        db.RestaurantOrderLines.RemoveRange(order.Lines.Where(line =>
             !line.ProductId.HasValue || !keptProductIds.Contains(line.ProductId.Value)
             || !ReferenceEquals(existing[line.ProductId.Value], line)));
 
@@ -505,9 +505,9 @@ public sealed partial class MobileCommerce
             }
             else
             {
-                jyn.RestaurantOrderLines.Add(new RestaurantOrderLine
+                db.RestaurantOrderLines.Add(new RestaurantOrderLine
                 {
-                    TenantId = jyn.CurrentTenantId,
+                    TenantId = db.CurrentTenantId,
                     RestaurantOrderId = order.Id,
                     ProductId = product.Id,
                     ProductName = product.Name,
@@ -521,7 +521,7 @@ public sealed partial class MobileCommerce
         // Customer name and note are written on every edit, not only when they are sent.
         order.CustomerName = MobileJson.Text(input, "customer_name", 120, true).Trim();
         order.Note = MobileJson.Text(input, "note", 250, true).Trim();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { id = order.Id, saved = true };
     }
 
@@ -556,7 +556,7 @@ public sealed partial class MobileCommerce
             // from.
             return new
             {
-                id = await DiningRoom.SplitAsync(jyn, id, expectedVersion, requestId,
+                id = await DiningRoom.SplitAsync(db, id, expectedVersion, requestId,
                     ids, amounts, MobileJson.Text(input, "label", 120, true)),
                 original_id = id
             };

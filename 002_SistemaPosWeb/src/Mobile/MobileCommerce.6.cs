@@ -16,12 +16,12 @@ public sealed partial class MobileCommerce
         user.Require("compras");
         if (!int.TryParse(query["id"], out var id) || id <= 0 || !Guid.TryParse(query["version"], out var version))
             throw new MobileError(422, "invalid_input", "Selecciona un proveedor válido.");
-        var row = await jyn.Suppliers.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "supplier_not_found", "El proveedor no existe.");
+        var row = await db.Suppliers.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "supplier_not_found", "El proveedor no existe.");
         if (row.Version != version)
             throw new MobileError(409, "data_changed", "El proveedor cambió. Actualiza antes de eliminarlo.");
         row.Active = false;
         row.Version = Guid.NewGuid();
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { row.Id, Active = false, row.Version };
     }
 
@@ -33,10 +33,10 @@ public sealed partial class MobileCommerce
         var requestRows = new List<MobileSaleRequest>();
         try
         {
-            values = await jyn.DeliveryNotifications.AsNoTracking()
+            values = await db.DeliveryNotifications.AsNoTracking()
                 .Where(x => x.RecipientKind == "Administrador" && x.RecipientKey == "admin")
                 .OrderByDescending(x => x.CreatedUtc).Take(max).ToListAsync();
-            requestRows = await jyn.MobileSaleRequests.AsNoTracking()
+            requestRows = await db.MobileSaleRequests.AsNoTracking()
                 .Where(x => x.OperatorId == user.Operator.Id && x.Status != "pending")
                 .OrderByDescending(x => x.UpdatedUtc).Take(Math.Min(max, 30)).ToListAsync();
         }
@@ -48,7 +48,7 @@ public sealed partial class MobileCommerce
         {
             try
             {
-                var system = await jyn.SystemNotifications.AsNoTracking()
+                var system = await db.SystemNotifications.AsNoTracking()
                     .OrderByDescending(x => x.CreatedUtc).Take(max).ToListAsync();
                 notifications = notifications.Concat(system.Select(MobileErrors.Classify));
             }
@@ -70,14 +70,14 @@ public sealed partial class MobileCommerce
     {
         user.Require("ventas", "domicilios", "cocina");
         var id = MobileJson.Id(input, "id");
-        var row = await jyn.DeliveryNotifications.SingleOrDefaultAsync(x => x.Id == id && x.RecipientKind == "Administrador" && x.RecipientKey == "admin");
+        var row = await db.DeliveryNotifications.SingleOrDefaultAsync(x => x.Id == id && x.RecipientKind == "Administrador" && x.RecipientKey == "admin");
         if (row is not null) { row.Read = true; row.ReadUtc = DateTime.UtcNow; }
         else
         {
-            var system = await jyn.SystemNotifications.SingleOrDefaultAsync(x => x.Id == id && x.OperatorId == user.Operator.Id) ?? throw new MobileError(404, "notification_not_found", "La notificación ya no está disponible.");
+            var system = await db.SystemNotifications.SingleOrDefaultAsync(x => x.Id == id && x.OperatorId == user.Operator.Id) ?? throw new MobileError(404, "notification_not_found", "La notificación ya no está disponible.");
             system.Read = true; system.ReadUtc = DateTime.UtcNow;
         }
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { Id = id, Read = true };
     }
 
@@ -85,7 +85,7 @@ public sealed partial class MobileCommerce
     {
         user.Require("ventas");
         var days = 30;
-        var allRows = await jyn.Expenses.AsNoTracking()
+        var allRows = await db.Expenses.AsNoTracking()
             .OrderByDescending(x => x.CreatedUtc).Take(200).ToListAsync();
         var rows = allRows
             .Where(x => x.CreatedUtc >= DeliveryService.LocalToday.AddDays(-(days - 1)))
@@ -116,12 +116,12 @@ public sealed partial class MobileCommerce
             throw new MobileError(422, "invalid_input", "Completa categoría, descripción y medio de pago.");
         var row = new Expense
         {
-            TenantId = jyn.CurrentTenantId, OperatorId = user.Operator.Id,
+            TenantId = db.CurrentTenantId, OperatorId = user.Operator.Id,
             OperatorName = user.Operator.Username, Category = category, Description = description,
             AmountCents = amount, PaymentMethod = method, Reference = reference
         };
-        jyn.Expenses.Add(row);
-        await jyn.SaveChangesAsync();
+        db.Expenses.Add(row);
+        await db.SaveChangesAsync();
         return new { row.Id, amount_cents = row.AmountCents };
     }
 
@@ -131,7 +131,7 @@ public sealed partial class MobileCommerce
         await RequireShift(user);
         var id = MobileJson.Id(input, "id");
         var shift = await RequireShift(user);
-        var row = await jyn.Expenses.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
+        var row = await db.Expenses.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
         if (user.Employee.Role != "Administrador" && row.OperatorId != user.Operator.Id)
             throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
         if (row.CreatedUtc < shift.OpenedUtc)
@@ -145,7 +145,7 @@ public sealed partial class MobileCommerce
             throw new MobileError(422, "invalid_input", "Completa categoría, descripción y medio de pago.");
         row.Category = category; row.Description = description; row.AmountCents = amount;
         row.PaymentMethod = method; row.Reference = reference;
-        await jyn.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return new { row.Id, amount_cents = row.AmountCents };
     }
 
@@ -155,20 +155,20 @@ public sealed partial class MobileCommerce
         var shift = await RequireShift(user);
         if (!Guid.TryParse(query["id"], out var id))
             throw new MobileError(422, "invalid_input", "El gasto no es válido.");
-        var row = await jyn.Expenses.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
+        var row = await db.Expenses.SingleOrDefaultAsync(x => x.Id == id) ?? throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
         if (user.Employee.Role != "Administrador" && row.OperatorId != user.Operator.Id)
             throw new MobileError(404, "expense_not_found", "El gasto ya no existe.");
         if (row.CreatedUtc < shift.OpenedUtc)
             throw new MobileError(409, "expense_closed", "Este gasto pertenece a un turno cerrado y no se puede eliminar.");
-        jyn.Expenses.Remove(row);
-        await jyn.SaveChangesAsync();
+        db.Expenses.Remove(row);
+        await db.SaveChangesAsync();
         return new { Id = id, Deleted = true };
     }
 
     public async Task<object> EmployeeLoans(MobileUser user)
     {
         user.Require("ventas");
-        var rows = await jyn.PayrollSettlements.AsNoTracking()
+        var rows = await db.PayrollSettlements.AsNoTracking()
             .Where(x => x.Status == "Préstamo" || x.Status == "Cobro préstamo")
             .OrderByDescending(x => x.CreatedUtc).Take(100).ToListAsync();
         var balances = rows.GroupBy(x => x.OperatorId)
@@ -190,7 +190,7 @@ public sealed partial class MobileCommerce
         user.Require("turnos", "ventas");
         await RequireShift(user);
         var employeeId = (int)MobileJson.Number(input, "employee_id", 1, int.MaxValue);
-        var employee = await jyn.EmployeeProfiles.AsNoTracking()
+        var employee = await db.EmployeeProfiles.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == employeeId && x.Active) ?? throw new MobileError(422, "invalid_input", "Selecciona un empleado activo.");
         var amount = MobileJson.Number(input, "amount_cents", 1, 100_000_000_000L);
         var dueDate = DateTime.UtcNow.Date;
@@ -200,15 +200,15 @@ public sealed partial class MobileCommerce
         var now = DateTime.UtcNow;
         var row = new PayrollSettlement
         {
-            TenantId = jyn.CurrentTenantId, OperatorId = employee.OperatorId, OperatorName = employee.FullName,
+            TenantId = db.CurrentTenantId, OperatorId = employee.OperatorId, OperatorName = employee.FullName,
             PeriodStartUtc = now, PeriodEndUtc = DateTime.SpecifyKind(dueDate.AddDays(1).AddTicks(-1), DateTimeKind.Utc),
             GrossCents = amount, PaymentMethod = string.IsNullOrWhiteSpace(MobileJson.Text(input, "payment_method", 40, true))
                 ? "Efectivo" : MobileJson.Text(input, "payment_method", 40, true).Trim(),
             Status = "Préstamo", PaidUtc = now,
             Note = string.IsNullOrWhiteSpace(MobileJson.Text(input, "note", 250, true)) ? "Préstamo a empleado" : MobileJson.Text(input, "note", 250, true).Trim()
         };
-        jyn.PayrollSettlements.Add(row);
-        await jyn.SaveChangesAsync();
+        db.PayrollSettlements.Add(row);
+        await db.SaveChangesAsync();
         return new { row.Id, amount, employee = employee.FullName, status = row.Status, created_utc = Utc(now) };
     }
 
@@ -217,9 +217,9 @@ public sealed partial class MobileCommerce
         user.Require("turnos", "ventas");
         await RequireShift(user);
         var employeeId = (int)MobileJson.Number(input, "employee_id", 1, int.MaxValue);
-        var employee = await jyn.EmployeeProfiles.AsNoTracking()
+        var employee = await db.EmployeeProfiles.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == employeeId && x.Active) ?? throw new MobileError(422, "invalid_input", "Selecciona un empleado activo.");
-        var balance = await jyn.PayrollSettlements.AsNoTracking()
+        var balance = await db.PayrollSettlements.AsNoTracking()
             .Where(x => x.OperatorId == employee.OperatorId && (x.Status == "Préstamo" || x.Status == "Cobro préstamo"))
             .SumAsync(x => (long?)x.GrossCents) ?? 0;
         var amount = MobileJson.Number(input, "amount_cents", 1, 100_000_000_000L);
@@ -230,15 +230,15 @@ public sealed partial class MobileCommerce
         var now = DateTime.UtcNow;
         var row = new PayrollSettlement
         {
-            TenantId = jyn.CurrentTenantId, OperatorId = employee.OperatorId, OperatorName = employee.FullName,
+            TenantId = db.CurrentTenantId, OperatorId = employee.OperatorId, OperatorName = employee.FullName,
             PeriodStartUtc = now, PeriodEndUtc = now, GrossCents = -amount,
             PaymentMethod = string.IsNullOrWhiteSpace(MobileJson.Text(input, "payment_method", 40, true))
                 ? "Efectivo" : MobileJson.Text(input, "payment_method", 40, true).Trim(),
             Status = "Cobro préstamo", PaidUtc = now,
             Note = string.IsNullOrWhiteSpace(MobileJson.Text(input, "note", 250, true)) ? "Cobro de préstamo" : MobileJson.Text(input, "note", 250, true).Trim()
         };
-        jyn.PayrollSettlements.Add(row);
-        await jyn.SaveChangesAsync();
+        db.PayrollSettlements.Add(row);
+        await db.SaveChangesAsync();
         return new { row.Id, amount, employee = employee.FullName, status = row.Status, balance = balance - amount, created_utc = Utc(now) };
     }
 
@@ -253,7 +253,7 @@ public sealed partial class MobileCommerce
             throw new MobileError(422, "invalid_input", "El documento solo puede contener números.");
         if (document == "222222")
             throw new MobileError(422, "invalid_input", "El documento 222222 está reservado para el cliente del sistema.");
-        if (await jyn.Customers.AnyAsync(x => x.Document == document && x.Active))
+        if (await db.Customers.AnyAsync(x => x.Document == document && x.Active))
             throw new MobileError(409, "customer_exists", "Ya existe un cliente activo con ese documento.");
 
         DateTime? birthDate = null;
@@ -267,7 +267,7 @@ public sealed partial class MobileCommerce
 
         var customer = new Customer
         {
-            TenantId = jyn.CurrentTenantId,
+            TenantId = db.CurrentTenantId,
             Name = name,
             Document = document,
             Phone = input.TryGetProperty("phone", out var rawPhone) ? rawPhone.GetString()?.Trim() ?? "" : "",
@@ -276,8 +276,8 @@ public sealed partial class MobileCommerce
             Active = true,
             Version = Guid.NewGuid()
         };
-        jyn.Customers.Add(customer);
-        await jyn.SaveChangesAsync();
+        db.Customers.Add(customer);
+        await db.SaveChangesAsync();
         return new
         {
             customer.Id, customer.Name, customer.Document, customer.Phone, customer.Address,
@@ -287,7 +287,7 @@ public sealed partial class MobileCommerce
 
     private async Task<CashShift?> CurrentShift(MobileUser user)
     {
-        var rows = await jyn.CashShifts.Where(x => x.OperatorId == user.Operator.Id && x.Status == "Abierto").Take(2).ToListAsync();
+        var rows = await db.CashShifts.Where(x => x.OperatorId == user.Operator.Id && x.Status == "Abierto").Take(2).ToListAsync();
         if (rows.Count > 1)
             throw new MobileError(409, "multiple_shifts", "Hay varios turnos abiertos para tu usuario. Pide al administrador revisarlos antes de vender.");
         return rows.SingleOrDefault();
@@ -303,7 +303,7 @@ public sealed partial class MobileCommerce
 
     private async Task<object> ShiftData(CashShift shift)
     {
-        var movements = await jyn.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id).OrderByDescending(x => x.CreatedUtc).ToListAsync();
+        var movements = await db.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id).OrderByDescending(x => x.CreatedUtc).ToListAsync();
         return new
         {
             shift.Id, shift.OperatorId, shift.OperatorName, opening = Money(shift.OpeningCents), opening_cents = shift.OpeningCents,
@@ -323,22 +323,22 @@ public sealed partial class MobileCommerce
             await CurrentShift(user);
             if (!body!.Value.TryGetProperty("opening_cents", out var raw2) || raw2.ValueKind != JsonValueKind.Number || !raw2.TryGetInt64(out var opening))
                 throw new MobileError(422, "invalid_input", "El monto inicial no es válido.");
-            var lastOpening = await jyn.CashShifts.AsNoTracking()
+            var lastOpening = await db.CashShifts.AsNoTracking()
                 .Where(x => x.OperatorId == user.Operator.Id)
                 .OrderByDescending(x => x.ClosedUtc ?? x.OpenedUtc)
                 .Select(x => x.ClosingCents ?? x.OpeningCents)
                 .FirstOrDefaultAsync();
             if (lastOpening == 0)
-                lastOpening = await jyn.Sales.AsNoTracking()
+                lastOpening = await db.Sales.AsNoTracking()
                     .Where(x => x.OperatorId == user.Operator.Id)
                     .OrderByDescending(x => x.CreatedUtc)
                     .Select(x => (long?)x.CashReceivedCents - x.ChangeCents)
                     .FirstOrDefaultAsync() ?? 0;
             if (opening != lastOpening)
                 throw new MobileError(422, "opening_mismatch", $"La base debe ser {Money(lastOpening)}. Si cambió, se justificó al cerrar el turno anterior.");
-            var shift = new CashShift { TenantId = jyn.CurrentTenantId, OperatorId = user.Operator.Id, OperatorName = user.Operator.Username, OpeningCents = opening };
-            jyn.CashShifts.Add(shift);
-            await jyn.SaveChangesAsync();
+            var shift = new CashShift { TenantId = db.CurrentTenantId, OperatorId = user.Operator.Id, OperatorName = user.Operator.Username, OpeningCents = opening };
+            db.CashShifts.Add(shift);
+            await db.SaveChangesAsync();
             return await ShiftData(shift);
         }
         if (action == "close")
@@ -351,32 +351,32 @@ public sealed partial class MobileCommerce
                 foreach (var movement in movements.EnumerateArray())
                 {
                     var movementId = MobileJson.Id(movement, "id");
-                    var adjustment = jyn.CashMovements.Local.SingleOrDefault(x => x.Id == movementId)
-                        ?? await jyn.CashMovements.SingleOrDefaultAsync(x => x.Id == movementId && x.ShiftId == shift.Id)
+                    var adjustment = db.CashMovements.Local.SingleOrDefault(x => x.Id == movementId)
+                        ?? await db.CashMovements.SingleOrDefaultAsync(x => x.Id == movementId && x.ShiftId == shift.Id)
                         ?? throw new MobileError(404, "movement_not_found", "Uno de los ajustes ya no existe.");
                     if (adjustment.ShiftId != shift.Id)
                         throw new MobileError(422, "invalid_movement", "El ajuste no pertenece a este turno.");
-                    jyn.Entry(adjustment).Property(x => x.CreatedUtc).OriginalValue = adjustment.CreatedUtc;
+                    db.Entry(adjustment).Property(x => x.CreatedUtc).OriginalValue = adjustment.CreatedUtc;
                     var cash = movement.TryGetProperty("cash_received_cents", out var cashRaw) && cashRaw.ValueKind != JsonValueKind.Null
                         ? (long?)MobileJson.Number(movement, "cash_received_cents", 0, 100_000_000_000)
                         : null;
                     MobileJson.Text(movement, "reason", 300, true);
-                    jyn.CashMovements.Update(adjustment);
+                    db.CashMovements.Update(adjustment);
                 }
             }
             if (!body.Value.TryGetProperty("closing_cents", out var raw3) || raw3.ValueKind != JsonValueKind.Number || !raw3.TryGetInt64(out var closing))
                 throw new MobileError(422, "invalid_input", "El monto de cierre no es válido.");
-            var ventas = await jyn.Sales.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Status == SaleStatus.Completed)
+            var ventas = await db.Sales.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Status == SaleStatus.Completed)
                 .SumAsync(x => (long?)x.TotalCents) ?? 0;
-            var ingresos = await jyn.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Kind == MovementKind.In)
+            var ingresos = await db.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Kind == MovementKind.In)
                 .SumAsync(x => (long?)x.AmountCents) ?? 0;
-            var salidas = await jyn.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Kind == MovementKind.Out)
+            var salidas = await db.CashMovements.AsNoTracking().Where(x => x.ShiftId == shift.Id && x.Kind == MovementKind.Out)
                 .SumAsync(x => (long?)x.AmountCents) ?? 0;
             shift.SalesCents = ventas; shift.ManualInCents = ingresos; shift.ManualOutCents = salidas;
             shift.ClosingCents = closing; shift.Difference = closing - (shift.OpeningCents + ventas + ingresos - salidas);
             shift.ClosingJustification = MobileJson.Text(body.Value, "closing_justification", 500, true) ?? "";
             shift.Status = "Cerrado"; shift.ClosedUtc = DateTime.UtcNow;
-            await jyn.SaveChangesAsync();
+            await db.SaveChangesAsync();
             return new { shift.Id, shift.Status, closing = Money(closing), closing_cents = closing, difference = Money(shift.Difference ?? 0), difference_cents = shift.Difference ?? 0 };
         }
         return await ShiftData(await CurrentShift(user) is { } current ? current : throw new MobileError(409, "cash_required", "Caja cerrada."));
@@ -455,7 +455,7 @@ public sealed partial class MobileCommerce
         var shift = await RequireShift(user, MobileJson.Id(input, "shift_id"));
         if (!Guid.TryParse(input.GetProperty("expected_shift_version").GetString(), out var shiftVersion) || shiftVersion != shift.Version)
             throw new MobileError(409, "shift_changed", "El turno cambió. Actualiza y revisa la venta.");
-        var existing = await jyn.MobileSaleRequests.SingleOrDefaultAsync(x => x.RequestId == requestId);
+        var existing = await db.MobileSaleRequests.SingleOrDefaultAsync(x => x.RequestId == requestId);
         if (existing is not null)
             return existing.Status == "completed" && existing.ReceiptJson is not null
                 ? JsonSerializer.Deserialize<JsonElement>(existing.ReceiptJson)
@@ -467,38 +467,38 @@ public sealed partial class MobileCommerce
         var (payments, change, cashReceived) = await Payments(input, quote.TotalCents);
         if (quote.ChairId is not null)
         {
-            var busy = await jyn.ServiceTickets.AsNoTracking().AnyAsync(x => x.ChairId == quote.ChairId && x.Status != ServiceTicketStatus.Finished
+            var busy = await db.ServiceTickets.AsNoTracking().AnyAsync(x => x.ChairId == quote.ChairId && x.Status != ServiceTicketStatus.Finished
                 && x.Status != ServiceTicketStatus.Cancelled);
             if (busy) throw new MobileError(409, "chair_busy", "La silla seleccionada ya tiene un servicio activo. Selecciona otra o espera.");
         }
         Customer? customer = null;
         if (quote.CustomerId is not null)
         {
-            customer = await jyn.Customers.SingleOrDefaultAsync(x => x.Id == quote.CustomerId.Value && x.Active)
+            customer = await db.Customers.SingleOrDefaultAsync(x => x.Id == quote.CustomerId.Value && x.Active)
                 ?? throw new MobileError(422, "customer_not_found", "El cliente ya no existe.");
         }
         else if (input.TryGetProperty("customer", out var rawCustomer)
             && rawCustomer.TryGetProperty("id", out var rawId) && rawId.ValueKind == JsonValueKind.Number)
             throw new MobileError(422, "customer_not_found", "El cliente ya no existe.");
-        Payment? eligiblePayment = quote.Frequency is null ? null : await jyn.Payments.SingleOrDefaultAsync(x => x.Id == quote.Frequency.PaymentId && x.Active);
-        var claim = new MobileSaleRequest { TenantId = jyn.CurrentTenantId, RequestId = requestId, OperatorId = user.Operator.Id, OperatorName = user.Operator.Username,
+        Payment? eligiblePayment = quote.Frequency is null ? null : await db.Payments.SingleOrDefaultAsync(x => x.Id == quote.Frequency.PaymentId && x.Active);
+        var claim = new MobileSaleRequest { TenantId = db.CurrentTenantId, RequestId = requestId, OperatorId = user.Operator.Id, OperatorName = user.Operator.Username,
             ShiftId = shift.Id, Status = "processing", RequestJson = input.GetRawText(), QuoteFingerprint = fingerprint, WorkstationId = MobileJson.Guid(input, "workstation_id"),
             Terminal = MobileJson.Text(input, "terminal", 30, true) };
-        jyn.MobileSaleRequests.Add(claim);
-        try { await jyn.SaveChangesAsync(); }
+        db.MobileSaleRequests.Add(claim);
+        try { await db.SaveChangesAsync(); }
         catch (DbUpdateException)
         {
-            jyn.ChangeTracker.Clear();
-            var competing = await jyn.MobileSaleRequests.AsNoTracking().SingleAsync(x => x.RequestId == requestId);
+            db.ChangeTracker.Clear();
+            var competing = await db.MobileSaleRequests.AsNoTracking().SingleAsync(x => x.RequestId == requestId);
             return competing.Status == "completed" && competing.ReceiptJson is not null
                 ? JsonSerializer.Deserialize<JsonElement>(competing.ReceiptJson)
                 : throw new MobileError(409, "request_in_progress", "La venta ya estaba en proceso.");
         }
 
-        var executionStrategy = jyn.Database.CreateExecutionStrategy();
+        var executionStrategy = db.Database.CreateExecutionStrategy();
         var receipt = await executionStrategy.ExecuteAsync(async () =>
         {
-            var scoped = jyn;
+            var scoped = db;
             await using var transaction = await scoped.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
             var terminalShift = await scoped.CashShifts.SingleAsync(x => x.Id == shift.Id);
             if (terminalShift.OperatorId != user.Operator.Id || terminalShift.Status != "Abierto")
@@ -620,14 +620,14 @@ public sealed partial class MobileCommerce
             await scoped.SaveChangesAsync(); await transaction.CommitAsync();
             return receiptDoc.RootElement.Clone();
         });
-        jyn.ChangeTracker.Clear();
+        db.ChangeTracker.Clear();
         return receipt;
     }
 
     public async Task<object> Sales(MobileUser user, IQueryCollection query)
     {
         user.Require("ventas");
-        var values = jyn.MobileSaleRequests.AsNoTracking().Where(x => user.Employee.Role == "Administrador" || x.OperatorId == user.Operator.Id);
+        var values = db.MobileSaleRequests.AsNoTracking().Where(x => user.Employee.Role == "Administrador" || x.OperatorId == user.Operator.Id);
         if (query.TryGetValue("request_id", out var raw))
         {
             if (!Guid.TryParseExact(raw, "D", out var requestId)) throw new MobileError(422, "invalid_input", "Solicitud no válida.");

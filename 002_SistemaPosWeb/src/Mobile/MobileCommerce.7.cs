@@ -14,14 +14,14 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         var page = int.TryParse(query["page"], out var requested) ? requested : 1;
         if (page is < 1 or > 100_000) throw new MobileError(422, "invalid_input", "Página no válida.");
-        IQueryable<PreventiveOrder> orders = jyn.PreventiveOrders
+        IQueryable<PreventiveOrder> orders = db.PreventiveOrders
             .Where(x => user.Employee.Role == "Administrador" || x.UserKey == user.Operator.Username);
         var total = await orders.CountAsync();
         var rows = await orders.Include(x => x.Lines).OrderByDescending(x => x.Id).Skip((page - 1) * 100).Take(100).ToListAsync();
         foreach (var order in rows.Where(x => x.PublicToken is null))
             order.PublicToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        await jyn.SaveChangesAsync();
-        object[] previews = await PreorderView.Build(jyn, rows, user.Store);
+        await db.SaveChangesAsync();
+        object[] previews = await PreorderView.Build(db, rows, user.Store);
         return new { data = previews, pagination = new { page, total, has_more = page * 100 < total } };
     }
 
@@ -49,7 +49,7 @@ public sealed partial class MobileCommerce
             .ToArray();
         var productIds = productRequests.Select(i => i.productId).Distinct().ToArray();
         if (productIds.Length != productRequests.Length) throw new MobileError(422, "duplicate_item", "Hay productos repetidos en la reserva.");
-        var products = await jyn.Products.Where(x => productIds.Contains(x.Id) && x.Active && x.Store == user.Store.Name && !x.Deleted).ToListAsync();
+        var products = await db.Products.Where(x => productIds.Contains(x.Id) && x.Active && x.Store == user.Store.Name && !x.Deleted).ToListAsync();
         if (products.Count != productIds.Length) throw new MobileError(404, "not_found", "Uno de los productos ya no existe en este negocio.");
         var lines = productRequests.Select(i =>
         {
@@ -66,13 +66,13 @@ public sealed partial class MobileCommerce
             Status = "pendiente", PaymentStatus = "sin pagos", TotalCents = total, CreatedUtc = DateTime.UtcNow, Lines = lines };
         if (customerId is not null)
         {
-            order.CustomerName = await jyn.Customers.Where(x => x.Id == customerId && !x.Deleted).Select(x => x.Name).SingleOrDefaultAsync()
+            order.CustomerName = await db.Customers.Where(x => x.Id == customerId && !x.Deleted).Select(x => x.Name).SingleOrDefaultAsync()
                 ?? throw new MobileError(404, "not_found", "El cliente ya no existe.");
         }
         foreach (var product in products) product.Stock -= lines.Where(l => l.ProductId == product.Id).Sum(l => l.Quantity);
         order.RequestId = MobileJson.Id(input, "request_id");
-        jyn.PreventiveOrders.Add(order);
-        await jyn.SaveChangesAsync();
+        db.PreventiveOrders.Add(order);
+        await db.SaveChangesAsync();
         return PreventiveOrderResult(order, user.Store);
     }
 
@@ -81,19 +81,19 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         var id = (int)MobileJson.Number(input, "order_id", 1, int.MaxValue);
         Guid? transferId = input.TryGetProperty("provider_id", out var p) && p.ValueKind != JsonValueKind.Null ? MobileJson.Id(input, "provider_id") : null;
-        await new PreorderWorkflow(jyn, jyo).Pay(id, MobileJson.Id(input, "request_id"),
+        await new PreorderWorkflow(db, jyo).Pay(id, MobileJson.Id(input, "request_id"),
             MobileJson.Id(input, "version"), MobileJson.Number(input, "amount_cents", 1, 100000000000),
             MobileJson.Text(input, "method", 60, false), MobileJson.Text(input, "note", 250, true), user.Operator.Username,
             user.Employee.Role == "Administrador", transferId);
-        var order = await jyn.PreventiveOrders.AsNoTracking().Include(o => o.Lines).SingleAsync(o => o.Id == id);
-        return (await PreorderView.Build(jyn, [order], user.Store)).Single();
+        var order = await db.PreventiveOrders.AsNoTracking().Include(o => o.Lines).SingleAsync(o => o.Id == id);
+        return (await PreorderView.Build(db, [order], user.Store)).Single();
     }
 
     public async Task<object> PaymentOptions(MobileUser user)
     {
         user.Require("ventas");
-        var methods = await PaymentConfiguration.MethodsAsync(jyn, includeInactive: false);
-        var providers = await PaymentConfiguration.ProvidersAsync(jyn, includeInactive: false);
+        var methods = await PaymentConfiguration.MethodsAsync(db, includeInactive: false);
+        var providers = await PaymentConfiguration.ProvidersAsync(db, includeInactive: false);
         return new
         {
             methods = methods.Select(m => new { m.Code, m.Name, m.Kind }).ToArray(),
@@ -104,10 +104,10 @@ public sealed partial class MobileCommerce
     public async Task<object> BusinessConfiguration(MobileUser user)
     {
         user.Require("dashboard:ver");
-        var setting = await jyn.StoreSettings.AsNoTracking().SingleOrDefaultAsync(x => x.StoreId == user.Store.Id);
-        var methods = await PaymentConfiguration.MethodsAsync(jyn, includeInactive: true);
-        var providers = await PaymentConfiguration.ProvidersAsync(jyn, includeInactive: true);
-        var printers = await jyn.PrinterConnections.AsNoTracking().Where(x => x.StoreId == user.Store.Id && !x.Deleted)
+        var setting = await db.StoreSettings.AsNoTracking().SingleOrDefaultAsync(x => x.StoreId == user.Store.Id);
+        var methods = await PaymentConfiguration.MethodsAsync(db, includeInactive: true);
+        var providers = await PaymentConfiguration.ProvidersAsync(db, includeInactive: true);
+        var printers = await db.PrinterConnections.AsNoTracking().Where(x => x.StoreId == user.Store.Id && !x.Deleted)
             .OrderBy(x => x.Name).Select(x => new
             {
                 id = x.Id,
@@ -143,17 +143,17 @@ public sealed partial class MobileCommerce
         var utcToday = DateTime.UtcNow.Date;
         var localDay = (DateTime.UtcNow - (ColombiaDayUtc(utcToday) - utcToday)).Date;
         var start = ColombiaDayUtc(localDay);
-        var sales = await jyn.Sales.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
-        var expenses = await jyn.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
-        var supplierPayments = await jyn.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
-        var refunds = await jyn.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= start && x.Kind == "Reembolso").ToListAsync();
-        var deliveries = await jyn.DeliveryJobs.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
-        var orders = await jyn.PurchaseOrders.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
-        var loans = await jyn.PayrollSettlements.AsNoTracking()
+        var sales = await db.Sales.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
+        var expenses = await db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
+        var supplierPayments = await db.SupplierPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
+        var refunds = await db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= start && x.Kind == "Reembolso").ToListAsync();
+        var deliveries = await db.DeliveryJobs.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
+        var orders = await db.PurchaseOrders.AsNoTracking().Where(x => x.CreatedUtc >= start).ToListAsync();
+        var loans = await db.PayrollSettlements.AsNoTracking()
             .Where(x => x.PaidUtc >= start && (x.Status == "Préstamo" || x.Status == "Cobro préstamo"))
             .OrderByDescending(x => x.PaidUtc).Take(20).ToListAsync();
-        var lowStock = await jyn.Products.AsNoTracking().CountAsync(x => x.Active && x.TrackStock && x.Stock <= 5);
-        var receivable = await jyn.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
+        var lowStock = await db.Products.AsNoTracking().CountAsync(x => x.Active && x.TrackStock && x.Stock <= 5);
+        var receivable = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
             .SumAsync(x => x.CreditBalanceCents) ?? 0;
         var recent = new List<object>();
         recent.AddRange(sales.OrderByDescending(x => x.CreatedUtc).Take(20).Select(x => new
@@ -163,7 +163,7 @@ public sealed partial class MobileCommerce
         recent.AddRange(loans.Select(x => new { at = Utc(x.PaidUtc), type = x.Status, detail = x.OperatorName, amount = x.GrossCents }));
         recent = recent.OrderByDescending(x => x.GetType().GetProperty("at")?.GetValue(x)).Take(12).Cast<object>().ToList();
         var day = localDay.ToString("yyyy-MM-dd");
-        var collected = await jyn.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).SumAsync(x => (long?)x.AmountCents) ?? 0;
+        var collected = await db.CreditPayments.AsNoTracking().Where(x => x.CreatedUtc >= start).SumAsync(x => (long?)x.AmountCents) ?? 0;
         return new
         {
             day,
@@ -191,21 +191,21 @@ public sealed partial class MobileCommerce
         var toUtc = ColombiaDayUtc(businessDay.AddDays(1));
         if (user.Store.BusinessType is "Servicios" or "Lavadero" or "Veterinaria")
             return await BuildBarberReport(fromUtc, user.Store.BusinessType == "Lavadero", user.Store.BusinessType == "Veterinaria");
-        var byProduct = await (from item in jyn.SaleItems.AsNoTracking()
-                               join sale in jyn.Sales.AsNoTracking() on item.SaleId equals sale.Id
+        var byProduct = await (from item in db.SaleItems.AsNoTracking()
+                               join sale in db.Sales.AsNoTracking() on item.SaleId equals sale.Id
                                where sale.CreatedUtc >= fromUtc && sale.CreatedUtc < toUtc && item.ProductId != null
                                group item by new { item.ProductId, item.ProductName } into productGroup
                                select new { product_id = productGroup.Key.ProductId!.Value, product = productGroup.Key.ProductName,
                                    quantity = productGroup.Sum(x => x.Quantity), total_cents = productGroup.Sum(x => x.Quantity * x.UnitPriceCents) }).ToListAsync();
         byProduct = byProduct.OrderByDescending(x => x.total_cents).Take(20).ToList();
-        var paymentMix = await jyn.Sales.AsNoTracking().Where(x => x.CreatedUtc >= fromUtc && x.CreatedUtc < toUtc)
+        var paymentMix = await db.Sales.AsNoTracking().Where(x => x.CreatedUtc >= fromUtc && x.CreatedUtc < toUtc)
             .GroupBy(x => x.IsCredit ? "Crédito" : x.PaymentKind).Select(group => new { kind = group.Key, count = group.Count(),
                 total_cents = group.Sum(x => x.TotalCents) }).ToListAsync();
-        var lowStock = await jyn.Products.AsNoTracking().Where(x => x.Active && x.TrackStock && x.Stock <= 5)
+        var lowStock = await db.Products.AsNoTracking().Where(x => x.Active && x.TrackStock && x.Stock <= 5)
             .OrderBy(x => x.Stock).Take(20).Select(x => new { id = x.Id, name = x.Name, stock = x.Stock }).ToListAsync();
-        var credits = await jyn.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
+        var credits = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
             .GroupBy(x => x.CreditStatus).Select(group => new { status = group.Key, count = group.Count(), balance_cents = group.Sum(x => x.CreditBalanceCents ?? 0) }).ToListAsync();
-        var receivables = await jyn.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0 && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
+        var receivables = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0 && x.CreditStatus != "Pagada" && x.CreditStatus != "Anulada")
             .OrderByDescending(x => x.CreditBalanceCents).Take(20).Select(x => new { id = x.Id, customer = x.CustomerName,
                 due_utc = Utc(x.CreditDueUtc), status = x.CreditStatus, balance_cents = x.CreditBalanceCents ?? 0 }).ToListAsync();
         return new { day = businessDay.ToString("yyyy-MM-dd"), products = byProduct, payment_mix = paymentMix,
