@@ -4,7 +4,7 @@ namespace Draredor.Desktop;
 
 // Members that the parts call and that no part holds: the device and sync checks that the timers
 // run, the rest of the older worklist (ShowDeviceWorklist) and the halves of two closure classes of
-// MainWindow.7, which nothing opens.
+// MainWindow.Closures, which nothing opens.
 internal sealed partial class MainWindow : Form
 {
     /// <summary>

@@ -237,7 +237,7 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    // The older worklist of discount notices; the toolbar opens ShowDeviceTasks (MainWindow.6).
+    // The older worklist of discount notices; the toolbar opens ShowDeviceTasks (MainWindow.DeviceTasks).
     private void ShowDeviceWorklist()
     {
         // Only one worklist window exists at a time.

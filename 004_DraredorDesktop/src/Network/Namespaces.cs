@@ -1,3 +1,3 @@
-// Named by MainWindow.2's usings; nothing in them is used yet.
+// Named by MainWindow.PrimaryDiagnostics's usings; nothing in them is used yet.
 namespace Draredor.Desktop.Pairing { }
 namespace Draredor.Desktop.Network.Management { }

@@ -372,7 +372,7 @@ internal sealed partial class MainWindow : Form
         if (server.Address is not null && browser.CoreWebView2 is not null) browser.CoreWebView2.Navigate(new Uri(server.Address,"/DesktopRestore").AbsoluteUri);
     }
 
-    // The same handler stands in MainWindow.6, which the toolbar uses.
+    // The same handler stands in MainWindow.DeviceTasks, which the toolbar uses.
     void OpenDeviceTasksItem(object? sender, EventArgs eventArgs)
     {
         ShowDeviceTasks();
