@@ -138,12 +138,15 @@ public sealed class CarWashTests
     }
 
     [Fact]
-    public async Task A_second_vehicle_is_refused_in_a_bay_with_a_vehicle_in_process_until_it_is_finished()
+    public async Task A_second_vehicle_is_refused_in_a_bay_with_a_vehicle_received_or_in_process_until_it_is_finished()
     {
         using var web = new WebStart();
         var (store, wash, _, _) = await CarWashAsync(web, "lav-ocupado");
         await ReceiveAsync(store, "AAA111");
         var first = await LastOrderAsync(web);
+        // A vehicle just received, its inventory not yet confirmed, already holds the bay.
+        await ReceiveAsync(store, "BBB222");
+        Assert.Contains("Ese puesto ya tiene un vehículo en proceso.", await (await store.GetAsync("/Lavadero/Patio")).TextAsync());
         await StepAsync(store, "ConfirmInventory", first.Id);
 
         await ReceiveAsync(store, "BBB222");

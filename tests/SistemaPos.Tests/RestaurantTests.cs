@@ -236,7 +236,7 @@ public sealed class RestaurantTests
     }
 
     [Fact]
-    public async Task A_reservation_is_made_shows_its_alert_and_refuses_an_overlap()
+    public async Task A_reservation_is_made_shows_its_alert_refuses_an_overlap_and_once_checked_in_holds_its_table()
     {
         using var web = new WebStart();
         var (store, _, _, tables) = await RestaurantAsync(web, "resto-reserva");
@@ -254,6 +254,12 @@ public sealed class RestaurantTests
         await Reserve(tables[2], BogotaNow.AddMinutes(60), "Otra familia");
         Assert.Contains("ya tiene una reserva vigente en el turno", await (await store.GetAsync("/Restaurante/Mesas")).TextAsync());
         await web.RunAsync(async db => Assert.Equal(1, await db.RestaurantReservations.IgnoreQueryFilters().CountAsync()));
+
+        // Guests checked in before the start already hold their table on the map.
+        RestaurantReservation booking = null!;
+        await web.RunAsync(async db => booking = await db.RestaurantReservations.IgnoreQueryFilters().SingleAsync());
+        await store.PostFormAsync("/Restaurante/Mesas", new() { ["id"] = booking.Id.ToString(), ["version"] = booking.Version.ToString(), ["status"] = "Atendida" }, "/Restaurante/Mesas?handler=ReservationStatus");
+        Assert.Contains("status-pill danger\">Ocupada", await (await store.GetAsync("/Restaurante/Mesas")).TextAsync());
     }
 
     [Fact]
