@@ -366,7 +366,7 @@ public sealed partial class MobileCommerce
                 // Each tenant gets its own folder, named by its id in "N" format (32 hex digits,
                 // no hyphens). When WebRootPath is null, wwwroot under the content root is used
                 // instead.
-                var directory = Path.Combine(jyq.WebRootPath ?? Path.Combine(jyq.ContentRootPath, "wwwroot"), "uploads", "receipts", db.CurrentTenantId.ToString("N"));
+                var directory = Path.Combine(environment.WebRootPath ?? Path.Combine(environment.ContentRootPath, "wwwroot"), "uploads", "receipts", db.CurrentTenantId.ToString("N"));
                 Directory.CreateDirectory(directory);
                 // A new GUID names every file, so two uploads never share a path.
                 var fileName = $"{Guid.NewGuid():N}.jpg";

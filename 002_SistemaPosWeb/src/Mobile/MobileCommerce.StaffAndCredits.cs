@@ -68,7 +68,7 @@ public sealed partial class MobileCommerce
         string normalized=username.ToUpperInvariant();
         if(await db.Operators.AnyAsync(x=>x.NormalizedUsername==normalized))throw new MobileError(409,"username_exists","Ese usuario ya existe.");
         var op=new Operator{TenantId=db.CurrentTenantId,Username=username,NormalizedUsername=normalized};
-        op.PasswordHash=jyr.HashPassword(op,password);
+        op.PasswordHash=passwordHasher.HashPassword(op,password);
         db.Operators.Add(op);await db.SaveChangesAsync();
         db.EmployeeProfiles.Add(new EmployeeProfile{TenantId=db.CurrentTenantId,OperatorId=op.Id,FullName=name,Document=document,Phone=phone,Role=role});
         await db.SaveChangesAsync();
@@ -88,7 +88,7 @@ public sealed partial class MobileCommerce
         op.Username=username;op.NormalizedUsername=normalized;
         profile.FullName=name;profile.Role=role;profile.Document=MobileJson.Text(input,"document",40,true).Trim();profile.Phone=MobileJson.Text(input,"phone",30,true).Trim();
         string password=MobileJson.Text(input,"password",128,true);
-        if(password.Length>0){if(password.Length<4)throw new MobileError(422,"invalid_input","La contraseña debe tener mínimo 4 caracteres.");op.PasswordHash=jyr.HashPassword(op,password);}
+        if(password.Length>0){if(password.Length<4)throw new MobileError(422,"invalid_input","La contraseña debe tener mínimo 4 caracteres.");op.PasswordHash=passwordHasher.HashPassword(op,password);}
         await db.SaveChangesAsync();return new{updated=true,id};
     }
 
