@@ -81,7 +81,7 @@ public sealed partial class MobileCommerce
         user.Require("ventas");
         var id = (int)MobileJson.Number(input, "order_id", 1, int.MaxValue);
         Guid? transferId = input.TryGetProperty("provider_id", out var p) && p.ValueKind != JsonValueKind.Null ? MobileJson.Id(input, "provider_id") : null;
-        await new PreorderWorkflow(db, jyo).Pay(id, MobileJson.Id(input, "request_id"),
+        await new PreorderWorkflow(db, checkout).Pay(id, MobileJson.Id(input, "request_id"),
             MobileJson.Id(input, "version"), MobileJson.Number(input, "amount_cents", 1, 100000000000),
             MobileJson.Text(input, "method", 60, false), MobileJson.Text(input, "note", 250, true), user.Operator.Username,
             user.Employee.Role == "Administrador", transferId);
