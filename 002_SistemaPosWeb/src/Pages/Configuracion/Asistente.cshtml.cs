@@ -91,12 +91,15 @@ public sealed class AsistenteModel : PageModel
         var products = await db.Products.AsNoTracking().Where(x => x.Active).Select(x => new { x.Name, x.Code, x.Category, x.Stock, x.PriceCents, x.TrackStock }).Take(150).ToListAsync();
         var top = await db.SaleLines.AsNoTracking().Join(db.Sales.AsNoTracking(), line => line.SaleId, sale => sale.Id, (line, sale) => new { line, sale }).Where(x => x.sale.CreatedUtc >= monthStart && x.sale.CreatedUtc < end && x.sale.ReturnedCents == 0 && x.sale.CreditStatus != "Anulada").GroupBy(x => new { x.line.ProductName, x.line.ProductCode }, x => x.line).OrderByDescending(grouped => grouped.Sum(x => x.Quantity)).Select(grouped => new { grouped.Key.ProductName, grouped.Key.ProductCode, quantity = grouped.Sum(x => x.Quantity) }).Take(20).ToListAsync();
         // Only the 50 most recent rows are listed; the month total covers every expense of the month.
-        var expenses = await db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= monthStart && x.CreatedUtc < end).Select(x => new { x.Category, x.Description, x.AmountCents, x.CreatedUtc }).OrderByDescending(x => x.CreatedUtc).Take(50).ToListAsync();
-        var monthExpenseCents = await db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= monthStart && x.CreatedUtc < end).SumAsync(x => x.AmountCents);
-        // Open credit has no date filter, so it covers every period, capped at 50 sales.
-        var dueCreditSales = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0).Select(x => new { x.Id, x.CustomerName, x.CreditBalanceCents, x.CreditDueUtc }).Take(50).ToListAsync();
-        var dueCreditCount = await db.Sales.AsNoTracking().CountAsync(x => x.IsCredit && x.CreditBalanceCents > 0);
-        var dueCreditCents = await db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0).SumAsync(x => x.CreditBalanceCents);
+        var monthExpenses = db.Expenses.AsNoTracking().Where(x => x.CreatedUtc >= monthStart && x.CreatedUtc < end);
+        var expenses = await monthExpenses.Select(x => new { x.Category, x.Description, x.AmountCents, x.CreatedUtc }).OrderByDescending(x => x.CreatedUtc).Take(50).ToListAsync();
+        var monthExpenseCents = await monthExpenses.SumAsync(x => x.AmountCents);
+        // Open credit has no date filter, so it covers every period. At most 50 sales are listed;
+        // the count and balance cover them all.
+        var openCredit = db.Sales.AsNoTracking().Where(x => x.IsCredit && x.CreditBalanceCents > 0);
+        var dueCreditSales = await openCredit.Select(x => new { x.Id, x.CustomerName, x.CreditBalanceCents, x.CreditDueUtc }).Take(50).ToListAsync();
+        var dueCreditCount = await openCredit.CountAsync();
+        var dueCreditCents = await openCredit.SumAsync(x => x.CreditBalanceCents);
         var customerCount = await db.Customers.AsNoTracking().CountAsync(x => x.Active);
         var supplierCount = await db.Suppliers.AsNoTracking().CountAsync(x => x.Active);
         var openPurchaseOrders = await db.PurchaseOrders.AsNoTracking().CountAsync(x => !x.FullyReceived);
