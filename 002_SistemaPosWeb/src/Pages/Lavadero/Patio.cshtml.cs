@@ -11,6 +11,8 @@ namespace SistemaPos.Web.Pages.Lavadero;
 public sealed class PatioModel(PosDbContext db, TenantContext tenant) : PageModel
 {
     public static readonly string[] WorkflowStates = ["Recibido", "En inventario", "En lavado", "Terminado", "Facturado"];
+    /// <summary>The states in which an order occupies its bay. A Terminado order does not block a new check-in there.</summary>
+    public static readonly string[] BayOccupyingStates = ["Recibido", "En inventario", "Asignado", "En lavado"];
 
     public List<RestaurantSpace> Spaces { get; private set; } = [];
     public List<RestaurantTable> Bays { get; private set; } = [];
@@ -85,9 +87,7 @@ public sealed class PatioModel(PosDbContext db, TenantContext tenant) : PageMode
         // would make SingleOrDefault throw.
         var bay = await db.RestaurantTables.SingleOrDefaultAsync(x => x.Active && x.Name == BayName);
         if (bay is null) { TempData["ToastError"] = "El puesto seleccionado no está disponible."; return RedirectToPage(); }
-        // Only these four states occupy a bay. A Terminado order does not block a new
-        // check-in there.
-        var busy = await db.RestaurantOrders.AnyAsync(x => x.TableId == bay.Id && (x.Status == "Recibido" || x.Status == "En inventario" || x.Status == "Asignado" || x.Status == "En lavado"));
+        var busy = await db.RestaurantOrders.AnyAsync(x => x.TableId == bay.Id && BayOccupyingStates.Contains(x.Status));
         if (busy) { TempData["ToastWarning"] = "Ese puesto ya tiene un vehículo en proceso."; return RedirectToPage(); }
         // A customer is created or updated only when a name is entered. Otherwise the order is
         // labelled "Cliente · " plus the plate.
