@@ -317,7 +317,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("Quantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("Cantidad");
 
                     b.Property<Guid>("TenantId")
@@ -1410,7 +1410,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("MinimumQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("CantidadMinima");
 
                     b.Property<string>("Name")
@@ -1421,7 +1421,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("StockQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("ExistenciaCantidad");
 
                     b.Property<Guid>("TenantId")

@@ -323,7 +323,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("Quantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("Cantidad");
 
                     b.Property<Guid>("TenantId")
@@ -1450,7 +1450,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("MinimumQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("CantidadMinima");
 
                     b.Property<string>("Name")
@@ -1461,7 +1461,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("StockQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("ExistenciaCantidad");
 
                     b.Property<Guid>("TenantId")

@@ -329,7 +329,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("Quantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("Cantidad");
 
                     b.Property<Guid>("TenantId")
@@ -1506,7 +1506,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
 
                     b.Property<decimal>("MinimumQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("CantidadMinima");
 
                     b.Property<string>("Name")
@@ -1519,7 +1519,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
                     // amounts such as 0.25 can be held.
                     b.Property<decimal>("StockQuantity")
                         .HasPrecision(14, 3)
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasColumnName("ExistenciaCantidad");
 
                     b.Property<Guid>("TenantId")

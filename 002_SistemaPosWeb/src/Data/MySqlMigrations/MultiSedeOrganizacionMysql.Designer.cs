@@ -303,7 +303,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
                         .HasColumnName("Opcional");
 
                     b.Property<decimal>("Quantity")
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasPrecision(14, 3)
                         .HasColumnName("Cantidad");
 
@@ -1353,7 +1353,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
                         .HasColumnName("CostoCentavos");
 
                     b.Property<decimal>("MinimumQuantity")
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasPrecision(14, 3)
                         .HasColumnName("CantidadMinima");
 
@@ -1364,7 +1364,7 @@ namespace SistemaPos.Web.Data.MySqlMigrations
                         .HasColumnName("Nombre");
 
                     b.Property<decimal>("StockQuantity")
-                        .HasColumnType("decimal(18,2)")
+                        .HasColumnType("decimal(14,3)")
                         .HasPrecision(14, 3)
                         .HasColumnName("ExistenciaCantidad");
 
