@@ -238,7 +238,14 @@ public sealed class SalonTests
     public async Task The_days_barber_settlement_writes_a_payroll_expense_once()
     {
         using var web = new WebStart();
-        var (store, service, barber, chair, customer) = await SalonAsync(web, "salon-liquidar");
+        var (store, service, _, chair, customer) = await SalonAsync(web, "salon-liquidar");
+        // A user with no staff profile comes first, so the barber's user and profile ids differ.
+        await web.RunAsync(async db =>
+        {
+            db.Operators.Add(new Operator { TenantId = (await db.Tenants.SingleAsync(t => t.Slug == "salon-liquidar")).Id, Username = "caja", NormalizedUsername = "CAJA" });
+            await db.SaveChangesAsync();
+        });
+        var (barberUser, barber) = await StaffTests.AddEmployeeAsync(web, "salon-liquidar", "juan", "Barbero");
         await ChargeAppointmentAsync(web, store, service, barber, chair, customer);
         var day = DateTime.UtcNow.ToString("yyyy-MM-dd");
         // The billed appointment counts through its sale only: 40 % of 25.000.
@@ -249,10 +256,15 @@ public sealed class SalonTests
         await web.RunAsync(async db =>
         {
             var expense = await db.Expenses.IgnoreQueryFilters().SingleAsync();
-            Assert.Equal(("Nómina", 1_050_000L, "Liquidación barbero · pedro"), (expense.Category, expense.AmountCents, expense.Description));
-            Assert.Equal(barber, (await db.PayrollSettlements.IgnoreQueryFilters().SingleAsync()).OperatorId);
+            Assert.Equal(("Nómina", 1_050_000L, "Liquidación barbero · juan"), (expense.Category, expense.AmountCents, expense.Description));
+            Assert.Equal(barberUser, (await db.PayrollSettlements.IgnoreQueryFilters().SingleAsync()).OperatorId);
         });
-        Assert.Contains("$ 10.500", await (await store.GetAsync("/Reportes/Barberia/Liquidaciones")).TextAsync());
+        Assert.Contains("$ 10.500", await (await store.GetAsync($"/Reportes/Barberia/Liquidaciones?barberoId={barberUser}")).TextAsync());
+        // Closing the shift books the shift's commission under the barber's user too.
+        Guid shift = default;
+        await web.RunAsync(async db => shift = (await db.CashShifts.IgnoreQueryFilters().SingleAsync()).Id);
+        Assert.Equal("/Turnos", (await store.PostFormAsync("/Turnos", new() { ["ShiftId"] = shift.ToString(), ["ClosingAmount"] = "0", ["Note"] = "Conteo" }, "/Turnos?handler=Close")).Location());
+        await web.RunAsync(async db => Assert.Equal(barberUser, (await db.PayrollSettlements.IgnoreQueryFilters().SingleAsync(p => p.Note.StartsWith("BARBERIA|CAJA|"))).OperatorId));
     }
 
     [Fact]

@@ -180,13 +180,14 @@ public partial class IndexModel(PosDbContext db, TenantContext tenant) : PageMod
     {
         if (!IsServices) return;
         BarberCommissions = await GetBarberCommissionsAsync(shift.OpenedUtc, closedAt);
+        var operatorIds = await db.EmployeeProfiles.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.OperatorId);
         // Commissions of zero or less create no settlement or expense rows.
         foreach (var commission in BarberCommissions.Where(x => x.AmountCents > 0))
         {
             db.PayrollSettlements.Add(new PayrollSettlement
             {
                 TenantId = db.CurrentTenantId,
-                OperatorId = commission.OperatorId, OperatorName = commission.Name,
+                OperatorId = operatorIds.GetValueOrDefault(commission.OperatorId), OperatorName = commission.Name,
                 PeriodStartUtc = shift.OpenedUtc, PeriodEndUtc = closedAt,
                 GrossCents = commission.AmountCents, PaymentMethod = "Efectivo",
                 Note = $"BARBERIA|CAJA|{shift.Id:N}|Comisión integrada al cierre"

@@ -50,7 +50,7 @@ public sealed class LiquidacionesModel : PageModel
     Barberos = await db.EmployeeProfiles.AsNoTracking()
       .Where(x => x.Role == "Barbero" || x.Role == "Estilista" || x.Role == "Manicurista")
       .OrderBy(x => x.FullName)
-      .Select(x => new BarberoOption(x.Id, x.FullName))
+      .Select(x => new BarberoOption(x.OperatorId, x.FullName))
       .ToListAsync();
 
     // Adding a day makes the upper bound exclusive, so every time on the Hasta day still matches:
