@@ -54,11 +54,11 @@ public sealed class VeterinaryTests
             ["CustomerId"] = customer.ToString(), ["PatientName"] = name, ["Species"] = "Perro", ["Breed"] = "Criollo", ["Sex"] = "Macho", ["BirthDate"] = "2022-03-01", ["Notes"] = ""
         }, "/Veterinaria/Atenciones?handler=CreatePatient");
 
-    private static Task<HttpResponseMessage> CreateVisitAsync(HttpClient store, int patient, int service, int vet) =>
+    private static Task<HttpResponseMessage> CreateVisitAsync(HttpClient store, int patient, int service, int vet, string? startsLocal = null) =>
         store.PostFormAsync("/Veterinaria/Seguimiento", new()
         {
             ["PatientId"] = patient.ToString(), ["ServiceId"] = service.ToString(), ["ProfessionalId"] = vet.ToString(),
-            ["StartsLocal"] = DateTime.UtcNow.AddHours(-5).ToString("yyyy-MM-ddTHH:mm"), ["VisitNotes"] = "Vómito"
+            ["StartsLocal"] = startsLocal ?? DateTime.UtcNow.AddHours(-5).ToString("yyyy-MM-ddTHH:mm"), ["VisitNotes"] = "Vómito"
         }, "/Veterinaria/Seguimiento?handler=CreateVisit");
 
     private static async Task<ServiceAppointment?> VisitAsync(WebStart web)
@@ -76,9 +76,9 @@ public sealed class VeterinaryTests
     }
 
     /// <summary>Creates a visit, takes it to "Finalizada" and charges the store's consultation product for it at the POS.</summary>
-    private static async Task<HttpResponseMessage> ChargeVisitAsync(WebStart web, HttpClient store, int service, int vet, int patient)
+    private static async Task<HttpResponseMessage> ChargeVisitAsync(WebStart web, HttpClient store, int service, int vet, int patient, string? startsLocal = null)
     {
-        await CreateVisitAsync(store, patient, service, vet);
+        await CreateVisitAsync(store, patient, service, vet, startsLocal);
         await StatusAsync(web, store, "En atención");
         await StatusAsync(web, store, "Finalizada", ("saveClinicalHistory", "true"), ("diagnosis", "Gastritis"));
         var visit = (await VisitAsync(web))!;
@@ -152,7 +152,7 @@ public sealed class VeterinaryTests
         using var web = new WebStart();
         var (store, service, vet, vetOperator, patient) = await ClinicAsync(web, "vet-liquidar");
         await ChargeVisitAsync(web, store, service, vet, patient);
-        var day = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var day = DateTime.UtcNow.AddHours(-5).ToString("yyyy-MM-dd");
         var page = $"/Veterinaria/Liquidar?Desde={day}&Hasta={day}";
         // 40 % of the 50.000 consultation.
         Assert.Contains("$ 20.000", await (await store.GetAsync(page)).TextAsync());
@@ -175,7 +175,7 @@ public sealed class VeterinaryTests
         using var web = new WebStart();
         var (store, service, vet, vetOperator, patient) = await ClinicAsync(web, "vet-liquidar-periodo");
         await ChargeVisitAsync(web, store, service, vet, patient);
-        var (yesterday, day) = (DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.ToString("yyyy-MM-dd"));
+        var (yesterday, day) = (DateTime.UtcNow.AddHours(-5).AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddHours(-5).ToString("yyyy-MM-dd"));
         Task<HttpResponseMessage> Settle(string from) => store.PostFormAsync($"/Veterinaria/Liquidar?Desde={from}&Hasta={day}",
             new() { ["ProfessionalId"] = vetOperator.ToString(), ["Desde"] = from, ["Hasta"] = day, ["Ajuste"] = "0", ["MedioPago"] = "Efectivo" });
         await Settle(yesterday);
@@ -193,6 +193,19 @@ public sealed class VeterinaryTests
         var report = await (await store.GetAsync("/Veterinaria/Reportes")).TextAsync();
         Assert.Contains("<td>Consulta general</td><td>laura</td><td><span class=\"status-pill\">Facturada</span></td>", report);
         Assert.Contains("$ 20.000", report);
+    }
+
+    [Fact]
+    public async Task A_visit_in_the_clinics_evening_counts_on_its_own_day_in_the_report_and_the_settlement()
+    {
+        using var web = new WebStart();
+        var (store, service, vet, _, patient) = await ClinicAsync(web, "vet-noche");
+        // 20:00 in Bogotá (UTC−5) is 01:00 UTC of the next day.
+        var yesterday = DateTime.UtcNow.AddHours(-5).AddDays(-1);
+        await ChargeVisitAsync(web, store, service, vet, patient, yesterday.ToString("yyyy-MM-dd") + "T20:00");
+        var range = $"Desde={yesterday:yyyy-MM-dd}&Hasta={yesterday:yyyy-MM-dd}";
+        Assert.Contains($"<td>{yesterday:dd/MM/yyyy} 20:00</td>", await (await store.GetAsync("/Veterinaria/Reportes?" + range)).TextAsync());
+        Assert.Contains("$ 20.000", await (await store.GetAsync("/Veterinaria/Liquidar?" + range)).TextAsync());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using SistemaPos.Web.Data;
 using SistemaPos.Web.Domain;
+using SistemaPos.Web.Services;
 using SistemaPos.Web.Tenancy;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -34,12 +35,12 @@ public sealed class LiquidarModel(PosDbContext db, TenantContext tenant) : PageM
         // does not resubmit it.
         await db.SaveChangesAsync(); TempData["ToastSuccess"] = "Liquidación registrada para " + employee.Name + "."; return RedirectToPage(new { Desde = Desde?.ToString("yyyy-MM-dd"), Hasta = Hasta?.ToString("yyyy-MM-dd") });
     }
-    private DateTime Start => DateTime.SpecifyKind((Desde ?? DateTime.UtcNow.Date).Date, DateTimeKind.Utc);
+    private DateTime Start => DeliveryService.ToUtc((Desde ?? DeliveryService.LocalToday).Date);
     /// <summary>
-    /// The end is exclusive, at midnight UTC on the day after Hasta, so the whole Hasta day is
-    /// included.
+    /// The days are the clinic's (Bogotá), as visits are entered. The end is exclusive, at
+    /// midnight on the day after Hasta, so the whole Hasta day is included.
     /// </summary>
-    private DateTime End => DateTime.SpecifyKind((Hasta ?? DateTime.UtcNow).Date.AddDays(1), DateTimeKind.Utc);
+    private DateTime End => DeliveryService.ToUtc((Hasta ?? DeliveryService.LocalToday).Date.AddDays(1));
     private async Task LoadAsync()
     {
         var visits = await db.ServiceAppointments.AsNoTracking().Where(x => x.Status == "Facturada" && x.ProfessionalId != null && x.StartsUtc >= Start && x.StartsUtc < End).ToListAsync();

@@ -1,5 +1,6 @@
 using SistemaPos.Web.Data;
 using SistemaPos.Web.Domain;
+using SistemaPos.Web.Services;
 using SistemaPos.Web.Tenancy;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -14,10 +15,10 @@ public sealed class ReportesModel(PosDbContext db, TenantContext tenant) : PageM
     public async Task<IActionResult> OnGetAsync()
     {
         if (!tenant.IsVeterinary) return NotFound();
-        // Without Desde, the range covers the last 30 days including today. The end is exclusive
-        // at the next midnight.
-        var from = DateTime.SpecifyKind((Desde ?? DateTime.UtcNow.Date.AddDays(-29)).Date, DateTimeKind.Utc);
-        var to = DateTime.SpecifyKind((Hasta ?? DateTime.UtcNow).Date.AddDays(1), DateTimeKind.Utc);
+        // Without Desde, the range covers the last 30 days including today. The days are the
+        // clinic's (Bogotá), as visits are entered; the end is exclusive at the next midnight.
+        var from = DeliveryService.ToUtc((Desde ?? DeliveryService.LocalToday.AddDays(-29)).Date);
+        var to = DeliveryService.ToUtc((Hasta ?? DeliveryService.LocalToday).Date.AddDays(1));
         var visits = await db.ServiceAppointments.AsNoTracking().Where(x => x.StartsUtc >= from && x.StartsUtc < to).OrderByDescending(x => x.StartsUtc).ToListAsync();
         var services = await db.ServiceOfferings.AsNoTracking().ToDictionaryAsync(x => x.Id);
         var professionals = await db.EmployeeProfiles.AsNoTracking().ToDictionaryAsync(x => x.Id);
