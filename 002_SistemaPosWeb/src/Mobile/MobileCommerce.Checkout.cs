@@ -168,10 +168,11 @@ public sealed partial class MobileCommerce
     public async Task<object> EmployeeLoans(MobileUser user)
     {
         user.Require("ventas");
-        var rows = await db.PayrollSettlements.AsNoTracking()
+        var history = await db.PayrollSettlements.AsNoTracking()
             .Where(x => x.Status == "Préstamo" || x.Status == "Cobro préstamo")
-            .OrderByDescending(x => x.CreatedUtc).Take(100).ToListAsync();
-        var balances = rows.GroupBy(x => x.OperatorId)
+            .OrderByDescending(x => x.CreatedUtc).ToListAsync();
+        var rows = history.Take(100).ToList();
+        var balances = history.GroupBy(x => x.OperatorId)
             .ToDictionary(x => x.Key, x => x.Sum(y => y.GrossCents));
         return new
         {
@@ -179,7 +180,7 @@ public sealed partial class MobileCommerce
                 type = x.Status, amount = Money(x.GrossCents > 0 ? x.GrossCents : -x.GrossCents),
                 amount_cents = x.GrossCents, x.PaymentMethod, created_utc = Utc(x.CreatedUtc), Note = x.Note }),
             employees = balances.Where(x => x.Value > 0)
-                .Select(x => new { operator_id = x.Key, employee = rows.Last(r => r.OperatorId == x.Key).OperatorName,
+                .Select(x => new { operator_id = x.Key, employee = history.Last(r => r.OperatorId == x.Key).OperatorName,
                     balance = Money(x.Value), balance_cents = x.Value })
                 .OrderByDescending(x => x.balance_cents)
         };
@@ -320,7 +321,8 @@ public sealed partial class MobileCommerce
         var action = body?.TryGetProperty("action", out var raw) == true ? raw.GetString() : "status";
         if (action == "open")
         {
-            await CurrentShift(user);
+            if (await CurrentShift(user) is not null)
+                throw new MobileError(409, "cash_open", "Ya tienes un turno abierto. Actualiza la caja.");
             if (!body!.Value.TryGetProperty("opening_cents", out var raw2) || raw2.ValueKind != JsonValueKind.Number || !raw2.TryGetInt64(out var opening))
                 throw new MobileError(422, "invalid_input", "El monto inicial no es válido.");
             var lastOpening = await db.CashShifts.AsNoTracking()
@@ -360,7 +362,9 @@ public sealed partial class MobileCommerce
                     var cash = movement.TryGetProperty("cash_received_cents", out var cashRaw) && cashRaw.ValueKind != JsonValueKind.Null
                         ? (long?)MobileJson.Number(movement, "cash_received_cents", 0, 100_000_000_000)
                         : null;
-                    MobileJson.Text(movement, "reason", 300, true);
+                    var reason = MobileJson.Text(movement, "reason", 300, true);
+                    if (cash.HasValue) adjustment.AmountCents = cash.Value;
+                    if (!string.IsNullOrWhiteSpace(reason)) adjustment.Reason = reason;
                     db.CashMovements.Update(adjustment);
                 }
             }
@@ -427,7 +431,7 @@ public sealed partial class MobileCommerce
         foreach (var part in rawParts.EnumerateArray())
         {
             var payment = await Payment(part);
-            var share = payment.DependsOnCash && part.TryGetProperty("share_percent", out var rawShare)
+            var share = part.TryGetProperty("share_percent", out var rawShare)
                 && rawShare.ValueKind != JsonValueKind.Null
                 ? Math.Round((decimal)MobileJson.DoubleNumber(part, "share_percent", 0, 100)
                     * total / 100m, MidpointRounding.AwayFromZero)
@@ -538,10 +542,11 @@ public sealed partial class MobileCommerce
                     ProfessionalCommissionPercent = line.ProfessionalCommissionPercent, ProfessionalCommissionCents = line.ProfessionalCommissionCents
                 };
                 sale.Items.Add(item);
-                await scoped.BeginEntityVersionUpdate(nameof(Product), line.ProductId)
+                if (await scoped.BeginEntityVersionUpdate(nameof(Product), line.ProductId)
                     .Where(x => x.Id == line.ProductId && x.StockQuantity == line.StockBefore)
                     .ExecuteUpdateAsync(s => s.SetProperty(x => x.StockQuantity, line.StockBefore - line.StockDelta)
-                        .SetProperty(x => x.Version, _ => Guid.NewGuid()));
+                        .SetProperty(x => x.Version, _ => Guid.NewGuid())) == 0)
+                    throw new MobileError(409, "quote_mismatch", "La compra cambió. Recalcula antes de confirmar.");
                 if (line.BookingId is { } bookingId)
                 {
                     var booking = await scoped.ServiceBookings.SingleOrDefaultAsync(x => x.Id == bookingId && x.Status == ServiceBookingStatus.Scheduled)
@@ -559,9 +564,10 @@ public sealed partial class MobileCommerce
                     ? part.Amount - (long)Math.Round(part.Amount / (1 + part.Payment.CustomerVatPercent / 100M), MidpointRounding.AwayFromZero) : 0
             });
             if (customer is not null)
-                customer.TotalSpentCents = await scoped.Sales.AsNoTracking().Where(x => x.CustomerId == customer.Id).SumAsync(x => (long?)x.TotalCents) ?? 0;
+                customer.TotalSpentCents = (await scoped.Sales.AsNoTracking().Where(x => x.CustomerId == customer.Id).SumAsync(x => (long?)x.TotalCents) ?? 0) + sale.TotalCents;
             if (quote.Lines.Any(x => x.ContractMinutes is not null || x.ContractEntries is not null))
             {
+                scoped.Sales.Add(sale);
                 await scoped.SaveChangesAsync();
                 var applicationCustomer = customer ?? (sale.CustomerDocument == "222222" ? await scoped.Customers.SingleOrDefaultAsync(x => x.Document == "222222" && x.Active) : null)
                     ?? throw new MobileError(422, "customer_not_found", "El cliente del contrato ya no existe.");
@@ -592,7 +598,7 @@ public sealed partial class MobileCommerce
                     Note = "Venta " + sale.PublicId + " " + customer?.Name + " (" + Money(quote.TotalCents) + ")"
                 });
             }
-            scoped.Sales.Add(sale);
+            if (scoped.Entry(sale).State == EntityState.Detached) scoped.Sales.Add(sale);
             await scoped.SaveChangesAsync();
             sale.PublicId = "MV-" + sale.CreatedUtc.ToString("yyyyMMdd") + "-" + sale.Id;
             quote.Lines[0].SaleItemId = sale.Items[0].Id;

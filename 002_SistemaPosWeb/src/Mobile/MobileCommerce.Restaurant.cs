@@ -231,7 +231,7 @@ public sealed partial class MobileCommerce
                 ends_at = Utc(r.EndsAt),
                 note = r.Note,
                 updated_at = Utc(r.UpdatedAt),
-                version_token = r.Id.ToString()
+                version_token = r.Version.ToString()
             })
         };
     }

@@ -740,10 +740,10 @@ public sealed partial class MobileCommerce(PosDbContext db, CheckoutService chec
             regValue.TryGetInt32(out var regId))
         {
             // Any integer cash_register_id triggers the lookup. The session used is the most
-            // recently opened one that is still uncounted on an active drawer.
+            // recently opened one that is still uncounted on that active drawer.
             var activeSession = await db.CashDrawerSessions
                 .AsNoTracking()
-                .Where(s => s.CashDrawer != null && s.CashDrawer.Active && s.ClosingCountedCents == null)
+                .Where(s => s.CashDrawer != null && s.CashDrawer.Id == regId && s.CashDrawer.Active && s.ClosingCountedCents == null)
                 .OrderByDescending(s => s.OpenedAt)
                 .FirstOrDefaultAsync();
             if (activeSession != null)
