@@ -563,11 +563,11 @@ public sealed partial class MobileCommerce
                 CustomerVatAmountCents = part.Payment.CustomerVatPercent > 0
                     ? part.Amount - (long)Math.Round(part.Amount / (1 + part.Payment.CustomerVatPercent / 100M), MidpointRounding.AwayFromZero) : 0
             });
+            scoped.Sales.Add(sale);
             if (customer is not null)
                 customer.TotalSpentCents = (await scoped.Sales.AsNoTracking().Where(x => x.CustomerId == customer.Id).SumAsync(x => (long?)x.TotalCents) ?? 0) + sale.TotalCents;
             if (quote.Lines.Any(x => x.ContractMinutes is not null || x.ContractEntries is not null))
             {
-                scoped.Sales.Add(sale);
                 await scoped.SaveChangesAsync();
                 var applicationCustomer = customer ?? (sale.CustomerDocument == "222222" ? await scoped.Customers.SingleOrDefaultAsync(x => x.Document == "222222" && x.Active) : null)
                     ?? throw new MobileError(422, "customer_not_found", "El cliente del contrato ya no existe.");
@@ -598,7 +598,6 @@ public sealed partial class MobileCommerce
                     Note = "Venta " + sale.PublicId + " " + customer?.Name + " (" + Money(quote.TotalCents) + ")"
                 });
             }
-            if (scoped.Entry(sale).State == EntityState.Detached) scoped.Sales.Add(sale);
             await scoped.SaveChangesAsync();
             sale.PublicId = "MV-" + sale.CreatedUtc.ToString("yyyyMMdd") + "-" + sale.Id;
             quote.Lines[0].SaleItemId = sale.Items[0].Id;

@@ -8,6 +8,8 @@ public sealed class LiquidarBarberosModel:PageModel{
     [BindProperty] public decimal AjusteManual{get;set;}
     [BindProperty] public string MedioPago{get;set;}
     public List<Row> Rows{get;private set;}=[];
+    // Each profile's user id, which settlements carry; filled with the rows.
+    private Dictionary<int,int> operatorIds=[];
     public async Task<IActionResult> OnGetAsync(){ if(!tenant.IsServices)return NotFound(); await LoadAsync(); return Page(); }
     /// <summary>
     /// Rows are reloaded so the settled flag and commission come from stored data. The adjustment
@@ -15,14 +17,13 @@ public sealed class LiquidarBarberosModel:PageModel{
     /// stylists and totals of zero or less are refused.
     /// </summary>
     public async Task<IActionResult> OnPostAsync(){ if(!tenant.IsServices)return NotFound(); await LoadAsync(); var row=Rows.SingleOrDefault(x=>x.OperatorId==OperatorId); var adj=(long)Math.Round(AjusteManual*100,MidpointRounding.AwayFromZero); if(AjusteManual<0||row is null||row.IsSettled||row.CommissionCents+adj<=0){TempData["ToastError"]=row?.IsSettled==true?"Este barbero ya fue liquidado para ese día.":"No hay comisión válida para liquidar.";return Page();} var start=Dia.Date;var end=start.AddDays(1);var payment=row.CommissionCents+adj;
-        var operatorId=await db.EmployeeProfiles.Where(x=>x.Id==row.OperatorId).Select(x=>x.OperatorId).FirstOrDefaultAsync();
-        db.PayrollSettlements.Add(new(){TenantId=db.CurrentTenantId,OperatorId=operatorId,OperatorName=row.Name,PeriodStartUtc=start,PeriodEndUtc=end,HoursWorked=0,HourlyRateCents=0,GrossCents=payment,PaymentMethod=MedioPago,Note=$"BARBERIA|Comisión {row.CommissionCents} centavos|Ajuste {adj} centavos"});
+        db.PayrollSettlements.Add(new(){TenantId=db.CurrentTenantId,OperatorId=operatorIds.GetValueOrDefault(row.OperatorId),OperatorName=row.Name,PeriodStartUtc=start,PeriodEndUtc=end,HoursWorked=0,HourlyRateCents=0,GrossCents=payment,PaymentMethod=MedioPago,Note=$"BARBERIA|Comisión {row.CommissionCents} centavos|Ajuste {adj} centavos"});
         db.Expenses.Add(new(){TenantId=db.CurrentTenantId,OperatorName=User.Identity?.Name??"Sistema",Category="Nómina",Description="Liquidación barbero · "+row.Name,AmountCents=payment,PaymentMethod=MedioPago,Reference=start.ToString("yyyy-MM-dd")});await db.SaveChangesAsync();TempData["ToastSuccess"]="Liquidación registrada para "+row.Name+". La salida quedó incluida en caja.";return RedirectToPage(new{dia=Dia.ToString("yyyy-MM-dd")}); }
     /// <summary>
     /// Settled stylists are found by this exact day window and the "BARBERIA|" note prefix, so the
     /// note written when settling must keep that prefix and the same start and end.
     /// </summary>
-    private async Task LoadAsync(){var start=Dia.Date;var end=start.AddDays(1);var profiles=await db.EmployeeProfiles.AsNoTracking().Where(x=>x.Active&&(x.Role=="Barbero"||x.Role=="Estilista"||x.Role=="Manicurista")).ToDictionaryAsync(x=>x.Id,x=>x.FullName);var services=await db.ServiceOfferings.AsNoTracking().ToDictionaryAsync(x=>x.Id);var complements=await db.ServiceComplements.AsNoTracking().ToDictionaryAsync(x=>x.Id);var operatorIds=await db.EmployeeProfiles.AsNoTracking().ToDictionaryAsync(x=>x.Id,x=>x.OperatorId);var settled=await db.PayrollSettlements.AsNoTracking().Where(x=>x.PeriodStartUtc==start&&x.PeriodEndUtc==end&&x.Note.StartsWith("BARBERIA|")).Select(x=>x.OperatorId).ToListAsync();
+    private async Task LoadAsync(){var start=Dia.Date;var end=start.AddDays(1);var profiles=await db.EmployeeProfiles.AsNoTracking().Where(x=>x.Active&&(x.Role=="Barbero"||x.Role=="Estilista"||x.Role=="Manicurista")).ToDictionaryAsync(x=>x.Id,x=>x.FullName);var services=await db.ServiceOfferings.AsNoTracking().ToDictionaryAsync(x=>x.Id);var complements=await db.ServiceComplements.AsNoTracking().ToDictionaryAsync(x=>x.Id);operatorIds=await db.EmployeeProfiles.AsNoTracking().ToDictionaryAsync(x=>x.Id,x=>x.OperatorId);var settled=await db.PayrollSettlements.AsNoTracking().Where(x=>x.PeriodStartUtc==start&&x.PeriodEndUtc==end&&x.Note.StartsWith("BARBERIA|")).Select(x=>x.OperatorId).ToListAsync();
         var appointmentAmounts=new Dictionary<int,long>();
         // In percentage mode the value is in hundredths of a percent: a 25000-cent service at 4000
         // earns 25000*4000/10000 = 10000 cents, and integer division drops any fraction. Otherwise
